@@ -34,7 +34,7 @@ internal static class EbmPatchSafety
                 // A copy of the patched methods, since unpatching changes the set being walked.
                 foreach (MethodBase method in new List<MethodBase>(harmony.GetPatchedMethods()))
                 {
-                    Patches info = Harmony.GetPatchInfo(method);
+                    HarmonyLib.Patches info = Harmony.GetPatchInfo(method);
                     // A method with no patch info is skipped.
                     if (info == null) continue;
                     n += Undo(harmony, method, info.Prefixes, type);

@@ -277,12 +277,12 @@ namespace BelriNia.EasyBake
 					s_listFallback = time + 10f;
 					if (eventDriven)
 					{
-						EbmSelfCost.Sub(5, ticked: true);
+						EbmSelfCost.Sub(5, ran: true);
 					}
 				}
 				else
 				{
-					EbmSelfCost.Sub(5, ticked: false);
+					EbmSelfCost.Sub(5, ran: false);
 				}
 			}
 			Vector3 position = main.transform.position;
@@ -292,12 +292,12 @@ namespace BelriNia.EasyBake
 				// under 1 m, and the 2 s fallback has not passed.
 				if (!flag && !s_flipWaiting && (position - s_rankEye).sqrMagnitude < 1f && !(time >= s_rankFallback))
 				{
-					EbmSelfCost.Sub(4, ticked: false);
+					EbmSelfCost.Sub(4, ran: false);
 					return;
 				}
 				s_rankEye = position;
 				s_rankFallback = time + 2f;
-				EbmSelfCost.Sub(4, ticked: true);
+				EbmSelfCost.Sub(4, ran: true);
 			}
 			bool flag2 = false;
 			s_ranked.Clear();

@@ -5,6 +5,7 @@ using BepInEx.Configuration;
 using HarmonyLib;
 using UnityEngine;
 using UnityEngine.Rendering;
+using BelriNia.EasyBake.Indirect;
 
 namespace BelriNia.EasyBake
 {

@@ -280,7 +280,7 @@ namespace BelriNia.EasyBake
 
         private static bool HasVcpPrefix(MethodBase target) {
             if (target == null) return false;
-            Patches patches = Harmony.GetPatchInfo(target);
+            HarmonyLib.Patches patches = Harmony.GetPatchInfo(target);
             if (patches == null || patches.Prefixes == null) return false;
             foreach (Patch patch in patches.Prefixes) {
                 if (patch.owner == VcpGuid) return true;

@@ -145,7 +145,7 @@ namespace BelriNia
         /// Tuple order is group, title, order, admin-only, builder, the order RegisterHelp adds
         /// them in.
         /// </summary>
-        internal static readonly System.Collections.Generic.List<System.ValueTuple<string, string, int, bool, Action<HelpWriter>>> HelpSections = new System.Collections.Generic.List<System.ValueTuple<string, string, int, bool, Action<HelpWriter>>>();
+        internal static readonly System.Collections.Generic.List<(string owner, string headline, int rows, bool shown, Action<HelpWriter> render)> HelpSections = new System.Collections.Generic.List<System.ValueTuple<string, string, int, bool, Action<HelpWriter>>>();
 
         /// <summary>
         /// Appends Markdown-style lines to the shared builder; every call ends with the platform

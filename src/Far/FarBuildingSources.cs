@@ -553,7 +553,7 @@ namespace BelriNia.EasyBake.Far
 
 		private static bool Usable(MeshRenderer mr)
 		{
-			bool shownOrCut = mr != null && (mr.enabled || Coverage.CoveredObject.HiddenByCoverage(mr));
+			bool shownOrCut = mr != null && (mr.enabled || Indirect.Coverage.CoveredObject.HiddenByCoverage(mr));
 			if (!shownOrCut)
 			{
 				return false;

@@ -85,7 +85,7 @@ namespace BelriNia.EasyBake.Far
             if (!s_registered)
             {
                 s_registered = true;
-                FarRunner.Register("FarBundleTrees", Update);
+                FarRunner.Register("FarBundleTrees", Update, null);
             }
             return true;
         }

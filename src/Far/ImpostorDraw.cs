@@ -784,7 +784,7 @@ namespace BelriNia.EasyBake.Far
             s_impMpb.SetBuffer("_ImpVisible", s_impVisible);
             s_impMpb.SetTexture("_ImpAlbedo", pair.Albedo);
             s_impMpb.SetTexture("_ImpNormal", pair.Normal);
-            s_impMpb.SetFloat("_ImpViews", ImpostorAtlas.ViewCount);
+            s_impMpb.SetFloat("_ImpViews", ImpostorKinds.Views);
             s_impMpb.SetFloat("_ImpDistance", ImpostorEngine.Distance);
             s_impMpb.SetFloat("_FarSnow", s_snow);
             s_impMpb.SetFloat("_FarAltSnow", altSnow);

@@ -5,6 +5,7 @@ using System.Linq;
 using UnityEngine;
 using UnityEngine.Rendering;
 using Unity.Profiling;
+using Overrides = BelriNia.EasyBake.Indirect;
 
 namespace BelriNia.EasyBake.Indirect
 {

@@ -243,7 +243,7 @@ namespace BelriNia.EasyBake.Indirect
 							// A partial merge uses the stored planes, light and position
 							// (s_crPos), not this frame's. Re-judged cells then agree with the
 							// reused verdict of the other cells.
-							s_cells.CullFused(s_crPerCellPlanes, 2, minScreen, cam.projectionMatrix[1, 1], s_vis, s_crCasc, s_cascadeCount, s_crPerCellLight, 2, s_localSpheres, s_localCount, 7, 4f, s_facePlanes, faceCount, s_faceVis, s_crPos, s_cullLodScale, partial: true);
+							s_cells.CullFused(s_crPerCellPlanes, 2, minScreen, cam.projectionMatrix[1, 1], s_vis, s_crCasc, s_cascadeCount, s_crPerCellLight, 2, s_localSpheres, s_localCount, 7, 4f, s_facePlanes, faceCount, s_faceVis, s_crPos, s_cullLodScale, mergeDirty: true);
 							s_crPerCellMerges++;
 							s_crPerCellMergedCells += dirtyCount;
 						}
@@ -278,7 +278,7 @@ namespace BelriNia.EasyBake.Indirect
 					// On this full pass the shadow and camera planes were pushed 3 units outward
 					// when reuse is on. The stored verdict therefore covers a slightly larger
 					// volume than the exact frustum.
-					s_cells.CullFused(s_cellPlanes, 2, minScreen, cam.projectionMatrix[1, 1], s_vis, s_cascadeSpheres, s_cascadeCount, s_cascadeLight, 2, s_localSpheres, s_localCount, 7, 4f, s_facePlanes, faceCount, s_faceVis, position, s_cullLodScale, partial: false);
+					s_cells.CullFused(s_cellPlanes, 2, minScreen, cam.projectionMatrix[1, 1], s_vis, s_cascadeSpheres, s_cascadeCount, s_cascadeLight, 2, s_localSpheres, s_localCount, 7, 4f, s_facePlanes, faceCount, s_faceVis, position, s_cullLodScale, mergeDirty: false);
 					s_visWidth = s_cells.BatchCount;
 					if (faceCount > 0)
 					{

@@ -1,4 +1,3 @@
-using BelriNia.Scripts;
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -2,7 +2,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using HarmonyLib;
-using Terminal = global::Terminal;
 using UnityEngine;
 using BelriNia.EasyBake;
 using BelriNia.EasyBake.Far;

@@ -56,7 +56,7 @@ internal static class CoverageCensus
                 continue;
 
             CoverageRules.Kind kind = CoverageRules.KindOf(view.gameObject);
-            if (kind == CoverageRules.Kind.Unknown)
+            if (kind == CoverageRules.Kind.None)
                 continue;
 
             CoverageRules.Verdict verdict = CoverageRules.For(kv.Key.GetPrefab(), view.gameObject);
