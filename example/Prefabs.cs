@@ -1,0 +1,186 @@
+using System.Collections.Generic;
+using UnityEngine;
+using UnityEngine.Rendering;
+
+namespace BelriNia.Example
+{
+    /// <summary>The game's prefabs the world uses, made in code with the components the plug-in looks for.</summary>
+    public static class Prefabs
+    {
+        private static GameObject s_holder;
+
+        /// <summary>Prefabs sit under an inactive holder, so they never wake; their clones do.</summary>
+        public static GameObject Holder
+        {
+            get
+            {
+                if (s_holder == null) { s_holder = new GameObject("_Prefabs"); s_holder.SetActive(false); }
+                return s_holder;
+            }
+        }
+
+        public static List<GameObject> Make()
+        {
+            Material wood = Mat("Custom/Piece", "woodwall");
+            Material stone = Mat("Custom/Piece", "stonefloor");
+            return new List<GameObject>
+            {
+                Piece("wood_wall", Cube(new Vector3(2f, 2f, 0.25f)), wood),
+                Piece("stone_floor", Cube(new Vector3(2f, 0.25f, 2f)), stone),
+                Sign(wood),
+                ItemStand(wood),
+                Fire(stone),
+                Tree(),
+                Rock(),
+            };
+        }
+
+        private static GameObject Root(string name)
+        {
+            var go = new GameObject(name);
+            go.transform.SetParent(Holder.transform, false);
+            go.AddComponent<ZNetView>();
+            return go;
+        }
+
+        private static GameObject Piece(string name, Mesh mesh, Material mat)
+        {
+            GameObject go = Root(name);
+            go.layer = LayerMask.NameToLayer("piece");
+            go.AddComponent<Piece>().m_name = "$" + name;
+            GameObject look = Child(go, "new", mesh, mat);
+            var wnt = go.AddComponent<WearNTear>();
+            wnt.m_new = look;
+            wnt.m_worn = Child(go, "worn", mesh, mat);
+            wnt.m_broken = Child(go, "broken", mesh, mat);
+            wnt.m_worn.SetActive(false);
+            wnt.m_broken.SetActive(false);
+            go.AddComponent<BoxCollider>().size = mesh.bounds.size;
+            return go;
+        }
+
+        private static GameObject Sign(Material mat)
+        {
+            GameObject go = Piece("sign", Cube(new Vector3(1f, 0.5f, 0.1f)), mat);
+            go.AddComponent<Sign>();
+            return go;
+        }
+
+        private static GameObject ItemStand(Material mat)
+        {
+            GameObject go = Piece("itemstand", Cube(new Vector3(0.5f, 0.5f, 0.1f)), mat);
+            var stand = go.AddComponent<ItemStand>();
+            stand.m_attachOther = new GameObject("attach").transform;
+            stand.m_attachOther.SetParent(go.transform, false);
+            return go;
+        }
+
+        private static GameObject Fire(Material mat)
+        {
+            GameObject go = Piece("fire_pit", Cube(new Vector3(1.5f, 0.3f, 1.5f)), mat);
+            var fire = go.AddComponent<Fireplace>();
+            fire.m_enabledObject = new GameObject("_enabled");
+            fire.m_enabledObject.transform.SetParent(go.transform, false);
+            var light = new GameObject("Point light").AddComponent<Light>();
+            light.type = LightType.Point;
+            light.range = 10f;
+            light.shadows = LightShadows.Soft;
+            light.transform.SetParent(fire.m_enabledObject.transform, false);
+            light.transform.localPosition = new Vector3(0f, 1f, 0f);
+            light.gameObject.AddComponent<LightFlicker>();
+            return go;
+        }
+
+        private static GameObject Tree()
+        {
+            GameObject go = Root("Beech1");
+            go.layer = LayerMask.NameToLayer("static_solid");
+            Material bark = Mat("Custom/Vegetation", "beech_bark");
+            go.AddComponent<TreeBase>().m_trunk = go;
+            Lods(go, Child(go, "lod0", Cube(new Vector3(1f, 8f, 1f)), bark), Child(go, "lod1", Cube(new Vector3(1f, 8f, 1f)), bark));
+            go.AddComponent<CapsuleCollider>().height = 8f;
+            return go;
+        }
+
+        private static GameObject Rock()
+        {
+            GameObject go = Root("rock1");
+            go.layer = LayerMask.NameToLayer("static_solid");
+            Material rock = Mat("Custom/StaticRock", "rock");
+            go.AddComponent<Destructible>();
+            Lods(go, Child(go, "lod0", Cube(new Vector3(3f, 2f, 3f)), rock), Child(go, "lod1", Cube(new Vector3(3f, 2f, 3f)), rock));
+            go.AddComponent<BoxCollider>().size = new Vector3(3f, 2f, 3f);
+            return go;
+        }
+
+        // Grass is the game's clutter: a plain object (no network view) whose InstanceRenderer draws many blades.
+        public static GameObject Grass()
+        {
+            var go = new GameObject("grass_patch");
+            go.transform.SetParent(Holder.transform, false);
+            var ir = go.AddComponent<InstanceRenderer>();
+            ir.m_mesh = Cube(new Vector3(0.1f, 0.5f, 0.1f));
+            ir.m_material = Mat("Custom/Grass", "grass");
+            for (int i = 0; i < 64; i++) ir.AddInstance(new Vector3(i % 8, 0f, i / 8), Quaternion.identity);
+            return go;
+        }
+
+        private static void Lods(GameObject go, GameObject lod0, GameObject lod1)
+        {
+            var group = go.AddComponent<LODGroup>();
+            group.SetLODs(new[]
+            {
+                new LOD(0.4f, new Renderer[] { lod0.GetComponent<MeshRenderer>() }),
+                new LOD(0.05f, new Renderer[] { lod1.GetComponent<MeshRenderer>() }),
+            });
+        }
+
+        private static GameObject Child(GameObject parent, string name, Mesh mesh, Material mat)
+        {
+            var go = new GameObject(name);
+            go.transform.SetParent(parent.transform, false);
+            go.AddComponent<MeshFilter>().sharedMesh = mesh;
+            var mr = go.AddComponent<MeshRenderer>();
+            mr.sharedMaterial = mat;
+            mr.shadowCastingMode = ShadowCastingMode.On;
+            return go;
+        }
+
+        private static Material Mat(string shader, string name)
+        {
+            var mat = new Material(Shader.Find(shader)) { name = name };
+            mat.SetTexture("_MainTex", Texture2D.whiteTexture);
+            return mat;
+        }
+
+        /// <summary>A box of the given size, centred on its pivot's floor.</summary>
+        private static Mesh Cube(Vector3 size)
+        {
+            var v = new List<Vector3>();
+            var n = new List<Vector3>();
+            var uv = new List<Vector2>();
+            var tri = new List<int>();
+            Vector3[] axes = { Vector3.right, Vector3.left, Vector3.up, Vector3.down, Vector3.forward, Vector3.back };
+            foreach (Vector3 normal in axes)
+            {
+                Vector3 a = new Vector3(normal.y, normal.z, normal.x), b = Vector3.Cross(normal, a);
+                int start = v.Count;
+                for (int i = 0; i < 4; i++)
+                {
+                    Vector3 c = normal + ((i & 1) == 0 ? -a : a) + ((i & 2) == 0 ? -b : b);
+                    v.Add(Vector3.Scale(c * 0.5f, size) + new Vector3(0f, size.y * 0.5f, 0f));
+                    n.Add(normal);
+                    uv.Add(new Vector2(i & 1, (i >> 1) & 1));
+                }
+                tri.AddRange(new[] { start, start + 2, start + 1, start + 1, start + 2, start + 3 });
+            }
+            var mesh = new Mesh { name = "box" };
+            mesh.SetVertices(v);
+            mesh.SetNormals(n);
+            mesh.SetUVs(0, uv);
+            mesh.SetTriangles(tri, 0);
+            mesh.RecalculateBounds();
+            return mesh;
+        }
+    }
+}
