@@ -1,0 +1,49 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using BelriNia.Example;
+using BepInEx.Logging;
+
+namespace BelriNia.Tests
+{
+    /// <summary>Starts the plug-in through the example's own world builder, in a fresh run folder.</summary>
+    internal static class Run
+    {
+
+        /// <summary>The example's world file (example/world.txt).</summary>
+        internal static string[] ExampleWorld()
+        {
+            string dir = AppContext.BaseDirectory;
+            while (dir != null && !File.Exists(Path.Combine(dir, "example", "world.txt"))) dir = Path.GetDirectoryName(dir);
+            return File.ReadAllLines(Path.Combine(dir, "example", "world.txt"));
+        }
+
+        /// <summary>A fresh run folder, the world built from the lines, and frames run; returns the index of the first log line of this run.</summary>
+        internal static int Start(IEnumerable<string> world, int frames = 300, string runDir = null)
+        {
+            int from;
+            lock (ManualLogSource.Lines) from = ManualLogSource.Lines.Count;
+            runDir ??= Path.Combine(Path.GetTempPath(), "belrinia-test-" + Guid.NewGuid().ToString("N"));
+            HostWorld.Start(runDir, world);
+            HostWorld.RunFrames(frames);
+            return from;
+        }
+
+        /// <summary>The log lines written since the given index.</summary>
+        internal static List<string> Log(int from)
+        {
+            lock (ManualLogSource.Lines) return ManualLogSource.Lines.Skip(from).ToList();
+        }
+
+        /// <summary>Types a console line, runs frames, and returns what the console printed for it.</summary>
+        internal static List<string> Type(string line, int frames = 30)
+        {
+            var buffer = HostWorld.Console.m_chatBuffer;
+            int from = buffer.Count;
+            HostWorld.Type(line);
+            HostWorld.RunFrames(frames);
+            return buffer.Skip(from).ToList();
+        }
+    }
+}
