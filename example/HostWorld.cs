@@ -42,17 +42,19 @@ namespace BelriNia.Example
             camera.AddComponent<Camera>();
             var sun = new GameObject("Sun").AddComponent<Light>();
             sun.type = LightType.Directional;
+            sun.shadows = LightShadows.Soft;
             sun.transform.rotation = Quaternion.Euler(50f, 30f, 0f);
             RenderSettings.sun = sun;
             ZNet.World = new World { m_name = "example", m_uid = 4242L };
             var game = new GameObject("_GameMain");
-            game.AddComponent<ZNet>();
             var zones = game.AddComponent<ZoneSystem>();
             zones.m_zonePrefab = ZonePrefab();
             game.AddComponent<MonoUpdaters>();
-
+            game.AddComponent<EnvMan>().m_dirLight = sun;
             var loader = new GameObject("BepInEx_Manager");
             Plugin = loader.AddComponent<BelriNiaPlugin>();
+            // The network wakes once the plug-in is loaded, as a world is entered after BepInEx's start.
+            game.AddComponent<ZNet>();
 
             // The scene's prefab list is filled before it wakes, as the game's scene is.
             var sceneObject = new GameObject("_NetScene");
@@ -92,6 +94,9 @@ namespace BelriNia.Example
             ZDO zdo = ZDOMan.instance.CreateNewZDO(Vec(f), prefab.name.GetStableHashCode());
             zdo.SetRotation(Quaternion.Euler(0f, f.Length > 4 ? float.Parse(f[4], CultureInfo.InvariantCulture) : 0f, 0f));
             zdo.Persistent = true;
+            // The ZDO carries its view's type and distant flag, as the game's saved ZDOs do.
+            ZNetView view = prefab.GetComponent<ZNetView>();
+            if (view != null) { zdo.Type = view.m_type; zdo.Distant = view.m_distant; }
             return zdo;
         }
 
@@ -115,7 +120,7 @@ namespace BelriNia.Example
             root.transform.SetParent(Prefabs.Holder.transform, false);
             var ground = new GameObject("Terrain");
             ground.transform.SetParent(root.transform, false);
-            ground.AddComponent<Heightmap>();
+            ground.AddComponent<Heightmap>().m_material = new Material(Shader.Find("Custom/Heightmap")) { name = "terrain" };
             return root;
         }
     }

@@ -32,6 +32,13 @@ namespace BelriNia.Example
                 Fire(stone),
                 Tree(),
                 Rock(),
+                Bush(),
+                Campfire(stone),
+                Smelter(stone),
+                CookingStation(stone),
+                Sound(),
+                Portal(stone),
+                Rock5(),
             };
         }
 
@@ -47,7 +54,10 @@ namespace BelriNia.Example
         {
             GameObject go = Root(name);
             go.layer = LayerMask.NameToLayer("piece");
-            go.AddComponent<Piece>().m_name = "$" + name;
+            var piece = go.AddComponent<Piece>();
+            piece.m_name = "$" + name;
+            // Walls and floors are building pieces; the furniture prefabs below say so of themselves.
+            piece.m_category = global::Piece.PieceCategory.Building;
             GameObject look = Child(go, "new", mesh, mat);
             var wnt = go.AddComponent<WearNTear>();
             wnt.m_new = look;
@@ -63,12 +73,14 @@ namespace BelriNia.Example
         {
             GameObject go = Piece("sign", Cube(new Vector3(1f, 0.5f, 0.1f)), mat);
             go.AddComponent<Sign>();
+            go.GetComponent<Piece>().m_category = global::Piece.PieceCategory.Furniture;
             return go;
         }
 
         private static GameObject ItemStand(Material mat)
         {
             GameObject go = Piece("itemstand", Cube(new Vector3(0.5f, 0.5f, 0.1f)), mat);
+            go.GetComponent<Piece>().m_category = global::Piece.PieceCategory.Furniture;
             var stand = go.AddComponent<ItemStand>();
             stand.m_attachOther = new GameObject("attach").transform;
             stand.m_attachOther.SetParent(go.transform, false);
@@ -88,6 +100,108 @@ namespace BelriNia.Example
             light.transform.SetParent(fire.m_enabledObject.transform, false);
             light.transform.localPosition = new Vector3(0f, 1f, 0f);
             light.gameObject.AddComponent<LightFlicker>();
+            // The game's fire pit glows with a flare particle over its flames.
+            var flare = new GameObject("flare");
+            flare.transform.SetParent(fire.m_enabledObject.transform, false);
+            flare.AddComponent<ParticleSystem>();
+            flare.GetComponent<ParticleSystemRenderer>().sharedMaterial = Mat("Custom/Particle", "flare");
+            return go;
+        }
+
+        private static Light PointLight(GameObject parent)
+        {
+            var light = new GameObject("Point light").AddComponent<Light>();
+            light.type = LightType.Point;
+            light.range = 8f;
+            light.shadows = LightShadows.Soft;
+            light.transform.SetParent(parent.transform, false);
+            light.transform.localPosition = new Vector3(0f, 1f, 0f);
+            return light;
+        }
+
+        // A fire that never runs out, with a looping flame, a flickering light and a heat area.
+        private static GameObject Campfire(Material mat)
+        {
+            GameObject go = Fire(mat);
+            go.name = "campfire";
+            var fire = go.GetComponent<Fireplace>();
+            fire.m_infiniteFuel = true;
+            var flame = new GameObject("flames");
+            flame.transform.SetParent(fire.m_enabledObject.transform, false);
+            flame.AddComponent<ParticleSystem>();
+            flame.GetComponent<ParticleSystemRenderer>().sharedMaterial = Mat("Custom/Particle", "flame");
+            var heat = new GameObject("heat");
+            heat.transform.SetParent(fire.m_enabledObject.transform, false);
+            heat.AddComponent<EffectArea>().m_type = EffectArea.Type.Heat | EffectArea.Type.Fire;
+            return go;
+        }
+
+        private static GameObject Smelter(Material mat)
+        {
+            GameObject go = Piece("smelter", Cube(new Vector3(2f, 3f, 2f)), mat);
+            var smelter = go.AddComponent<Smelter>();
+            smelter.m_enabledObject = new GameObject("_enabled");
+            smelter.m_enabledObject.transform.SetParent(go.transform, false);
+            PointLight(smelter.m_enabledObject);
+            return go;
+        }
+
+        private static GameObject CookingStation(Material mat)
+        {
+            GameObject go = Piece("cooking_station", Cube(new Vector3(1.5f, 0.2f, 0.3f)), mat);
+            var station = go.AddComponent<CookingStation>();
+            station.m_haveFireObject = new GameObject("HaveFire");
+            station.m_haveFireObject.transform.SetParent(go.transform, false);
+            PointLight(station.m_haveFireObject);
+            return go;
+        }
+
+        // A looping sound emitter (a waterfall, a fire's crackle).
+        private static GameObject Sound()
+        {
+            GameObject go = Root("sfx_loop");
+            go.AddComponent<ZSFX>();
+            return go;
+        }
+
+        private static GameObject Portal(Material mat)
+        {
+            GameObject go = Piece("portal_wood", Cube(new Vector3(2f, 3f, 0.5f)), mat);
+            var portal = go.AddComponent<TeleportWorld>();
+            portal.m_model = go.GetComponentInChildren<MeshRenderer>();
+            portal.m_tag = "home";
+            return go;
+        }
+
+        // A rock of hit areas that the game combines into one mesh while intact; its LOD group shows that mesh.
+        private static GameObject Rock5()
+        {
+            GameObject go = Root("rock5");
+            go.layer = LayerMask.NameToLayer("static_solid");
+            Material rock = Mat("Custom/StaticRock", "rock5");
+            go.AddComponent<MeshFilter>();
+            var mr = go.AddComponent<MeshRenderer>();
+            mr.sharedMaterial = rock;
+            var areas = new GameObject("areas");
+            areas.transform.SetParent(go.transform, false);
+            for (int i = 0; i < 4; i++) Child(areas, "area" + i, Cube(new Vector3(2f, 2f, 2f)), rock).transform.localPosition = new Vector3(i % 2 * 2f, 0f, i / 2 * 2f);
+            go.AddComponent<LODGroup>().SetLODs(new[] { new LOD(0.1f, new Renderer[] { mr }) });
+            go.AddComponent<MineRock5>();
+            return go;
+        }
+
+        /// <summary>A zone's water tile: a plain object (no network view) laid in the zone under the given heightmap.</summary>
+        public static GameObject WaterTile(Heightmap heightmap, float y)
+        {
+            var go = new GameObject("WaterVolume");
+            go.transform.SetParent(heightmap.transform.parent, false);
+            go.transform.position = new Vector3(heightmap.transform.position.x, y, heightmap.transform.position.z);
+            GameObject surface = Child(go, "WaterSurface", Cube(new Vector3(64f, 0.01f, 64f)), Mat("Custom/Water", "water"));
+            surface.transform.localPosition = new Vector3(0f, -0.005f, 0f);
+            var volume = go.AddComponent<WaterVolume>();
+            volume.m_waterSurface = surface.GetComponent<MeshRenderer>();
+            volume.m_heightmap = heightmap;
+            volume.m_forceDepth = 0f;
             return go;
         }
 
@@ -99,6 +213,18 @@ namespace BelriNia.Example
             go.AddComponent<TreeBase>().m_trunk = go;
             Lods(go, Child(go, "lod0", Cube(new Vector3(1f, 8f, 1f)), bark), Child(go, "lod1", Cube(new Vector3(1f, 8f, 1f)), bark));
             go.AddComponent<CapsuleCollider>().height = 8f;
+            return go;
+        }
+
+        // A pickable: the berries hide when picked and grow back after the respawn time.
+        private static GameObject Bush()
+        {
+            GameObject go = Root("RaspberryBush");
+            Material leaves = Mat("Custom/Vegetation", "raspberry");
+            Child(go, "bush", Cube(new Vector3(1f, 1f, 1f)), leaves);
+            var pick = go.AddComponent<Pickable>();
+            pick.m_hideWhenPicked = Child(go, "berries", Cube(new Vector3(0.8f, 0.3f, 0.8f)), leaves);
+            pick.m_respawnTimeMinutes = 5f;
             return go;
         }
 

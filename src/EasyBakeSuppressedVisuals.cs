@@ -17,6 +17,8 @@ namespace BelriNia.EasyBake
         internal static void Suppress(GameObject piece)
         {
             if (piece == null) return;
+            // A covered piece comes off the indirect batches first, so its renderers are on to switch off.
+            Indirect.Coverage.CoveredObject.ReleaseFor(piece);
             EasyBakeSuppressedVisuals s = piece.GetComponent<EasyBakeSuppressedVisuals>();
             if (s == null) s = piece.AddComponent<EasyBakeSuppressedVisuals>();
             else if (!s.Restored) return;
@@ -34,6 +36,7 @@ namespace BelriNia.EasyBake
             s._off.Clear();
             s.Restored = true;
             Destroy(s);
+            Indirect.Coverage.CoveredObject.BakeEnded(piece);
         }
     }
 }

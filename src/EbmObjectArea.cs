@@ -184,6 +184,14 @@ namespace BelriNia.EasyBake
             }
         }
 
+        // A skipped frame skips the full pass; a pass another prefix skipped stays skipped.
+        [HarmonyPatch(typeof(ZNetScene), "CreateDestroyObjects")]
+        [HarmonyPrefix]
+        private static bool BeforeFullPass(ZNetScene __instance, bool __runOriginal)
+        {
+            return __runOriginal && !TrySkip(__instance);
+        }
+
         // The body runs under its own profiler marker.
         [HarmonyPatch(typeof(ZNetScene), "CreateDestroyObjects")]
         [HarmonyPostfix]

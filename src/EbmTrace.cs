@@ -12,7 +12,6 @@ namespace BelriNia.EasyBake
     internal static class EbmTrace
     {
         private static System.Action<string, int, string> s_step;
-        private static bool s_looked;
 
         // A short window of unscaled time after the last destroy counts as "hot".
         private static float s_hotUntil;
@@ -108,13 +107,9 @@ namespace BelriNia.EasyBake
 
         internal static void Step(string step, int id = 0, string detail = null)
         {
-            // Registered is read only on the first Step; an action assigned after that is never
-            // picked up, and a null there turns forwarding off for good.
-            if (!s_looked)
-            {
-                s_looked = true;
-                try { s_step = Registered; } catch { s_step = null; }
-            }
+            // Registered is read on every Step, so a later registration, or a release with null
+            // (EbmApi.RegisterTrace), takes effect at once.
+            s_step = Registered;
             if (s_step == null)
                 return;
             // A throwing handler must not break the bake step that traced it.

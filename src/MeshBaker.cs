@@ -78,6 +78,7 @@ namespace BelriNia.EasyBake
             public Vector2s Coord;
             public BakeResult Result = new BakeResult();
             public ZdoCombine.Request Merge;
+            public List<Piece> Pieces;
             public long Started;
             public bool Done => Merge == null || Merge.Done;
         }
@@ -124,7 +125,8 @@ namespace BelriNia.EasyBake
 
         internal static Pending Start(Vector2s coord, List<Piece> pieces)
         {
-            var pending = new Pending { Coord = coord, Started = Stopwatch.GetTimestamp() };
+            BakeProfile.BeginZone();
+            var pending = new Pending { Coord = coord, Started = Stopwatch.GetTimestamp(), Pieces = pieces };
             BakeResult result = pending.Result;
             result.Pieces = pieces.Count;
             var byKey = new Dictionary<InstanceKey, List<int>>();
@@ -163,7 +165,11 @@ namespace BelriNia.EasyBake
                 foreach (int i in kv.Value) { input.Matrices.Add(pieces[i].M); input.Ids.Add(pieces[i].Id); }
                 inputs.Add(input);
             }
+            BakeProfile.Mark(BakeProfile.Phase.InstanceGroups);
             if (inputs.Count > 0) pending.Merge = ZdoCombine.Start(coord, inputs);
+            // The start's share on the main thread; the merge runs on after it.
+            BakeProfile.Mark(BakeProfile.Phase.CombineArrays, sourceMeshes: inputs.Count);
+            BakeProfile.EndZone(coord, pieces.Count, byKey.Count, inputs.Count, result.Batches.Count);
             return pending;
         }
 
@@ -185,6 +191,59 @@ namespace BelriNia.EasyBake
                 foreach (PieceIdentity id in req.PartialIds) s_class[id] = 4;
             }
             result.Ms = (Stopwatch.GetTimestamp() - pending.Started) * 1000.0 / Stopwatch.Frequency;
+            result.ShowFar(false);
+            return result;
+        }
+
+        /// <summary>A landed bake as the disk cache keeps it: every piece handed to it with its pose and class,
+        /// and the batches that were made.</summary>
+        internal static MeshCacheStore.Zone ToCache(Pending pending)
+        {
+            var zone = new MeshCacheStore.Zone();
+            foreach (Piece p in pending.Pieces)
+            {
+                s_class.TryGetValue(p.Id, out byte c);
+                zone.Ids.Add(p.Zdo.m_uid);
+                zone.Xforms.Add(p.M);
+                zone.Classes.Add(c);
+                if (!zone.Prefabs.Contains(p.Id.PrefabHash)) zone.Prefabs.Add(p.Id.PrefabHash);
+            }
+            if (pending.Result.Batches.Count > 0) zone.Near.AddRange(pending.Merge.Near);
+            if (pending.Result.FarBatches.Count > 0) zone.Far.AddRange(pending.Merge.Far);
+            return zone;
+        }
+
+        /// <summary>The saved bake made again without merging: only when it was baked from exactly these pieces
+        /// at these poses; null (and why) otherwise.</summary>
+        internal static BakeResult FromCache(Vector2s coord, List<Piece> pieces, MeshCacheStore.Zone saved, out string why)
+        {
+            long t0 = Stopwatch.GetTimestamp();
+            why = saved.Ids.Count != pieces.Count ? "its pieces changed" : null;
+            var index = new Dictionary<ZDOID, int>(pieces.Count);
+            for (int i = 0; i < pieces.Count; i++) index[pieces[i].Zdo.m_uid] = i;
+            var result = new BakeResult { Pieces = pieces.Count };
+            var groups = new Dictionary<InstanceKey, ZoneInstanceGroup>();
+            for (int k = 0; k < saved.Ids.Count && why == null; k++)
+            {
+                if (!index.TryGetValue(saved.Ids[k], out int i) || pieces[i].M != saved.Xforms[k]) { why = "its pieces changed"; break; }
+                Piece p = pieces[i];
+                if (saved.Classes[k] == 2 || saved.Classes[k] == 3) result.Drawn[p.Id] = null;
+                if (saved.Classes[k] != 1) continue;
+                var key = new InstanceKey(p.Id.PrefabHash, p.Look);
+                if (!groups.TryGetValue(key, out ZoneInstanceGroup g))
+                {
+                    if (!InstanceDefinitionCache.TryGet(key, out InstanceDefinition def)) { why = "no instancing definition for a group"; break; }
+                    groups[key] = g = new ZoneInstanceGroup { PrefabHash = key.PrefabHash, Look = key.Look, Definition = def, FromCache = true };
+                    result.InstanceGroups.Add(g);
+                }
+                g.AddCached(p.M * g.Definition.LocalOffset, p.Id);
+                result.Drawn[p.Id] = g;
+            }
+            if (why == null && (!Make(coord, saved.Near, result.Batches, "near") || !Make(coord, saved.Far, result.FarBatches, "far"))) why = "a batch's material is not known yet";
+            if (why != null) { Release(result); return null; }
+            for (int k = 0; k < saved.Ids.Count; k++) s_class[pieces[index[saved.Ids[k]]].Id] = saved.Classes[k];
+            foreach (ZoneInstanceGroup g in result.InstanceGroups) g.RecomputeBounds();
+            result.Ms = (Stopwatch.GetTimestamp() - t0) * 1000.0 / Stopwatch.Frequency;
             result.ShowFar(false);
             return result;
         }

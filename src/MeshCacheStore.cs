@@ -43,7 +43,8 @@ namespace BelriNia.EasyBake
         }
 
         // One saved zone. Prefabs and Prints run in parallel: the model print each prefab had when
-        // the zone was baked.
+        // the zone was baked; so do Ids, Xforms and Classes: each piece handed to the bake, its
+        // pose and how the bake drew it (MeshBaker's class).
         internal sealed class Zone
         {
             public int Settings;
@@ -51,6 +52,7 @@ namespace BelriNia.EasyBake
             public List<int> Prints = new List<int>();
             public List<ZDOID> Ids = new List<ZDOID>();
             public List<Matrix4x4> Xforms = new List<Matrix4x4>();
+            public List<byte> Classes = new List<byte>();
             public List<CachedBatchData> Near = new List<CachedBatchData>();
             public List<CachedBatchData> Far = new List<CachedBatchData>();
 
@@ -67,7 +69,7 @@ namespace BelriNia.EasyBake
         }
 
         // Bumped whenever the layout below changes; older files are refused and rebuilt.
-        private const int Version = 1;
+        private const int Version = 2;
         private static readonly byte[] Magic = { (byte)'E', (byte)'B', (byte)'M', (byte)'C' };
         private const string Ext = ".ebz";
         // PreloadNearOnly / PreloadSlim hold zones within this many zones of the player.
@@ -100,6 +102,7 @@ namespace BelriNia.EasyBake
             try
             {
                 BaseDir = Path.Combine(Paths.CachePath, "BelriNia");
+                s_preloadUid = 0L; s_worldDir = null;
                 Directory.CreateDirectory(Path.Combine(BaseDir, "cache"));
                 EasyBakeLog.Debug("[Cache] disk cache at " + Path.Combine(BaseDir, "cache"));
             }
@@ -143,7 +146,10 @@ namespace BelriNia.EasyBake
         // The settings a bake depends on; a zone baked under others is not used.
         private static int SettingsKey()
         {
-            return Version * 397 + (BelriNiaPlugin.BatchingMinPiecesPerBatch != null ? BelriNiaPlugin.BatchingMinPiecesPerBatch.Value : 0);
+            if (BelriNiaPlugin.BatchingMinPiecesPerBatch == null) return Version * 397;
+            return ((Version * 397 + BelriNiaPlugin.BatchingMinPiecesPerBatch.Value) * 31 + BelriNiaPlugin.BatchingMinInstancesPerPrefab.Value) * 8
+                + (BelriNiaPlugin.BatchingInstancingEnabled.Value ? 1 : 0) + (BelriNiaPlugin.BatchingDamageablePieces.Value ? 2 : 0)
+                + (BelriNiaPlugin.BatchingDamageableLowCountGroups.Value ? 4 : 0) + (BelriNiaPlugin.BatchingFarTierEnabled.Value ? 397 * 8 : 0);
         }
 
         // ---- preload ------------------------------------------------------------------------
@@ -234,7 +240,7 @@ namespace BelriNia.EasyBake
             string file = FileOf(s_worldDir, coord);
             if (!fromMemory)
             {
-                if (!HasDiskFile(coord)) { why = "no file"; return false; }
+                if (!HasDiskFile(coord) && !File.Exists(file)) { why = "no file"; return false; }
                 zone = ReadFile(file);
                 if (zone == null) { why = "unreadable"; Refuse(coord, file, why); return false; }
             }
@@ -450,7 +456,7 @@ namespace BelriNia.EasyBake
                 w.Write(zone.Prefabs.Count);
                 for (int i = 0; i < zone.Prefabs.Count; i++) { w.Write(zone.Prefabs[i]); w.Write(zone.Prints[i]); }
                 w.Write(zone.Ids.Count);
-                foreach (ZDOID id in zone.Ids) { w.Write(id.UserID); w.Write(id.ID); }
+                for (int i = 0; i < zone.Ids.Count; i++) { w.Write(zone.Ids[i].UserID); w.Write(zone.Ids[i].ID); w.Write(zone.Classes[i]); }
                 w.Write(zone.Xforms.Count);
                 foreach (Matrix4x4 m in zone.Xforms) for (int i = 0; i < 16; i++) w.Write(m[i]);
                 WriteBatches(w, zone.Near);
@@ -497,7 +503,7 @@ namespace BelriNia.EasyBake
                 if (r.ReadInt32() != Version) return null;
                 Zone z = new Zone { Settings = r.ReadInt32() };
                 for (int n = r.ReadInt32(), i = 0; i < n; i++) { z.Prefabs.Add(r.ReadInt32()); z.Prints.Add(r.ReadInt32()); }
-                for (int n = r.ReadInt32(), i = 0; i < n; i++) z.Ids.Add(new ZDOID(r.ReadInt64(), r.ReadUInt32()));
+                for (int n = r.ReadInt32(), i = 0; i < n; i++) { z.Ids.Add(new ZDOID(r.ReadInt64(), r.ReadUInt32())); z.Classes.Add(r.ReadByte()); }
                 for (int n = r.ReadInt32(), i = 0; i < n; i++)
                 {
                     Matrix4x4 m = new Matrix4x4();

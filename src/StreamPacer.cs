@@ -1855,6 +1855,16 @@ namespace BelriNia.EasyBake
             }
         }
 
+        // The game files each ZDO under its sector as it is made or moves, and unfiles it as it
+        // moves or is destroyed: the hooks hear both.
+        [HarmonyPatch(typeof(ZDOMan), "AddToSector")]
+        [HarmonyPostfix]
+        static void SectorAdded(ZDO zdo, Vector2s sector) { OnSectorAddHook(zdo, ZoneSystem.SectorToIndex(sector)); }
+
+        [HarmonyPatch(typeof(ZDOMan), "RemoveFromSector")]
+        [HarmonyPostfix]
+        static void SectorRemoved(ZDO zdo) { OnSectorRemoveHook(zdo); }
+
         [HarmonyPatch(typeof(ZNetScene), "Update")]
         [HarmonyPostfix]
         static void ExtraPass(ZNetScene __instance) {

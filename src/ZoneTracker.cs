@@ -24,7 +24,7 @@ namespace BelriNia.EasyBake
             public readonly HashSet<MeshBaker.PieceIdentity> Pinned = new HashSet<MeshBaker.PieceIdentity>();
             public MeshBaker.BakeResult Bake;
             public MeshBaker.Pending Pending;
-            public bool Dirty = true;
+            public bool Dirty = true, CacheTried;
             public float ChangedAt;
             public int Skipped, SkippedSaid = -1;
         }
@@ -45,7 +45,7 @@ namespace BelriNia.EasyBake
         private static readonly AccessTools.FieldRef<ZNetScene, Dictionary<ZDO, ZNetView>> s_instances = InstancesRef();
         private static bool s_excludedLoaded;
         private static float s_nextWalk, s_nextCensus;
-        private static int s_bakedFresh, w_bakedFresh, w_skips, w_pacerSkips, w_holdsReleased, w_holdsCapped, w_areaEvents, w_areaGroups;
+        private static int s_bakedFresh, w_bakedFresh, s_fromCache, w_fromCache, w_skips, w_pacerSkips, w_holdsReleased, w_holdsCapped, w_areaEvents, w_areaGroups;
         private static (InstanceDefinition def, Matrix4x4 m, float until, string name) s_test;
 
         internal static int AllocsAvoidedNames;
@@ -168,6 +168,7 @@ namespace BelriNia.EasyBake
             if (!s_skipped.TryGetValue(zdo, out GameObject standIn)) return;
             s_skipped.Remove(zdo);
             zdo.Created = false;
+            BelriNia.Patches.ZdoEventDirty.Mark();
             s_holds[zdo] = (standIn, Time.unscaledTime + 5f);
             if (TryPiece(zdo, out Zone zone, out MeshBaker.PieceIdentity id))
             {
@@ -290,6 +291,9 @@ namespace BelriNia.EasyBake
                 s_nextWalk = now + 0.5f;
                 BakeFrameSplit.Enter(BakeFrameSplit.Step.ZoneWalk);
                 Walk(znet, now);
+                // No zone loaded yet (the world is loading): look again next frame, so the first zones are
+                // tracked (and their saved bakes landed) before their pieces are created.
+                if (s_seen.Count == 0) s_nextWalk = now;
             }
             long t1 = Stopwatch.GetTimestamp();
             InstancedDraw.NotePhase(0, t1 - t0);
@@ -307,11 +311,23 @@ namespace BelriNia.EasyBake
                     Land(zone);
                     continue;
                 }
+                if (zone.Bake == null && !zone.CacheTried && zone.Pieces.Count >= minPieces)
+                {
+                    zone.CacheTried = true;
+                    BakeFrameSplit.Enter(BakeFrameSplit.Step.CacheCheck, zone.Coord);
+                    if (LandFromCache(zone)) continue;
+                }
                 if (started || !zone.Dirty || now - zone.ChangedAt < settle) continue;
                 zone.Dirty = false;
                 BakeFrameSplit.Enter(BakeFrameSplit.Step.Bake, zone.Coord);
                 List<MeshBaker.Piece> pieces = Collect(zone);
-                if (pieces.Count < minPieces) { if (zone.Bake != null) Unbake(zone); continue; }
+                if (pieces.Count < minPieces)
+                {
+                    if (zone.Bake == null) continue;
+                    Unbake(zone);
+                    MeshCacheStore.Drop(zone.Coord);
+                    continue;
+                }
                 zone.Pending = MeshBaker.Start(zone.Coord, pieces);
                 started = true;
             }
@@ -386,6 +402,7 @@ namespace BelriNia.EasyBake
             s_scratchSet.UnionWith(s_scratch);
             foreach (ZDO zdo in zone.Pieces.Keys.ToList())
                 if (!s_scratchSet.Contains(zdo) || !SkipEligibility.Get(zdo.GetPrefab()).Bakeable) RemovePiece(zone, zdo);
+            if (zone.Pieces.Count == 0) MeshCacheStore.ZoneEmpty(zone.Coord);
         }
 
         private static Matrix4x4 Matrix(ZDO zdo) => Matrix4x4.TRS(zdo.GetPosition(), zdo.GetRotation(), zdo.GetVec3(ZDOVars.s_scaleHash, Vector3.one));
@@ -411,10 +428,43 @@ namespace BelriNia.EasyBake
         private static void Land(Zone zone)
         {
             MeshBaker.BakeResult old = zone.Bake;
-            zone.Bake = MeshBaker.Finish(zone.Pending);
+            MeshBaker.Pending pending = zone.Pending;
+            zone.Bake = MeshBaker.Finish(pending);
             zone.Pending = null;
             s_bakedFresh++;
             w_bakedFresh++;
+            BakeFrameSplit.Enter(BakeFrameSplit.Step.SaveSerialise, zone.Coord);
+            MeshCacheStore.QueueSave(zone.Coord, MeshBaker.ToCache(pending));
+            BakeFrameSplit.Enter(BakeFrameSplit.Step.AfterBake, zone.Coord);
+            Landed(zone, old, false);
+        }
+
+        /// <summary>A zone seen for the first time takes its saved bake at once when the disk cache holds one
+        /// made from exactly its pieces; else it bakes once settled (a stale saved bake is dropped).</summary>
+        private static bool LandFromCache(Zone zone)
+        {
+            string why;
+            if (MeshCacheStore.TryLoad(zone.Coord, out MeshCacheStore.Zone saved, out why))
+            {
+                zone.Bake = MeshBaker.FromCache(zone.Coord, Collect(zone), saved, out why);
+                if (zone.Bake == null) MeshCacheStore.Drop(zone.Coord);
+            }
+            if (zone.Bake == null)
+            {
+                if (why != "cache off" && why != "no file" && BelriNiaPlugin.VerboseZoneLogging.Value)
+                    EasyBakeLog.Info($"[Cache] zone {zone.Coord}: saved bake not used ({why}); it bakes anew");
+                return false;
+            }
+            zone.Dirty = false;
+            s_fromCache++;
+            w_fromCache++;
+            Landed(zone, null, true);
+            return true;
+        }
+
+        private static void Landed(Zone zone, MeshBaker.BakeResult old, bool fromCache)
+        {
+            EbmIndirect.RequestFullWalk();
             foreach (var kv in zone.Pieces)
                 if (s_skipped.ContainsKey(kv.Key) && !zone.Bake.Drawn.ContainsKey(kv.Value)) HandBackZdo(kv.Key, ShellPieces.Reason.LookOrDamage, false);
             MeshBaker.Release(old);
@@ -428,9 +478,9 @@ namespace BelriNia.EasyBake
             }
             UpdateFar(zone);
             Announce(zone, EbmChurn.Announce.Baked);
-            BakeSummary.Note(zone.Coord, zone.Bake);
+            BakeSummary.Note(zone.Coord, zone.Bake, fromCache);
             if (BelriNiaPlugin.VerboseZoneLogging.Value)
-                EasyBakeLog.Info($"[Bake] zone {zone.Coord}: {zone.Bake.Pieces} piece(s), {zone.Bake.InstanceGroups.Count} group(s), {zone.Bake.Batches.Count} batch(es), {zone.Bake.Ms:0.0} ms");
+                EasyBakeLog.Info($"[Bake] zone {zone.Coord}: {zone.Bake.Pieces} piece(s), {zone.Bake.InstanceGroups.Count} group(s), {zone.Bake.Batches.Count} batch(es), {zone.Bake.Ms:0.0} ms{(fromCache ? ", from the disk cache" : "")}");
         }
 
         private static void Announce(Zone zone, EbmChurn.Announce why)
@@ -455,6 +505,7 @@ namespace BelriNia.EasyBake
                 }
             MeshBaker.Release(zone.Bake);
             zone.Bake = null;
+            EbmIndirect.RequestFullWalk();
             EbmSnowStore.Unload(zone.Coord);
         }
 
@@ -487,6 +538,7 @@ namespace BelriNia.EasyBake
             s_holds.Clear();
             s_skipped.Clear();
             s_justSkipped.Clear();
+            s_nextWalk = 0f;
             MeshBaker.Reset();
             ZdoCombine.Reset();
             InstanceDefinitionCache.Clear();
@@ -500,6 +552,7 @@ namespace BelriNia.EasyBake
             {
                 if (!all && zone.Coord != here) continue;
                 zone.Pinned.Clear();
+                MeshCacheStore.Drop(zone.Coord);
                 zone.Dirty = true;
                 zone.ChangedAt = Time.unscaledTime;
                 n++;
@@ -631,8 +684,14 @@ namespace BelriNia.EasyBake
             return n;
         }
 
-        /// <summary>Zones taken from the disk cache: this build bakes every zone from its pieces.</summary>
-        internal static int ChurnFromCache(bool window) => 0;
+        /// <summary>Zones taken from the disk cache: this window's count (taken), or the session's.</summary>
+        internal static int ChurnFromCache(bool window)
+        {
+            if (!window) return s_fromCache;
+            int n = w_fromCache;
+            w_fromCache = 0;
+            return n;
+        }
 
         internal static bool ChurnAnyWorkQueued()
         {
@@ -734,6 +793,7 @@ namespace BelriNia.EasyBake
             if (zone.Pinned.Contains(id)) return "handed back (changed)";
             if (!zone.Bake.Drawn.ContainsKey(id)) return "the bake does not draw it: " + MeshBaker.ClassName(id);
             if (!info.SkipOk) return "drawn by the bake, kept: " + info.Why;
+            if (s_skipped.ContainsKey(zdo)) return "drawn by the bake, skipped (a stand-in takes its place)";
             if (!SkipCreationActive()) return "drawn by the bake, skipping off";
             return "drawn by the bake, created before the bake landed";
         }

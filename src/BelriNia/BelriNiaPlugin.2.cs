@@ -1786,6 +1786,18 @@ namespace BelriNia
                 "parked — the line will tell you whether the prefix is even being called, and if so,\n" +
                 "what's forcing it to pass through to vanilla.");
 
+            // These three keys are bound before PlayerFacingConfig.Apply, so their short wordings
+            // apply too; their patches read them only from the first frame on.
+            LightFlickerViewCull = EbmConfigMove.Bind<bool>(base.Config,
+                "21 - Performance - Lights, Fires And Sound", "LightFlickerViewCull", true,
+                "A light whose whole range is outside the camera flickers at LightFlickerDistantRate. It needs LightFlickerLodEnabled. Off = distance tiers only.");
+            LightSettingsEvent = EbmConfigMove.Bind<bool>(base.Config,
+                "21 - Performance - Lights, Fires And Sound", "LightSettingsEvent", true,
+                "Lights share one graphics-settings hook instead of one subscription each, so unloading many lights costs less. Off = vanilla.");
+            MinimapFogPartialUpload = EbmConfigMove.Bind<bool>(base.Config,
+                "23 - Performance - World Objects", "MinimapFogPartialUpload", true,
+                "Newly explored map pixels upload as a small rectangle instead of the whole fog texture. Off = vanilla.");
+
             PlayerFacingConfig.Apply(base.Config);
 
             CoreLink.WatchConfig(base.Config);
@@ -1929,6 +1941,9 @@ namespace BelriNia
             EasyBake.EbmChurn.BindLevers481(base.Config);
             EasyBake.EbmMist.Bind(base.Config);
             EasyBake.EbmWater.Bind(base.Config);
+            EasyBake.EbmWaterFarRing.Bind(base.Config);
+            EasyBake.EbmFatWaterLook.Bind(base.Config);
+            EasyBake.EbmFtsGlobals.Bind(base.Config);
             EasyBakeLog.Info("[Indirect] indirect draws: camera motion vectors "
                 + "(12 RenderParams sites + the 2 impostor draws moved to RenderMeshIndirect; "
                 + "1.2.350: RenderParams defaulted to Object and Unity re-drew our indirect "
@@ -1937,17 +1952,6 @@ namespace BelriNia
                 + "= Rowan's teal TAA wash)");
             EasyBake.InvulnerableClassifier.FollowSeasons();
 
-            // These three keys are assigned only here, after ApplyPatches above has already run,
-            // and only past the headless gate.
-            LightFlickerViewCull = EbmConfigMove.Bind<bool>(base.Config,
-                "21 - Performance - Lights, Fires And Sound", "LightFlickerViewCull", true,
-                "A light whose whole range is outside the camera flickers at LightFlickerDistantRate. It needs LightFlickerLodEnabled. Off = distance tiers only.");
-            LightSettingsEvent = EbmConfigMove.Bind<bool>(base.Config,
-                "21 - Performance - Lights, Fires And Sound", "LightSettingsEvent", true,
-                "Lights share one graphics-settings hook instead of one subscription each, so unloading many lights costs less. Off = vanilla.");
-            MinimapFogPartialUpload = EbmConfigMove.Bind<bool>(base.Config,
-                "23 - Performance - World Objects", "MinimapFogPartialUpload", true,
-                "Newly explored map pixels upload as a small rectangle instead of the whole fog texture. Off = vanilla.");
             // This closes the bracket that EbmConfigMove.Begin opened; every key bound since then
             // falls inside it. CoreLink.SayIfAbsent and the help registration come only after the
             // bracket is closed.

@@ -114,6 +114,8 @@ namespace BelriNia
             // This is set even when some classes failed, so RemovePatches still unpatches and
             // resets what did apply.
             _patchesApplied = true;
+            // Re-applied live: the scene already woke, so the piece hub goes back on here.
+            if (ZNetScene.instance != null) PieceHeightmapHub.Install();
             EasyBakeLog.Info(string.Format(
                 "{0} v{1} active — {2} patches registered ({3} game methods), {4} skipped{5}. ",
                 PluginName, PluginVersion, ok, gameMethods, failed,
@@ -161,6 +163,7 @@ namespace BelriNia
             try { DamageReplay.Reset(); } catch { }
             try { ZNetScene_CreateDestroyObjects_Patch.ResetState(); } catch { }
             try { ClutterSystem_LateUpdate_Patch.ResetState(); } catch { }
+            try { PieceHeightmapHub.Uninstall(); } catch { }
             _patchesApplied = false;
         }
 
@@ -465,7 +468,7 @@ namespace BelriNia
             using (lu[9].Auto()) StandItemCull.Tick(); LuMark(9);
             using (lu[10].Auto()) SignTextCull.Tick(); LuMark(10);
             using (lu[11].Auto()) EbmTerrainShader.Tick(); LuMark(11);
-            using (lu[12].Auto()) { EbmWater.Tick(); EbmMist.Tick(); } LuMark(12);
+            using (lu[12].Auto()) { EbmWater.Tick(); EbmWaterFarRing.Tick(EbmWater.Active); EbmFatWaterLook.Tick(); EbmFtsGlobals.Tick(); EbmMist.Tick(); } LuMark(12);
             using (lu[13].Auto()) EbmApi.RecheckShaderOwnership("1 s check", false); LuMark(13);
             using (lu[14].Auto()) ZoneTracker.FarTick(); LuMark(14);
             using (lu[15].Auto()) Indirect.Coverage.StaticClusters.Tick(); LuMark(15);

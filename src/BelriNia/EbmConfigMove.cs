@@ -591,15 +591,15 @@ namespace BelriNia
             return s_oldHomes = map;
         }
 
-        // True if this setting's first old home was the given section.
+        // True if any of this setting's old homes was the given section.
         internal static bool CameFrom(ConfigDefinition def, string section)
         {
             List<ConfigDefinition> lines;
-            // Only the first listed former home is compared. For [03 - Far Rendering] Far reach
-            // (m) this is true for "03 - Far View" and false for "Far". A null definition gives
-            // false, and so does one that never moved.
+            // Every listed former home is compared. For [40 - Shaders] IndirectRenderer this is
+            // true for "01 - Shaders" and for "Optimize". A null definition gives false, and so
+            // does one that never moved.
             return def != null && OldHomes().TryGetValue(def, out lines)
-                && lines.Count > 0 && lines[0].Section == section;
+                && lines.Exists(l => l.Section == section);
         }
 
         // BepInEx exposes the lines it could not use on a protected property; if

@@ -796,6 +796,8 @@ internal static partial class EbmIndirect
             // 1 goes to 2 and 3 goes to 0; the next load check is 2 s away.
             s_gate = off ? 2 : 0;
             s_gateNextCheck = now + 2f;
+            // Stood down, no baked piece draws through EBM's piece shader; back on, they do again.
+            EbmApi.SetPieceShaderActive(!off && EbmIndirectAssets.BundleShader("EBM/Piece") != null);
             EasyBakeLog.Info($"[Indirect] self-gate: {(off ? "stood down" : "back on")} in " +
                 $"{now - s_gateStartedAt:0.0} s: {s_gateMovedGroups} baked group(s) and " +
                 $"{s_gateMovedObjects} covered object(s) moved " +

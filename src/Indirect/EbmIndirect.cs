@@ -754,6 +754,8 @@ namespace BelriNia.EasyBake.Indirect
                 ReleaseAll();
 
             IndirectStats.NoteState(on ? "on" : "off: " + why);
+            // EBM's piece shader applies while the path draws and the bundle carries it.
+            EbmApi.SetPieceShaderActive(on && !GateHoldsOut && EbmIndirectAssets.BundleShader("EBM/Piece") != null);
             EasyBakeLog.Info(on
                 ? "[Indirect] on: baked groups are drawn GPU-driven (one draw per batch per view, per-instance cull + LOD)"
                 : "[Indirect] off: " + why + "; baked groups draw through EBM's instanced path");

@@ -377,7 +377,7 @@ namespace BelriNia.EasyBake.Indirect
                 var info = Harmony.GetPatchInfo(m);
                 if (info == null) continue;
                 foreach (string o in info.Owners)
-                    if (o != "com.example.BelriNia") return o;
+                    if (o != BelriNiaPlugin.PluginGUID) return o;
             }
             return null;
         }

@@ -36,8 +36,10 @@ namespace UnityEngine
         }
         internal static void Reset()
         {
-            time = deltaTime = unscaledTime = unscaledDeltaTime = realtimeSinceStartup = 0f;
-            frameCount = 0; timeScale = 1f; fixedDeltaTime = 0.02f; maximumDeltaTime = 1f / 3f;
+            // The process's clock runs on (as the game's does across world loads): the plug-in's static
+            // "next at" times must not stall when a test starts another world in the same process.
+            deltaTime = unscaledDeltaTime = 0f;
+            timeScale = 1f; fixedDeltaTime = 0.02f; maximumDeltaTime = 1f / 3f;
         }
     }
 

@@ -218,7 +218,8 @@ namespace UnityEngine
             if (cb == null) return;
             try { Graphics.ExecuteCommandBuffer(cb); } catch (Exception e) { Debug.LogException(e); }
         }
-        internal static void ResetStatics() { s_all.Clear(); onPreCull = null; onPreRender = null; onPostRender = null; current = null; }
+        // The callbacks stay: a plug-in hooks them once per process, and a new world does not unhook them.
+        internal static void ResetStatics() { s_all.Clear(); current = null; }
     }
 
     public enum LightType { Spot = 0, Directional = 1, Point = 2, Area = 3, Rectangle = 3, Disc = 4 }

@@ -302,7 +302,8 @@ namespace UnityEngine
             RunDestroys(true);
             foreach (Object o in new List<Object>(Object.s_live.Values))
                 if (o is GameObject g && !g.m_Destroyed && (object)g.transform.m_Parent == null) Object.DestroyNow(g);
-            foreach (Object o in new List<Object>(Object.s_live.Values)) Object.DestroyNow(o);
+            // Open asset bundles and what they loaded stay (the process keeps them into the next world).
+            foreach (Object o in new List<Object>(Object.s_live.Values)) if (!AssetBundle.Keeps(o)) Object.DestroyNow(o);
         }
 
         /// <summary>Forgets every object, camera, callback and static engine state.</summary>

@@ -103,6 +103,17 @@ public class Terminal : MonoBehaviour
             foreach (string name in names)
                 if (!commands[name].IsSecret) args.Context?.AddString(name + " - " + commands[name].Description);
         });
+        // The dev command that moves the local player: a teleport to (x, 0, z).
+        new ConsoleCommand("goto", "[x z] - Teleports the player", args =>
+        {
+            if (args.Length < 3 || !float.TryParse(args[1], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out float x)
+                || !float.TryParse(args[2], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out float z))
+            {
+                args.Context?.AddString("Usage: goto x z");
+                return;
+            }
+            Player.m_localPlayer?.TeleportTo(new Vector3(x, 0f, z), Quaternion.identity, true);
+        }, true);
     }
 
     // Runs the command the line names; the first word picks it, case-insensitively.

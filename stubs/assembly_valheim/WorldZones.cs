@@ -284,6 +284,7 @@ public class ZoneSystem : MonoBehaviour
 
     public int m_activeArea = 2;
     public int m_activeDistantArea = 2;
+    public int m_zonesPerFrame = int.MaxValue;
     public float m_waterLevel = 30f;
     public GameObject m_zonePrefab;
     public List<ZoneVegetation> m_vegetation = new List<ZoneVegetation>();
@@ -313,12 +314,16 @@ public class ZoneSystem : MonoBehaviour
         m_simulationDistance = new SimulationDistance(m_activeArea, m_activeDistantArea, false);
         Vector2s center = GetZone(ZNet.instance.GetReferencePosition());
         int total = m_simulationDistance.TotalSimulationDistance;
-        for (int y = center.y - total; y <= center.y + total; y++)
-            for (int x = center.x - total; x <= center.x + total; x++)
-            {
-                Vector2s zone = new Vector2s(x, y);
-                if (!m_zones.ContainsKey(zone)) LoadZone(zone, Math.Max(Math.Abs(x - center.x), Math.Abs(y - center.y)) > m_activeArea);
-            }
+        // At most m_zonesPerFrame zones a frame, ring by ring from the centre out.
+        int budget = m_zonesPerFrame;
+        for (int r = 0; r <= total && budget > 0; r++)
+            for (int y = center.y - r; y <= center.y + r; y++)
+                for (int x = center.x - r; x <= center.x + r; x++)
+                {
+                    Vector2s zone = new Vector2s(x, y);
+                    if (Math.Max(Math.Abs(x - center.x), Math.Abs(y - center.y)) == r && !m_zones.ContainsKey(zone) && budget-- > 0)
+                        LoadZone(zone, r > m_activeArea);
+                }
         m_tempUnload.Clear();
         foreach (Vector2s zone in m_zones.Keys)
             if (Math.Max(Math.Abs(zone.x - center.x), Math.Abs(zone.y - center.y)) > total + 1

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using BelriNia.Example;
 using BepInEx.Logging;
 
@@ -12,10 +13,12 @@ namespace BelriNia.Tests
     {
 
         /// <summary>The example's world file (example/world.txt).</summary>
-        internal static string[] ExampleWorld()
+        internal static string[] ExampleWorld([System.Runtime.CompilerServices.CallerFilePath] string caller = "")
         {
             string dir = AppContext.BaseDirectory;
             while (dir != null && !File.Exists(Path.Combine(dir, "example", "world.txt"))) dir = Path.GetDirectoryName(dir);
+            // Built under another artifacts path: the sources' own folder.
+            dir ??= Path.GetFullPath(Path.Combine(Path.GetDirectoryName(caller), "..", ".."));
             return File.ReadAllLines(Path.Combine(dir, "example", "world.txt"));
         }
 
@@ -25,6 +28,9 @@ namespace BelriNia.Tests
             int from;
             lock (ManualLogSource.Lines) from = ManualLogSource.Lines.Count;
             runDir ??= Path.Combine(Path.GetTempPath(), "belrinia-test-" + Guid.NewGuid().ToString("N"));
+            // As a fresh process: the last run's plug-in lifts its patches and resets its trackers (a quit leaves both).
+            if (HostWorld.Plugin is object)
+                typeof(BelriNiaPlugin).GetMethod("RemovePatches", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(HostWorld.Plugin, null);
             HostWorld.Start(runDir, world);
             HostWorld.RunFrames(frames);
             return from;

@@ -85,6 +85,8 @@ namespace BelriNia.Patches
             if (LightRef(__instance) == null) return false;
             LightSettingsEvent.Add(__instance);
             Apply(__instance);
+            // The original OnEnable is skipped, so the light joins Instances here (OnDisable's prefix prunes it).
+            LightFlicker.Instances.Add(__instance);
             return false;
         }
     }

@@ -358,7 +358,7 @@ namespace BelriNia.Patches
             bool prewarmAllowed = BelriNiaPlugin.PrewarmEnabled.Value;
             // A null ZNet at this point counts as not-a-server, so prewarm stays allowed.
             if (prewarmAllowed && ZNet.instance != null
-                && ZNet.instance.IsServer()
+                && ZNet.instance.IsDedicated()
                 && !BelriNiaPlugin.PrewarmRunOnServer.Value)
                 prewarmAllowed = false;
             // Started on the scene object, so the coroutine ends with it when that object is

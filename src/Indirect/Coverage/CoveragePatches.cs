@@ -50,23 +50,27 @@ namespace BelriNia.EasyBake.Indirect.Coverage
             // The section form is tried only with at least three args and takes the first exact
             // match. Otherwise args[1] is the key and everything after it is the value, so
             // "ebm_set Foo Bar" with no section Foo reads key Foo, value "Bar".
+            // A section name spans as many args as it has words ("90 - Debugging" is three).
+            int words = 1;
             if (args.Length >= 3)
             {
                 foreach (ConfigDefinition definition in cfg.Keys)
                 {
-                    if (string.Equals(definition.Section, args[1], StringComparison.OrdinalIgnoreCase) &&
-                        string.Equals(definition.Key, args[2], StringComparison.OrdinalIgnoreCase))
+                    words = definition.Section.Split(' ').Length;
+                    if (args.Length >= 2 + words &&
+                        string.Equals(definition.Section, string.Join(" ", args, 1, words), StringComparison.OrdinalIgnoreCase) &&
+                        string.Equals(definition.Key, args[1 + words], StringComparison.OrdinalIgnoreCase))
                     {
-                        entry = cfg[definition]; hits = 1; matched = args[1];
+                        entry = cfg[definition]; hits = 1; matched = definition.Section;
                         break;
                     }
                 }
             }
             if (entry != null)
             {
-                setting = args[2];
+                setting = args[1 + words];
                 // Args ["ebm_set", "General", "Mode", "Auto", "Fast"] give the value "Auto Fast".
-                if (args.Length >= 4) value = string.Join(" ", args, 3, args.Length - 3);
+                if (args.Length >= 3 + words) value = string.Join(" ", args, 2 + words, args.Length - 2 - words);
             }
             else
             {

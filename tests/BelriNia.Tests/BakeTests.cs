@@ -1,0 +1,176 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using BelriNia.EasyBake;
+using BelriNia.Example;
+using UnityEngine;
+using Xunit;
+
+namespace BelriNia.Tests
+{
+    // The building bake from the example's start: zones baked and drawn, pieces skipped and handed back, bakes
+    // saved and loaded again, prefab prewarm and the bake's commands.
+    public class BakeTests
+    {
+        private const string Skip = "[02 - Building Bakes]\nSkipOnHost = true\nSkipDamageablePieces = true\n";
+
+        private static string RunDir(string cfg)
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "belrinia-bake-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Path.Combine(dir, "BepInEx", "config"));
+            File.WriteAllText(Path.Combine(dir, "BepInEx", "config", "com.Fire.BelriNia.cfg"), cfg);
+            return dir;
+        }
+
+        private static string ZoneFile(string dir, string zone) =>
+            Path.Combine(dir, "BepInEx", "cache", "BelriNia", "cache", 4242L.ToString("x16"), "host", zone + ".ebz");
+
+        private static ZDO WallAt(float x, float z)
+        {
+            var list = new List<ZDO>();
+            ZDOMan.instance.FindSectorObjects(new Vector2s(0, 0), new SimulationDistance(0, 0, true), list);
+            return list.First(d => d.GetPrefab() == "wood_wall".GetStableHashCode() && d.GetPosition() == new Vector3(x, 0f, z));
+        }
+
+        [Fact]
+        public void AZoneWithEnoughPiecesIsBakedAndDrawnAndASmallOneIsLeftAlone()
+        {
+            var baked = new List<Vector2i>();
+            var unloaded = new List<Vector2i>();
+            Action<Vector2i, ZDOID[]> onBaked = (z, ids) => baked.Add(z);
+            Action<Vector2i> onUnloaded = z => unloaded.Add(z);
+            EbmApi.ZoneBaked += onBaked;
+            EbmApi.ZoneUnloaded += onUnloaded;
+            EbmApi.RegisterBakeExclusion(go => go.name == "stone_floor");
+            try
+            {
+                // The GPU-driven path off: the bake's own instanced draws (ZoneTracker.DrawInstances).
+                int from = Run.Start(Run.ExampleWorld(), 300, RunDir("[40 - Shaders]\nIndirectRenderer = false\n"));
+                Assert.Contains(Run.Log(from), l => l.Contains("ZONES BAKED: 1 zone(s), 36 piece(s): 36 instanced in 1 group(s)"));
+                Assert.Equal(new[] { new Vector2i(0, 0) }, baked.Distinct());
+                List<string> census = Run.Type("ebm_census");
+                Assert.Contains("  5 - zone below MinPiecesPerZone", census);
+                Assert.Contains("  16 - not baked: excluded by a mod", census);
+                Assert.Contains("  1 - not baked: has a Sign", census);
+                Graphics.ResetCounters();
+                HostWorld.RunFrames(2);
+                Assert.True(Graphics.InstancesDrawn >= 2 * 36, $"instances drawn {Graphics.InstancesDrawn} calls {Graphics.DrawCalls} indirect {Graphics.IndirectDrawCalls} dispatches {Graphics.Dispatches}");
+                Player.m_localPlayer.transform.position = new Vector3(2000f, 0f, 0f);
+                HostWorld.RunFrames(60);
+                Assert.Contains(new Vector2i(0, 0), unloaded);
+            }
+            finally
+            {
+                EbmApi.ZoneBaked -= onBaked;
+                EbmApi.ZoneUnloaded -= onUnloaded;
+                EbmApi.RegisterBakeExclusion(null);
+                HostWorld.Quit();
+            }
+        }
+
+        [Fact]
+        public void AChangedPieceIsHandedBackAndARemovedOneLeavesTheBake()
+        {
+            Run.Start(Run.ExampleWorld());
+            WearNTear Real(float x, float z) => ZNetScene.instance.FindInstance(WallAt(x, z)).GetComponent<WearNTear>();
+            Real(0f, -6f).Highlight();
+            Real(2f, -6f).Damage(new HitData { m_damage = 30f });
+            Real(4f, -6f).Remove();
+            HostWorld.RunFrames(30);
+            List<string> census = Run.Type("ebm_census");
+            Assert.Contains("  2 - handed back (changed)", census);
+            Assert.Contains("  49 - drawn by the bake, kept: damageable (SkipDamageablePieces off)", census);
+            HostWorld.Quit();
+        }
+
+        [Fact]
+        public void ABakeIsSavedThenLoadedAndAChangedPrefabIsRefused()
+        {
+            string dir = RunDir("[01 - General]\nVerbose Zone Logging = true\n[09 - Disk Cache]\nMaxMBPerWorld = 1\n");
+            Directory.CreateDirectory(Path.GetDirectoryName(ZoneFile(dir, "9_9")));
+            File.WriteAllBytes(ZoneFile(dir, "9_9"), new byte[1100000]);
+            File.SetLastWriteTimeUtc(ZoneFile(dir, "9_9"), DateTime.UtcNow.AddDays(-1));
+            Run.Start(Run.ExampleWorld(), 300, dir);
+            HostWorld.Quit();
+            Assert.True(File.Exists(ZoneFile(dir, "0_0")));
+            Assert.False(File.Exists(ZoneFile(dir, "9_9")), "the least recently used zone file stays over MaxMBPerWorld");
+
+            int from = Run.Start(Run.ExampleWorld(), 300, dir);
+            Assert.Contains(Run.Log(from), l => l.Contains("ZONES BAKED: 1 zone(s) (1 from the disk cache), 52 piece(s)"));
+            HostWorld.Quit();
+
+            from = Run.Start(Run.ExampleWorld(), 0, dir);
+            ZNetScene.instance.GetPrefab("wood_wall").transform.Find("new").localPosition = new Vector3(0f, 0.1f, 0f);
+            HostWorld.RunFrames(300);
+            List<string> log = Run.Log(from);
+            Assert.Contains(log, l => l.Contains("[Cache] zone (0, 0): saved bake not used (building model changed: wood_wall); it bakes anew"));
+            Assert.Contains(log, l => l.Contains("ZONES BAKED: 1 zone(s), 52 piece(s)"));
+            HostWorld.Quit();
+        }
+
+        [Fact]
+        public void ASkippedPieceHasAStandInAndIsHandedBackWhenHit()
+        {
+            var standIns = new List<int>();
+            Action<Vector2i, int> onChanged = (z, n) => { if (z.x == 0 && z.y == 0) standIns.Add(n); };
+            EbmApi.StandInsChanged += onChanged;
+            try
+            {
+                Run.Start(Run.ExampleWorld(), 300, RunDir(Skip));
+                // The piece leaves the scene and comes back, as when the player walks off and returns: the bake
+                // draws it now, so the game's create is skipped and a stand-in takes its place.
+                ZDO wall = WallAt(0f, -6f);
+                wall.Created = false;
+                UnityEngine.Object.Destroy(ZNetScene.instance.FindInstance(wall).gameObject);
+                HostWorld.RunFrames(30);
+                Assert.Equal(1, standIns.Last());
+                Assert.True(EbmApi.IsSkipped(wall.m_uid));
+                Assert.Null(ZNetScene.instance.FindInstance(wall));
+                EbmStandIn standIn = UnityEngine.Object.FindObjectsOfType<EbmStandIn>().Single();
+                Assert.Equal(wall.m_uid, standIn.PieceId);
+                Assert.Equal("wood_wall".GetStableHashCode(), EbmApi.StandInPrefab(standIn.GetComponentInChildren<Collider>()));
+                standIn.GetComponent<StandInDamage>().Damage(new HitData { m_damage = 30f });
+                HostWorld.RunFrames(30);
+                Assert.False(EbmApi.IsSkipped(wall.m_uid));
+                Assert.Equal(0.7f, ZNetScene.instance.FindInstance(wall).GetComponent<WearNTear>().GetHealthPercentage(), 3);
+                Assert.Equal(0, standIns.Last());
+                Assert.Contains("  1 - handed back (changed)", Run.Type("ebm_census"));
+            }
+            finally
+            {
+                EbmApi.StandInsChanged -= onChanged;
+                HostWorld.Quit();
+            }
+        }
+
+        [Fact]
+        public void PrewarmWarmsEachPrefabOnceAndSkipsNamedOnes()
+        {
+            string dir = RunDir("[11 - Prewarm]\nVerboseLogging = true\nSkipNameContains = stone\nPrefabsPerFrame = 1\n[90 - Debugging]\nPerfCensus = true\n");
+            List<string> log = Run.Log(Run.Start(Run.ExampleWorld(), 60, dir));
+            Assert.Single(log, l => l.Contains("[Prewarm] wood_wall "));
+            Assert.DoesNotContain(log, l => l.Contains("[Prewarm] stone_floor "));
+            string done = log.Single(l => l.Contains("[Prewarm] warmed"));
+            Assert.Contains("skipped: 1 by name", done);
+            HostWorld.Quit();
+        }
+
+        [Fact]
+        public void TheBakeCommandsAnswerFromTheWorldAndWrongArgumentsGetTheirLine()
+        {
+            Run.Start(Run.ExampleWorld());
+            Assert.Contains("[Why] drawn by the bake, kept: damageable (SkipDamageablePieces off)", Run.Type("ebm_why wood_wall"));
+            Assert.Equal(new[] { "[Why] no tracked building piece 'nosuch'" }, Run.Type("ebm_why nosuch"));
+            Assert.Equal(new[] { "[DrawTest] no tracked building piece 'nosuch'" }, Run.Type("ebm_drawtest nosuch"));
+            Assert.StartsWith("[DrawTest] 'stone_floor' for 30 s", Run.Type("ebm_drawtest stone_floor", 0).Single());
+            Graphics.ResetCounters();
+            HostWorld.RunFrames(1);
+            Assert.True(Graphics.DrawCalls >= 2 + 2, "draw calls " + Graphics.DrawCalls);
+            Assert.Equal(new[] { "[Rebake] 1 zone(s) bake again once settled (your zone)" }, Run.Type("ebm_rebake here"));
+            Assert.StartsWith("[Vegetation] 12 live tree/shrub/bush/rock object(s)", Run.Type("ebm_vegetation x").First());
+            Assert.StartsWith("[Census] 78 loaded object(s)", Run.Type("ebm_census x").First());
+            HostWorld.Quit();
+        }
+    }
+}

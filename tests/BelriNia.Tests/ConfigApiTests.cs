@@ -1,0 +1,186 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
+using BelriNia.EasyBake;
+using BelriNia.Example;
+using BepInEx.Configuration;
+using HarmonyLib;
+using Xunit;
+
+namespace BelriNia.Tests
+{
+    public class ConfigApiTests
+    {
+        /// <summary>A fresh run folder holding the given cfg text.</summary>
+        private static string RunDir(string cfg)
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "belrinia-test-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Path.Combine(dir, "BepInEx", "config"));
+            if (cfg != null) File.WriteAllText(Cfg(dir), cfg);
+            return dir;
+        }
+
+        private static string Cfg(string dir) => Path.Combine(dir, "BepInEx", "config", "com.Fire.BelriNia.cfg");
+
+        /// <summary>The example world and 30 walls in zone (3,0): tracked, but beyond the area the game creates objects in.</summary>
+        private static IEnumerable<string> WorldWithFarWalls() => Run.ExampleWorld().Concat(
+            from x in new[] { 180, 184, 188, 192, 196, 200 } from z in new[] { -8, -4, 0, 4, 8 } select $"wood_wall {x} 0 {z} 0");
+
+        private static List<string> Owners() => Harmony.GetAllPatchedMethods().SelectMany(m => Harmony.GetPatchInfo(m).Owners).Distinct().ToList();
+
+        [Fact]
+        public void TheMasterSwitchHandsBackSkippedPiecesLiftsEveryPatchAndComesBack()
+        {
+            string dir = RunDir("[02 - Building Bakes]\nSkipOnHost = true\nSkipDamageablePieces = true\n");
+            int from = Run.Start(WorldWithFarWalls(), 300, dir);
+            // Walks up to them (a goto after an earlier world in this process never lands: left to the streaming job).
+            Player.m_localPlayer.transform.position = new UnityEngine.Vector3(190f, 0f, -10f);
+            HostWorld.RunFrames(240);
+            Assert.True(ZoneTracker.SkippedTotal(out _) > 0, "walking up to the baked walls skips them");
+            Assert.Contains("com.Fire.BelriNia.PieceHeightmapHub", Owners());
+
+            Run.Type("ebm_set PluginEnabled false", 60);
+            Assert.Contains(Run.Log(from), l => l.Contains("are handed back to the game first"));
+            Assert.Contains(Run.Log(from), l => l.Contains("disable finished after"));
+            Assert.Equal(0, ZoneTracker.SkippedTotal(out _));
+            Assert.DoesNotContain(Owners(), o => o.StartsWith("com.Fire.BelriNia"));
+
+            Run.Type("ebm_set PluginEnabled true", 240);
+            Assert.Contains(Run.Log(from), l => l.Contains("re-enabled via config — patches restored"));
+            Assert.Contains("com.Fire.BelriNia", Owners());
+            Assert.Contains("com.Fire.BelriNia.PieceHeightmapHub", Owners());
+            Match census = Regex.Match(Run.Type("ebm_census")[0], @"(\d+) baked");
+            Assert.True(int.Parse(census.Groups[1].Value) > 0, "the bake resumes");
+            HostWorld.Quit();
+        }
+
+        [Fact]
+        public void AnOldLayoutCfgIsMigratedOnceWithABackup()
+        {
+            // EbmConfigMove runs once a process, so the example runs as a child process here.
+            string old = "[General]\nPerformanceProfile = LowEnd\n\n[Optimize]\nIndirectRenderer = false\nStreamPacer = true\n";
+            string dir = RunDir(old);
+            string first = Child(dir);
+            Assert.Contains("settings moved to their new sections", first);
+            Assert.Contains("PerformanceProfile=LowEnd", first);
+            Assert.Contains("(your old file was copied to com.Fire.BelriNia.cfg.before-reorg)", first);
+            Assert.Equal(old, File.ReadAllText(Cfg(dir) + ".before-reorg"));
+            string cfg = File.ReadAllText(Cfg(dir));
+            Assert.DoesNotContain("[General]", cfg);
+            Assert.DoesNotContain("[Optimize]", cfg);
+            Assert.Contains("PerformanceProfile = LowEnd", cfg);
+            Assert.Contains("[40 - Shaders] IndirectRenderer = false", first);
+
+            string second = Child(dir);
+            Assert.DoesNotContain("settings moved", second);
+            Assert.Equal(old, File.ReadAllText(Cfg(dir) + ".before-reorg"));
+        }
+
+        private static string Child(string dir)
+        {
+            string dll = typeof(HostWorld).Assembly.Location;
+            string world = Path.Combine(Path.GetTempPath(), "belrinia-test-world.txt");
+            File.WriteAllText(world, "Player 0 0 0\n");
+            var psi = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardInput = true, UseShellExecute = false };
+            foreach (string a in new[] { dll, world, "--run", dir, "--frames", "30" }) psi.ArgumentList.Add(a);
+            using Process p = Process.Start(psi);
+            p.StandardInput.WriteLine("ebm_set 40 - Shaders IndirectRenderer");
+            p.StandardInput.Close();
+            string output = p.StandardOutput.ReadToEnd();
+            p.WaitForExit();
+            return output;
+        }
+
+        [Fact]
+        public void RetiredKeysLeaveTheCfgAndOtherUnknownLinesStay()
+        {
+            string dir = RunDir("[Optimize]\nCreateDestroySkipScoped = true\n\n[Elsewhere]\nSomeoneElses = 1\n");
+            Run.Start(Run.ExampleWorld(), 10, dir);
+            Run.Type("ebm_set SkipOnHost true", 1);
+            string cfg = File.ReadAllText(Cfg(dir));
+            Assert.DoesNotContain("CreateDestroySkipScoped", cfg);
+            Assert.Contains("SomeoneElses = 1", cfg);
+            HostWorld.Quit();
+        }
+
+        [Fact]
+        public void EbmSetWritesTheCfgAndFiresSettingChangedAndEbmOptFlipsForTheSession()
+        {
+            string dir = RunDir(null);
+            Run.Start(Run.ExampleWorld(), 60, dir);
+            int changed = 0;
+            BelriNiaPlugin.BatchingVerbose.SettingChanged += (_, __) => changed++;
+            Assert.Equal("[ebm_set] [90 - Debugging] VerboseLogging: false -> true", Run.Type("ebm_set 90 - Debugging VerboseLogging true", 1).Single());
+            Assert.Equal("[ebm_set] [02 - Building Bakes] SkipOnHost: false -> true", Run.Type("ebm_set SkipOnHost true", 1).Single());
+            Assert.Equal(1, changed);
+            string cfg = File.ReadAllText(Cfg(dir));
+            Assert.Contains("SkipOnHost = true", cfg);
+            Assert.Matches(@"\[90 - Debugging\][^\[]*VerboseLogging = true", cfg);
+            Assert.Equal("[ebm_set] no EBM key named 'NoSuchKey'", Run.Type("ebm_set NoSuchKey 1", 1).Single());
+
+            Assert.StartsWith("[ebm_opt] IndirectRenderer -> OFF for this session (live)", Run.Type("ebm_opt IndirectRenderer off", 1).Single());
+            Assert.False(BelriNiaPlugin.IndirectRenderer.Value);
+            Assert.Matches(@"IndirectRenderer = true", File.ReadAllText(Cfg(dir)));
+            HostWorld.Quit();
+        }
+
+        [Fact]
+        public void CameFromCountsEveryFormerSection()
+        {
+            var def = new ConfigDefinition("40 - Shaders", "IndirectRenderer");
+            Assert.True(EbmConfigMove.CameFrom(def, "01 - Shaders"));
+            Assert.True(EbmConfigMove.CameFrom(def, "Optimize"));
+            Assert.False(EbmConfigMove.CameFrom(def, "General"));
+        }
+
+        [Fact]
+        public void ACallerPluginsCallsAndEventsWork()
+        {
+            var baked = new List<(Vector2i zone, int ids)>();
+            Action<Vector2i, ZDOID[]> onBaked = (z, ids) => baked.Add((z, ids.Length));
+            int shader = 0;
+            Action onShader = () => shader++;
+            EbmApi.ZoneBaked += onBaked;
+            EbmApi.PieceShaderActiveChanged += onShader;
+            var trace = new List<string>();
+            EbmApi.RegisterTrace((step, id, detail) => trace.Add(step));
+            // Keeps every stone floor out of the bake.
+            EbmApi.RegisterBakeExclusion(go => go.name.StartsWith("stone_floor"));
+            try
+            {
+                Run.Start(Run.ExampleWorld(), 300);
+                Assert.Contains(baked, b => b.zone.x == 0 && b.zone.y == 0);
+                Assert.Contains("36 - drawn by the bake", string.Join("\n", Run.Type("ebm_census")));
+                Assert.True(EbmApi.HandlesShader("Custom/Piece"), "the GPU path draws the pieces with EBM's piece shader");
+                int raised = shader;
+                Run.Type("ebm_opt IndirectRenderer off", 2);
+                Assert.Equal(raised + 1, shader);
+                Assert.False(EbmApi.HandlesShader("Custom/Piece"));
+                Assert.Contains("EBM heartbeat", trace);
+                EbmApi.RegisterTrace(null);
+                int traced = trace.Count;
+                HostWorld.RunFrames(60);
+                Assert.Equal(traced, trace.Count);
+                HostWorld.Quit();
+            }
+            finally
+            {
+                EbmApi.ZoneBaked -= onBaked;
+                EbmApi.PieceShaderActiveChanged -= onShader;
+                EbmApi.RegisterBakeExclusion(null);
+                EbmApi.RegisterTrace(null);
+            }
+        }
+
+        [Fact]
+        public void BakeProfileWritesItsZoneLineWithPerfCensusOn()
+        {
+            int from = Run.Start(Run.ExampleWorld(), 300, RunDir("[90 - Debugging]\nPerfCensus = true\n"));
+            Assert.Contains(Run.Log(from), l => Regex.IsMatch(l, @"\[BakeProfile\] zone \(0,0\): .*pieces 52"));
+            HostWorld.Quit();
+        }
+    }
+}

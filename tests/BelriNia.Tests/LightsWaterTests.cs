@@ -1,0 +1,206 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using BelriNia.EasyBake;
+using BelriNia.Example;
+using HarmonyLib;
+using UnityEngine;
+using Xunit;
+using Object = UnityEngine.Object;
+
+namespace BelriNia.Tests
+{
+    /// <summary>Lights, sound, fires, idle effects, stands, water, terrain, mist, rocks, snow and the minimap, run from the example's start.</summary>
+    public class LightsWaterTests : IDisposable
+    {
+        // Each test's world quits even when an assertion fails, so the next test starts clean.
+        public void Dispose() => HostWorld.Quit();
+
+        // The player stands at z -20; the camera 4 m behind and 2 m up, looking along +z.
+        private static int Start(string cfg, int frames, params string[] world)
+        {
+            string run = Path.Combine(Path.GetTempPath(), "belrinia-test-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Path.Combine(run, "BepInEx", "config"));
+            File.WriteAllText(Path.Combine(run, "BepInEx", "config", "com.Fire.BelriNia.cfg"), "[90 - Debugging]\nPerfCensus = true\n" + cfg);
+            return Run.Start(new[] { "Player 0 0 -20" }.Concat(world), frames, run);
+        }
+
+        private static T[] All<T>(string root) where T : Component
+            => Object.FindObjectsByType<T>(FindObjectsSortMode.None).Where(c => c.transform.root.name.StartsWith(root)).ToArray();
+
+        private static T Near<T>(string root, float z) where T : Component
+            => All<T>(root).First(c => Mathf.Abs(c.transform.root.position.z - z) < 0.5f);
+
+        [Fact]
+        public void LightsOverTheBudgetGoVertexLitByScreenRank()
+        {
+            int from = Start("[21 - Performance - Lights, Fires And Sound]\nLightBudgetPixelLights = 4\n", 300,
+                "campfire -6 0 -10", "campfire -3 0 -10", "campfire 0 0 -10", "campfire 3 0 -10", "campfire 6 0 -10",
+                "campfire -1 0 -40", "campfire 1 0 -40");
+            Light[] lights = All<Light>("campfire");
+            Light[] inView = lights.Where(l => l.transform.position.z > -20f).ToArray(), behind = lights.Except(inView).ToArray();
+            // Four pixel lights with their shadows, all in view; the lights behind the camera rank last.
+            Assert.Equal(4, lights.Count(l => l.renderMode != LightRenderMode.ForceVertex));
+            Assert.All(behind, l => Assert.Equal(LightRenderMode.ForceVertex, l.renderMode));
+            Assert.All(lights, l => Assert.Equal(l.renderMode == LightRenderMode.ForceVertex ? LightShadows.None : LightShadows.Soft, l.shadows));
+            Assert.Contains(Run.Log(from), l => l.Contains("light budget flip") && l.Contains("rank 7/7"));
+            // Turned off, every light gets its own mode and shadows back.
+            Run.Type("ebm_set LightBudgetEnabled false");
+            Assert.All(lights, l => Assert.Equal(LightShadows.Soft, l.shadows));
+            Assert.All(lights, l => Assert.NotEqual(LightRenderMode.ForceVertex, l.renderMode));
+        }
+
+        [Fact]
+        public void FarFlickerUpdatesLessOften()
+        {
+            Start("", 60, "campfire 0 0 -10", "campfire 0 0 50");
+            Light near = Near<Light>("campfire", -10f), far = Near<Light>("campfire", 50f);
+            int nearChanges = 0, farChanges = 0;
+            float nearWas = near.intensity, farWas = far.intensity;
+            for (int i = 0; i < 60; i++)
+            {
+                HostWorld.RunFrames(1);
+                if (near.intensity != nearWas) nearChanges++;
+                if (far.intensity != farWas) farChanges++;
+                nearWas = near.intensity; farWas = far.intensity;
+            }
+            // Within 30 m every frame; 74 m away is the far tier, 5 updates a second.
+            Assert.True(nearChanges >= 55, "near " + nearChanges);
+            Assert.InRange(farChanges, 3, 8);
+        }
+
+        [Fact]
+        public void SoundsPastTheirRangeSkipTheirUpdate()
+        {
+            Start("", 60, "sfx_loop 0 0 -15", "sfx_loop 0 0 45");
+            var played = AccessTools.FieldRefAccess<ZSFX, float>("m_played");
+            // 5 m from the player plays on; 65 m is past ZSFXLodDistance (60 m).
+            Assert.True(played(Near<ZSFX>("sfx_loop", -15f)) > 0.5f);
+            Assert.Equal(0f, played(Near<ZSFX>("sfx_loop", 45f)));
+        }
+
+        // GpuFires keeps its kinds and fires across worlds, so this runs the example in a fresh process.
+        [Fact]
+        public void FarFiresAreDrawnSharedAndNearOnesStayTheGames()
+        {
+            string run = Path.Combine(Path.GetTempPath(), "belrinia-test-" + Guid.NewGuid().ToString("N")), world = Path.Combine(run, "world.txt");
+            Directory.CreateDirectory(Path.Combine(run, "BepInEx", "config"));
+            File.WriteAllText(Path.Combine(run, "BepInEx", "config", "com.Fire.BelriNia.cfg"), "[90 - Debugging]\nPerfCensus = true\n");
+            File.WriteAllLines(world, new[] { "Player 0 0 -20", "campfire 0 0 -12", "campfire 0 0 30" });
+            var psi = new System.Diagnostics.ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardInput = true };
+            foreach (string a in new[] { typeof(HostWorld).Assembly.Location, world, "--run", run, "--frames", "1900" }) psi.ArgumentList.Add(a);
+            using var p = System.Diagnostics.Process.Start(psi);
+            p.StandardInput.Close();
+            string output = p.StandardOutput.ReadToEnd();
+            p.WaitForExit();
+            // 10 m from the camera the game's own flames; 54 m away drawn from the shared templates.
+            Assert.Contains("[GpuFires] 2 burning fire(s) known: 1 drawn shared beyond 12 m, 1 by the game", output);
+        }
+
+        [Fact]
+        public void FinishedEffectFadesSkipTheirUpdateUntilNeeded()
+        {
+            Start("", 10);
+            var go = new GameObject("fx_fade");
+            Light light = new GameObject("light").AddComponent<Light>();
+            light.transform.SetParent(go.transform, false);
+            var fade = go.AddComponent<EffectFade>();
+            HostWorld.RunFrames(90);
+            Assert.Equal(1f, light.intensity);
+            // Finished: the game's Update no longer writes the light.
+            light.intensity = 0.5f;
+            HostWorld.RunFrames(5);
+            Assert.Equal(0.5f, light.intensity);
+            fade.SetActive(false);
+            HostWorld.RunFrames(90);
+            Assert.Equal(0f, light.intensity);
+        }
+
+        [Fact]
+        public void FarStandItemsAreNotDrawn()
+        {
+            Start("[22 - Performance - Grass, Stands And Signs]\nStandItemCull = true\n", 30, "itemstand 0 0 -15", "itemstand 0 0 30");
+            var items = new List<MeshRenderer>();
+            foreach (ItemStand stand in All<ItemStand>("itemstand"))
+            {
+                stand.SetVisualItem(1234, 0, 0);
+                items.Add(stand.m_attachOther.GetChild(0).gameObject.AddComponent<MeshRenderer>());
+            }
+            HostWorld.RunFrames(60);
+            // 5 m away drawn, 50 m away (past StandItemDrawM 25) not.
+            Assert.Equal(new[] { true, false }, items.OrderBy(r => r.transform.position.z).Select(r => r.enabled));
+            Assert.Contains(Run.Type("ebm_standitems"), l => l.Contains("2 stand(s) known, 2 with an item"));
+        }
+
+        [Fact]
+        public void BuriedWaterTilesAreHiddenAndTheWaterPartsRun()
+        {
+            Start("[44 - Water - Surface & Reflection]\nWaterFarRing = true\n", 30);
+            // A calm tile 3 m under its zone's lowest ground is buried; one 1 m over the highest ground is not.
+            Heightmap here = Heightmap.FindHeightmap(new Vector3(0f, 0f, -20f)), next = Heightmap.FindHeightmap(new Vector3(64f, 0f, -20f));
+            Func<Heightmap, IEnumerable<float>> heights = hm => Enumerable.Range(0, 65 * 65).Select(i => hm.GetHeight(i % 65, i / 65));
+            WaterVolume buried = Prefabs.WaterTile(here, heights(here).Min() - 3f).GetComponent<WaterVolume>();
+            WaterVolume open = Prefabs.WaterTile(next, heights(next).Max() + 1f).GetComponent<WaterVolume>();
+            HostWorld.RunFrames(120);
+            Assert.True(WaterHideBuried.IsHidden(buried));
+            Assert.True(buried.m_waterSurface.forceRenderingOff);
+            Assert.False(WaterHideBuried.IsHidden(open));
+            Assert.Equal("EBM/Water", open.m_waterSurface.sharedMaterial.shader.name);
+            Assert.True(EbmWaterFarRing.Drawing);
+        }
+
+        [Fact]
+        public void TerrainAndMistShadersSwapAndRestore()
+        {
+            Start("[40 - Shaders]\nTerrainShader = true\n", 10);
+            var mist = new GameObject("Mist");
+            mist.AddComponent<ParticleSystem>();
+            Material puff = new Material(Shader.Find(EbmMist.Vanilla)) { name = "mist_puff" };
+            mist.GetComponent<ParticleSystemRenderer>().sharedMaterial = puff;
+            mist.AddComponent<ParticleMist>();
+            HostWorld.RunFrames(120);
+            MeshRenderer ground = Heightmap.FindHeightmap(new Vector3(0f, 0f, -20f)).GetComponent<MeshRenderer>();
+            Assert.Equal("EBM/Heightmap", ground.sharedMaterial.shader.name);
+            Assert.Equal("EBM/MistLux", puff.shader.name);
+            Run.Type("ebm_set TerrainShader false", 90);
+            Run.Type("ebm_set MistShader false", 90);
+            Assert.Equal("Custom/Heightmap", ground.sharedMaterial.shader.name);
+            Assert.Equal(EbmMist.Vanilla, puff.shader.name);
+        }
+
+        [Fact]
+        public void IntactRocksShareOneMeshUntilHit()
+        {
+            Start("", 60, "rock5 10 0 0", "rock5 -10 0 10");
+            MeshFilter[] rocks = All<MineRock5>("rock5").Select(r => r.GetComponent<MeshFilter>()).ToArray();
+            Assert.Same(rocks[0].sharedMesh, rocks[1].sharedMesh);
+            Assert.Contains(Run.Type("ebm_rocks"), l => l.StartsWith("[Rocks] bake ON: 1 shared prefab mesh(es)"));
+            rocks[0].GetComponent<MineRock5>().Damage(new HitData { m_point = rocks[0].transform.position, m_damage = 10f });
+            HostWorld.RunFrames(5);
+            Assert.NotSame(rocks[0].sharedMesh, rocks[1].sharedMesh);
+        }
+
+        [Fact]
+        public void SnowCapsWithoutAWeatherPluginUseTheOwnRoofCheck()
+        {
+            Start("", 60, "wood_wall 0 0 -10", "stone_floor 0 0 -12");
+            Assert.Equal("EBM's own roof ray (vanilla Cover)", SnowFeed.ExposureOwner);
+            Assert.Equal(0f, SnowFeed.CoverageAt(Vector3.zero));
+            Assert.Contains(Run.Type("ebm_snowcaps"), l => l.StartsWith("[SnowCap] 0 pieces with a cap"));
+        }
+
+        [Fact]
+        public void MinimapFogUploadsOnlyTheExploredRectangleAndShadersWarm()
+        {
+            int from = Start("", 30);
+            new GameObject("_Minimap").AddComponent<Minimap>();
+            HostWorld.RunFrames(2);
+            Player.m_localPlayer.transform.position = new Vector3(500f, 0f, 500f);
+            HostWorld.RunFrames(2);
+            List<string> log = Run.Log(from);
+            Assert.Contains(log, l => l.Contains("[MinimapFog] uploaded 5x5 of 256x256"));
+            Assert.Contains(log, l => l.Contains("[Warm] EBM's own shaders prepared"));
+        }
+    }
+}
