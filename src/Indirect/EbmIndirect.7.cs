@@ -867,6 +867,8 @@ internal static partial class EbmIndirect
         s_gateDeferred = 0;
         s_gateZeroDetached = false;
         s_gateNextCheck = 0f;
+        // The gate no longer holds the groups out, so EBM's piece shader applies again while the path is on.
+        EbmApi.SetPieceShaderActive(Active && EbmIndirectAssets.BundleShader("EBM/Piece") != null);
     }
 
     private static bool SyncCleanupOn =>

@@ -151,7 +151,8 @@ namespace BelriNia.Tests
             EbmApi.RegisterBakeExclusion(go => go.name.StartsWith("stone_floor"));
             try
             {
-                Run.Start(Run.ExampleWorld(), 300);
+                // The self-gate would stand the GPU path down in a world this small.
+                Run.Start(Run.ExampleWorld(), 300, RunDir("[24 - Performance - GPU Drawing]\nIndirectSelfGate = false\n"));
                 Assert.Contains(baked, b => b.zone.x == 0 && b.zone.y == 0);
                 Assert.Contains("36 - drawn by the bake", string.Join("\n", Run.Type("ebm_census")));
                 Assert.True(EbmApi.HandlesShader("Custom/Piece"), "the GPU path draws the pieces with EBM's piece shader");
