@@ -36,7 +36,7 @@ namespace BelriNia.Example
             Chainloader.PluginInfos.Clear();
             Chainloader.PluginInfos[meta.GUID] = new PluginInfo { Metadata = meta, Location = typeof(BelriNiaPlugin).Assembly.Location };
 
-            // The game's part, in the order the game starts: the camera, the sun and the network first.
+            // The game's part, in the order the game starts: the camera, the sun and the zones first.
             var camera = new GameObject("Main Camera");
             camera.tag = "MainCamera";
             camera.AddComponent<Camera>();
