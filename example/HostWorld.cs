@@ -29,6 +29,8 @@ namespace BelriNia.Example
         {
             EngineLoop.Reset();
             RunDir = Path.GetFullPath(runDir);
+            // The player's log sits in the run folder (a session's previous log beside it as Player-prev.log).
+            Application.consoleLogPath = Path.Combine(RunDir, "Player.log");
             // BepInEx's part.
             Paths.BepInExRootPath = Path.Combine(RunDir, "BepInEx");
             foreach (string dir in new[] { Paths.ConfigPath, Paths.CachePath, Paths.PluginPath }) Directory.CreateDirectory(dir);
@@ -50,6 +52,7 @@ namespace BelriNia.Example
             var zones = game.AddComponent<ZoneSystem>();
             zones.m_zonePrefab = ZonePrefab();
             game.AddComponent<MonoUpdaters>();
+            game.AddComponent<ClutterSystem>();
             game.AddComponent<EnvMan>().m_dirLight = sun;
             var loader = new GameObject("BepInEx_Manager");
             Plugin = loader.AddComponent<BelriNiaPlugin>();
@@ -62,6 +65,8 @@ namespace BelriNia.Example
             var scene = sceneObject.AddComponent<ZNetScene>();
             scene.m_prefabs.AddRange(Prefabs.Make());
             sceneObject.SetActive(true);
+            // The zones' vegetation list: groups of beeches over the meadows.
+            zones.m_vegetation.Add(new ZoneSystem.ZoneVegetation { m_name = "Beech1", m_prefab = scene.GetPrefab("Beech1"), m_biome = Heightmap.Biome.Meadows, m_min = 2f, m_max = 4f, m_groupSizeMin = 2, m_groupSizeMax = 4, m_groupRadius = 6f });
 
             Vector3 spawn = Vector3.zero;
             var placed = new List<string[]>();

@@ -34,12 +34,35 @@ namespace BelriNia.Example
                 Rock(),
                 Bush(),
                 Campfire(stone),
+                Pillar(stone, wood),
                 Smelter(stone),
                 CookingStation(stone),
                 Sound(),
                 Portal(stone),
                 Rock5(),
+                MineRock(),
+                Stone(),
+                FishItem(),
+                Synced(Piece("wood_beam", Cube(new Vector3(2f, 0.25f, 0.25f)), wood), true),
+                Synced(Piece("Cart", Cube(new Vector3(2f, 1f, 3f)), wood), false),
+                Synced(Item("Wood", Cube(new Vector3(0.5f, 0.2f, 0.2f)), wood), false),
             };
+        }
+
+        // Networked motion: a ZSyncTransform with a rigidbody, kinematic on a fixed piece.
+        private static GameObject Synced(GameObject go, bool kinematic)
+        {
+            go.AddComponent<ZSyncTransform>();
+            go.AddComponent<Rigidbody>().isKinematic = kinematic;
+            return go;
+        }
+
+        private static GameObject Item(string name, Mesh mesh, Material mat)
+        {
+            GameObject go = Root(name);
+            go.AddComponent<ItemDrop>();
+            Child(go, "model", mesh, mat);
+            return go;
         }
 
         private static GameObject Root(string name)
@@ -173,6 +196,15 @@ namespace BelriNia.Example
             return go;
         }
 
+        // A piece that takes no damage (negative health): stone with a wooden cap, two materials.
+        private static GameObject Pillar(Material stone, Material wood)
+        {
+            GameObject go = Piece("marble_pillar", Cube(new Vector3(0.5f, 3f, 0.5f)), stone);
+            go.GetComponent<WearNTear>().m_health = -1f;
+            Child(go.GetComponent<WearNTear>().m_new, "cap", Cube(new Vector3(0.7f, 0.2f, 0.7f)), wood).transform.localPosition = new Vector3(0f, 3f, 0f);
+            return go;
+        }
+
         // A rock of hit areas that the game combines into one mesh while intact; its LOD group shows that mesh.
         private static GameObject Rock5()
         {
@@ -187,6 +219,42 @@ namespace BelriNia.Example
             for (int i = 0; i < 4; i++) Child(areas, "area" + i, Cube(new Vector3(2f, 2f, 2f)), rock).transform.localPosition = new Vector3(i % 2 * 2f, 0f, i / 2 * 2f);
             go.AddComponent<LODGroup>().SetLODs(new[] { new LOD(0.1f, new Renderer[] { mr }) });
             go.AddComponent<MineRock5>();
+            return go;
+        }
+
+        // A rock shown whole by its base model; mining hides a hit area and shows the other areas in its place.
+        private static GameObject MineRock()
+        {
+            GameObject go = Root("MineRock_Tin");
+            go.layer = LayerMask.NameToLayer("static_solid");
+            Material rock = Mat("Custom/StaticRock", "tin");
+            var mine = go.AddComponent<MineRock>();
+            mine.m_baseModel = Child(go, "model", Cube(new Vector3(4f, 2f, 2f)), rock);
+            mine.m_areaRoot = new GameObject("areas");
+            mine.m_areaRoot.transform.SetParent(go.transform, false);
+            for (int i = 0; i < 2; i++) Child(mine.m_areaRoot, "area" + i, Cube(new Vector3(2f, 2f, 2f)), rock).transform.localPosition = new Vector3(i * 2f - 1f, 0f, 0f);
+            return go;
+        }
+
+        // A stone lying on the ground, picked by hand; it falls when what held it goes.
+        private static GameObject Stone()
+        {
+            GameObject go = Root("Pickable_Stone");
+            Child(go, "stone", Cube(new Vector3(0.4f, 0.3f, 0.4f)), Mat("Custom/StaticRock", "stone"));
+            go.AddComponent<Pickable>();
+            go.AddComponent<StaticPhysics>();
+            return go;
+        }
+
+        // A fish lying as an item: a body at rest, its look under a LOD group that the fish parks when far.
+        private static GameObject FishItem()
+        {
+            GameObject go = Root("Fish1");
+            go.AddComponent<Rigidbody>();
+            go.AddComponent<ItemDrop>();
+            go.AddComponent<Fish>();
+            GameObject look = Child(go, "fish", Cube(new Vector3(0.2f, 0.2f, 0.8f)), Mat("Custom/Vegetation", "fish"));
+            go.AddComponent<LODGroup>().SetLODs(new[] { new LOD(0.02f, new Renderer[] { look.GetComponent<MeshRenderer>() }) });
             return go;
         }
 

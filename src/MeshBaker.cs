@@ -167,9 +167,10 @@ namespace BelriNia.EasyBake
             }
             BakeProfile.Mark(BakeProfile.Phase.InstanceGroups);
             if (inputs.Count > 0) pending.Merge = ZdoCombine.Start(coord, inputs);
-            // The start's share on the main thread; the merge runs on after it.
+            // The start's share on the main thread; the merge runs on after it and lands frames later, when other
+            // zones may have started, so the profile ends here with the batches the merge makes (per tier).
             BakeProfile.Mark(BakeProfile.Phase.CombineArrays, sourceMeshes: inputs.Count);
-            BakeProfile.EndZone(coord, pieces.Count, byKey.Count, inputs.Count, result.Batches.Count);
+            BakeProfile.EndZone(coord, pieces.Count, byKey.Count, inputs.Count, pending.Merge != null ? pending.Merge.MaterialisedKeys : 0);
             return pending;
         }
 
@@ -238,6 +239,12 @@ namespace BelriNia.EasyBake
                 }
                 g.AddCached(p.M * g.Definition.LocalOffset, p.Id);
                 result.Drawn[p.Id] = g;
+            }
+            // The batches name their materials; the zone's prefabs hold them (the registry may land after the first zones).
+            foreach (int h in saved.Prefabs)
+            {
+                GameObject prefab = SafePrefab.Get(h);
+                if (prefab != null) foreach (MeshRenderer mr in prefab.GetComponentsInChildren<MeshRenderer>(true)) foreach (Material m in mr.sharedMaterials) MeshCacheStore.RegisterAssetMaterial(m);
             }
             if (why == null && (!Make(coord, saved.Near, result.Batches, "near") || !Make(coord, saved.Far, result.FarBatches, "far"))) why = "a batch's material is not known yet";
             if (why != null) { Release(result); return null; }

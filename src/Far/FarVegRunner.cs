@@ -36,9 +36,12 @@ namespace BelriNia
         {
             if (s_bound || config == null) return;
             s_bound = true;
-            // The vanilla path's biome sources come from the world generator; the other ground
-            // sources are installed by the mod that owns them.
+            // The vanilla path's ground sources come from the world generator (a sector is its
+            // biome, without alt biomes); a mod that owns its own installs them before this.
             if (FarVegReplay.SrcBiome == null) FarVegReplay.SrcBiome = (x, z) => WorldGenerator.instance.GetBiome(x, z);
+            if (FarVegReplay.SrcBiomeHeight == null) FarVegReplay.SrcBiomeHeight = (Heightmap.Biome b, float x, float z, out Color mask) => WorldGenerator.instance.GetBiomeHeight(b, x, z, out mask);
+            if (FarVegReplay.SrcSector == null) FarVegReplay.SrcSector = (x, z) => new BiomeSector { Biome = WorldGenerator.instance.GetBiome(x, z) };
+            if (FarVegReplay.SrcForest == null) FarVegReplay.SrcForest = (x, z) => WorldGenerator.GetForestFactor(new Vector3(x, 0f, z));
             EbmFarWorldEvents.WorldClosed += Reset;
             FarRunner.Register("FarVeg", Update, null, false);
         }

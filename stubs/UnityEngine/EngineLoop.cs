@@ -152,6 +152,7 @@ namespace UnityEngine
             RunInvokes();
             RunCoroutines(false);
             Phase(snap, Behaviour.Msg.LateUpdate);
+            ParticleSystem.StepAll(Time.deltaTime);
             Camera.RenderAll();
             RunCoroutines(true);
             try { FrameEnd?.Invoke(); } catch (Exception e) { Debug.LogException(e); }

@@ -1,6 +1,7 @@
 // Stand-in for the engine's particle system: a component that keeps its settings (modules are small structs
-// writing through to it), its play state and the particles placed with SetParticles. Nothing emits on its
-// own; Simulate ages the particles.
+// writing through to it), its play state and the particles placed with SetParticles. While playing it emits
+// plainly at its rate (at its position, with its start lifetime, size and colour) and ages its particles each
+// frame; Simulate does the same over the given time. No physics.
 using System;
 using System.Collections.Generic;
 
@@ -102,6 +103,8 @@ namespace UnityEngine
         MinMaxCurve m_StartLifetime = 5f, m_StartSpeed = 5f, m_StartSize = 1f, m_Gravity = 0f, m_Rate = 10f;
         Dictionary<string, bool> m_Flags = new Dictionary<string, bool> { ["emission"] = true, ["shape"] = true };
         List<Particle> m_Particles = new List<Particle>();
+        float m_Owed;
+        static readonly List<ParticleSystem> s_all = new List<ParticleSystem>();
 
         bool Flag(string module) => m_Flags.TryGetValue(module, out bool on) && on;
 
@@ -130,6 +133,37 @@ namespace UnityEngine
             m_Flags = new Dictionary<string, bool>(m_Flags);
             m_Particles = new List<Particle>(m_Particles);
             if (m_PlayOnAwake && gameObject.activeInHierarchy) { m_Playing = true; m_Emitting = true; }
+            s_all.Add(this);
+        }
+
+        /// <summary>One frame: every live, unpaused system in an active object steps by the frame's time.</summary>
+        internal static void StepAll(float dt)
+        {
+            s_all.RemoveAll(s => s == null);
+            foreach (var s in s_all.ToArray()) if (!s.m_Paused && (s.m_Playing || s.m_Particles.Count > 0) && s.gameObject.activeInHierarchy) s.Step(dt * s.m_Speed, s.m_Emitting);
+        }
+
+        // Ages the particles by t seconds, then emits at the rate while emitting (a non-looping system stops
+        // emitting after its duration).
+        void Step(float t, bool emit)
+        {
+            m_Time += t;
+            for (int i = m_Particles.Count - 1; i >= 0; i--)
+            {
+                var p = m_Particles[i];
+                p.remainingLifetime -= t;
+                p.position += p.velocity * t;
+                if (p.remainingLifetime <= 0f) m_Particles.RemoveAt(i); else m_Particles[i] = p;
+            }
+            if (!emit || !Flag("emission")) return;
+            if (!m_Loop && m_Time >= m_Duration) { m_Emitting = false; m_Playing = m_Particles.Count > 0; return; }
+            for (m_Owed += m_Rate.Evaluate(m_Time) * t; m_Owed >= 1f; m_Owed -= 1f)
+            {
+                if (m_Particles.Count >= m_MaxParticles) continue;
+                float life = m_StartLifetime.Evaluate(m_Time), size = m_StartSize.Evaluate(m_Time);
+                m_Particles.Add(new Particle { position = m_Space == ParticleSystemSimulationSpace.World ? transform.position : Vector3.zero,
+                    remainingLifetime = life, startLifetime = life, startSize = size, startSize3D = Vector3.one * size, startColor = m_StartColor.color, randomSeed = (uint)m_Particles.Count });
+            }
         }
 
         IEnumerable<ParticleSystem> Systems(bool withChildren) => withChildren ? GetComponentsInChildren<ParticleSystem>(true) : new[] { this };
@@ -145,20 +179,13 @@ namespace UnityEngine
             }
         }
         public void Clear(bool withChildren = true) { foreach (var s in Systems(withChildren)) s.m_Particles.Clear(); }
-        /// <summary>Ages the particles by t seconds (from a restart: time 0) and leaves the system paused.</summary>
+        /// <summary>Runs t seconds in frame-sized steps, emitting (from a restart: empty, at time 0), and leaves the system paused.</summary>
         public void Simulate(float t, bool withChildren = true, bool restart = true, bool fixedTimeStep = true)
         {
             foreach (var s in Systems(withChildren))
             {
-                if (restart) s.m_Time = 0f;
-                s.m_Time += t;
-                for (int i = s.m_Particles.Count - 1; i >= 0; i--)
-                {
-                    var p = s.m_Particles[i];
-                    p.remainingLifetime -= t;
-                    p.position += p.velocity * t;
-                    if (p.remainingLifetime <= 0f) s.m_Particles.RemoveAt(i); else s.m_Particles[i] = p;
-                }
+                if (restart) { s.m_Time = 0f; s.m_Owed = 0f; s.m_Particles.Clear(); }
+                for (float left = t; left > 0f; left -= 1f / 60f) s.Step(Math.Min(left, 1f / 60f), true);
                 s.m_Playing = true; s.m_Paused = true;
             }
         }

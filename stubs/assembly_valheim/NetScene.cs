@@ -115,7 +115,8 @@ public class ZNetScene : MonoBehaviour
     private void CreateObjects(List<ZDO> currentNearObjects, List<ZDO> currentDistantObjects)
     {
         int created = 0;
-        CreateObjectsSorted(currentNearObjects, m_maxCreatedPerFrame, ref created);
+        // A backlog is caught up faster: a hundredth of the near list a frame, never below the floor.
+        CreateObjectsSorted(currentNearObjects, Mathf.Max(currentNearObjects.Count / 100, m_maxCreatedPerFrame), ref created);
         CreateDistantObjects(currentDistantObjects, m_maxCreatedPerFrame, ref created);
     }
 

@@ -268,9 +268,16 @@ public class StaticPhysics : MonoBehaviour
 
     public bool IsFalling => m_falling;
 
+    private float m_next;
+
+    // Once a second: nothing under it starts a fall, sunk into the ground pushes it up.
     private void Update()
     {
-        if (m_falling) FallUpdate();
+        if (m_falling) { FallUpdate(); return; }
+        if (Time.time < m_next || ZoneSystem.instance == null) return;
+        m_next = Time.time + 1f;
+        if (transform.position.y > ZoneSystem.instance.GetSolidHeight(transform.position) + 0.1f) Fall();
+        else PushUp();
     }
 
     private void Fall() { m_falling = true; m_speed = 0f; }

@@ -229,7 +229,9 @@ public class ClutterSystem : MonoBehaviour
 
     public void ClearAll() => m_resets++;
     public void ResetGrass(Vector3 center, float radius) => m_resets++;
-    private void LateUpdate() { }
+    // Passes that rebuilt the grass set around the player.
+    public int m_passes;
+    private void LateUpdate() => m_passes++;
 }
 
 public static class Settings

@@ -71,6 +71,12 @@ public class WorldGenerator
         return 40f + 8f * Mathf.Sin((wx + o) * 0.011f) * Mathf.Cos((wy - o) * 0.013f) + 3f * Mathf.Sin((wx + wy) * 0.047f);
     }
 
+    // One height for every biome here (the zone heightmaps are built from GetHeight); no paint mask.
+    public float GetBiomeHeight(Heightmap.Biome biome, float wx, float wy, out Color mask) { mask = default; return GetHeight(wx, wy); }
+
+    // How wooded a point is, 0 to about 1.4.
+    public static float GetForestFactor(Vector3 pos) => 0.7f + 0.7f * Mathf.Sin(pos.x * 0.005f) * Mathf.Cos(pos.z * 0.005f);
+
     public Heightmap.Biome GetBiome(Vector3 point) => GetBiome(point.x, point.z);
 
     public Heightmap.Biome GetBiome(float wx, float wy, float oceanLevel = 0.02f, bool waterAlwaysOcean = false)

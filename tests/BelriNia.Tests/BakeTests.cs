@@ -172,5 +172,51 @@ namespace BelriNia.Tests
             Assert.StartsWith("[Census] 78 loaded object(s)", Run.Type("ebm_census x").First());
             HostWorld.Quit();
         }
+
+        // 24 pillars that take no damage, fewer than MinInstancesPerPrefab: merged, one batch per material a tier.
+        private static readonly string[] Pillars = new[] { "Player 0 0 -20" }.Concat(Enumerable.Range(0, 24).Select(i => $"marble_pillar {i % 6 * 2} 0 {i / 6 * 2}")).ToArray();
+        private const string MergeCfg = "[02 - Building Bakes]\nMinInstancesPerPrefab = 30\nSkipOnHost = true\n";
+
+        [Fact]
+        public void InvulnerablePiecesAreMergedPerMaterialAndTheBatchesDrawInsteadOfThem()
+        {
+            List<string> log = Run.Log(Run.Start(Pillars, 300, RunDir(MergeCfg + "[01 - General]\nVerbose Zone Logging = true\n[40 - Shaders]\nIndirectRenderer = false\n")));
+            Assert.Contains(log, l => l.Contains("[Bake] zone (0, 0): 24 piece(s), 0 group(s), 2 batch(es)"));
+            List<MeshRenderer> near = UnityEngine.Object.FindObjectsOfType<MeshRenderer>().Where(r => r.name.StartsWith("EBM near (0, 0)")).ToList();
+            Assert.Equal(new[] { "stonefloor", "woodwall" }, near.Select(r => r.sharedMaterial.name).OrderBy(n => n));
+            Assert.All(near, r => Assert.Equal(24 * 24, r.GetComponent<MeshFilter>().sharedMesh.vertexCount));
+            Assert.Equal(2, UnityEngine.Object.FindObjectsOfType<MeshRenderer>(true).Count(r => r.name.StartsWith("EBM far (0, 0)") && !r.gameObject.activeSelf));
+            // The real pillars made before the bake landed show nothing of their own.
+            Assert.All(UnityEngine.Object.FindObjectsOfType<WearNTear>(), w => Assert.DoesNotContain(w.GetComponentsInChildren<MeshRenderer>(), r => r.enabled));
+            Assert.Contains("[Why] combined: the zone's 2 near / 2 far batch(es) draw it (far tier not showing)", Run.Type("ebm_why marble_pillar"));
+            HostWorld.Quit();
+        }
+
+        [Fact]
+        public void AfterARestartTheSavedMergedBakeLoadsAndItsPiecesAreNotCreated()
+        {
+            string dir = RunDir(MergeCfg + "[01 - General]\nVerbose Zone Logging = true\n");
+            File.WriteAllLines(Path.Combine(dir, "world.txt"), Pillars);
+            List<string> Child()
+            {
+                var psi = new System.Diagnostics.ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, UseShellExecute = false };
+                foreach (string a in new[] { typeof(HostWorld).Assembly.Location, Path.Combine(dir, "world.txt"), "--run", dir, "--frames", "300" }) psi.ArgumentList.Add(a);
+                using var p = System.Diagnostics.Process.Start(psi);
+                p.StandardInput.WriteLine("ebm_census");
+                p.StandardInput.Close();
+                var output = new List<string>();
+                for (string l; (l = p.StandardOutput.ReadLine()) != null;) output.Add(l);
+                p.WaitForExit();
+                return output;
+            }
+            Assert.Contains(Child(), l => l.Contains("[Bake] zone (0, 0): 24 piece(s), 0 group(s), 2 batch(es)"));
+            Assert.Single(Directory.GetFiles(dir, "0_0.ebz", SearchOption.AllDirectories));
+            List<string> second = Child();
+            Assert.Contains(second, l => l.Contains("[Bake] zone (0, 0): 24 piece(s), 0 group(s), 2 batch(es)") && l.EndsWith("from the disk cache"));
+            // The one pillar the create pacer makes in the frame its zone loads, before the tracker's first walk, stays real
+            // (hidden under the bake); the rest are never created: stand-ins take their place.
+            Assert.Contains(second, l => l.StartsWith("[Census] 1 loaded object(s); 23 piece(s) skipped (stand-ins)"));
+            Assert.Contains("  1 - drawn by the bake, created before the bake landed", second);
+        }
     }
 }

@@ -83,6 +83,17 @@ namespace BelriNia.Tests
             Assert.Contains("drawing (main camera, 1024 px atlases); kinds 2 (2 baked, 0 to bake)", log.Last(l => l.StartsWith("[FarImpostors] far impostors:")));
         }
 
+        // The zones' vegetation list holds Beech1: the replay places its groups over the meadows from the world generator's
+        // ground, zone by zone out to the reach; the 25 loaded zones hand off to the game, the rest are drawn as impostors.
+        [Fact]
+        public void FarTreesAreReplayedAndDrawnBeyondTheLoadedZones()
+        {
+            List<string> log = Child("0 0 -20", 1900, NewRun(), "fires_impostors");
+            Assert.Contains(log, l => l.EndsWith("[FarVeg] far trees placing: 1 kind(s), out to 2500 m"));
+            Assert.Matches(@"instances [1-9]\d+ in [1-9]\d+ cell\(s\).* zones handed off 25;", log.Last(l => l.Contains("[FarImpostors] last 30 s:")));
+            Assert.Matches(@"drawing \(main camera, 1024 px atlases\); kinds \d \(\d baked, 0 to bake\); instances [1-9]\d+ in", log.Last(l => l.StartsWith("[FarImpostors] far impostors:")));
+        }
+
         // A burning fire 600 m away glows at dusk; the main view renders with the fog density scaled on pre-cull.
         [Fact]
         public void FarFireGlowsAndFogIsScaledOnPreCull()

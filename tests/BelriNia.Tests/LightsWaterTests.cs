@@ -87,15 +87,21 @@ namespace BelriNia.Tests
             string run = Path.Combine(Path.GetTempPath(), "belrinia-test-" + Guid.NewGuid().ToString("N")), world = Path.Combine(run, "world.txt");
             Directory.CreateDirectory(Path.Combine(run, "BepInEx", "config"));
             File.WriteAllText(Path.Combine(run, "BepInEx", "config", "com.Fire.BelriNia.cfg"), "[90 - Debugging]\nPerfCensus = true\n");
-            File.WriteAllLines(world, new[] { "Player 0 0 -20", "campfire 0 0 -12", "campfire 0 0 30" });
+            File.WriteAllLines(world, new[] { "Player 0 0 -20", "campfire 0 0 -12", "campfire 0 0 10" });
             var psi = new System.Diagnostics.ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardInput = true };
             foreach (string a in new[] { typeof(HostWorld).Assembly.Location, world, "--run", run, "--frames", "1900" }) psi.ArgumentList.Add(a);
             using var p = System.Diagnostics.Process.Start(psi);
+            // Then the player walks up to the far fire and stays there past the next 30 s report.
+            for (int i = 0; i < 30; i++) p.StandardInput.WriteLine("goto 0 4");
             p.StandardInput.Close();
             string output = p.StandardOutput.ReadToEnd();
             p.WaitForExit();
-            // 10 m from the camera the game's own flames; 54 m away drawn from the shared templates.
+            // 12 m from the camera the game's own flames; 34 m away drawn from the shared templates, baked and drawn each frame.
             Assert.Contains("[GpuFires] 2 burning fire(s) known: 1 drawn shared beyond 12 m, 1 by the game", output);
+            Assert.Contains("per busy frame 2 drawn shared, 2 near (vanilla)", output);
+            Assert.Contains("2.0 bakes + 2.0 draws a busy frame", output);
+            // Near, the game draws it again.
+            Assert.Contains("[GpuFires] 2 burning fire(s) known: 0 drawn shared beyond 12 m, 2 by the game", output);
         }
 
         [Fact]
