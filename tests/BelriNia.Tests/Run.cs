@@ -31,6 +31,8 @@ namespace BelriNia.Tests
             // As a fresh process: the last run's plug-in lifts its patches and resets its trackers (a quit leaves both).
             if (HostWorld.Plugin is object)
                 typeof(BelriNiaPlugin).GetMethod("RemovePatches", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(HostWorld.Plugin, null);
+            // Nor has it the intact-rock meshes the last run shared (its quit destroyed them; the static map would keep pointing at them).
+            ((System.Collections.IDictionary)typeof(BelriNia.EasyBake.IntactRockLod).GetField("s_shared", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).Clear();
             HostWorld.Start(runDir, world);
             HostWorld.RunFrames(frames);
             return from;
