@@ -195,7 +195,8 @@ namespace BelriNia.Tests
         [Fact]
         public void AfterARestartTheSavedMergedBakeLoadsAndItsPiecesAreNotCreated()
         {
-            string dir = RunDir(MergeCfg + "[01 - General]\nVerbose Zone Logging = true\n");
+            // The game's own create pass (10 a frame) instead of the pacer, whose budget follows this machine's clock.
+            string dir = RunDir(MergeCfg + "[01 - General]\nVerbose Zone Logging = true\n[20 - Performance - Loading And Streaming]\nObjectStreamPacer = false\n");
             File.WriteAllLines(Path.Combine(dir, "world.txt"), Pillars);
             List<string> Child()
             {
@@ -213,10 +214,10 @@ namespace BelriNia.Tests
             Assert.Single(Directory.GetFiles(dir, "0_0.ebz", SearchOption.AllDirectories));
             List<string> second = Child();
             Assert.Contains(second, l => l.Contains("[Bake] zone (0, 0): 24 piece(s), 0 group(s), 2 batch(es)") && l.EndsWith("from the disk cache"));
-            // The one pillar the create pacer makes in the frame its zone loads, before the tracker's first walk, stays real
+            // The 10 pillars the game creates in the frame their zone loads, before the tracker's first walk, stay real
             // (hidden under the bake); the rest are never created: stand-ins take their place.
-            Assert.Contains(second, l => l.StartsWith("[Census] 1 loaded object(s); 23 piece(s) skipped (stand-ins)"));
-            Assert.Contains("  1 - drawn by the bake, created before the bake landed", second);
+            Assert.Contains(second, l => l.StartsWith("[Census] 10 loaded object(s); 14 piece(s) skipped (stand-ins)"));
+            Assert.Contains("  10 - drawn by the bake, created before the bake landed", second);
         }
     }
 }
