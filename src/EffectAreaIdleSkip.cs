@@ -8,14 +8,12 @@ namespace BelriNia.EasyBake
     // trigger callbacks still run.
     internal static class EffectAreaIdleSkip
     {
-        private static int s_skipped;
         private static bool s_said;
 
         internal static void OnEnabled(EffectArea area)
         {
             if (area == null || (area.m_type & EffectArea.Type.Heat) != 0 || !string.IsNullOrEmpty(area.m_statusEffect)) return;
             if (!EffectArea.Instances.Remove(area)) return;
-            s_skipped++;
             if (s_said) return;
             s_said = true;
             EasyBakeLog.Info("[EffectArea] idle skip on: areas that can never tick (no heat, no status effect) leave the updater list; their triggers still work");

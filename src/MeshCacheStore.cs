@@ -79,7 +79,6 @@ namespace BelriNia.EasyBake
 
         private static readonly object s_lock = new object();
         private static string s_worldDir;
-        private static long s_worldUid;
         private static long s_preloadUid;
         private static readonly Dictionary<Vector2s, Zone> s_preloaded = new Dictionary<Vector2s, Zone>();
         private static readonly HashSet<Vector2s> s_onDisk = new HashSet<Vector2s>();
@@ -164,7 +163,7 @@ namespace BelriNia.EasyBake
             string dir = WorldDir(uid);
             if (dir == null) return;
             lock (s_lock) { s_preloaded.Clear(); s_onDisk.Clear(); s_savedAt.Clear(); }
-            s_worldUid = uid; s_worldDir = dir; s_preloadUid = uid;
+            s_worldDir = dir; s_preloadUid = uid;
             try { Directory.CreateDirectory(dir); Directory.SetLastWriteTimeUtc(Path.Combine(BaseDir, "cache", uid.ToString("x16")), DateTime.UtcNow); }
             catch (Exception e) { EasyBakeLog.Debug("[Cache] world folder: " + e.Message); return; }
             EnforceAllWorldsCap(uid);

@@ -223,15 +223,6 @@ namespace BelriNia.EasyBake
             catch (Exception e) { EasyBakeLog.Warn("[EBM] pieces grouped per terrain tile: EBM's copy could not be applied, vanilla subscriptions stay: " + e.Message); }
         }
 
-        // The master switch lifts these transpilers with the plug-in's own patches (they sit under
-        // their own Harmony id, which UnpatchSelf leaves alone); the next Install applies them again.
-        internal static void Uninstall()
-        {
-            if (!s_installed) return;
-            s_installed = false;
-            new Harmony("com.Fire.BelriNia.PieceHeightmapHub").UnpatchSelf();
-        }
-
         internal static string Status() =>
             $"pieces grouped per tile: {c_grouped} grouped, {c_passed} passed to vanilla, transpile swaps Start {c_swapsStart} / OnDestroy {c_swapsDestroy}, FiresFixes hub {(FfActive() ? "active" : "absent/off")}";
     }

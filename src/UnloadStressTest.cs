@@ -28,11 +28,6 @@ namespace BelriNia.EasyBake
                     int r;
                     if (args.Length > 1 && int.TryParse(args[1], out r))
                         rounds = Mathf.Clamp(r, 1, 100);
-                    else if (args.Length > 1)
-                    {
-                        args.Context?.AddString(Tag + " usage: ebm_unload_test [rounds] (rounds is a whole number, 1-100)");
-                        return;
-                    }
                     Player me = Player.m_localPlayer;
                     // s_running stops a second run from starting while one is in progress.
                     if ((UnityEngine.Object)me == (UnityEngine.Object)null || s_running)

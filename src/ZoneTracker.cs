@@ -29,7 +29,7 @@ namespace BelriNia.EasyBake
             public int Skipped, SkippedSaid = -1;
         }
 
-        private static readonly Dictionary<Vector2s, Zone> s_zones = new Dictionary<Vector2s, Zone>();
+        private static readonly Dictionary<Vector2s, Zone> _zones = new Dictionary<Vector2s, Zone>();
         /// <summary>Skipped piece ZDOs and the stand-in each has in its place.</summary>
         private static readonly Dictionary<ZDO, GameObject> s_skipped = new Dictionary<ZDO, GameObject>();
         /// <summary>Handed back: the stand-in holds until the real piece exists (support), 5 s at most.</summary>
@@ -95,7 +95,7 @@ namespace BelriNia.EasyBake
         internal static int SkippedTotal(out int zones)
         {
             zones = 0;
-            foreach (Zone z in s_zones.Values) if (z.Skipped > 0) zones++;
+            foreach (Zone z in _zones.Values) if (z.Skipped > 0) zones++;
             return s_skipped.Count;
         }
 
@@ -274,7 +274,7 @@ namespace BelriNia.EasyBake
         private static bool TryPiece(ZDO zdo, out Zone zone, out MeshBaker.PieceIdentity id)
         {
             id = default;
-            return s_zones.TryGetValue(EbmZones.Of(zdo.GetPosition()), out zone) && zone.Pieces.TryGetValue(zdo, out id);
+            return _zones.TryGetValue(EbmZones.Of(zdo.GetPosition()), out zone) && zone.Pieces.TryGetValue(zdo, out id);
         }
 
         // ---- the per-frame walk ---------------------------------------------------------------
@@ -302,7 +302,7 @@ namespace BelriNia.EasyBake
             bool started = false;
             float settle = BelriNiaPlugin.BatchingSettleDelaySeconds.Value;
             int minPieces = BelriNiaPlugin.BatchingMinPiecesPerZone.Value;
-            foreach (Zone zone in s_zones.Values)
+            foreach (Zone zone in _zones.Values)
             {
                 if (zone.Pending != null)
                 {
@@ -336,7 +336,7 @@ namespace BelriNia.EasyBake
 
             BakeFrameSplit.Enter(BakeFrameSplit.Step.Tail);
             FlushHolds(now);
-            foreach (Zone zone in s_zones.Values)
+            foreach (Zone zone in _zones.Values)
             {
                 if (zone.Skipped == zone.SkippedSaid) continue;
                 zone.SkippedSaid = zone.Skipped;
@@ -345,7 +345,7 @@ namespace BelriNia.EasyBake
             BakeFrameSplit.Enter(BakeFrameSplit.Step.Announce);
             EbmSnowStore.PumpHolds(now);
             foreach (Vector2s coord in EbmSnowStore.TakeDue(now).ToList())
-                if (s_zones.TryGetValue(coord, out Zone z) && z.Bake != null) Announce(z, EbmChurn.Announce.Invalidate);
+                if (_zones.TryGetValue(coord, out Zone z) && z.Bake != null) Announce(z, EbmChurn.Announce.Invalidate);
             InstancedDraw.NotePhase(2, Stopwatch.GetTimestamp() - t2);
             EbmChurn.Tick(now);
             BakeFrameSplit.EndFrame();
@@ -363,13 +363,13 @@ namespace BelriNia.EasyBake
                     var coord = new Vector2s(center.x + x, center.y + y);
                     if (!zs.IsZoneLoaded(coord)) continue;
                     s_seen.Add(coord);
-                    if (!s_zones.TryGetValue(coord, out Zone zone))
-                        s_zones[coord] = zone = new Zone { Coord = coord, ChangedAt = now };
+                    if (!_zones.TryGetValue(coord, out Zone zone))
+                        _zones[coord] = zone = new Zone { Coord = coord, ChangedAt = now };
                     Scan(zone, now);
                 }
             s_gone.Clear();
-            foreach (Vector2s coord in s_zones.Keys) if (!s_seen.Contains(coord)) s_gone.Add(coord);
-            foreach (Vector2s coord in s_gone) { Teardown(s_zones[coord]); s_zones.Remove(coord); }
+            foreach (Vector2s coord in _zones.Keys) if (!s_seen.Contains(coord)) s_gone.Add(coord);
+            foreach (Vector2s coord in s_gone) { Teardown(_zones[coord]); _zones.Remove(coord); }
         }
 
         /// <summary>The zone's eligible pieces now; a new piece joins its group at once when the bake has
@@ -532,8 +532,8 @@ namespace BelriNia.EasyBake
 
         internal static void Reset()
         {
-            foreach (Zone zone in s_zones.Values.ToList()) Teardown(zone);
-            s_zones.Clear();
+            foreach (Zone zone in _zones.Values.ToList()) Teardown(zone);
+            _zones.Clear();
             foreach (var kv in s_holds) if (kv.Value.standIn != null) UnityEngine.Object.Destroy(kv.Value.standIn);
             s_holds.Clear();
             s_skipped.Clear();
@@ -548,7 +548,7 @@ namespace BelriNia.EasyBake
         {
             Vector2s here = ZNet.instance != null ? EbmZones.Of(ZNet.instance.GetReferencePosition()) : new Vector2s(0, 0);
             int n = 0;
-            foreach (Zone zone in s_zones.Values)
+            foreach (Zone zone in _zones.Values)
             {
                 if (!all && zone.Coord != here) continue;
                 zone.Pinned.Clear();
@@ -566,7 +566,7 @@ namespace BelriNia.EasyBake
         /// <summary>Each baked zone shows its far batches beyond FarTierDistanceMeters from the camera.</summary>
         internal static void FarTick()
         {
-            foreach (Zone zone in s_zones.Values) if (zone.Bake != null) UpdateFar(zone);
+            foreach (Zone zone in _zones.Values) if (zone.Bake != null) UpdateFar(zone);
         }
 
         private static void UpdateFar(Zone zone)
@@ -597,7 +597,7 @@ namespace BelriNia.EasyBake
             }
             else
             {
-                foreach (Zone zone in s_zones.Values)
+                foreach (Zone zone in _zones.Values)
                 {
                     if (zone.Bake == null) continue;
                     foreach (ZoneInstanceGroup g in zone.Bake.InstanceGroups)
@@ -622,7 +622,7 @@ namespace BelriNia.EasyBake
 
         internal static void ForEachBakedZone(Action<Vector2s, MeshBaker.BakeResult, bool> visit)
         {
-            foreach (Zone zone in s_zones.Values)
+            foreach (Zone zone in _zones.Values)
                 if (zone.Bake != null) visit(zone.Coord, zone.Bake, zone.Dirty || zone.Pending != null);
         }
 
@@ -631,7 +631,7 @@ namespace BelriNia.EasyBake
         internal static void MarkAllSnowDirty()
         {
             int n = 0;
-            foreach (Zone zone in s_zones.Values)
+            foreach (Zone zone in _zones.Values)
                 if (zone.Bake != null) foreach (ZoneInstanceGroup g in zone.Bake.InstanceGroups) { g.MarkSnowDirty(); n++; }
             EbmChurn.NoteMarkAll(n);
         }
@@ -639,7 +639,7 @@ namespace BelriNia.EasyBake
         /// <summary>A snow source says an area of a zone changed: the zone's groups that reach into it re-read.</summary>
         internal static void MarkSnowDirtyArea(Vector2s zone, Rect area, bool wholeZone)
         {
-            if (!s_zones.TryGetValue(zone, out Zone z) || z.Bake == null) return;
+            if (!_zones.TryGetValue(zone, out Zone z) || z.Bake == null) return;
             int n = 0;
             foreach (ZoneInstanceGroup g in z.Bake.InstanceGroups)
             {
@@ -665,7 +665,7 @@ namespace BelriNia.EasyBake
         internal static void ChurnPieceCounts(out int eligible, out int skipped, out int groups, out int zones)
         {
             eligible = groups = zones = 0;
-            foreach (Zone zone in s_zones.Values)
+            foreach (Zone zone in _zones.Values)
             {
                 eligible += zone.Pieces.Count - zone.Skipped;
                 if (zone.Bake == null) continue;
@@ -695,14 +695,14 @@ namespace BelriNia.EasyBake
 
         internal static bool ChurnAnyWorkQueued()
         {
-            foreach (Zone zone in s_zones.Values) if (zone.Pending != null || (zone.Dirty && zone.Pieces.Count > 0)) return true;
+            foreach (Zone zone in _zones.Values) if (zone.Pending != null || (zone.Dirty && zone.Pieces.Count > 0)) return true;
             return s_holds.Count > 0;
         }
 
         internal static string ChurnQueuesSummary()
         {
             int settling = 0, baking = 0;
-            foreach (Zone zone in s_zones.Values) { if (zone.Pending != null) baking++; else if (zone.Dirty && zone.Pieces.Count > 0) settling++; }
+            foreach (Zone zone in _zones.Values) { if (zone.Pending != null) baking++; else if (zone.Dirty && zone.Pieces.Count > 0) settling++; }
             return $"zones settling {settling}, bakes in flight {baking}, stand-in holds {s_holds.Count}";
         }
 
@@ -727,7 +727,7 @@ namespace BelriNia.EasyBake
         {
             zones = groups = pieces = 0;
             matB = idB = 0;
-            foreach (Zone zone in s_zones.Values)
+            foreach (Zone zone in _zones.Values)
             {
                 zones++;
                 pieces += zone.Pieces.Count;
@@ -744,7 +744,7 @@ namespace BelriNia.EasyBake
         internal static long HeapHolders(StringBuilder kinds)
         {
             int pieces = 0, drawn = 0;
-            foreach (Zone zone in s_zones.Values) { pieces += zone.Pieces.Count; if (zone.Bake != null) drawn += zone.Bake.Drawn.Count; }
+            foreach (Zone zone in _zones.Values) { pieces += zone.Pieces.Count; if (zone.Bake != null) drawn += zone.Bake.Drawn.Count; }
             // Per entry: the ZDO reference and identity (~48 B with the dictionary slot), a drawn entry ~40 B.
             long bytes = pieces * 48L + drawn * 40L + (s_skipped.Count + s_holds.Count) * 32L;
             kinds.Append($"zone tracker piece maps {bytes / 1048576.0:0.0} MB ({pieces} piece(s), {drawn} drawn, {s_skipped.Count} skipped, {s_holds.Count} held); ");
@@ -758,7 +758,7 @@ namespace BelriNia.EasyBake
             float now = Time.unscaledTime;
             if (now < s_nextCensus) return;
             s_nextCensus = now + 30f;
-            if (!EasyBakeLog.DebugOn() || s_zones.Count == 0) return;
+            if (!EasyBakeLog.DebugOn() || _zones.Count == 0) return;
             int skipped = SkippedTotal(out int zones);
             EasyBakeLog.Debug($"[Skip] {skipped} piece(s) skipped in {zones} zone(s), {s_holds.Count} stand-in hold(s); skip {(SkipCreationActive() ? "on" : "off")}");
         }
@@ -778,8 +778,8 @@ namespace BelriNia.EasyBake
                     why.TryGetValue(r, out int n);
                     why[r] = n + 1;
                 }
-            int baked = s_zones.Values.Count(z => z.Bake != null);
-            var sb = new StringBuilder($"[Census] {total} loaded object(s); {s_skipped.Count} piece(s) skipped (stand-ins), {s_holds.Count} held; {s_zones.Count} zone(s) tracked, {baked} baked; skip {(SkipCreationActive() ? "on" : "off")}");
+            int baked = _zones.Values.Count(z => z.Bake != null);
+            var sb = new StringBuilder($"[Census] {total} loaded object(s); {s_skipped.Count} piece(s) skipped (stand-ins), {s_holds.Count} held; {_zones.Count} zone(s) tracked, {baked} baked; skip {(SkipCreationActive() ? "on" : "off")}");
             foreach (var kv in why.OrderByDescending(k => k.Value)) sb.Append('\n').Append("  ").Append(kv.Value).Append(" - ").Append(kv.Key);
             return sb.ToString();
         }
@@ -807,7 +807,7 @@ namespace BelriNia.EasyBake
             int hash = prefab != null ? prefab.GetStableHashCode() : 0;
             ZDO best = null;
             float bestD = prefab != null ? float.MaxValue : 30f * 30f;
-            foreach (Zone z in s_zones.Values)
+            foreach (Zone z in _zones.Values)
                 foreach (ZDO zdo in z.Pieces.Keys)
                 {
                     if (hash != 0 && zdo.GetPrefab() != hash) continue;

@@ -114,8 +114,6 @@ namespace BelriNia
             // This is set even when some classes failed, so RemovePatches still unpatches and
             // resets what did apply.
             _patchesApplied = true;
-            // Re-applied live: the scene already woke, so the piece hub goes back on here.
-            if (ZNetScene.instance != null) PieceHeightmapHub.Install();
             EasyBakeLog.Info(string.Format(
                 "{0} v{1} active — {2} patches registered ({3} game methods), {4} skipped{5}. ",
                 PluginName, PluginVersion, ok, gameMethods, failed,
@@ -163,7 +161,6 @@ namespace BelriNia
             try { DamageReplay.Reset(); } catch { }
             try { ZNetScene_CreateDestroyObjects_Patch.ResetState(); } catch { }
             try { ClutterSystem_LateUpdate_Patch.ResetState(); } catch { }
-            try { PieceHeightmapHub.Uninstall(); } catch { }
             _patchesApplied = false;
         }
 

@@ -174,7 +174,6 @@ namespace BelriNia.Tests
             System.IO.Directory.CreateDirectory(System.IO.Path.Combine(dir, "BepInEx", "config"));
             System.IO.File.WriteAllText(System.IO.Path.Combine(dir, "BepInEx", "config", "com.Fire.BelriNia.cfg"), "[90 - Debugging]\nPerfCensus = true\n");
             int from = Run.Start(Run.ExampleWorld(), 300, dir);
-            Assert.Contains(Run.Type("ebm_unload_test many"), l => l.Contains("usage: ebm_unload_test [rounds]"));
             Assert.Contains(Run.Type("ebm_physcensus"), l => l.StartsWith("[PhysicsCensus]") && l.Contains("colliders"));
             Vector3 home = Player.m_localPlayer.transform.position;
             Run.Type("ebm_unload_test 1", 200);

@@ -179,7 +179,7 @@ internal static class CoverageCensus
         try
         {
             if (f_zones == null)
-                f_zones = typeof(ZoneTracker).GetField("s_zones", BindingFlags.Instance | BindingFlags.Static |
+                f_zones = typeof(ZoneTracker).GetField("_zones", BindingFlags.Instance | BindingFlags.Static |
                                                                    BindingFlags.Public | BindingFlags.NonPublic);
             // GetValue(null) reads the field as a static one.
             IDictionary zones = f_zones?.GetValue(null) as IDictionary;
