@@ -81,7 +81,7 @@ namespace BelriNia.Tests
         private static string Child(string dir)
         {
             string dll = typeof(HostWorld).Assembly.Location;
-            string world = Path.Combine(Path.GetTempPath(), "belrinia-test-world.txt");
+            string world = Path.Combine(dir, "world.txt");
             File.WriteAllText(world, "Player 0 0 0\n");
             var psi = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardInput = true, UseShellExecute = false };
             foreach (string a in new[] { dll, world, "--run", dir, "--frames", "30" }) psi.ArgumentList.Add(a);
