@@ -51,6 +51,14 @@ namespace BelriNia.EasyBake
         internal static bool On => BelriNiaPlugin.DistantPrefabStreaming == null
             || BelriNiaPlugin.DistantPrefabStreaming.Value;
 
+        /// <summary>Whether the prefab (by hash) is registered and streaming is on.</summary>
+        internal static bool Streams(int prefab)
+        {
+            if (!On) return false;
+            foreach (string name in s_distance.Keys) if (name.GetStableHashCode() == prefab) return true;
+            return false;
+        }
+
         // A distance of zero or less unregisters the prefab.
         internal static bool Register(string prefab, float maxMeters)
         {

@@ -507,6 +507,8 @@ namespace BelriNia.EasyBake
 
         private static bool DistantPrefabOk(ZDO zdo) {
             int prefab = zdo.GetPrefab();
+            // Prefabs registered through EbmApi.RegisterDistantPrefab stream in at their distance.
+            if (EbmDistantPrefabs.Streams(prefab)) return true;
             bool ok;
             if (!s_distantOk.TryGetValue(prefab, out ok)) {
                 ok = false;

@@ -439,6 +439,7 @@ static internal class FarBuildingDigest
 		// Removal also changes the index, which lists only zones still in the dictionary.
 		if (pieces.Length == 0) s_indexDirty = true;
 		FarBuildings.S.Zones = Zones.Count;
+		FarBuildings.S.Pieces += pieces.Length - (prev != null ? prev.Pieces.Length : 0);
 		Changed?.Invoke(zone);
 	}
 
@@ -574,6 +575,7 @@ static internal class FarBuildingDigest
 	internal static void ResetForWorld()
 	{
 		Zones.Clear();
+		FarBuildings.S.Pieces = 0;
 		s_ring.Clear();
 		s_ringIdx = 0;
 		s_lapScans = 0;

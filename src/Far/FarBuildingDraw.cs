@@ -96,7 +96,7 @@ namespace BelriNia.EasyBake.Far
                 t.Prints += fz.Print ^ (ulong)(uint)z.x * 11400714819323198485UL ^ ((ulong)(uint)z.y << 32);
                 // Loaded zones hand off: the real pieces draw there once created (or after the hold).
                 bool loaded = zs != null && zs.IsZoneLoaded(z);
-                if (!loaded) s_loadedAt.Remove(z);
+                if (!loaded) { s_loadedAt.Remove(z); s_realSeen.Remove(z); }
                 else if (!s_loadedAt.ContainsKey(z)) s_loadedAt[z] = now;
             }
             s_drop.Clear();
@@ -105,7 +105,9 @@ namespace BelriNia.EasyBake.Far
                 if (!t.Wanted) { s_drop.Add(t.Key); continue; }
                 bool coarse = FarBuildings.CoarseOn && t.Dist >= FarBuildings.CoarseFrom || t.Dist >= FarZoneSet.BuildingsCoarseFrom;
                 if (coarse != t.Coarse) { t.Coarse = coarse; t.Dirty = true; }
-                t.Hidden = !t.IsCell && HandedOff(t.Zones[0], now);
+                bool timedOut = false, hidden = !t.IsCell && HandedOff(t.Zones[0], now, out timedOut);
+                if (hidden && !t.Hidden) { FarBuildings.S.Handoffs++; if (timedOut) FarBuildings.S.HandoffTimeouts++; }
+                t.Hidden = hidden;
                 t.Estimate = t.Built ? t.Vertices : Estimate(t);
             }
             foreach (long k in s_drop) { Release(s_targets[k]); s_targets.Remove(k); }
@@ -124,15 +126,15 @@ namespace BelriNia.EasyBake.Far
             }
         }
 
-        private static bool HandedOff(Vector2s z, float now)
+        private static bool HandedOff(Vector2s z, float now, out bool timedOut)
         {
+            timedOut = false;
             float at;
             if (!s_loadedAt.TryGetValue(z, out at)) return false;
             // The far copy stays while the ground there is not drawn yet.
             if (!FarZoneSet.Ready(z)) return false;
-            float seen;
-            if (s_realSeen.TryGetValue(z, out seen) && seen >= at) return true;
-            return now - at >= HoldSeconds;
+            if (s_realSeen.ContainsKey(z)) return true;
+            return timedOut = now - at >= HoldSeconds;
         }
 
         private static int Estimate(Target t)

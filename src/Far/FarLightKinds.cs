@@ -6,8 +6,8 @@ namespace BelriNia.EasyBake.Far
 {
     /// <summary>
     /// The glow kinds of the far lights: every registered prefab with a point light (fires, torches,
-    /// lamps; not smelters or kilns, whose workshop fire stays dark), with its colour, glow size, the
-    /// light's local offset, and whether it burns fuel.
+    /// lamps; not workshops such as smelters, kilns or cooking stations, whose fire stays dark), with its
+    /// colour, glow size, the light's local offset, and whether it burns fuel.
     /// </summary>
     internal static class FarLightKinds
     {
@@ -40,7 +40,7 @@ namespace BelriNia.EasyBake.Far
             s_kinds.Clear();
             foreach (GameObject prefab in scene.m_prefabs)
             {
-                if (prefab == null || prefab.GetComponent<Smelter>() != null) continue;
+                if (prefab == null || prefab.GetComponent<Smelter>() != null || prefab.GetComponent<CookingStation>() != null) continue;
                 Light light = null;
                 foreach (Light l in prefab.GetComponentsInChildren<Light>(true))
                     if (l.type == LightType.Point || l.type == LightType.Spot) { light = l; break; }

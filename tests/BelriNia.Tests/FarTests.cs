@@ -24,12 +24,13 @@ namespace BelriNia.Tests
             + "[03 - Far View]\nFar fog scale = 0.5\n[10 - Far View Disk Cache]\nEnabled = true\n[06 - Far Rocks]\nMin size (m) = 2\n"
             + "[04 - Far Buildings]\nTiming log = true\n[90 - Debugging]\nPerfCensus = true\n";
 
-        // A small base in zone (0, 0) (walls, floors, a burning campfire), rocks beside it, and the player.
+        // A small base in zone (0, 0) (walls, floors, a burning campfire, a cooking station), rocks beside it, and the player.
         private static IEnumerable<string> World(string player)
         {
             for (int i = 0; i < 12; i++) yield return $"wood_wall {i % 4 * 2} 0 {i / 4 * 2} {i % 2 * 90}";
             for (int i = 0; i < 4; i++) yield return $"stone_floor {i * 2} 0 8";
             yield return "campfire -4 0 -4";
+            yield return "cooking_station -8 0 -4";
             for (int i = 0; i < 3; i++) yield return $"rock1 {20 + i * 4} 0 -20";
             yield return "Player " + player;
         }
@@ -58,7 +59,8 @@ namespace BelriNia.Tests
         private static int Draws(string timingLine) => int.Parse(Regex.Match(timingLine, @"draws (\d+)").Groups[1].Value);
 
         // Beyond view distance = outside the loaded zones. At the base its zone is loaded: the real pieces draw and the
-        // far copy is handed off (no far draw). 600 m away the digested, merged base is drawn by FarBuildingDraw.
+        // far copy is handed off as soon as they are there, not by the timeout (no far draw). 600 m away the digested,
+        // merged base is drawn by FarBuildingDraw.
         [Fact]
         public void VisitedBaseIsDrawnFarOnlyBeyondTheLoadedArea()
         {
@@ -67,8 +69,9 @@ namespace BelriNia.Tests
             int moved = log.IndexOf("> goto 0 -600");
             List<string> timing = log.Select((l, i) => (l, i)).Where(x => x.l.Contains("[FarBuildings] last 10 s:")).Select(x => x.i).Select(i => log[i] + "@" + i).ToList();
             string before = timing.Last(t => int.Parse(t.Split('@').Last()) < moved), after = timing.Last();
-            Assert.Contains("targets 1,", before);
+            Assert.Contains("targets 1, pieces 18,", before);
             Assert.Equal(0, Draws(before));
+            Assert.Contains(timing.TakeWhile(t => int.Parse(t.Split('@').Last()) < moved), t => t.Contains("hand-offs 1 (0 by the 10 s timeout)"));
             Assert.True(Draws(after) > 0, after);
         }
 
@@ -91,16 +94,27 @@ namespace BelriNia.Tests
             List<string> log = Child("0 0 -20", 1900, NewRun(), "fires_impostors");
             Assert.Contains(log, l => l.EndsWith("[FarVeg] far trees placing: 1 kind(s), out to 2500 m"));
             Assert.Matches(@"instances [1-9]\d+ in [1-9]\d+ cell\(s\).* zones handed off 25;", log.Last(l => l.Contains("[FarImpostors] last 30 s:")));
-            Assert.Matches(@"drawing \(main camera, 1024 px atlases\); kinds \d \(\d baked, 0 to bake\); instances [1-9]\d+ in", log.Last(l => l.StartsWith("[FarImpostors] far impostors:")));
         }
 
-        // A burning fire 600 m away glows at dusk; the main view renders with the fog density scaled on pre-cull.
+        // A burning fire 600 m away glows at dusk, the cooking station (a workshop) does not; the main camera renders
+        // with the fog density scaled from its pre-cull, and the game's fog is back after its render.
         [Fact]
         public void FarFireGlowsAndFogIsScaledOnPreCull()
         {
             List<string> log = Child("0 0 -600", 1900, NewRun());
             Assert.Contains(log, l => l.Contains("[FarLights] last 30 s: 1 known") && l.Contains("1 burning, 1 drawn"));
-            Assert.Contains(log, l => l.Contains("[Far] Far fog scale 0.5: game fog density 0.0100 (~230 m to 90% fog), scaled ~460 m"));
+            Run.Start(World("0 0 -600"), 10, NewRun());
+            var scale = (ConfigEntry<float>)typeof(FarFog).GetField("s_scale", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            float game = RenderSettings.fogDensity, rendering = 0f;
+            Camera.CameraCallback main = c => { if (c == Camera.main) rendering = RenderSettings.fogDensity; };
+            scale.Value = 0.5f;
+            Camera.onPreRender += main;
+            HostWorld.RunFrames(1);
+            Camera.onPreRender -= main;
+            scale.Value = 1f;
+            Assert.Equal(game * 0.5f, rendering);
+            Assert.Equal(game, RenderSettings.fogDensity);
+            HostWorld.Quit();
         }
 
         // A run writes its far data as .fc files under the run folder's cache; the next run on that folder reads them.

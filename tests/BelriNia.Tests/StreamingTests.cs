@@ -89,15 +89,15 @@ namespace BelriNia.Tests
         [Fact]
         public void RegisteredDistantPrefabStreamsFromBeyondTheArea()
         {
+            // The portal is no distant prefab: its registration alone brings it in, through the create pacer (on by default).
             Run.Start(new[] { "Player 0 0 0" }, 0);
-            AddPrefab("beacon").GetComponent<ZNetView>().m_distant = true;
-            ZDO far = HostWorld.Place(new[] { "beacon", "600", "0", "0" });
+            ZDO far = HostWorld.Place(new[] { "portal_wood", "600", "0", "0" });
             HostWorld.RunFrames(120);
             Assert.False(far.Created);
-            Assert.True(EbmApi.RegisterDistantPrefab("beacon", 1000f));
+            Assert.True(EbmApi.RegisterDistantPrefab("portal_wood", 1000f));
             HostWorld.RunFrames(120);
             Assert.True(far.Created);
-            Assert.True(EbmApi.UnregisterDistantPrefab("beacon"));
+            Assert.True(EbmApi.UnregisterDistantPrefab("portal_wood"));
             HostWorld.RunFrames(120);
             Assert.False(far.Created);
             HostWorld.Quit();
