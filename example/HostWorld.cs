@@ -23,8 +23,11 @@ namespace BelriNia.Example
         public static BelriNiaPlugin Plugin { get; private set; }
         public static Terminal Console { get; private set; }
         public static string RunDir { get; private set; }
+        // The world's water lines: a water tile at y over the zone that holds x, z.
+        private static readonly List<Vector3> s_water = new List<Vector3>();
 
-        /// <summary>Loads the plug-in and builds the world of the given lines (`prefab x y z [rotation-y]`, `#` comments).</summary>
+        /// <summary>Loads the plug-in and builds the world of the given lines (`prefab x y z [rotation-y] [name=value ...]`,
+        /// `water x y z`, `#` comments).</summary>
         public static void Start(string runDir, IEnumerable<string> worldLines)
         {
             EngineLoop.Reset();
@@ -70,6 +73,7 @@ namespace BelriNia.Example
 
             Vector3 spawn = Vector3.zero;
             var placed = new List<string[]>();
+            s_water.Clear();
             foreach (string raw in worldLines)
             {
                 string line = raw.Trim();
@@ -78,6 +82,7 @@ namespace BelriNia.Example
                 if (line.Length == 0) continue;
                 string[] f = line.Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
                 if (f[0] == "Player") spawn = Vec(f);
+                else if (f[0] == "water") s_water.Add(Vec(f));
                 else placed.Add(f);
             }
             var player = new GameObject("Player");
@@ -90,6 +95,7 @@ namespace BelriNia.Example
             Object.Instantiate(Prefabs.Grass(), spawn + new Vector3(-4f, 0f, 4f), Quaternion.identity);
 
             Console = new GameObject("Console").AddComponent<Terminal>();
+            new GameObject("_Minimap").AddComponent<Minimap>();
         }
 
         public static ZDO Place(string[] f)
@@ -102,12 +108,33 @@ namespace BelriNia.Example
             // The ZDO carries its view's type and distant flag, as the game's saved ZDOs do.
             ZNetView view = prefab.GetComponent<ZNetView>();
             if (view != null) { zdo.Type = view.m_type; zdo.Distant = view.m_distant; }
+            // Words after the rotation are the ZDO's saved values (`item=Wood`, `snow=1`): a number or a word.
+            for (int i = 5; i < f.Length; i++)
+            {
+                string[] kv = f[i].Split('=');
+                if (float.TryParse(kv[1], NumberStyles.Float, CultureInfo.InvariantCulture, out float number)) zdo.Set(kv[0], number);
+                else zdo.Set(kv[0], kv[1]);
+            }
             return zdo;
         }
 
         public static void RunFrames(int frames)
         {
-            for (int i = 0; i < frames; i++) EngineLoop.RunFrame();
+            for (int i = 0; i < frames; i++)
+            {
+                EngineLoop.RunFrame();
+                LayWater();
+            }
+        }
+
+        // Water belongs to its zone, not to the network scene: a zone that loaded under a water line gets its tile.
+        private static void LayWater()
+        {
+            foreach (Vector3 w in s_water)
+            {
+                Heightmap heightmap = Heightmap.FindHeightmap(w);
+                if (heightmap != null && heightmap.transform.parent.GetComponentInChildren<WaterVolume>() == null) Prefabs.WaterTile(heightmap, w.y);
+            }
         }
 
         /// <summary>Types a line into the game's console, as a player does.</summary>

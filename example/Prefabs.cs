@@ -27,6 +27,7 @@ namespace BelriNia.Example
             {
                 Piece("wood_wall", Cube(new Vector3(2f, 2f, 0.25f)), wood),
                 Piece("stone_floor", Cube(new Vector3(2f, 0.25f, 2f)), stone),
+                Roof(wood),
                 Sign(wood),
                 ItemStand(wood),
                 Fire(stone),
@@ -43,6 +44,7 @@ namespace BelriNia.Example
                 MineRock(),
                 Stone(),
                 FishItem(),
+                Mist(),
                 Synced(Piece("wood_beam", Cube(new Vector3(2f, 0.25f, 0.25f)), wood), true),
                 Synced(Piece("Cart", Cube(new Vector3(2f, 1f, 3f)), wood), false),
                 Synced(Item("Wood", Cube(new Vector3(0.5f, 0.2f, 0.2f)), wood), false),
@@ -92,10 +94,25 @@ namespace BelriNia.Example
             return go;
         }
 
+        // A roof piece with the game's snow cap: a snow layer over the top that the piece shows while snow lies on it.
+        private static GameObject Roof(Material mat)
+        {
+            GameObject go = Piece("wood_roof", Cube(new Vector3(2f, 0.25f, 2f)), mat);
+            GameObject cap = Child(go, "snow", Cube(new Vector3(2f, 0.1f, 2f)), Mat("Custom/Piece", "snow"));
+            cap.transform.localPosition = new Vector3(0f, 0.25f, 0f);
+            go.GetComponent<WearNTear>().m_snow = cap.GetComponent<MeshRenderer>();
+            return go;
+        }
+
         private static GameObject Sign(Material mat)
         {
             GameObject go = Piece("sign", Cube(new Vector3(1f, 0.5f, 0.1f)), mat);
             go.AddComponent<Sign>();
+            // The writing: a world-space canvas on the board's face.
+            var canvas = new GameObject("Canvas").AddComponent<Canvas>();
+            canvas.renderMode = RenderMode.WorldSpace;
+            canvas.transform.SetParent(go.transform, false);
+            canvas.transform.localPosition = new Vector3(0f, 0.25f, -0.06f);
             go.GetComponent<Piece>().m_category = global::Piece.PieceCategory.Furniture;
             return go;
         }
@@ -216,7 +233,13 @@ namespace BelriNia.Example
             mr.sharedMaterial = rock;
             var areas = new GameObject("areas");
             areas.transform.SetParent(go.transform, false);
-            for (int i = 0; i < 4; i++) Child(areas, "area" + i, Cube(new Vector3(2f, 2f, 2f)), rock).transform.localPosition = new Vector3(i % 2 * 2f, 0f, i / 2 * 2f);
+            // Each hit area is a collider of its own, so a hit lands on one area.
+            for (int i = 0; i < 4; i++)
+            {
+                GameObject area = Child(areas, "area" + i, Cube(new Vector3(2f, 2f, 2f)), rock);
+                area.transform.localPosition = new Vector3(i % 2 * 2f, 0f, i / 2 * 2f);
+                area.AddComponent<BoxCollider>().size = new Vector3(2f, 2f, 2f);
+            }
             go.AddComponent<LODGroup>().SetLODs(new[] { new LOD(0.1f, new Renderer[] { mr }) });
             go.AddComponent<MineRock5>();
             return go;
@@ -255,6 +278,16 @@ namespace BelriNia.Example
             go.AddComponent<Fish>();
             GameObject look = Child(go, "fish", Cube(new Vector3(0.2f, 0.2f, 0.8f)), Mat("Custom/Vegetation", "fish"));
             go.AddComponent<LODGroup>().SetLODs(new[] { new LOD(0.02f, new Renderer[] { look.GetComponent<MeshRenderer>() }) });
+            return go;
+        }
+
+        // The weather's mist: a particle effect on the game's mist shader.
+        private static GameObject Mist()
+        {
+            GameObject go = Root("mist");
+            go.AddComponent<ParticleSystem>();
+            go.GetComponent<ParticleSystemRenderer>().sharedMaterial = Mat("Lux Lit Particles/ Tess Bumped", "mist_puff");
+            go.AddComponent<ParticleMist>();
             return go;
         }
 

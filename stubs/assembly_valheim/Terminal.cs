@@ -114,6 +114,36 @@ public class Terminal : MonoBehaviour
             }
             Player.m_localPlayer?.TeleportTo(new Vector3(x, 0f, z), Quaternion.identity, true);
         }, true);
+        // The local player's hit: the collider nearest to (x, z) whose object takes damage gets the hit through
+        // its own Damage (WearNTear, TreeBase, MineRock5, Destructible, or a stand-in's), as an attack hands it.
+        new ConsoleCommand("hit", "[x z damage] - The player hits the nearest object at that spot", args =>
+        {
+            float damage = 20f;
+            if (args.Length < 3 || !float.TryParse(args[1], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out float x)
+                || !float.TryParse(args[2], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out float z)
+                || args.Length > 3 && !float.TryParse(args[3], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out damage))
+            {
+                args.Context?.AddString("Usage: hit x z [damage]");
+                return;
+            }
+            Collider nearest = null;
+            float best = 4f; // within 2 m of the spot
+            foreach (Collider c in FindObjectsByType<Collider>(FindObjectsSortMode.None))
+            {
+                Bounds b = c.bounds;
+                float d = b.SqrDistance(new Vector3(x, b.center.y, z));
+                if (d < best && c.enabled && c.GetComponentInParent<IDestructible>() != null) { best = d; nearest = c; }
+            }
+            if (nearest == null || Player.m_localPlayer == null)
+            {
+                args.Context?.AddString("Nothing to hit at " + x + " " + z);
+                return;
+            }
+            IDestructible target = nearest.GetComponentInParent<IDestructible>();
+            Vector3 point = nearest.ClosestPoint(new Vector3(x, nearest.bounds.center.y, z));
+            target.Damage(new HitData { m_damage = damage, m_point = point, m_dir = (point - Player.m_localPlayer.transform.position).normalized });
+            args.Context?.AddString("Hit " + ((Component)target).name + " at " + point.ToString("F1") + " for " + damage);
+        }, true);
     }
 
     // Runs the command the line names; the first word picks it, case-insensitively.

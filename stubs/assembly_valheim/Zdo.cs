@@ -229,4 +229,5 @@ public static class ZDOVars
     public static readonly int s_snow = "snow".GetStableHashCode();
     public static readonly int s_state = "state".GetStableHashCode();
     public static readonly int s_health = "health".GetStableHashCode();
+    public static readonly int s_item = "item".GetStableHashCode();
 }

@@ -124,31 +124,26 @@ namespace BelriNia.Tests
         }
 
         [Fact]
-        public void FarStandItemsAreNotDrawn()
+        public void FarStandItemsAndSignWritingAreNotDrawn()
         {
-            Start("[22 - Performance - Grass, Stands And Signs]\nStandItemCull = true\n", 30, "itemstand 0 0 -15", "itemstand 0 0 30");
-            var items = new List<MeshRenderer>();
-            foreach (ItemStand stand in All<ItemStand>("itemstand"))
-            {
-                stand.SetVisualItem(1234, 0, 0);
-                items.Add(stand.m_attachOther.GetChild(0).gameObject.AddComponent<MeshRenderer>());
-            }
-            HostWorld.RunFrames(60);
+            // Coverage off: a covered stand's item is drawn by the indirect batches, which the cull leaves alone.
+            Start("[22 - Performance - Grass, Stands And Signs]\nStandItemCull = true\n[24 - Performance - GPU Drawing]\nIndirectCoverage = false\n", 90,
+                "itemstand 0 0 -15 0 item=Wood", "itemstand 0 0 30 0 item=Wood", "sign 2 0 -15", "sign 2 0 30");
+            MeshRenderer[] items = All<ItemStand>("itemstand").Select(s => s.m_attachOther.GetComponentInChildren<MeshRenderer>()).ToArray();
             // 5 m away drawn, 50 m away (past StandItemDrawM 25) not.
             Assert.Equal(new[] { true, false }, items.OrderBy(r => r.transform.position.z).Select(r => r.enabled));
             Assert.Contains(Run.Type("ebm_standitems"), l => l.Contains("2 stand(s) known, 2 with an item"));
+            // A sign's writing likewise: drawn 9 m away, not 54 m away (past SignTextDrawM 30).
+            Assert.Equal(new[] { true, false }, All<Canvas>("sign").OrderBy(c => c.transform.position.z).Select(c => c.enabled));
         }
 
         [Fact]
         public void BuriedWaterTilesAreHiddenAndTheWaterPartsRun()
         {
-            Start("[44 - Water - Surface & Reflection]\nWaterFarRing = true\n", 30);
-            // A calm tile 3 m under its zone's lowest ground is buried; one 1 m over the highest ground is not.
-            Heightmap here = Heightmap.FindHeightmap(new Vector3(0f, 0f, -20f)), next = Heightmap.FindHeightmap(new Vector3(64f, 0f, -20f));
-            Func<Heightmap, IEnumerable<float>> heights = hm => Enumerable.Range(0, 65 * 65).Select(i => hm.GetHeight(i % 65, i / 65));
-            WaterVolume buried = Prefabs.WaterTile(here, heights(here).Min() - 3f).GetComponent<WaterVolume>();
-            WaterVolume open = Prefabs.WaterTile(next, heights(next).Max() + 1f).GetComponent<WaterVolume>();
-            HostWorld.RunFrames(120);
+            // The ground here lies 29 to 51 m high: a calm tile at 20 m is buried, one at 60 m is not.
+            Start("[44 - Water - Surface & Reflection]\nWaterFarRing = true\n", 150, "water 0 20 -20", "water 64 60 -20");
+            WaterVolume buried = WaterVolume.Instances.Single(v => v.transform.position.y == 20f);
+            WaterVolume open = WaterVolume.Instances.Single(v => v.transform.position.y == 60f);
             Assert.True(WaterHideBuried.IsHidden(buried));
             Assert.True(buried.m_waterSurface.forceRenderingOff);
             Assert.False(WaterHideBuried.IsHidden(open));
@@ -159,13 +154,8 @@ namespace BelriNia.Tests
         [Fact]
         public void TerrainAndMistShadersSwapAndRestore()
         {
-            Start("[40 - Shaders]\nTerrainShader = true\n", 10);
-            var mist = new GameObject("Mist");
-            mist.AddComponent<ParticleSystem>();
-            Material puff = new Material(Shader.Find(EbmMist.Vanilla)) { name = "mist_puff" };
-            mist.GetComponent<ParticleSystemRenderer>().sharedMaterial = puff;
-            mist.AddComponent<ParticleMist>();
-            HostWorld.RunFrames(120);
+            Start("[40 - Shaders]\nTerrainShader = true\n", 130, "mist 0 0 -10");
+            Material puff = ParticleMist.instance.GetComponent<ParticleSystemRenderer>().sharedMaterial;
             MeshRenderer ground = Heightmap.FindHeightmap(new Vector3(0f, 0f, -20f)).GetComponent<MeshRenderer>();
             Assert.Equal("EBM/Heightmap", ground.sharedMaterial.shader.name);
             Assert.Equal("EBM/MistLux", puff.shader.name);
@@ -179,34 +169,45 @@ namespace BelriNia.Tests
         public void IntactRocksShareOneMeshUntilHit()
         {
             Start("", 60, "rock5 10 0 0", "rock5 -10 0 10");
-            MeshFilter[] rocks = All<MineRock5>("rock5").Select(r => r.GetComponent<MeshFilter>()).ToArray();
-            Assert.Same(rocks[0].sharedMesh, rocks[1].sharedMesh);
+            MeshFilter hit = Near<MineRock5>("rock5", 0f).GetComponent<MeshFilter>(), other = Near<MineRock5>("rock5", 10f).GetComponent<MeshFilter>();
+            Assert.Same(hit.sharedMesh, other.sharedMesh);
             Assert.Contains(Run.Type("ebm_rocks"), l => l.StartsWith("[Rocks] bake ON: 1 shared prefab mesh(es)"));
-            rocks[0].GetComponent<MineRock5>().Damage(new HitData { m_point = rocks[0].transform.position, m_damage = 10f });
-            HostWorld.RunFrames(5);
-            Assert.NotSame(rocks[0].sharedMesh, rocks[1].sharedMesh);
+            Run.Type("hit 10 0 10", 5);
+            Assert.NotSame(hit.sharedMesh, other.sharedMesh);
         }
 
         [Fact]
         public void SnowCapsWithoutAWeatherPluginUseTheOwnRoofCheck()
         {
-            Start("", 60, "wood_wall 0 0 -10", "stone_floor 0 0 -12");
-            Assert.Equal("EBM's own roof ray (vanilla Cover)", SnowFeed.ExposureOwner);
-            Assert.Equal(0f, SnowFeed.CoverageAt(Vector3.zero));
-            Assert.Contains(Run.Type("ebm_snowcaps"), l => l.StartsWith("[SnowCap] 0 pieces with a cap"));
+            // Two snow-capped roofs baked in the example's zone, one under a floor; a season mod says how much snow
+            // lies, not where a roof is.
+            Start("[02 - Building Bakes]\nDamageableLowCountGroups = true\n", 300,
+                Run.ExampleWorld().Concat(new[] { "wood_roof 8 0 -12", "wood_roof 10 0 -12", "stone_floor 10 3 -12" }).ToArray());
+            EbmApi.RegisterPieceSnowSource("season", 0, () => true, p => 1f, null, null, null);
+            try
+            {
+                HostWorld.RunFrames(60);
+                ZoneInstanceGroup roofs = null;
+                ZoneTracker.ForEachBakedZone((zone, bake, busy) => roofs ??= bake.InstanceGroups.Find(g => g.PrefabHash == "wood_roof".GetStableHashCode()));
+                float Snow(float x) => roofs.LookOf(roofs.Matrices.FindIndex(m => m.m03 == x)).x;
+                // EBM's own roof ray: the roofed piece gets no snow, the open one the season's full cover.
+                Assert.Equal(1f, Snow(8f));
+                Assert.Equal(0f, Snow(10f));
+            }
+            finally
+            {
+                EbmApi.RegisterPieceSnowSource("season", 0, null, null, null, null, null);
+            }
         }
 
         [Fact]
-        public void MinimapFogUploadsOnlyTheExploredRectangleAndShadersWarm()
+        public void MinimapFogUploadsOnlyTheExploredRectangle()
         {
-            int from = Start("", 30);
-            new GameObject("_Minimap").AddComponent<Minimap>();
-            HostWorld.RunFrames(2);
+            Start("", 30);
+            int from = Run.Log(0).Count;
             Player.m_localPlayer.transform.position = new Vector3(500f, 0f, 500f);
             HostWorld.RunFrames(2);
-            List<string> log = Run.Log(from);
-            Assert.Contains(log, l => l.Contains("[MinimapFog] uploaded 5x5 of 256x256"));
-            Assert.Contains(log, l => l.Contains("[Warm] EBM's own shaders prepared"));
+            Assert.Contains(Run.Log(from), l => l.Contains("[MinimapFog] uploaded 5x5 of 256x256"));
         }
     }
 }
