@@ -48,8 +48,6 @@ namespace BepInEx
         public static string ConfigPath => Path.Combine(BepInExRootPath, "config");
         public static string CachePath => Path.Combine(BepInExRootPath, "cache");
         public static string PluginPath => Path.Combine(BepInExRootPath, "plugins");
-        public static string GameRootPath => Path.GetDirectoryName(BepInExRootPath);
-        public static string BepInExConfigPath => Path.Combine(ConfigPath, "BepInEx.cfg");
     }
 
     public abstract class BaseUnityPlugin : MonoBehaviour
@@ -97,12 +95,8 @@ namespace BepInEx.Logging
             lock (Lines) Lines.Add(line);
             LineWritten?.Invoke(line);
         }
-        public void LogFatal(object data) => Log(LogLevel.Fatal, data);
         public void LogError(object data) => Log(LogLevel.Error, data);
         public void LogWarning(object data) => Log(LogLevel.Warning, data);
-        public void LogMessage(object data) => Log(LogLevel.Message, data);
-        public void LogInfo(object data) => Log(LogLevel.Info, data);
-        public void LogDebug(object data) => Log(LogLevel.Debug, data);
     }
 }
 

@@ -47,7 +47,6 @@ namespace Unity.Collections
         public static void Copy(NativeArray<T> src, NativeArray<T> dst) => src.CopyTo(dst);
         public static void Copy(T[] src, NativeArray<T> dst, int length) => src.AsSpan(0, length).CopyTo(dst.AsSpan());
         public static void Copy(NativeArray<T> src, T[] dst, int length) => src.AsSpan().Slice(0, length).CopyTo(dst);
-        public NativeArray<T> GetSubArray(int start, int length) => new NativeArray<T>(m_Array, m_Start + start, length);
         /// <summary>The same bytes seen as another element type (copied: managed arrays cannot alias).</summary>
         public NativeArray<U> Reinterpret<U>(int expectedTypeSize) where U : struct
         {
@@ -71,14 +70,6 @@ namespace Unity.Collections.LowLevel.Unsafe
         public static int SizeOf<T>() where T : struct => System.Runtime.CompilerServices.Unsafe.SizeOf<T>();
         public static int SizeOf(Type t) => Marshal.SizeOf(t);
     }
-
-    public static class NativeArrayUnsafeUtility
-    {
-        public static unsafe void* GetUnsafePtr<T>(this Unity.Collections.NativeArray<T> array) where T : struct
-            => System.Runtime.CompilerServices.Unsafe.AsPointer(ref array.m_Array[array.m_Start]);
-        public static unsafe void* GetUnsafeReadOnlyPtr<T>(this Unity.Collections.NativeArray<T> array) where T : struct
-            => GetUnsafePtr(array);
-    }
 }
 
 namespace Unity.Jobs
@@ -94,13 +85,6 @@ namespace Unity.Jobs
         public static void ScheduleBatchedJobs() { }
         public static JobHandle CombineDependencies(JobHandle a, JobHandle b) => default;
         public static JobHandle CombineDependencies(JobHandle a, JobHandle b, JobHandle c) => default;
-        public static void CompleteAll(ref JobHandle a, ref JobHandle b) { }
-    }
-
-    public static class IJobExtensions
-    {
-        public static JobHandle Schedule<T>(this T job, JobHandle dependsOn = default) where T : struct, IJob { job.Execute(); return default; }
-        public static void Run<T>(this T job) where T : struct, IJob => job.Execute();
     }
 
     public static class IJobParallelForExtensions
@@ -134,7 +118,6 @@ namespace Unity.Profiling
     {
         public bool Valid => false;
         public long LastValue => 0;
-        public long CurrentValue => 0;
         public static ProfilerRecorder StartNew(ProfilerCategory category, string statName, int capacity = 1, ProfilerRecorderOptions options = ProfilerRecorderOptions.Default) => default;
         public void Dispose() { }
     }
@@ -147,7 +130,6 @@ namespace UnityEngine.Profiling
     {
         public static long GetMonoUsedSizeLong() => GC.GetTotalMemory(false);
         public static long GetMonoHeapSizeLong() => GC.GetGCMemoryInfo().HeapSizeBytes;
-        public static long GetTotalAllocatedMemoryLong() => GC.GetTotalMemory(false);
         public static long GetRuntimeMemorySizeLong(UnityEngine.Object o) => 0;
         public static void BeginSample(string name) { }
         public static void EndSample() { }

@@ -8,22 +8,15 @@ namespace UnityEngine
     public static class Time
     {
         public static float time { get; private set; }
-        public static double timeAsDouble { get { return time; } }
         public static float deltaTime { get; private set; }
-        public static float smoothDeltaTime { get { return deltaTime; } }
         public static float unscaledTime { get; private set; }
         public static float unscaledDeltaTime { get; private set; }
-        public static float fixedTime { get { return time; } }
-        public static float fixedUnscaledTime { get { return unscaledTime; } }
         public static float fixedDeltaTime { get; set; } = 0.02f;
         public static float maximumDeltaTime { get; set; } = 1f / 3f;
         public static float timeScale { get; set; } = 1f;
         public static int frameCount { get; private set; }
         // Advances with the frames (not the wall clock), so runs are repeatable.
         public static float realtimeSinceStartup { get; private set; }
-        public static double realtimeSinceStartupAsDouble { get { return realtimeSinceStartup; } }
-        public static float timeSinceLevelLoad { get { return time; } }
-        public static bool inFixedTimeStep { get { return false; } }
 
         internal static void Advance(float dt)
         {
@@ -55,21 +48,12 @@ namespace UnityEngine
         public static event LogCallback logMessageReceived;
         public static event Action<bool> focusChanged;
         public static bool isPlaying { get { return true; } }
-        public static bool isEditor { get { return false; } }
-        public static bool isBatchMode { get; set; }
         public static bool isFocused { get; set; } = true;
         public static bool runInBackground { get; set; }
         public static int targetFrameRate { get; set; } = -1;
         public static RuntimePlatform platform { get; set; } = RuntimePlatform.LinuxPlayer;
         public static string version { get; set; } = "0.220.5";
-        public static string unityVersion { get; set; } = "2022.3.50f1";
-        public static string productName { get; set; } = "Valheim";
-        public static string companyName { get; set; } = "IronGate";
-        public static string identifier { get; set; } = "com.irongate.valheim";
-        public static string persistentDataPath { get; set; } = Path.Combine(s_root, "persistent");
         public static string dataPath { get; set; } = Path.Combine(s_root, "valheim_Data");
-        public static string streamingAssetsPath { get { return Path.Combine(dataPath, "StreamingAssets"); } }
-        public static string temporaryCachePath { get; set; } = Path.Combine(s_root, "cache");
         public static string consoleLogPath { get; set; } = Path.Combine(s_root, "Player.log");
 
         public static void Quit() { EngineLoop.Quit(); }
@@ -95,7 +79,6 @@ namespace UnityEngine
 
     public static class Debug
     {
-        public static bool isDebugBuild { get { return true; } }
         private static void Write(LogType type, object message, string trace)
         {
             string s = message != null ? message.ToString() : "Null";
@@ -104,13 +87,10 @@ namespace UnityEngine
         }
         public static void Log(object message) { Write(LogType.Log, message, null); }
         public static void Log(object message, Object context) { Write(LogType.Log, message, null); }
-        public static void LogFormat(string format, params object[] args) { Write(LogType.Log, string.Format(format, args), null); }
         public static void LogWarning(object message) { Write(LogType.Warning, message, null); }
         public static void LogWarning(object message, Object context) { Write(LogType.Warning, message, null); }
-        public static void LogWarningFormat(string format, params object[] args) { Write(LogType.Warning, string.Format(format, args), null); }
         public static void LogError(object message) { Write(LogType.Error, message, null); }
         public static void LogError(object message, Object context) { Write(LogType.Error, message, null); }
-        public static void LogErrorFormat(string format, params object[] args) { Write(LogType.Error, string.Format(format, args), null); }
         public static void LogException(Exception e) { Write(LogType.Exception, e.GetType().Name + ": " + e.Message, e.StackTrace); Console.WriteLine(e.StackTrace); }
         public static void LogException(Exception e, Object context) { LogException(e); }
         public static void Assert(bool condition) { if (!condition) Write(LogType.Assert, "Assertion failed", null); }
@@ -121,7 +101,6 @@ namespace UnityEngine
         public static void DrawRay(Vector3 a, Vector3 d) { }
         public static void DrawRay(Vector3 a, Vector3 d, Color c) { }
         public static void DrawRay(Vector3 a, Vector3 d, Color c, float duration) { }
-        public static void Break() { }
     }
 
     public struct Resolution
@@ -136,11 +115,8 @@ namespace UnityEngine
     {
         public static int width { get; set; } = 1920;
         public static int height { get; set; } = 1080;
-        public static float dpi { get { return 96f; } }
         public static bool fullScreen { get; set; } = true;
         public static Resolution currentResolution { get { return new Resolution { width = width, height = height, refreshRate = 60 }; } }
-        public static Resolution[] resolutions { get { return new[] { currentResolution }; } }
-        public static void SetResolution(int w, int h, bool full) { width = w; height = h; fullScreen = full; }
         internal static void Reset() { width = 1920; height = 1080; fullScreen = true; }
     }
 }
@@ -155,10 +131,7 @@ namespace UnityEngine.SceneManagement
         public int handle { get { return m_Handle; } }
         public string name { get { return m_Handle != 0 ? "main" : null; } }
         public string path { get { return m_Handle != 0 ? "Assets/main.unity" : null; } }
-        public int buildIndex { get { return m_Handle != 0 ? 0 : -1; } }
-        public bool isLoaded { get { return m_Handle != 0; } }
         public bool IsValid() { return m_Handle != 0; }
-        public int rootCount { get { return GetRootGameObjects().Length; } }
         public GameObject[] GetRootGameObjects()
         {
             System.Collections.Generic.List<GameObject> l = new System.Collections.Generic.List<GameObject>();
@@ -177,15 +150,7 @@ namespace UnityEngine.SceneManagement
         public static event Action<Scene> sceneUnloaded;
         public static event Action<Scene, LoadSceneMode> sceneLoaded;
         public static event Action<Scene, Scene> activeSceneChanged;
-        public static int sceneCount { get { return 1; } }
         public static Scene GetActiveScene() { return new Scene { m_Handle = 1 }; }
-        public static Scene GetSceneAt(int i) { return GetActiveScene(); }
-        // For hosts that play a scene change: raises sceneUnloaded then sceneLoaded for the one scene.
-        public static void RaiseSceneReload()
-        {
-            sceneUnloaded?.Invoke(GetActiveScene());
-            sceneLoaded?.Invoke(GetActiveScene(), LoadSceneMode.Single);
-        }
         internal static void Reset() { sceneUnloaded = null; sceneLoaded = null; activeSceneChanged = null; }
     }
 }

@@ -9,7 +9,6 @@ namespace UnityEngine
     public enum CameraType { Game = 1, SceneView = 2, Preview = 4, VR = 256, Reflection = 512 }
     [Flags] public enum DepthTextureMode { None = 0, Depth = 1, DepthNormals = 2, MotionVectors = 4 }
     public enum RenderingPath { UsePlayerSettings = -1, VertexLit = 0, Forward = 1, DeferredLighting = 2, DeferredShading = 3 }
-    public enum CameraClearFlags { Skybox = 1, Color = 2, SolidColor = 2, Depth = 3, Nothing = 4 }
     public enum FogMode { Linear = 1, Exponential = 2, ExponentialSquared = 3 }
 
     public sealed class Camera : Behaviour
@@ -33,34 +32,24 @@ namespace UnityEngine
         public float farClipPlane { get; set; } = 1000f;
         public float depth { get; set; }
         public int cullingMask { get; set; } = -1;
-        public int eventMask { get; set; } = -1;
         public CameraType cameraType { get; set; } = CameraType.Game;
         public DepthTextureMode depthTextureMode { get; set; }
         public RenderingPath renderingPath { get; set; } = RenderingPath.UsePlayerSettings;
         public RenderingPath actualRenderingPath { get { return renderingPath == RenderingPath.UsePlayerSettings ? RenderingPath.DeferredShading : renderingPath; } }
-        public CameraClearFlags clearFlags { get; set; } = CameraClearFlags.Skybox;
         public Color backgroundColor { get; set; } = new Color(0.19f, 0.3f, 0.47f, 0f);
         public bool orthographic { get; set; }
         public float orthographicSize { get; set; } = 5f;
         public Rect rect { get; set; } = new Rect(0f, 0f, 1f, 1f);
         public RenderTexture targetTexture { get; set; }
-        public bool useOcclusionCulling { get; set; } = true;
-        public bool allowHDR { get; set; } = true;
-        public bool allowMSAA { get; set; } = true;
         public bool layerCullSpherical { get; set; }
-        public bool stereoEnabled { get { return false; } }
-        public bool forceIntoRenderTexture { get; set; }
         public float[] layerCullDistances { get { return (float[])m_LayerCull.Clone(); } set { m_LayerCull = new float[32]; Array.Copy(value, m_LayerCull, Math.Min(32, value.Length)); } }
 
         private int TargetWidth { get { return targetTexture != null ? targetTexture.width : Screen.width; } }
         private int TargetHeight { get { return targetTexture != null ? targetTexture.height : Screen.height; } }
         public int pixelWidth { get { return Math.Max(1, (int)Math.Round(rect.width * TargetWidth)); } }
         public int pixelHeight { get { return Math.Max(1, (int)Math.Round(rect.height * TargetHeight)); } }
-        public int scaledPixelWidth { get { return pixelWidth; } }
-        public int scaledPixelHeight { get { return pixelHeight; } }
         public Rect pixelRect { get { return new Rect(rect.x * TargetWidth, rect.y * TargetHeight, pixelWidth, pixelHeight); } }
         public float aspect { get { return m_CustomAspect ? m_Aspect : (float)pixelWidth / pixelHeight; } set { m_Aspect = value; m_CustomAspect = true; } }
-        public void ResetAspect() { m_CustomAspect = false; }
 
         public Matrix4x4 projectionMatrix
         {
@@ -73,8 +62,6 @@ namespace UnityEngine
             }
             set { m_Proj = value; m_CustomProj = true; }
         }
-        public void ResetProjectionMatrix() { m_CustomProj = false; }
-        public Matrix4x4 nonJitteredProjectionMatrix { get { return projectionMatrix; } set { projectionMatrix = value; } }
         // View space looks down -Z: the camera transform's inverse (no scale) with Z flipped.
         public Matrix4x4 worldToCameraMatrix
         {
@@ -86,10 +73,8 @@ namespace UnityEngine
             }
             set { m_View = value; m_CustomView = true; }
         }
-        public void ResetWorldToCameraMatrix() { m_CustomView = false; }
         public Matrix4x4 cameraToWorldMatrix { get { return worldToCameraMatrix.inverse; } }
         public Matrix4x4 cullingMatrix { get { return projectionMatrix * worldToCameraMatrix; } }
-        public Matrix4x4 previousViewProjectionMatrix { get { return cullingMatrix; } }
 
         public Vector3 WorldToViewportPoint(Vector3 p)
         {
@@ -98,13 +83,6 @@ namespace UnityEngine
             float w = c.w != 0f ? c.w : 1e-20f;
             return new Vector3((c.x / w + 1f) * 0.5f, (c.y / w + 1f) * 0.5f, -v.z);
         }
-        public Vector3 WorldToScreenPoint(Vector3 p)
-        {
-            Vector3 v = WorldToViewportPoint(p);
-            return new Vector3(v.x * pixelWidth, v.y * pixelHeight, v.z);
-        }
-        public Vector3 ViewportToScreenPoint(Vector3 v) { return new Vector3(v.x * pixelWidth, v.y * pixelHeight, v.z); }
-        public Vector3 ScreenToViewportPoint(Vector3 s) { return new Vector3(s.x / pixelWidth, s.y / pixelHeight, s.z); }
 
         // View-space point through a viewport position at view depth z (in front of the camera).
         private Vector3 ViewPoint(float vx, float vy, float z)
@@ -115,15 +93,12 @@ namespace UnityEngine
             float t = Math.Abs(pf.z - pn.z) < 1e-20f ? 0f : (-z - pn.z) / (pf.z - pn.z);
             return pn + (pf - pn) * t;
         }
-        public Vector3 ViewportToWorldPoint(Vector3 v) { return cameraToWorldMatrix.MultiplyPoint3x4(ViewPoint(v.x, v.y, v.z)); }
-        public Vector3 ScreenToWorldPoint(Vector3 s) { return ViewportToWorldPoint(ScreenToViewportPoint(s)); }
         public Ray ViewportPointToRay(Vector3 v)
         {
             Matrix4x4 c2w = cameraToWorldMatrix;
             Vector3 a = c2w.MultiplyPoint3x4(ViewPoint(v.x, v.y, nearClipPlane)), b = c2w.MultiplyPoint3x4(ViewPoint(v.x, v.y, farClipPlane));
             return new Ray(a, b - a);
         }
-        public Ray ScreenPointToRay(Vector3 s) { return ViewportPointToRay(ScreenToViewportPoint(s)); }
         // Corners at distance z in the camera's local space (+Z forward): bottom-left, top-left, top-right, bottom-right.
         public void CalculateFrustumCorners(Rect viewport, float z, MonoOrStereoscopicEye eye, Vector3[] outCorners)
         {
@@ -166,15 +141,6 @@ namespace UnityEngine
                 }
                 return first;
             }
-        }
-        public static Camera[] allCameras { get { return Enabled().ToArray(); } }
-        public static int allCamerasCount { get { return Enabled().Count; } }
-        public static int GetAllCameras(Camera[] cameras)
-        {
-            List<Camera> l = Enabled();
-            int n = Math.Min(l.Count, cameras.Length);
-            for (int i = 0; i < n; i++) cameras[i] = l[i];
-            return n;
         }
         private static List<Camera> Enabled()
         {
@@ -235,24 +201,14 @@ namespace UnityEngine
         public LightType type { get; set; } = LightType.Point;
         public Color color { get; set; } = Color.white;
         public float intensity { get; set; } = 1f;
-        public float bounceIntensity { get; set; } = 1f;
         public float range { get; set; } = 10f;
         public float spotAngle { get; set; } = 30f;
-        public float innerSpotAngle { get; set; } = 21.8f;
         public LightShadows shadows { get; set; }
         public float shadowStrength { get; set; } = 1f;
-        public float shadowBias { get; set; } = 0.05f;
-        public float shadowNormalBias { get; set; } = 0.4f;
         public float shadowNearPlane { get; set; } = 0.2f;
-        public int shadowCustomResolution { get; set; } = -1;
         public LightRenderMode renderMode { get; set; }
         public int cullingMask { get; set; } = -1;
         public int renderingLayerMask { get; set; } = 1;
-        public Texture cookie { get; set; }
-        public float cookieSize { get; set; } = 10f;
-        public float colorTemperature { get; set; } = 6570f;
-        public bool useColorTemperature { get; set; }
-        public float[] layerShadowCullDistances { get; set; }
 
         public int commandBufferCount { get { return m_Buffers.Count; } }
         public void AddCommandBuffer(LightEvent evt, CommandBuffer buffer) { AddCommandBuffer(evt, buffer, (ShadowMapPass)~0); }
@@ -282,8 +238,6 @@ namespace UnityEngine
         internal static void ResetStatics() { s_all.Clear(); }
     }
 
-    public enum LODFadeMode { None, CrossFade, SpeedTree }
-
     public struct LOD
     {
         public float screenRelativeTransitionHeight;
@@ -303,14 +257,8 @@ namespace UnityEngine
         public bool enabled { get; set; } = true;
         public float size { get; set; } = 1f;
         public Vector3 localReferencePoint { get; set; }
-        public LODFadeMode fadeMode { get; set; }
-        public bool animateCrossFading { get; set; }
-        public int lodCount { get { return m_LODs.Length; } }
-        public int forcedLOD { get; private set; } = -1;
-        public static float crossFadeAnimationDuration { get; set; } = 0.5f;
         public LOD[] GetLODs() { return (LOD[])m_LODs.Clone(); }
         public void SetLODs(LOD[] lods) { m_LODs = lods != null ? (LOD[])lods.Clone() : new LOD[0]; }
-        public void ForceLOD(int index) { forcedLOD = index; }
         // Reference point and size from the renderers' world bounds, in this object's local space.
         public void RecalculateBounds()
         {

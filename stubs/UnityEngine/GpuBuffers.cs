@@ -47,11 +47,6 @@ namespace UnityEngine
             public uint indexCountPerInstance, instanceCount, startIndex, baseVertexIndex, startInstance;
             public const int size = 20;
         }
-        public struct IndirectDrawArgs
-        {
-            public uint vertexCountPerInstance, instanceCount, startVertex, startInstance;
-            public const int size = 16;
-        }
 
         /// <summary>Buffers made and not yet released (tests read it to find leaks).</summary>
         public static int LiveCount;
@@ -163,8 +158,6 @@ namespace UnityEngine
             if (i < 0) { m_Kernels.Add(name); i = m_Kernels.Count - 1; }
             return i;
         }
-        public void GetKernelThreadGroupSizes(int kernelIndex, out uint x, out uint y, out uint z) { x = 64; y = 1; z = 1; }
-        public bool IsSupported(int kernelIndex) => true;
 
         public void SetFloat(int nameID, float val) => m_Values[nameID] = val;
         public void SetFloat(string name, float val) => SetFloat(Shader.PropertyToID(name), val);
@@ -191,7 +184,6 @@ namespace UnityEngine
         public void SetTexture(int kernelIndex, string name, Texture texture) => SetTexture(kernelIndex, Shader.PropertyToID(name), texture);
         public void SetTexture(int kernelIndex, int nameID, Texture texture, int mipLevel) => m_KernelValues[(kernelIndex, nameID)] = texture;
         public void SetTexture(int kernelIndex, int nameID, RenderTargetIdentifier rt) => m_KernelValues[(kernelIndex, nameID)] = rt;
-        public void SetTextureFromGlobal(int kernelIndex, int nameID, int globalTextureNameID) => m_KernelValues[(kernelIndex, nameID)] = Shader.GetGlobalTexture(globalTextureNameID);
         public void EnableKeyword(string keyword) => m_Keywords.Add(keyword);
         public void DisableKeyword(string keyword) => m_Keywords.Remove(keyword);
         public bool IsKeywordEnabled(string keyword) => m_Keywords.Contains(keyword);
@@ -229,7 +221,6 @@ namespace UnityEngine.Rendering
         public int depth => m_State?.Depth ?? 0;
         public int layerCount => m_State?.Layers ?? 0;
         public int layerDataSize => m_State?.Data == null ? 0 : m_State.Data.Length / Math.Max(1, layerCount);
-        public bool forcePlayerLoopUpdate { get; set; }
 
         public NativeArray<T> GetData<T>(int layer = 0) where T : struct
         {
@@ -239,8 +230,6 @@ namespace UnityEngine.Rendering
             return NativeArray<T>.Wrap(GpuBytes.Copy<T>(m_State.Data, layer * size, size));
         }
         public void Update() { }
-        /// <summary>Completes now (the callback runs now if it has not yet).</summary>
-        public void WaitForCompletion() => AsyncGPUReadback.Finish(m_State);
     }
 
     public static class AsyncGPUReadback
@@ -274,8 +263,6 @@ namespace UnityEngine.Rendering
             st.Callback?.Invoke(new AsyncGPUReadbackRequest { m_State = st });
         }
 
-        /// <summary>Requests not yet completed.</summary>
-        public static int PendingCount => s_Pending.Count;
         /// <summary>Forgets every pending request (tests use it between worlds).</summary>
         public static void Reset() => s_Pending.Clear();
 

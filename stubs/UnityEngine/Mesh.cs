@@ -55,9 +55,6 @@ namespace UnityEngine
         }
         static byte B(float v) => (byte)Math.Clamp((int)Math.Round(v * 255f), 0, 255);
         public Vector2[] uv { get => UV2(0); set => SetUVs(0, value); }
-        public Vector2[] uv2 { get => UV2(1); set => SetUVs(1, value); }
-        public Vector2[] uv3 { get => UV2(2); set => SetUVs(2, value); }
-        public Vector2[] uv4 { get => UV2(3); set => SetUVs(3, value); }
         Vector2[] UV2(int ch) => (m_UV[ch] ?? new Vector4[0]).Select(v => new Vector2(v.x, v.y)).ToArray();
 
         public void SetVertices(Vector3[] inVertices) => vertices = inVertices;
@@ -161,15 +158,6 @@ namespace UnityEngine
             }
             return d;
         }
-        /// <summary>Takes the sub-mesh's indices from its range of the current index buffer.</summary>
-        public void SetSubMesh(int index, SubMeshDescriptor desc, MeshUpdateFlags flags = MeshUpdateFlags.Default)
-        {
-            var flat = FlatIndices();
-            var idx = flat.Skip(desc.indexStart).Take(desc.indexCount).ToArray();
-            var s = (Sub[])m_Subs.Clone();
-            s[index] = new Sub { Indices = idx, BaseVertex = desc.baseVertex, Topology = desc.topology };
-            m_Subs = s;
-        }
         int[] FlatIndices() { var all = new List<int>(); foreach (var s in m_Subs) all.AddRange(s.Indices); return all.ToArray(); }
 
         // ---- derived data
@@ -234,9 +222,6 @@ namespace UnityEngine
         }
         public int GetVertexBufferStride(int stream) => stream == 0 ? s_Order.Sum(a => Dimension(a) * 4) : 0;
         public int vertexBufferCount => 1;
-        public int vertexAttributeCount => s_Order.Count(HasVertexAttribute);
-        public VertexAttributeDescriptor[] GetVertexAttributes()
-            => s_Order.Where(HasVertexAttribute).Select(a => new VertexAttributeDescriptor(a, VertexAttributeFormat.Float32, Dimension(a), 0)).ToArray();
 
         /// <summary>The interleaved vertex bytes of stream 0 in a new buffer (the caller releases it).</summary>
         public GraphicsBuffer GetVertexBuffer(int index)

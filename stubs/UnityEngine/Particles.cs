@@ -14,7 +14,6 @@ namespace UnityEngine
     public enum ParticleSystemRenderSpace { View, World, Local, Facing, Velocity }
     public enum ParticleSystemSimulationSpace { Local, World, Custom }
     public enum ParticleSystemStopBehavior { StopEmittingAndClear, StopEmitting }
-    public enum ParticleSystemScalingMode { Hierarchy, Local, Shape }
     public enum ParticleSystemVertexStream { Position, Normal, Tangent, Color, UV, UV2, UV3, UV4, AnimBlend, AnimFrame, Center, VertexID, SizeX, SizeXY, SizeXYZ, Rotation, Velocity, Speed, Custom1X }
 
     [RequireComponent(typeof(ParticleSystemRenderer))]
@@ -64,14 +63,11 @@ namespace UnityEngine
             public int maxParticles { get => m_Ps.m_MaxParticles; set => m_Ps.m_MaxParticles = value; }
             public ParticleSystemCullingMode cullingMode { get => m_Ps.m_Culling; set => m_Ps.m_Culling = value; }
             public ParticleSystemSimulationSpace simulationSpace { get => m_Ps.m_Space; set => m_Ps.m_Space = value; }
-            public ParticleSystemScalingMode scalingMode { get => m_Ps.m_Scaling; set => m_Ps.m_Scaling = value; }
-            public Transform customSimulationSpace { get => m_Ps.m_CustomSpace; set => m_Ps.m_CustomSpace = value; }
             public MinMaxGradient startColor { get => m_Ps.m_StartColor; set => m_Ps.m_StartColor = value; }
             public MinMaxCurve startLifetime { get => m_Ps.m_StartLifetime; set => m_Ps.m_StartLifetime = value; }
             public MinMaxCurve startSpeed { get => m_Ps.m_StartSpeed; set => m_Ps.m_StartSpeed = value; }
             public MinMaxCurve startSize { get => m_Ps.m_StartSize; set => m_Ps.m_StartSize = value; }
             public MinMaxCurve gravityModifier { get => m_Ps.m_Gravity; set => m_Ps.m_Gravity = value; }
-            public float simulationSpeed { get => m_Ps.m_Speed; set => m_Ps.m_Speed = value; }
             public bool prewarm { get => m_Ps.m_Prewarm; set => m_Ps.m_Prewarm = value; }
         }
 
@@ -81,7 +77,6 @@ namespace UnityEngine
             readonly ParticleSystem m_Ps;
             internal EmissionModule(ParticleSystem ps) { m_Ps = ps; }
             public bool enabled { get => m_Ps.Flag("emission"); set => m_Ps.m_Flags["emission"] = value; }
-            public MinMaxCurve rateOverTime { get => m_Ps.m_Rate; set => m_Ps.m_Rate = value; }
         }
         public struct ShapeModule { readonly ParticleSystem m_Ps; internal ShapeModule(ParticleSystem ps) { m_Ps = ps; } public bool enabled { get => m_Ps.Flag("shape"); set => m_Ps.m_Flags["shape"] = value; } }
         public struct CollisionModule { readonly ParticleSystem m_Ps; internal CollisionModule(ParticleSystem ps) { m_Ps = ps; } public bool enabled { get => m_Ps.Flag("collision"); set => m_Ps.m_Flags["collision"] = value; } }
@@ -97,8 +92,6 @@ namespace UnityEngine
         int m_MaxParticles = 1000;
         ParticleSystemCullingMode m_Culling = ParticleSystemCullingMode.Automatic;
         ParticleSystemSimulationSpace m_Space = ParticleSystemSimulationSpace.Local;
-        ParticleSystemScalingMode m_Scaling = ParticleSystemScalingMode.Local;
-        Transform m_CustomSpace;
         MinMaxGradient m_StartColor = new Color(1f, 1f, 1f, 1f);
         MinMaxCurve m_StartLifetime = 5f, m_StartSpeed = 5f, m_StartSize = 1f, m_Gravity = 0f, m_Rate = 10f;
         Dictionary<string, bool> m_Flags = new Dictionary<string, bool> { ["emission"] = true, ["shape"] = true };
@@ -121,8 +114,6 @@ namespace UnityEngine
 
         public bool isPlaying => m_Playing && !m_Paused;
         public bool isPaused => m_Paused;
-        public bool isStopped => !m_Playing && !m_Paused && m_Particles.Count == 0;
-        public bool isEmitting => m_Emitting && !m_Paused;
         public int particleCount => m_Particles.Count;
         public float time { get => m_Time; set => m_Time = value; }
         public bool IsAlive(bool withChildren = true) => isPlaying || m_Particles.Count > 0;
@@ -217,10 +208,8 @@ namespace UnityEngine
         public float minParticleSize { get; set; }
         public float maxParticleSize { get; set; } = 0.5f;
         public Mesh mesh { get; set; }
-        public int meshCount => mesh != null ? 1 : 0;
 
         public void GetActiveVertexStreams(List<ParticleSystemVertexStream> streams) { streams.Clear(); streams.AddRange(m_Streams); }
-        public void SetActiveVertexStreams(List<ParticleSystemVertexStream> streams) => m_Streams = new List<ParticleSystemVertexStream>(streams);
 
         public void BakeMesh(Mesh mesh, bool useTransform = false) => BakeMesh(mesh, Camera.main, useTransform);
         /// <summary>One quad per particle, facing the camera (or +Z without one), sized by its start size, in

@@ -16,8 +16,6 @@ namespace UnityEngine
         public Collider collider { get; internal set; }
         public Transform transform { get { return collider != null ? collider.transform : null; } }
         public Rigidbody rigidbody { get { return collider != null ? collider.attachedRigidbody : null; } }
-        public Vector3 barycentricCoordinate { get { return Vector3.zero; } }
-        public int triangleIndex { get { return -1; } }
     }
 
     public class Collider : Component
@@ -39,7 +37,6 @@ namespace UnityEngine
                 return m_Bounds;
             }
         }
-        public float contactOffset { get; set; } = 0.01f;
 
         // World AABB of a local box.
         internal Bounds BoxBounds(Vector3 center, Vector3 size)
@@ -54,7 +51,6 @@ namespace UnityEngine
         }
         internal virtual Bounds WorldBounds() { return new Bounds(transform.position, Vector3.zero); }
         public Vector3 ClosestPoint(Vector3 p) { return bounds.ClosestPoint(p); }
-        public Vector3 ClosestPointOnBounds(Vector3 p) { return bounds.ClosestPoint(p); }
         public bool Raycast(Ray ray, out RaycastHit hit, float maxDistance)
         {
             return Physics.HitOne(this, ray.origin, ray.direction.normalized, 0f, maxDistance, out hit);
@@ -120,19 +116,13 @@ namespace UnityEngine
     {
         private bool m_Sleeping;
         public bool isKinematic { get; set; }
-        public bool useGravity { get; set; } = true;
-        public bool detectCollisions { get; set; } = true;
         public float mass { get; set; } = 1f;
-        public float drag { get; set; }
-        public float angularDrag { get; set; } = 0.05f;
         public Vector3 velocity { get; set; }
         public Vector3 angularVelocity { get; set; }
         public Vector3 centerOfMass { get; set; }
         public Vector3 worldCenterOfMass { get { return transform.TransformPoint(centerOfMass); } }
         public Vector3 position { get { return transform.position; } set { transform.position = value; } }
         public Quaternion rotation { get { return transform.rotation; } set { transform.rotation = value; } }
-        public void MovePosition(Vector3 p) { transform.position = p; }
-        public void MoveRotation(Quaternion r) { transform.rotation = r; }
         public void AddForce(Vector3 force) { AddForce(force, ForceMode.Force); }
         public void AddForce(Vector3 force, ForceMode mode)
         {
@@ -147,10 +137,8 @@ namespace UnityEngine
             }
             m_Sleeping = false;
         }
-        public void AddTorque(Vector3 torque) { angularVelocity += torque * Time.fixedDeltaTime; m_Sleeping = false; }
         public bool IsSleeping() { return m_Sleeping || (velocity.sqrMagnitude < 1e-6f && angularVelocity.sqrMagnitude < 1e-6f); }
         public void Sleep() { m_Sleeping = true; velocity = Vector3.zero; angularVelocity = Vector3.zero; }
-        public void WakeUp() { m_Sleeping = false; }
     }
 
     public class ContactPoint
@@ -162,25 +150,17 @@ namespace UnityEngine
     public class Collision
     {
         public Collider collider { get; set; }
-        public Vector3 relativeVelocity { get; set; }
         public Rigidbody rigidbody { get { return collider != null ? collider.attachedRigidbody : null; } }
         public GameObject gameObject { get { return collider != null ? collider.gameObject : null; } }
         public Transform transform { get { return collider != null ? collider.transform : null; } }
         public ContactPoint[] contacts { get; set; } = new ContactPoint[0];
-        public int contactCount { get { return contacts.Length; } }
     }
 
     public static class Physics
     {
         public const int DefaultRaycastLayers = ~(1 << 2);
-        public const int AllLayers = -1;
-        public const int IgnoreRaycastLayer = 1 << 2;
         internal static readonly List<Collider> s_colliders = new List<Collider>();
         public static bool queriesHitTriggers { get; set; } = true;
-        public static bool queriesHitBackfaces { get; set; }
-        public static Vector3 gravity { get; set; } = new Vector3(0f, -9.81f, 0f);
-        public static bool autoSyncTransforms { get; set; }
-        public static void SyncTransforms() { }
 
         private static bool Usable(Collider c, int mask, QueryTriggerInteraction q)
         {
@@ -295,27 +275,6 @@ namespace UnityEngine
             int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         {
             return SphereCast(ray.origin, radius, ray.direction, out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
-        }
-        public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = AllLayers,
-            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            List<Collider> l = new List<Collider>();
-            foreach (Collider c in s_colliders)
-                if (Usable(c, layerMask, queryTriggerInteraction) && c.bounds.SqrDistance(position) <= radius * radius) l.Add(c);
-            return l.ToArray();
-        }
-        public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results, int layerMask = AllLayers,
-            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            Collider[] all = OverlapSphere(position, radius, layerMask, queryTriggerInteraction);
-            int n = Math.Min(all.Length, results.Length);
-            Array.Copy(all, results, n);
-            return n;
-        }
-        public static bool CheckSphere(Vector3 position, float radius, int layerMask = DefaultRaycastLayers,
-            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            return OverlapSphere(position, radius, layerMask, queryTriggerInteraction).Length > 0;
         }
 
         internal static void ResetStatics() { s_colliders.Clear(); queriesHitTriggers = true; }

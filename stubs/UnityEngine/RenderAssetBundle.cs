@@ -30,7 +30,6 @@ namespace UnityEngine
             return new AssetBundle(Path.GetFileName(path), listed);
         }
         public static AssetBundle LoadFromMemory(byte[] binary) => binary != null && binary.Length > 0 ? new AssetBundle("memory bundle") : null;
-        public static IEnumerable<AssetBundle> GetAllLoadedAssetBundles() => s_Open.ToArray();
         internal static bool Keeps(Object o) => s_Open.Exists(b => b == (object)o || b.m_Loaded.ContainsValue(o));
 
         public T LoadAsset<T>(string name) where T : Object => (T)LoadAsset(name, typeof(T));
@@ -52,7 +51,6 @@ namespace UnityEngine
         public T[] LoadAllAssets<T>() where T : Object
             => (m_Listed ?? new List<(string Type, string Name)>()).FindAll(a => a.Type == typeof(T).Name).ConvertAll(a => LoadAsset<T>(a.Name)).ToArray();
         public Object[] LoadAllAssets() => new Object[0];
-        public string[] GetAllAssetNames() => (m_Listed ?? new List<(string Type, string Name)>()).ConvertAll(a => a.Name).ToArray();
         public bool Contains(string name) => m_Listed != null && m_Listed.Exists(a => a.Name == name);
         public void Unload(bool unloadAllLoadedObjects)
         {

@@ -80,8 +80,6 @@ namespace UnityEngine
             Draw(mesh, rparams.material, IndirectInstances(commandBuffer.m_Data, startCommand * 20, commandCount));
             IndirectDrawCalls++; LastRenderParams = rparams;
         }
-        public static void RenderMeshPrimitives(in RenderParams rparams, Mesh mesh, int submeshIndex, int instanceCount = 1)
-        { Draw(mesh, rparams.material, instanceCount); LastRenderParams = rparams; }
         public static void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int layer, Camera camera = null, int submeshIndex = 0, MaterialPropertyBlock properties = null, ShadowCastingMode castShadows = ShadowCastingMode.On, bool receiveShadows = true)
             => Draw(mesh, material, 1);
         public static void DrawMeshInstanced(Mesh mesh, int submeshIndex, Material material, Matrix4x4[] matrices, int count, MaterialPropertyBlock properties = null, ShadowCastingMode castShadows = ShadowCastingMode.On, bool receiveShadows = true, int layer = 0, Camera camera = null)
@@ -147,11 +145,8 @@ namespace UnityEngine.Rendering
         readonly Dictionary<string, int> m_Counts = new Dictionary<string, int>();
 
         public string name { get; set; } = "";
-        public int sizeInBytes => m_Commands.Count * 16;
         /// <summary>How many calls of a kind (the method name) were recorded since the last Clear.</summary>
         public int Count(string kind) => m_Counts.TryGetValue(kind, out int n) ? n : 0;
-        /// <summary>Recorded calls since the last Clear.</summary>
-        public int CommandCount => m_Commands.Count;
         /// <summary>Times the buffer was executed.</summary>
         public int Executions { get; private set; }
 

@@ -25,7 +25,6 @@ namespace UnityEngine.Rendering
     public enum LightProbeUsage { Off, BlendProbes, UseProxyVolume, CustomProvided }
     public enum ReflectionProbeUsage { Off, BlendProbes, BlendProbesAndSkybox, Simple }
     public enum ShaderPropertyType { Color, Vector, Float, Range, Texture, Int }
-    public enum RenderQueue { Background = 1000, Geometry = 2000, AlphaTest = 2450, GeometryLast = 2500, Transparent = 3000, Overlay = 4000 }
     public enum BuiltinRenderTextureType { None = 0, CurrentActive = 1, CameraTarget = 2, Depth = 3, DepthNormals = 4, ResolvedDepth = 5, GBuffer0 = 10, MotionVectors = 20 }
     [Flags] public enum MeshUpdateFlags { Default = 0, DontValidateIndices = 1, DontResetBoneBounds = 2, DontNotifyMeshUsers = 4, DontRecalculateBounds = 8 }
 
@@ -50,13 +49,6 @@ namespace UnityEngine.Rendering
         public Bounds bounds;
         public SubMeshDescriptor(int indexStart, int indexCount, MeshTopology topology = MeshTopology.Triangles)
         { this.indexStart = indexStart; this.indexCount = indexCount; this.topology = topology; baseVertex = firstVertex = vertexCount = 0; bounds = default; }
-    }
-
-    public struct VertexAttributeDescriptor
-    {
-        public VertexAttribute attribute; public VertexAttributeFormat format; public int dimension, stream;
-        public VertexAttributeDescriptor(VertexAttribute attribute = VertexAttribute.Position, VertexAttributeFormat format = VertexAttributeFormat.Float32, int dimension = 3, int stream = 0)
-        { this.attribute = attribute; this.format = format; this.dimension = dimension; this.stream = stream; }
     }
 }
 
@@ -119,7 +111,5 @@ namespace UnityEngine
     public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
     public enum ShadowProjection { CloseFit, StableFit }
     public enum ShadowQuality { Disable, HardOnly, All }
-    public enum ShadowResolution { Low, Medium, High, VeryHigh }
     public enum MotionVectorGenerationMode { Camera, Object, ForceNoMotion }
-    public enum ColorSpace { Uninitialized = -1, Gamma = 0, Linear = 1 }
 }

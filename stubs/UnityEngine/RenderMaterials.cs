@@ -22,7 +22,6 @@ namespace UnityEngine
     {
         public string name { get; }
         public bool isValid { get; }
-        public bool isOverridable => true;
         public LocalKeyword(Shader shader, string name) { this.name = name; isValid = shader != null && !string.IsNullOrEmpty(name); }
         public override string ToString() => name;
     }
@@ -34,7 +33,6 @@ namespace UnityEngine
         /// <summary>A placeholder shader accepts every keyword.</summary>
         public LocalKeyword FindKeyword(string name) => new LocalKeyword(m_Shader, name);
         public LocalKeyword[] keywords => new LocalKeyword[0];
-        public int keywordCount => 0;
     }
 
     /// <summary>A shader: a name, a declared property and pass list, and support everywhere. Global shader
@@ -51,8 +49,6 @@ namespace UnityEngine
         readonly List<string> m_Passes = new List<string>();
 
         public bool isSupported => true;
-        public int maximumLOD { get; set; } = -1;
-        public static int globalMaximumLOD { get; set; } = int.MaxValue;
         public int renderQueue { get; set; } = 2000;
         public int passCount => m_Passes.Count;
         public LocalKeywordSpace keywordSpace => new LocalKeywordSpace(this);
@@ -96,7 +92,6 @@ namespace UnityEngine
         public static void SetGlobalFloat(string name, float value) => SetGlobalFloat(PropertyToID(name), value);
         public static void SetGlobalInt(int nameID, int value) => s_Globals.Set(nameID, value);
         public static void SetGlobalInt(string name, int value) => SetGlobalInt(PropertyToID(name), value);
-        public static void SetGlobalInteger(int nameID, int value) => s_Globals.Set(nameID, value);
         public static void SetGlobalVector(int nameID, Vector4 value) => s_Globals.Set(nameID, value);
         public static void SetGlobalVector(string name, Vector4 value) => SetGlobalVector(PropertyToID(name), value);
         public static void SetGlobalColor(int nameID, Color value) => s_Globals.Set(nameID, value);
@@ -108,8 +103,6 @@ namespace UnityEngine
         public static void SetGlobalBuffer(int nameID, GraphicsBuffer value) => s_Globals.Set(nameID, value);
         public static void SetGlobalBuffer(string name, GraphicsBuffer value) => SetGlobalBuffer(PropertyToID(name), value);
         public static void SetGlobalBuffer(int nameID, ComputeBuffer value) => s_Globals.Set(nameID, value);
-        public static void SetGlobalFloatArray(int nameID, float[] values) => s_Globals.Set(nameID, (float[])values.Clone());
-        public static void SetGlobalVectorArray(int nameID, Vector4[] values) => s_Globals.Set(nameID, (Vector4[])values.Clone());
         public static float GetGlobalFloat(int nameID) => s_Globals.GetFloat(nameID);
         public static float GetGlobalFloat(string name) => GetGlobalFloat(PropertyToID(name));
         public static int GetGlobalInt(int nameID) => (int)s_Globals.GetFloat(nameID);
@@ -125,7 +118,6 @@ namespace UnityEngine
         public static void EnableKeyword(string keyword) => s_GlobalKeywords.Add(keyword);
         public static void DisableKeyword(string keyword) => s_GlobalKeywords.Remove(keyword);
         public static bool IsKeywordEnabled(string keyword) => s_GlobalKeywords.Contains(keyword);
-        public static void WarmupAllShaders() { }
         /// <summary>Forgets found shaders, global values and keywords (tests use it between worlds).</summary>
         public static void ResetGlobals() { s_Found.Clear(); s_Globals.Values.Clear(); s_GlobalKeywords.Clear(); }
     }
@@ -145,7 +137,6 @@ namespace UnityEngine
         public int passCount => shader != null ? shader.passCount : 0;
         /// <summary>The queue set on the material, else the shader's.</summary>
         public int renderQueue { get => m_Queue >= 0 ? m_Queue : shader != null ? shader.renderQueue : 2000; set => m_Queue = value; }
-        public int rawRenderQueue => m_Queue;
 
         public Material(Shader shader) { this.shader = shader; name = shader != null ? shader.name : ""; }
         public Material(Material source)
@@ -175,7 +166,6 @@ namespace UnityEngine
         public void EnableKeyword(in LocalKeyword keyword) => EnableKeyword(keyword.name);
         public void DisableKeyword(in LocalKeyword keyword) => DisableKeyword(keyword.name);
         public bool IsKeywordEnabled(in LocalKeyword keyword) => IsKeywordEnabled(keyword.name);
-        public void SetKeyword(in LocalKeyword keyword, bool value) { if (value) EnableKeyword(keyword.name); else DisableKeyword(keyword.name); }
 
         /// <summary>True when the shader declares the property or a value was set for it.</summary>
         public bool HasProperty(int nameID) => m_Props.Values.ContainsKey(nameID) || m_TexST.ContainsKey(nameID) || (shader != null && shader.Declares(nameID));
@@ -257,14 +247,12 @@ namespace UnityEngine
         }
         public int FindPass(string passName) => shader != null ? shader.FindPass(passName) : -1;
         public bool SetPass(int pass) => pass >= 0 && pass < passCount;
-        public void SetShaderPassEnabled(string passName, bool enabled) { }
     }
 
     /// <summary>Per-draw property overrides: keeps what is set.</summary>
     public sealed class MaterialPropertyBlock
     {
         internal readonly PropertyBag m_Props = new PropertyBag();
-        public bool isEmpty => m_Props.Values.Count == 0;
         public void Clear() => m_Props.Values.Clear();
 
         public void SetFloat(int nameID, float value) => m_Props.Set(nameID, value);
@@ -306,7 +294,6 @@ namespace UnityEngine
         public Texture GetTexture(int nameID) => m_Props.Get<Texture>(nameID);
         public Texture GetTexture(string name) => GetTexture(Shader.PropertyToID(name));
         public float[] GetFloatArray(int nameID) => m_Props.Get<float[]>(nameID);
-        public Vector4[] GetVectorArray(int nameID) => m_Props.Get<Vector4[]>(nameID);
         /// <summary>The buffer set under the id (GraphicsBuffer or ComputeBuffer), or null.</summary>
         public object GetBuffer(int nameID) => m_Props.Values.TryGetValue(nameID, out var v) && (v is GraphicsBuffer || v is ComputeBuffer) ? v : null;
 
@@ -315,7 +302,6 @@ namespace UnityEngine
         public bool HasFloat(int nameID) => m_Props.HasFloat(nameID);
         public bool HasFloat(string name) => HasFloat(Shader.PropertyToID(name));
         public bool HasInt(int nameID) => m_Props.HasFloat(nameID);
-        public bool HasInteger(int nameID) => m_Props.HasFloat(nameID);
         public bool HasColor(int nameID) => m_Props.Has<Color>(nameID);
         public bool HasVector(int nameID) => m_Props.Has<Vector4>(nameID);
         public bool HasVector(string name) => HasVector(Shader.PropertyToID(name));

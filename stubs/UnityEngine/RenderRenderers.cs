@@ -17,7 +17,6 @@ namespace UnityEngine
         public bool enabled { get; set; } = true;
         public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
         public bool receiveShadows { get; set; } = true;
-        public bool staticShadowCaster { get; set; }
         public LightProbeUsage lightProbeUsage { get; set; } = LightProbeUsage.BlendProbes;
         public ReflectionProbeUsage reflectionProbeUsage { get; set; } = ReflectionProbeUsage.BlendProbes;
         public MotionVectorGenerationMode motionVectorGenerationMode { get; set; } = MotionVectorGenerationMode.Object;
@@ -25,7 +24,6 @@ namespace UnityEngine
         public bool allowOcclusionWhenDynamic { get; set; } = true;
         public uint renderingLayerMask { get; set; } = 1;
         public int sortingOrder { get; set; }
-        public int lightmapIndex { get; set; } = -1;
         public Transform probeAnchor { get; set; }
         /// <summary>Set by the host for renderers it treats as statically batched.</summary>
         public bool isPartOfStaticBatch { get; set; }
@@ -51,7 +49,6 @@ namespace UnityEngine
             set { sharedMaterials = value; m_Instanced = true; }
         }
         public Material material { get { var m = materials; return m.Length > 0 ? m[0] : null; } set { sharedMaterial = value; m_Instanced = true; } }
-        public void GetMaterials(List<Material> m) { m.Clear(); m.AddRange(materials); }
 
         public bool HasPropertyBlock() => m_Block != null && m_Block.Values.Count > 0;
         public void SetPropertyBlock(MaterialPropertyBlock properties)
@@ -76,7 +73,6 @@ namespace UnityEngine
             set { m_LocalBounds = value; m_HasLocalBounds = true; }
         }
         public void ResetLocalBounds() => m_HasLocalBounds = false;
-        public void ResetBounds() => m_HasLocalBounds = false;
         /// <summary>World axis-aligned box around the local bounds as placed by the transform.</summary>
         public Bounds bounds
         {
@@ -100,18 +96,11 @@ namespace UnityEngine
         }
     }
 
-    public class MeshRenderer : Renderer
-    {
-        public Mesh additionalVertexStreams { get; set; }
-        public int subMeshStartIndex => 0;
-    }
+    public class MeshRenderer : Renderer { }
 
     public class SkinnedMeshRenderer : Renderer
     {
         public Mesh sharedMesh { get; set; }
-        public Transform rootBone { get; set; }
-        public Transform[] bones { get; set; } = new Transform[0];
-        public bool updateWhenOffscreen { get; set; }
         internal override Mesh BoundsMesh => sharedMesh;
         public void BakeMesh(Mesh mesh)
         {

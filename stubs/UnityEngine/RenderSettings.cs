@@ -16,9 +16,7 @@ namespace UnityEngine
         public static Vector3 shadowCascade4Split { get; set; } = new Vector3(0.067f, 0.2f, 0.467f);
         public static ShadowProjection shadowProjection { get; set; } = ShadowProjection.StableFit;
         public static ShadowQuality shadows { get; set; } = ShadowQuality.All;
-        public static ShadowResolution shadowResolution { get; set; } = ShadowResolution.High;
         public static int vSyncCount { get; set; } = 1;
-        public static ColorSpace activeColorSpace => ColorSpace.Linear;
     }
 
     public static class RenderSettings
@@ -28,8 +26,6 @@ namespace UnityEngine
         public static float fogDensity { get; set; } = 0.01f;
         public static float fogStartDistance { get; set; } = 0f;
         public static float fogEndDistance { get; set; } = 300f;
-        public static Color fogColor { get; set; } = new Color(0.5f, 0.5f, 0.5f, 1f);
-        public static Color ambientLight { get; set; } = new Color(0.2f, 0.2f, 0.2f, 1f);
         public static Light sun { get; set; }
         public static Material skybox { get; set; }
     }
@@ -45,18 +41,11 @@ namespace UnityEngine
         public static string graphicsDeviceVendor => "Stand-in";
         public static string graphicsDeviceVersion => "Direct3D 11.0 [stand-in]";
         public static int graphicsMemorySize => 8192;
-        public static int systemMemorySize => 16384;
         public static int graphicsShaderLevel => 50;
         public static bool usesReversedZBuffer => true;
         public static CopyTextureSupport copyTextureSupport => CopyTextureSupport.Basic | CopyTextureSupport.Copy3D | CopyTextureSupport.DifferentTypes | CopyTextureSupport.TextureToRT | CopyTextureSupport.RTToTexture;
         public static int maxComputeBufferInputsVertex => 8;
-        public static int maxComputeBufferInputsFragment => 8;
-        public static int maxComputeWorkGroupSize => 1024;
-        public static int maxTextureSize => 16384;
-        public static int processorCount => System.Environment.ProcessorCount;
         public static bool IsFormatSupported(GraphicsFormat format, FormatUsage usage) => true;
-        public static bool SupportsRenderTextureFormat(RenderTextureFormat format) => true;
-        public static bool SupportsTextureFormat(TextureFormat format) => true;
     }
 
     /// <summary>Puts the render stand-ins' static state back to its start (EngineLoop.Reset calls it).</summary>

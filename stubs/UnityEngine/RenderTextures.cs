@@ -113,10 +113,7 @@ namespace UnityEngine
         public virtual bool isReadable => true;
         public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
         public TextureWrapMode wrapMode { get; set; } = TextureWrapMode.Repeat;
-        public TextureWrapMode wrapModeU { get => wrapMode; set => wrapMode = value; }
-        public TextureWrapMode wrapModeV { get => wrapMode; set => wrapMode = value; }
         public int anisoLevel { get; set; } = 1;
-        public float mipMapBias { get; set; }
         public GraphicsFormat graphicsFormat => m_GraphicsFormat;
         public uint updateCount { get; private set; }
         public void IncrementUpdateCount() => updateCount++;
@@ -164,7 +161,6 @@ namespace UnityEngine
         bool m_Readable = true;
         public TextureFormat format => m_Format;
         public override bool isReadable => m_Readable;
-        public bool alphaIsTransparency { get; set; }
 
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true, false) { }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) : this(width, height, textureFormat, mipChain, false) { }
@@ -177,9 +173,8 @@ namespace UnityEngine
         public Texture2D(int width, int height, GraphicsFormat format, int mipCount, TextureCreationFlags flags)
         { Init(width, height, format, mipCount, 1); }
 
-        static Texture2D s_White, s_Black;
+        static Texture2D s_White;
         public static Texture2D whiteTexture => s_White != null ? s_White : s_White = Filled("white", new Color(1f, 1f, 1f, 1f));
-        public static Texture2D blackTexture => s_Black != null ? s_Black : s_Black = Filled("black", new Color(0f, 0f, 0f, 1f));
         static Texture2D Filled(string name, Color c)
         {
             var t = new Texture2D(4, 4, TextureFormat.RGBA32, false) { name = name };
@@ -188,8 +183,6 @@ namespace UnityEngine
             return t;
         }
 
-        public Color GetPixel(int x, int y) => GetRegion(0, Math.Clamp(x, 0, width - 1), Math.Clamp(y, 0, height - 1), 1, 1)[0];
-        public void SetPixel(int x, int y, Color c) => SetRegion(0, x, y, 1, 1, new[] { c });
         public Color[] GetPixels() => ElementPixels(0, 0);
         public Color[] GetPixels(int miplevel) => ElementPixels(0, miplevel);
         public Color[] GetPixels(int x, int y, int blockWidth, int blockHeight) => GetRegion(0, x, y, blockWidth, blockHeight);
@@ -198,12 +191,6 @@ namespace UnityEngine
         public void SetPixels(Color[] colors, int miplevel) { if (miplevel == 0) SetPixels(colors); }
         public void SetPixels(int x, int y, int blockWidth, int blockHeight, Color[] colors) => SetRegion(0, x, y, blockWidth, blockHeight, colors);
         public void SetPixels(int x, int y, int blockWidth, int blockHeight, Color[] colors, int miplevel) { if (miplevel == 0) SetPixels(x, y, blockWidth, blockHeight, colors); }
-        public Color32[] GetPixels32()
-        {
-            var px = GetPixels(); var r = new Color32[px.Length];
-            for (int i = 0; i < px.Length; i++) r[i] = new Color32((byte)Math.Round(Math.Clamp(px[i].r, 0f, 1f) * 255f), (byte)Math.Round(Math.Clamp(px[i].g, 0f, 1f) * 255f), (byte)Math.Round(Math.Clamp(px[i].b, 0f, 1f) * 255f), (byte)Math.Round(Math.Clamp(px[i].a, 0f, 1f) * 255f));
-            return r;
-        }
         public void SetPixels32(Color32[] colors)
         {
             var px = new Color[colors.Length];
@@ -277,8 +264,6 @@ namespace UnityEngine
         public bool enableRandomWrite { get; set; }
         public bool useMipMap { get; set; }
         public bool autoGenerateMips { get; set; } = true;
-        public int volumeDepth { get; set; } = 1;
-        public int antiAliasing { get; set; } = 1;
         public RenderTextureFormat format { get; set; }
         public override int mipmapCount => useMipMap ? MipCount(width, height) : 1;
 
@@ -303,8 +288,6 @@ namespace UnityEngine
         public bool Create() { m_Created = true; return true; }
         public bool IsCreated() => m_Created;
         public void Release() { m_Created = false; m_Elements = new byte[1][]; }
-        public void DiscardContents() { }
-        public void GenerateMips() { }
 
         public static RenderTexture GetTemporary(int width, int height, int depthBuffer = 0, RenderTextureFormat format = RenderTextureFormat.Default, RenderTextureReadWrite readWrite = RenderTextureReadWrite.Default)
         { var rt = new RenderTexture(width, height, depthBuffer, format, readWrite); rt.Create(); return rt; }

@@ -47,10 +47,8 @@ public class ZNetScene : MonoBehaviour
     }
 
     public GameObject GetPrefab(string name) => GetPrefab(name.GetStableHashCode());
-    public int GetPrefabHash(GameObject go) => Utils.GetPrefabName(go).GetStableHashCode();
 
     public int NrOfInstances() => m_instances.Count;
-    public bool HaveInstance(ZDO zdo) => m_instances.ContainsKey(zdo);
     public ZNetView FindInstance(ZDO zdo) => m_instances.TryGetValue(zdo, out ZNetView view) ? view : null;
 
     public GameObject FindInstance(ZDOID id)

@@ -22,7 +22,7 @@ public class HitData
     public float GetTotalDamage() { return m_damage; }
 }
 
-// A build piece: its category and who placed it.
+// A build piece: its category; every live piece is listed in s_allPieces.
 public class Piece : MonoBehaviour
 {
     public enum PieceCategory { Misc, Crafting, Building, Furniture }
@@ -30,23 +30,13 @@ public class Piece : MonoBehaviour
     public string m_name = "";
     public PieceCategory m_category;
     private static readonly List<Piece> s_allPieces = new List<Piece>();
-    private ZNetView m_nview;
 
     private void Awake()
     {
-        m_nview = GetComponent<ZNetView>();
         s_allPieces.Add(this);
     }
 
     private void OnDestroy() { s_allPieces.Remove(this); }
-
-    public long GetCreator()
-    {
-        ZDO zdo = m_nview != null ? m_nview.GetZDO() : null;
-        return zdo != null ? zdo.GetLong(ZDOVars.s_creator, 0L) : 0L;
-    }
-
-    public bool IsPlacedByPlayer() { return GetCreator() != 0L; }
 }
 
 // A piece's health, support, roof and snow. Pieces tick once a second from their own Update.

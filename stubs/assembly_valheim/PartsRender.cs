@@ -306,7 +306,6 @@ public class MaterialVariation : MonoBehaviour
     public class MaterialEntry
     {
         public Material m_material;
-        public float m_weight = 1f;
     }
 
     public int m_materialIndex;

@@ -22,7 +22,6 @@ public class SEMan
     private readonly System.Collections.Generic.HashSet<int> m_effects = new System.Collections.Generic.HashSet<int>();
 
     public bool HaveStatusEffect(int nameHash) => m_effects.Contains(nameHash);
-    public void AddStatusEffect(int nameHash) => m_effects.Add(nameHash);
 }
 
 public class Player : Humanoid

@@ -50,7 +50,6 @@ public class World
 {
     public string m_name = "world";
     public long m_uid = 1L;
-    public string m_seedName = "seed";
     public int m_seed;
 }
 
@@ -263,7 +262,6 @@ public class ZoneSystem : MonoBehaviour
         public string m_prefabName;
         public bool m_clearArea = true;
         public float m_exteriorRadius = 10f;
-        public float m_interiorRadius;
         public Heightmap.Biome m_biome;
     }
 
@@ -271,7 +269,6 @@ public class ZoneSystem : MonoBehaviour
     {
         public ZoneLocation m_location;
         public Vector3 m_position;
-        public bool m_placed;
     }
 
     public struct SectorIndex
