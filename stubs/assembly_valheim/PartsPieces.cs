@@ -13,12 +13,11 @@ public interface IDestructible
     DestructibleType GetDestructibleType();
 }
 
-// One hit: how much, where, from which way.
+// One hit: how much and where.
 public class HitData
 {
     public float m_damage;
     public Vector3 m_point;
-    public Vector3 m_dir;
     public float GetTotalDamage() { return m_damage; }
 }
 

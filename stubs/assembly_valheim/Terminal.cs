@@ -141,7 +141,7 @@ public class Terminal : MonoBehaviour
             }
             IDestructible target = nearest.GetComponentInParent<IDestructible>();
             Vector3 point = nearest.ClosestPoint(new Vector3(x, nearest.bounds.center.y, z));
-            target.Damage(new HitData { m_damage = damage, m_point = point, m_dir = (point - Player.m_localPlayer.transform.position).normalized });
+            target.Damage(new HitData { m_damage = damage, m_point = point });
             args.Context?.AddString("Hit " + ((Component)target).name + " at " + point.ToString("F1") + " for " + damage);
         }, true);
     }

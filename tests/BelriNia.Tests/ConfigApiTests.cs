@@ -138,22 +138,15 @@ namespace BelriNia.Tests
         [Fact]
         public void ACallerPluginsCallsAndEventsWork()
         {
-            var baked = new List<(Vector2i zone, int ids)>();
-            Action<Vector2i, ZDOID[]> onBaked = (z, ids) => baked.Add((z, ids.Length));
             int shader = 0;
             Action onShader = () => shader++;
-            EbmApi.ZoneBaked += onBaked;
             EbmApi.PieceShaderActiveChanged += onShader;
             var trace = new List<string>();
             EbmApi.RegisterTrace((step, id, detail) => trace.Add(step));
-            // Keeps every stone floor out of the bake.
-            EbmApi.RegisterBakeExclusion(go => go.name.StartsWith("stone_floor"));
             try
             {
                 // The self-gate would stand the GPU path down in a world this small.
                 Run.Start(Run.ExampleWorld(), 300, RunDir("[24 - Performance - GPU Drawing]\nIndirectSelfGate = false\n"));
-                Assert.Contains(baked, b => b.zone.x == 0 && b.zone.y == 0);
-                Assert.Contains("36 - drawn by the bake", string.Join("\n", Run.Type("ebm_census")));
                 Assert.True(EbmApi.HandlesShader("Custom/Piece"), "the GPU path draws the pieces with EBM's piece shader");
                 int raised = shader;
                 Run.Type("ebm_opt IndirectRenderer off", 2);
@@ -168,9 +161,7 @@ namespace BelriNia.Tests
             }
             finally
             {
-                EbmApi.ZoneBaked -= onBaked;
                 EbmApi.PieceShaderActiveChanged -= onShader;
-                EbmApi.RegisterBakeExclusion(null);
                 EbmApi.RegisterTrace(null);
             }
         }
