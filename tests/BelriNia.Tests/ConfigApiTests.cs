@@ -12,12 +12,14 @@ using Xunit;
 
 namespace BelriNia.Tests
 {
-    public class ConfigApiTests
+    public class ConfigApiTests : IDisposable
     {
+        public void Dispose() => Run.Cleanup();
+
         /// <summary>A fresh run folder holding the given cfg text.</summary>
         private static string RunDir(string cfg)
         {
-            string dir = Path.Combine(Path.GetTempPath(), "belrinia-test-" + Guid.NewGuid().ToString("N"));
+            string dir = Run.Folder();
             Directory.CreateDirectory(Path.Combine(dir, "BepInEx", "config"));
             if (cfg != null) File.WriteAllText(Cfg(dir), cfg);
             return dir;

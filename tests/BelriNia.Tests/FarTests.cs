@@ -18,7 +18,7 @@ namespace BelriNia.Tests
     /// forgets every object at the next world's start), so each job runs the built example in a child process on a
     /// world and cfg written here; the rules run in this process on the far classes themselves.
     /// </summary>
-    public class FarTests
+    public class FarTests : IDisposable
     {
         private const string FarOn = "[03 - Far Rendering]\nFar Rendering = true\nFar Trees = true\nFar Lights = true\nFar Buildings = true\nFar Rocks = true\n"
             + "[03 - Far View]\nFar fog scale = 0.5\n[10 - Far View Disk Cache]\nEnabled = true\n[06 - Far Rocks]\nMin size (m) = 2\n"
@@ -35,7 +35,9 @@ namespace BelriNia.Tests
             yield return "Player " + player;
         }
 
-        private static string NewRun() => Path.Combine(Path.GetTempPath(), "belrinia-far-" + Guid.NewGuid().ToString("N"));
+        private static string NewRun() => Run.Folder("belrinia-far-");
+
+        public void Dispose() => Run.Cleanup();
 
         /// <summary>Runs the example in its own process (frames, then each console line with 60 frames after it); returns its output.</summary>
         private static List<string> Child(string player, int frames, string run, params string[] lines)

@@ -15,12 +15,12 @@ namespace BelriNia.Tests
     public class LightsWaterTests : IDisposable
     {
         // Each test's world quits even when an assertion fails, so the next test starts clean.
-        public void Dispose() => HostWorld.Quit();
+        public void Dispose() { HostWorld.Quit(); Run.Cleanup(); }
 
         // The player stands at z -20; the camera 4 m behind and 2 m up, looking along +z.
         private static int Start(string cfg, int frames, params string[] world)
         {
-            string run = Path.Combine(Path.GetTempPath(), "belrinia-test-" + Guid.NewGuid().ToString("N"));
+            string run = Run.Folder();
             Directory.CreateDirectory(Path.Combine(run, "BepInEx", "config"));
             File.WriteAllText(Path.Combine(run, "BepInEx", "config", "com.Fire.BelriNia.cfg"), "[90 - Debugging]\nPerfCensus = true\n" + cfg);
             return Run.Start(new[] { "Player 0 0 -20" }.Concat(world), frames, run);
@@ -84,7 +84,7 @@ namespace BelriNia.Tests
         [Fact]
         public void FarFiresAreDrawnSharedAndNearOnesStayTheGames()
         {
-            string run = Path.Combine(Path.GetTempPath(), "belrinia-test-" + Guid.NewGuid().ToString("N")), world = Path.Combine(run, "world.txt");
+            string run = Run.Folder(), world = Path.Combine(run, "world.txt");
             Directory.CreateDirectory(Path.Combine(run, "BepInEx", "config"));
             File.WriteAllText(Path.Combine(run, "BepInEx", "config", "com.Fire.BelriNia.cfg"), "[90 - Debugging]\nPerfCensus = true\n");
             File.WriteAllLines(world, new[] { "Player 0 0 -20", "campfire 0 0 -12", "campfire 0 0 10" });

@@ -11,6 +11,22 @@ namespace BelriNia.Tests
     /// <summary>Starts the plug-in through the example's own world builder, in a fresh run folder.</summary>
     internal static class Run
     {
+        private static readonly List<string> s_folders = new List<string>();
+
+        /// <summary>A fresh run folder under the temp directory; Cleanup removes it when the test ends.</summary>
+        internal static string Folder(string prefix = "belrinia-test-")
+        {
+            string dir = Path.Combine(Path.GetTempPath(), prefix + Guid.NewGuid().ToString("N"));
+            s_folders.Add(dir);
+            return dir;
+        }
+
+        /// <summary>Removes the run folders the test made (each test class calls it from Dispose).</summary>
+        internal static void Cleanup()
+        {
+            foreach (string dir in s_folders) if (Directory.Exists(dir)) Directory.Delete(dir, true);
+            s_folders.Clear();
+        }
 
         /// <summary>The example's world file (example/world.txt).</summary>
         internal static string[] ExampleWorld([System.Runtime.CompilerServices.CallerFilePath] string caller = "")
@@ -27,7 +43,7 @@ namespace BelriNia.Tests
         {
             int from;
             lock (ManualLogSource.Lines) from = ManualLogSource.Lines.Count;
-            runDir ??= Path.Combine(Path.GetTempPath(), "belrinia-test-" + Guid.NewGuid().ToString("N"));
+            runDir ??= Folder();
             // As a fresh process: the last run's plug-in lifts its patches and resets its trackers (a quit leaves both).
             if (HostWorld.Plugin is object)
                 typeof(BelriNiaPlugin).GetMethod("RemovePatches", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(HostWorld.Plugin, null);

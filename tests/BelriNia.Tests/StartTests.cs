@@ -7,8 +7,10 @@ using Xunit;
 
 namespace BelriNia.Tests
 {
-    public class StartTests
+    public class StartTests : System.IDisposable
     {
+        public void Dispose() => Run.Cleanup();
+
         [Fact]
         public void EveryPatchClassAppliesAndTheCommandsAreRegistered()
         {

@@ -10,12 +10,14 @@ namespace BelriNia.Tests
 {
     // The streaming skips from the example's start: zone keepalive, the create/destroy skip, the
     // create budget, the static-piece and remote-item ZSync skips, the clutter LOD.
-    public class StreamingSkipsTests
+    public class StreamingSkipsTests : System.IDisposable
     {
+        public void Dispose() => Run.Cleanup();
+
         // A fresh run folder whose cfg holds the given lines.
         private static string Cfg(string text)
         {
-            string dir = Path.Combine(Path.GetTempPath(), "belrinia-test-" + System.Guid.NewGuid().ToString("N"));
+            string dir = Run.Folder();
             Directory.CreateDirectory(Path.Combine(dir, "BepInEx", "config"));
             File.WriteAllText(Path.Combine(dir, "BepInEx", "config", "com.Fire.BelriNia.cfg"), text);
             return dir;

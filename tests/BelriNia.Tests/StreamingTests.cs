@@ -13,8 +13,10 @@ namespace BelriNia.Tests
 {
     // Object streaming and unloading from the example's start: the create pacer, the teleport gate,
     // distant prefabs, the idle object-area skip, the time-sliced destroy, the sector mirror, the commands.
-    public class StreamingTests
+    public class StreamingTests : System.IDisposable
     {
+        public void Dispose() => Run.Cleanup();
+
         // A prefab whose every create costs 5 ms of real time.
         private class SlowAwake : MonoBehaviour
         {
@@ -170,7 +172,7 @@ namespace BelriNia.Tests
         [Fact]
         public void UnloadTestAndPhysicsCensusCommands()
         {
-            string dir = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "belrinia-test-" + System.Guid.NewGuid().ToString("N"));
+            string dir = Run.Folder();
             System.IO.Directory.CreateDirectory(System.IO.Path.Combine(dir, "BepInEx", "config"));
             System.IO.File.WriteAllText(System.IO.Path.Combine(dir, "BepInEx", "config", "com.Fire.BelriNia.cfg"), "[90 - Debugging]\nPerfCensus = true\n");
             int from = Run.Start(Run.ExampleWorld(), 300, dir);
