@@ -586,10 +586,12 @@ namespace BelriNia.EasyBake
         {
             InstancedDraw.Hook();
             long t0 = Stopwatch.GetTimestamp();
+            // The last full walk's refusals: those groups draw on the instanced path, which only the full walk visits.
+            bool refused = EbmIndirect.RefusedGroups > 0;
             bool indirect = EbmIndirect.BeginFrame();
             long t1 = Stopwatch.GetTimestamp();
             DwSeg[0] += t1 - t0;
-            if (indirect && EbmIndirect.BeginSettledFrame())
+            if (indirect && !refused && EbmIndirect.BeginSettledFrame())
             {
                 EbmIndirect.WalkWork();
                 DwSettled++;

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using BelriNia.EasyBake;
+using BelriNia.EasyBake.Indirect.Coverage;
 using BelriNia.Example;
 using UnityEngine;
 using Xunit;
@@ -74,7 +75,11 @@ namespace BelriNia.Tests
         {
             Run.Start(Run.ExampleWorld());
             WearNTear Real(float x, float z) => ZNetScene.instance.FindInstance(WallAt(x, z)).GetComponent<WearNTear>();
+            // While the bake draws a piece, its cover is no live covered object (the self-gate's load); handed back, it is again.
+            var cover = Real(0f, -6f).GetComponent<CoveredObject>();
+            Assert.DoesNotContain(CoveredObject.Live, co => co.GetComponent<EasyBakeSuppressedVisuals>() != null);
             Real(0f, -6f).Highlight();
+            Assert.Contains(cover, CoveredObject.Live);
             Real(2f, -6f).Damage(new HitData { m_damage = 30f });
             Real(4f, -6f).Remove();
             HostWorld.RunFrames(30);
@@ -98,6 +103,7 @@ namespace BelriNia.Tests
 
             int from = Run.Start(Run.ExampleWorld(), 300, dir);
             Assert.Contains(Run.Log(from), l => l.Contains("ZONES BAKED: 1 zone(s) (1 from the disk cache), 52 piece(s)"));
+            Assert.DoesNotContain(CoveredObject.Live, co => co.GetComponent<EasyBakeSuppressedVisuals>() != null);
             HostWorld.Quit();
 
             from = Run.Start(Run.ExampleWorld(), 0, dir);

@@ -36,6 +36,16 @@ namespace BelriNia.Tests
             Assert.StartsWith("[Indirect] ON: 2 group(s) taken", state);
             Assert.DoesNotContain("cascade draws recorded now 0/0/0/0", state);
 
+            // Stood down by the self-gate, the groups draw on the instanced path, every frame (the grass is put aside).
+            BelriNiaPlugin.IndirectSelfGate.Value = true;
+            BelriNiaPlugin.IndirectSelfGateForce.Value = 1;
+            HostWorld.RunFrames(200);
+            Assert.True(EbmIndirect.GateHoldsOut);
+            Object.FindObjectOfType<InstanceRenderer>().enabled = false;
+            Graphics.ResetCounters();
+            HostWorld.RunFrames(10);
+            Assert.Equal(10 * 52, Graphics.InstancesDrawn);
+
             BelriNiaPlugin.IndirectRenderer.Value = false;
             HostWorld.RunFrames(5);
             Graphics.ResetCounters();

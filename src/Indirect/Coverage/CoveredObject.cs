@@ -965,8 +965,9 @@ namespace BelriNia.EasyBake.Indirect.Coverage
                     m_lastExit = ExitSuppressed;
                     RestoreBornOff();
                     // The sticky reason makes later refreshes stop at the check above. Only
-                    // BakeEnded clears this particular reason.
+                    // BakeEnded clears this particular reason. Until then it is no live covered object.
                     m_sticky = BakedByEbm;
+                    Live.Remove(this);
                     return;
                 }
             }
