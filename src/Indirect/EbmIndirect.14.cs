@@ -182,8 +182,8 @@ namespace BelriNia.EasyBake.Indirect
 
         internal static string MeshHashCommand(bool rebase)
         {
-            if (rebase) { s_mfBase.Clear(); s_mfBaselined = 0; }
-            s_mfCompared = 0;
+            if (rebase) s_mfBase.Clear();
+            s_mfCompared = s_mfBaselined = 0;
             s_mfChanged.Clear();
             s_mfUnreadable.Clear();
             foreach (Batch b in s_batches) if (b.Count > 0) MeshFullQueue(b.Mesh);

@@ -115,6 +115,10 @@ namespace BelriNia.Tests
             Assert.StartsWith("[BatchRead] batch 0: 'box'", Run.Type("ebm_batchread 0").Single());
             Assert.Equal("[BatchRead] not a batch index: abc", Run.Type("ebm_batchread abc").Single());
             Assert.Equal("ebm_coverhide on|off|status", Run.Type("ebm_coverhide maybe").Single());
+            // A second hash pass compares with the first pass's baselines and takes no new one.
+            Run.Type("ebm_meshhash");
+            Run.Type("ebm_meshhash");
+            Assert.Matches(@"done: [1-9]\d* mesh\(es\) compared with their baseline, 0 new baseline", Run.Log(0).Last(l => l.Contains("[MeshHash] done")));
             HostWorld.Quit();
         }
 
