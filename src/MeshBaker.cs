@@ -83,7 +83,8 @@ namespace BelriNia.EasyBake
             public bool Done => Merge == null || Merge.Done;
         }
 
-        // The piece class table: 1 instanced, 2 combined, 3 draws nothing, 4 left real.
+        // The piece class table: 1 instanced, 2 combined, 3 draws nothing, 4 left real, 5 left real (damageable, fewer
+        // copies than MinInstancesPerPrefab).
         private static readonly Dictionary<PieceIdentity, byte> s_class = new Dictionary<PieceIdentity, byte>();
         private static readonly HashSet<InstanceKey> s_keys = new HashSet<InstanceKey>();
         private static int s_forgotten, s_swept;
@@ -91,10 +92,12 @@ namespace BelriNia.EasyBake
         internal static double ClassSweepMaxMs;
         internal static int ClassSweepLastFrames;
 
+        internal const string FewCopies = "damageable pieces the bake does not draw, fewer copies of its prefab";
+
         internal static string ClassName(PieceIdentity id)
         {
             s_class.TryGetValue(id, out byte c);
-            return c == 1 ? "instanced" : c == 2 ? "combined" : c == 3 ? "silenced (draws nothing)" : c == 4 ? "left real (the merge refused it)" : "not classified";
+            return c == 1 ? "instanced" : c == 2 ? "combined" : c == 3 ? "silenced (draws nothing)" : c == 4 ? "left real (the merge refused it)" : c == 5 ? FewCopies : "not classified";
         }
 
         internal static int ClassCounts(out int forgotten, out int swept, out int keys)
@@ -160,7 +163,7 @@ namespace BelriNia.EasyBake
                     continue;
                 }
                 // A damageable piece never joins a combined mesh: it would show no damage.
-                if (dmg) { foreach (int i in kv.Value) s_class[pieces[i].Id] = 4; continue; }
+                if (dmg) { foreach (int i in kv.Value) s_class[pieces[i].Id] = (byte)(instancing && damageable && !enough ? 5 : 4); continue; }
                 var input = new ZdoCombine.Input { PrefabHash = kv.Key.PrefabHash, Look = kv.Key.Look, Matrices = new List<Matrix4x4>(), Ids = new List<PieceIdentity>() };
                 foreach (int i in kv.Value) { input.Matrices.Add(pieces[i].M); input.Ids.Add(pieces[i].Id); }
                 inputs.Add(input);

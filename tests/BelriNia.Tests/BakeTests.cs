@@ -165,8 +165,10 @@ namespace BelriNia.Tests
         [Fact]
         public void TheBakeCommandsAnswerFromTheWorldAndWrongArgumentsGetTheirLine()
         {
-            Run.Start(Run.ExampleWorld());
+            // 16 floors, fewer than MinInstancesPerPrefab: damageable, so they stay real in their own census row.
+            Run.Start(Run.ExampleWorld(), 300, RunDir("[02 - Building Bakes]\nMinInstancesPerPrefab = 17\n"));
             Assert.Contains("[Why] drawn by the bake, kept: damageable (SkipDamageablePieces off)", Run.Type("ebm_why wood_wall"));
+            Assert.Contains("[Why] damageable pieces the bake does not draw, fewer copies of its prefab", Run.Type("ebm_why stone_floor"));
             Assert.Equal(new[] { "[Why] no tracked building piece 'nosuch'" }, Run.Type("ebm_why nosuch"));
             Assert.Equal(new[] { "[DrawTest] no tracked building piece 'nosuch'" }, Run.Type("ebm_drawtest nosuch"));
             Assert.StartsWith("[DrawTest] 'stone_floor' for 30 s", Run.Type("ebm_drawtest stone_floor", 0).Single());
