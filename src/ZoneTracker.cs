@@ -26,7 +26,7 @@ namespace BelriNia.EasyBake
             public MeshBaker.Pending Pending;
             public bool Dirty = true, CacheTried;
             public float ChangedAt;
-            public int Skipped, SkippedSaid = -1;
+            public int Skipped, SkippedSaid;
         }
 
         private static readonly Dictionary<Vector2s, Zone> _zones = new Dictionary<Vector2s, Zone>();

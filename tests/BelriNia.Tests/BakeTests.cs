@@ -118,8 +118,9 @@ namespace BelriNia.Tests
         [Fact]
         public void ASkippedPieceHasAStandInAndIsHandedBackWhenHit()
         {
-            var standIns = new List<int>();
-            Action<Vector2i, int> onChanged = (z, n) => { if (z.x == 0 && z.y == 0) standIns.Add(n); };
+            // Raised only when a zone's stand-ins change: none for the zones that never had one.
+            var standIns = new List<(Vector2i, int)>();
+            Action<Vector2i, int> onChanged = (z, n) => standIns.Add((z, n));
             EbmApi.StandInsChanged += onChanged;
             try
             {
@@ -130,7 +131,7 @@ namespace BelriNia.Tests
                 wall.Created = false;
                 UnityEngine.Object.Destroy(ZNetScene.instance.FindInstance(wall).gameObject);
                 HostWorld.RunFrames(30);
-                Assert.Equal(1, standIns.Last());
+                Assert.Equal(new[] { (new Vector2i(0, 0), 1) }, standIns);
                 Assert.True(EbmApi.IsSkipped(wall.m_uid));
                 Assert.Null(ZNetScene.instance.FindInstance(wall));
                 EbmStandIn standIn = UnityEngine.Object.FindObjectsOfType<EbmStandIn>().Single();
@@ -140,7 +141,7 @@ namespace BelriNia.Tests
                 HostWorld.RunFrames(30);
                 Assert.False(EbmApi.IsSkipped(wall.m_uid));
                 Assert.Equal(0.7f, ZNetScene.instance.FindInstance(wall).GetComponent<WearNTear>().GetHealthPercentage(), 3);
-                Assert.Equal(0, standIns.Last());
+                Assert.Equal(new[] { (new Vector2i(0, 0), 1), (new Vector2i(0, 0), 0) }, standIns);
                 Assert.Contains("  1 - handed back (changed)", Run.Type("ebm_census"));
             }
             finally
