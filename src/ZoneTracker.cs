@@ -298,12 +298,15 @@ namespace BelriNia.EasyBake
             long t1 = Stopwatch.GetTimestamp();
             InstancedDraw.NotePhase(0, t1 - t0);
 
-            // At most one new bake starts a frame; finished merges land as they come.
+            // At most one new bake starts a frame; finished merges land as they come. Past BakePassBudgetMs (times
+            // the performance profile's budget) the remaining zones wait for the next frame.
             bool started = false;
             float settle = BelriNiaPlugin.BatchingSettleDelaySeconds.Value;
             int minPieces = BelriNiaPlugin.BatchingMinPiecesPerZone.Value;
+            float budgetMs = BelriNiaPlugin.BakePassBudgetMs.Value * PerformanceProfile.Budget;
             foreach (Zone zone in _zones.Values)
             {
+                if (budgetMs > 0f && Stopwatch.GetTimestamp() - t1 > budgetMs * Stopwatch.Frequency / 1000.0) { BakeFrameSplit.NotePassStop(budgetMs, zone.Coord); break; }
                 if (zone.Pending != null)
                 {
                     if (!zone.Pending.Done) continue;

@@ -46,9 +46,11 @@ namespace BelriNia.Tests
             EbmApi.RegisterBakeExclusion(go => go.name == "stone_floor");
             try
             {
-                // The GPU-driven path off: the bake's own instanced draws (ZoneTracker.DrawInstances).
-                int from = Run.Start(Run.ExampleWorld(), 300, RunDir("[40 - Shaders]\nIndirectRenderer = false\n"));
+                // The GPU-driven path off: the bake's own instanced draws (ZoneTracker.DrawInstances). The zone's bake
+                // (milliseconds) spends the walk's budget: the zones after it wait for the next frame.
+                int from = Run.Start(Run.ExampleWorld(), 300, RunDir("[40 - Shaders]\nIndirectRenderer = false\n[26 - Performance - Bakes And Cache]\nBakePassBudgetMs = 0.05\n"));
                 Assert.Contains(Run.Log(from), l => l.Contains("ZONES BAKED: 1 zone(s), 36 piece(s): 36 instanced in 1 group(s)"));
+                Assert.Contains(Run.Log(from), l => l.Contains("[Bake] BakePassBudgetMs on: the bake walk spent its 0.05 ms"));
                 Assert.Equal(new[] { new Vector2i(0, 0) }, baked.Distinct());
                 List<string> census = Run.Type("ebm_census");
                 Assert.Contains("  5 - zone below MinPiecesPerZone", census);
