@@ -38,11 +38,13 @@ namespace BelriNia.EasyBake
         [HarmonyPatch(typeof(ZNetScene), "CreateObjects")]
         [HarmonyPrefix]
         [HarmonyPriority(Priority.First + 1)]
-        private static void Enter()
+        private static void Enter(ZNetScene __instance)
         {
             // s_depth counts nested CreateObjects calls. Only the outermost call decides the
             // teleport state, and inner calls inherit it.
             if (s_depth++ > 0) return;
+            // The outermost pass is timed for the zone-load diagnostics (CreatePost in Leave).
+            EbmZoneLoadDiag.CreatePre(__instance);
             Player p = Player.m_localPlayer;
             // Fixed at entry: a teleport that ends mid-pass leaves the gate open until the
             // outermost call leaves.
@@ -58,11 +60,12 @@ namespace BelriNia.EasyBake
 
         [HarmonyPatch(typeof(ZNetScene), "CreateObjects")]
         [HarmonyFinalizer]
-        private static void Leave()
+        private static void Leave(ZNetScene __instance)
         {
             // A finalizer runs however CreateObjects exits, so depth and the flag unwind even on a
             // throw. The guard keeps depth from going below zero.
             if (s_depth > 0 && --s_depth > 0) return;
+            EbmZoneLoadDiag.CreatePost(__instance);
             s_teleporting = false;
             Report();
         }

@@ -871,18 +871,22 @@ namespace BelriNia.EasyBake
     }
 
     // Pieces the bake draws are not created while skipping is on: the create returns nothing, the ZDO reads as
-    // created, and a stand-in collider takes the piece's place.
+    // created, and a stand-in collider takes the piece's place. The zone-load diagnostics time each create here.
     [HarmonyPatch(typeof(ZNetScene), "CreateObject")]
     internal static class ZNetScene_CreateObject_Skip
     {
         [HarmonyPrefix]
         private static bool Prefix(ZDO __0, ref GameObject __result)
         {
+            EbmZoneLoadDiag.OnePre();
             if (!BelriNiaPlugin.BatchingActive()) return true;
             using (EbmPatchMarkers.SkipCreation.Auto())
                 if (!ZoneTracker.TrySkipCreation(__0)) return true;
             __result = null;
             return false;
         }
+
+        [HarmonyPostfix]
+        private static void Postfix(ZDO __0, GameObject __result) => EbmZoneLoadDiag.OnePost(__0, __result);
     }
 }

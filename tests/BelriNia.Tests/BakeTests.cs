@@ -204,6 +204,21 @@ namespace BelriNia.Tests
         }
 
         [Fact]
+        public void TheZoneLoadDiagnosticsTimeTheCreatesOfAZoneCrossing()
+        {
+            // 20 walls and 8 trees in zone (5,0); the game's own create pass (10 a frame), not the clock-paced pacer.
+            var world = Run.ExampleWorld().Concat(Enumerable.Range(0, 20).Select(i => $"wood_wall {310 + i % 5 * 2} 0 {i / 5 * 2}"))
+                .Concat(Enumerable.Range(0, 8).Select(i => $"Beech1 {300 + i * 5} 0 20"));
+            int from = Run.Start(world, 300, RunDir("[90 - Debugging]\nPerfCensus = true\nZoneLoadDiagnostics = true\n[20 - Performance - Loading And Streaming]\nObjectStreamPacer = false\n"));
+            Player.m_localPlayer.transform.position = new Vector3(320f, 0f, 0f);
+            HostWorld.RunFrames(200);
+            string crossing = Run.Log(from).Single(l => l.Contains("[ZoneLoad] crossing into 5,0"));
+            Assert.Matches(@"created 28 / destroyed \d+ objects over 2 s, CreateObjects [0-9.]+ ms", crossing);
+            Assert.Contains(" made; top: ", crossing);
+            HostWorld.Quit();
+        }
+
+        [Fact]
         public void AfterARestartTheSavedMergedBakeLoadsAndItsPiecesAreNotCreated()
         {
             // The game's own create pass (10 a frame) instead of the pacer, whose budget follows this machine's clock.

@@ -116,9 +116,15 @@ namespace BelriNia.Tests
             Assert.Equal("[BatchRead] not a batch index: abc", Run.Type("ebm_batchread abc").Single());
             Assert.Equal("ebm_coverhide on|off|status", Run.Type("ebm_coverhide maybe").Single());
             // A second hash pass compares with the first pass's baselines and takes no new one.
-            Run.Type("ebm_meshhash");
-            Run.Type("ebm_meshhash");
-            Assert.Matches(@"done: [1-9]\d* mesh\(es\) compared with their baseline, 0 new baseline", Run.Log(0).Last(l => l.Contains("[MeshHash] done")));
+            string HashPass()
+            {
+                int from = Run.Log(0).Count;
+                Run.Type("ebm_meshhash", 0);
+                for (int i = 0; i < 2000 && !Run.Log(from).Any(l => l.Contains("[MeshHash] done")); i++) HostWorld.RunFrames(1);
+                return Run.Log(from).Single(l => l.Contains("[MeshHash] done"));
+            }
+            HashPass();
+            Assert.Matches(@"done: [1-9]\d* mesh\(es\) compared with their baseline, 0 new baseline", HashPass());
             HostWorld.Quit();
         }
 
