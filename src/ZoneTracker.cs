@@ -886,7 +886,7 @@ namespace BelriNia.EasyBake
             return false;
         }
 
-        [HarmonyPostfix]
+        [HarmonyPostfix, HarmonyPriority(Priority.Last)]
         private static void Postfix(ZDO __0, GameObject __result) => EbmZoneLoadDiag.OnePost(__0, __result);
     }
 }
