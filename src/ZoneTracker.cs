@@ -26,7 +26,7 @@ namespace BelriNia.EasyBake
             public MeshBaker.Pending Pending;
             public bool Dirty = true, CacheTried;
             public float ChangedAt;
-            public int Skipped, SkippedSaid = -1;
+            public int Skipped, SkippedSaid;
         }
 
         private static readonly Dictionary<Vector2s, Zone> _zones = new Dictionary<Vector2s, Zone>();
@@ -298,12 +298,15 @@ namespace BelriNia.EasyBake
             long t1 = Stopwatch.GetTimestamp();
             InstancedDraw.NotePhase(0, t1 - t0);
 
-            // At most one new bake starts a frame; finished merges land as they come.
+            // At most one new bake starts a frame; finished merges land as they come. Past BakePassBudgetMs (times
+            // the performance profile's budget) the remaining zones wait for the next frame.
             bool started = false;
             float settle = BelriNiaPlugin.BatchingSettleDelaySeconds.Value;
             int minPieces = BelriNiaPlugin.BatchingMinPiecesPerZone.Value;
+            float budgetMs = BelriNiaPlugin.BakePassBudgetMs.Value * PerformanceProfile.Budget;
             foreach (Zone zone in _zones.Values)
             {
+                if (budgetMs > 0f && Stopwatch.GetTimestamp() - t1 > budgetMs * Stopwatch.Frequency / 1000.0) { BakeFrameSplit.NotePassStop(budgetMs, zone.Coord); break; }
                 if (zone.Pending != null)
                 {
                     if (!zone.Pending.Done) continue;
@@ -586,10 +589,12 @@ namespace BelriNia.EasyBake
         {
             InstancedDraw.Hook();
             long t0 = Stopwatch.GetTimestamp();
+            // The last full walk's refusals: those groups draw on the instanced path, which only the full walk visits.
+            bool refused = EbmIndirect.RefusedGroups > 0;
             bool indirect = EbmIndirect.BeginFrame();
             long t1 = Stopwatch.GetTimestamp();
             DwSeg[0] += t1 - t0;
-            if (indirect && EbmIndirect.BeginSettledFrame())
+            if (indirect && !refused && EbmIndirect.BeginSettledFrame())
             {
                 EbmIndirect.WalkWork();
                 DwSettled++;
@@ -791,7 +796,7 @@ namespace BelriNia.EasyBake
             if (!TryPiece(zdo, out Zone zone, out MeshBaker.PieceIdentity id)) return "piece in a zone not tracked yet";
             if (zone.Bake == null) return zone.Pieces.Count < BelriNiaPlugin.BatchingMinPiecesPerZone.Value ? "zone below MinPiecesPerZone" : "zone not baked yet";
             if (zone.Pinned.Contains(id)) return "handed back (changed)";
-            if (!zone.Bake.Drawn.ContainsKey(id)) return "the bake does not draw it: " + MeshBaker.ClassName(id);
+            if (!zone.Bake.Drawn.ContainsKey(id)) return MeshBaker.ClassName(id) is MeshBaker.FewCopies ? MeshBaker.FewCopies : "the bake does not draw it: " + MeshBaker.ClassName(id);
             if (!info.SkipOk) return "drawn by the bake, kept: " + info.Why;
             if (s_skipped.ContainsKey(zdo)) return "drawn by the bake, skipped (a stand-in takes its place)";
             if (!SkipCreationActive()) return "drawn by the bake, skipping off";
@@ -866,18 +871,22 @@ namespace BelriNia.EasyBake
     }
 
     // Pieces the bake draws are not created while skipping is on: the create returns nothing, the ZDO reads as
-    // created, and a stand-in collider takes the piece's place.
+    // created, and a stand-in collider takes the piece's place. The zone-load diagnostics time each create here.
     [HarmonyPatch(typeof(ZNetScene), "CreateObject")]
     internal static class ZNetScene_CreateObject_Skip
     {
         [HarmonyPrefix]
         private static bool Prefix(ZDO __0, ref GameObject __result)
         {
+            EbmZoneLoadDiag.OnePre();
             if (!BelriNiaPlugin.BatchingActive()) return true;
             using (EbmPatchMarkers.SkipCreation.Auto())
                 if (!ZoneTracker.TrySkipCreation(__0)) return true;
             __result = null;
             return false;
         }
+
+        [HarmonyPostfix, HarmonyPriority(Priority.Last)]
+        private static void Postfix(ZDO __0, GameObject __result) => EbmZoneLoadDiag.OnePost(__0, __result);
     }
 }

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using BelriNia.EasyBake;
+using BelriNia.EasyBake.Indirect.Coverage;
 using BelriNia.Example;
 using UnityEngine;
 using Xunit;
@@ -45,9 +46,11 @@ namespace BelriNia.Tests
             EbmApi.RegisterBakeExclusion(go => go.name == "stone_floor");
             try
             {
-                // The GPU-driven path off: the bake's own instanced draws (ZoneTracker.DrawInstances).
-                int from = Run.Start(Run.ExampleWorld(), 300, RunDir("[40 - Shaders]\nIndirectRenderer = false\n"));
+                // The GPU-driven path off: the bake's own instanced draws (ZoneTracker.DrawInstances). The zone's bake
+                // (milliseconds) spends the walk's budget: the zones after it wait for the next frame.
+                int from = Run.Start(Run.ExampleWorld(), 300, RunDir("[40 - Shaders]\nIndirectRenderer = false\n[26 - Performance - Bakes And Cache]\nBakePassBudgetMs = 0.05\n"));
                 Assert.Contains(Run.Log(from), l => l.Contains("ZONES BAKED: 1 zone(s), 36 piece(s): 36 instanced in 1 group(s)"));
+                Assert.Contains(Run.Log(from), l => l.Contains("[Bake] BakePassBudgetMs on: the bake walk spent its 0.05 ms"));
                 Assert.Equal(new[] { new Vector2i(0, 0) }, baked.Distinct());
                 List<string> census = Run.Type("ebm_census");
                 Assert.Contains("  5 - zone below MinPiecesPerZone", census);
@@ -74,7 +77,11 @@ namespace BelriNia.Tests
         {
             Run.Start(Run.ExampleWorld());
             WearNTear Real(float x, float z) => ZNetScene.instance.FindInstance(WallAt(x, z)).GetComponent<WearNTear>();
+            // While the bake draws a piece, its cover is no live covered object (the self-gate's load); handed back, it is again.
+            var cover = Real(0f, -6f).GetComponent<CoveredObject>();
+            Assert.DoesNotContain(CoveredObject.Live, co => co.GetComponent<EasyBakeSuppressedVisuals>() != null);
             Real(0f, -6f).Highlight();
+            Assert.Contains(cover, CoveredObject.Live);
             Real(2f, -6f).Damage(new HitData { m_damage = 30f });
             Real(4f, -6f).Remove();
             HostWorld.RunFrames(30);
@@ -98,6 +105,7 @@ namespace BelriNia.Tests
 
             int from = Run.Start(Run.ExampleWorld(), 300, dir);
             Assert.Contains(Run.Log(from), l => l.Contains("ZONES BAKED: 1 zone(s) (1 from the disk cache), 52 piece(s)"));
+            Assert.DoesNotContain(CoveredObject.Live, co => co.GetComponent<EasyBakeSuppressedVisuals>() != null);
             HostWorld.Quit();
 
             from = Run.Start(Run.ExampleWorld(), 0, dir);
@@ -112,8 +120,9 @@ namespace BelriNia.Tests
         [Fact]
         public void ASkippedPieceHasAStandInAndIsHandedBackWhenHit()
         {
-            var standIns = new List<int>();
-            Action<Vector2i, int> onChanged = (z, n) => { if (z.x == 0 && z.y == 0) standIns.Add(n); };
+            // Raised only when a zone's stand-ins change: none for the zones that never had one.
+            var standIns = new List<(Vector2i, int)>();
+            Action<Vector2i, int> onChanged = (z, n) => standIns.Add((z, n));
             EbmApi.StandInsChanged += onChanged;
             try
             {
@@ -124,7 +133,7 @@ namespace BelriNia.Tests
                 wall.Created = false;
                 UnityEngine.Object.Destroy(ZNetScene.instance.FindInstance(wall).gameObject);
                 HostWorld.RunFrames(30);
-                Assert.Equal(1, standIns.Last());
+                Assert.Equal(new[] { (new Vector2i(0, 0), 1) }, standIns);
                 Assert.True(EbmApi.IsSkipped(wall.m_uid));
                 Assert.Null(ZNetScene.instance.FindInstance(wall));
                 EbmStandIn standIn = UnityEngine.Object.FindObjectsOfType<EbmStandIn>().Single();
@@ -134,7 +143,7 @@ namespace BelriNia.Tests
                 HostWorld.RunFrames(30);
                 Assert.False(EbmApi.IsSkipped(wall.m_uid));
                 Assert.Equal(0.7f, ZNetScene.instance.FindInstance(wall).GetComponent<WearNTear>().GetHealthPercentage(), 3);
-                Assert.Equal(0, standIns.Last());
+                Assert.Equal(new[] { (new Vector2i(0, 0), 1), (new Vector2i(0, 0), 0) }, standIns);
                 Assert.Contains("  1 - handed back (changed)", Run.Type("ebm_census"));
             }
             finally
@@ -159,8 +168,10 @@ namespace BelriNia.Tests
         [Fact]
         public void TheBakeCommandsAnswerFromTheWorldAndWrongArgumentsGetTheirLine()
         {
-            Run.Start(Run.ExampleWorld());
+            // 16 floors, fewer than MinInstancesPerPrefab: damageable, so they stay real in their own census row.
+            Run.Start(Run.ExampleWorld(), 300, RunDir("[02 - Building Bakes]\nMinInstancesPerPrefab = 17\n"));
             Assert.Contains("[Why] drawn by the bake, kept: damageable (SkipDamageablePieces off)", Run.Type("ebm_why wood_wall"));
+            Assert.Contains("[Why] damageable pieces the bake does not draw, fewer copies of its prefab", Run.Type("ebm_why stone_floor"));
             Assert.Equal(new[] { "[Why] no tracked building piece 'nosuch'" }, Run.Type("ebm_why nosuch"));
             Assert.Equal(new[] { "[DrawTest] no tracked building piece 'nosuch'" }, Run.Type("ebm_drawtest nosuch"));
             Assert.StartsWith("[DrawTest] 'stone_floor' for 30 s", Run.Type("ebm_drawtest stone_floor", 0).Single());
@@ -189,6 +200,21 @@ namespace BelriNia.Tests
             // The real pillars made before the bake landed show nothing of their own.
             Assert.All(UnityEngine.Object.FindObjectsOfType<WearNTear>(), w => Assert.DoesNotContain(w.GetComponentsInChildren<MeshRenderer>(), r => r.enabled));
             Assert.Contains("[Why] combined: the zone's 2 near / 2 far batch(es) draw it (far tier not showing)", Run.Type("ebm_why marble_pillar"));
+            HostWorld.Quit();
+        }
+
+        [Fact]
+        public void TheZoneLoadDiagnosticsTimeTheCreatesOfAZoneCrossing()
+        {
+            // 20 walls and 8 trees in zone (5,0); the game's own create pass (10 a frame), not the clock-paced pacer.
+            var world = Run.ExampleWorld().Concat(Enumerable.Range(0, 20).Select(i => $"wood_wall {310 + i % 5 * 2} 0 {i / 5 * 2}"))
+                .Concat(Enumerable.Range(0, 8).Select(i => $"Beech1 {300 + i * 5} 0 20"));
+            int from = Run.Start(world, 300, RunDir("[90 - Debugging]\nPerfCensus = true\nZoneLoadDiagnostics = true\n[20 - Performance - Loading And Streaming]\nObjectStreamPacer = false\n"));
+            Player.m_localPlayer.transform.position = new Vector3(320f, 0f, 0f);
+            HostWorld.RunFrames(200);
+            string crossing = Run.Log(from).Single(l => l.Contains("[ZoneLoad] crossing into 5,0"));
+            Assert.Matches(@"created 28 / destroyed \d+ objects over 2 s, CreateObjects [0-9.]+ ms", crossing);
+            Assert.Contains(" made; top: ", crossing);
             HostWorld.Quit();
         }
 

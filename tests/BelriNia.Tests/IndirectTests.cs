@@ -36,6 +36,16 @@ namespace BelriNia.Tests
             Assert.StartsWith("[Indirect] ON: 2 group(s) taken", state);
             Assert.DoesNotContain("cascade draws recorded now 0/0/0/0", state);
 
+            // Stood down by the self-gate, the groups draw on the instanced path, every frame (the grass is put aside).
+            BelriNiaPlugin.IndirectSelfGate.Value = true;
+            BelriNiaPlugin.IndirectSelfGateForce.Value = 1;
+            HostWorld.RunFrames(200);
+            Assert.True(EbmIndirect.GateHoldsOut);
+            Object.FindObjectOfType<InstanceRenderer>().enabled = false;
+            Graphics.ResetCounters();
+            HostWorld.RunFrames(10);
+            Assert.Equal(10 * 52, Graphics.InstancesDrawn);
+
             BelriNiaPlugin.IndirectRenderer.Value = false;
             HostWorld.RunFrames(5);
             Graphics.ResetCounters();
@@ -105,6 +115,16 @@ namespace BelriNia.Tests
             Assert.StartsWith("[BatchRead] batch 0: 'box'", Run.Type("ebm_batchread 0").Single());
             Assert.Equal("[BatchRead] not a batch index: abc", Run.Type("ebm_batchread abc").Single());
             Assert.Equal("ebm_coverhide on|off|status", Run.Type("ebm_coverhide maybe").Single());
+            // A second hash pass compares with the first pass's baselines and takes no new one.
+            string HashPass()
+            {
+                int from = Run.Log(0).Count;
+                Run.Type("ebm_meshhash", 0);
+                for (int i = 0; i < 2000 && !Run.Log(from).Any(l => l.Contains("[MeshHash] done")); i++) HostWorld.RunFrames(1);
+                return Run.Log(from).Single(l => l.Contains("[MeshHash] done"));
+            }
+            HashPass();
+            Assert.Matches(@"done: [1-9]\d* mesh\(es\) compared with their baseline, 0 new baseline", HashPass());
             HostWorld.Quit();
         }
 
