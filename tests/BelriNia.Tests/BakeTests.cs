@@ -12,13 +12,15 @@ namespace BelriNia.Tests
 {
     // The building bake from the example's start: zones baked and drawn, pieces skipped and handed back, bakes
     // saved and loaded again, prefab prewarm and the bake's commands.
-    public class BakeTests
+    public class BakeTests : IDisposable
     {
+        public void Dispose() => Run.Cleanup();
+
         private const string Skip = "[02 - Building Bakes]\nSkipOnHost = true\nSkipDamageablePieces = true\n";
 
         private static string RunDir(string cfg)
         {
-            string dir = Path.Combine(Path.GetTempPath(), "belrinia-bake-" + Guid.NewGuid().ToString("N"));
+            string dir = Run.Folder("belrinia-bake-");
             Directory.CreateDirectory(Path.Combine(dir, "BepInEx", "config"));
             File.WriteAllText(Path.Combine(dir, "BepInEx", "config", "com.Fire.BelriNia.cfg"), cfg);
             return dir;
@@ -191,8 +193,9 @@ namespace BelriNia.Tests
         [Fact]
         public void InvulnerablePiecesAreMergedPerMaterialAndTheBatchesDrawInsteadOfThem()
         {
-            List<string> log = Run.Log(Run.Start(Pillars, 300, RunDir(MergeCfg + "[01 - General]\nVerbose Zone Logging = true\n[40 - Shaders]\nIndirectRenderer = false\n")));
-            Assert.Contains(log, l => l.Contains("[Bake] zone (0, 0): 24 piece(s), 0 group(s), 2 batch(es)"));
+            int from = Run.Start(Pillars, 300, RunDir(MergeCfg + "[01 - General]\nVerbose Zone Logging = true\n[40 - Shaders]\nIndirectRenderer = false\n"));
+            Run.UntilLogged(from, "[Bake] zone (0, 0): 24 piece(s), 0 group(s), 2 batch(es)");
+            Assert.Contains(Run.Log(from), l => l.Contains("[Bake] zone (0, 0): 24 piece(s), 0 group(s), 2 batch(es)"));
             List<MeshRenderer> near = UnityEngine.Object.FindObjectsOfType<MeshRenderer>().Where(r => r.name.StartsWith("EBM near (0, 0)")).ToList();
             Assert.Equal(new[] { "stonefloor", "woodwall" }, near.Select(r => r.sharedMaterial.name).OrderBy(n => n));
             Assert.All(near, r => Assert.Equal(24 * 24, r.GetComponent<MeshFilter>().sharedMesh.vertexCount));

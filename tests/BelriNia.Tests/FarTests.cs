@@ -109,11 +109,11 @@ namespace BelriNia.Tests
             var scale = (ConfigEntry<float>)typeof(FarFog).GetField("s_scale", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
             float game = RenderSettings.fogDensity, rendering = 0f;
             Camera.CameraCallback main = c => { if (c == Camera.main) rendering = RenderSettings.fogDensity; };
-            scale.Value = 0.5f;
+            Set(scale, 0.5f);
             Camera.onPreRender += main;
             HostWorld.RunFrames(1);
             Camera.onPreRender -= main;
-            scale.Value = 1f;
+            Set(scale, 1f);
             Assert.Equal(game * 0.5f, rendering);
             Assert.Equal(game, RenderSettings.fogDensity);
             HostWorld.Quit();
@@ -144,7 +144,15 @@ namespace BelriNia.Tests
             Assert.Contains(log, l => l.StartsWith("[Rocks] 0 MineRock5 within 50 m of the camera"));
         }
 
-        private static void Key(Type t, string field, bool on) => ((ConfigEntry<bool>)t.GetField(field, BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).Value = on;
+        private static void Key(Type t, string field, bool on) => Set((ConfigEntry<bool>)t.GetField(field, BindingFlags.NonPublic | BindingFlags.Static).GetValue(null), on);
+
+        // The far tier binds its entries once a process, to the cfg of a run whose folder is gone by now: no save.
+        private static void Set<T>(ConfigEntry<T> entry, T value)
+        {
+            entry.ConfigFile.SaveOnConfigSet = false;
+            entry.Value = value;
+            entry.ConfigFile.SaveOnConfigSet = true;
+        }
 
         // An entry keeps its format (magic "FCK1", lengths, CRC); one damaged on disk is a miss and is removed.
         [Fact]

@@ -10,12 +10,14 @@ using Object = UnityEngine.Object;
 
 namespace BelriNia.Tests
 {
-    public class IndirectTests
+    public class IndirectTests : IDisposable
     {
+        public void Dispose() => Run.Cleanup();
+
         // The example world is small, so the self-gate would stand the indirect path down: it is off here.
         private static void Start(string cfg = "", params string[] extraWorld)
         {
-            string run = Path.Combine(Path.GetTempPath(), "belrinia-test-" + Guid.NewGuid().ToString("N"));
+            string run = Run.Folder();
             Directory.CreateDirectory(Path.Combine(run, "BepInEx", "config"));
             File.WriteAllText(Path.Combine(run, "BepInEx", "config", "com.Fire.BelriNia.cfg"),
                 "[24 - Performance - GPU Drawing]\nIndirectSelfGate = false\n" + cfg);
@@ -120,7 +122,7 @@ namespace BelriNia.Tests
             {
                 int from = Run.Log(0).Count;
                 Run.Type("ebm_meshhash", 0);
-                for (int i = 0; i < 2000 && !Run.Log(from).Any(l => l.Contains("[MeshHash] done")); i++) HostWorld.RunFrames(1);
+                Run.UntilLogged(from, "[MeshHash] done");
                 return Run.Log(from).Single(l => l.Contains("[MeshHash] done"));
             }
             HashPass();
@@ -249,7 +251,7 @@ namespace BelriNia.Tests
         [Fact]
         public void CrashGuardMarksARunningSessionAndTheNextOneRecognisesAGraphicsCrash()
         {
-            string run = Path.Combine(Path.GetTempPath(), "belrinia-crash-" + Guid.NewGuid().ToString("N"));
+            string run = Run.Folder("belrinia-crash-");
             Directory.CreateDirectory(Path.Combine(run, "BepInEx", "config"));
             File.WriteAllText(Path.Combine(run, "BepInEx", "config", "com.Fire.BelriNia.cfg"), "[24 - Performance - GPU Drawing]\nIndirectSelfGate = false\n");
             File.WriteAllLines(Path.Combine(run, "world.txt"), Run.ExampleWorld());

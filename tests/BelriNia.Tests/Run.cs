@@ -60,6 +60,14 @@ namespace BelriNia.Tests
             lock (ManualLogSource.Lines) return ManualLogSource.Lines.Skip(from).ToList();
         }
 
+        /// <summary>Runs frames until a log line since the given index holds the text, for at most 20 s: work that lands
+        /// a number of frames later (a merged bake once its worker thread is done) need not fit a fixed count of frames.</summary>
+        internal static void UntilLogged(int from, string text)
+        {
+            var clock = System.Diagnostics.Stopwatch.StartNew();
+            while (!Log(from).Any(l => l.Contains(text)) && clock.Elapsed.TotalSeconds < 20) { System.Threading.Thread.Sleep(5); HostWorld.RunFrames(1); }
+        }
+
         /// <summary>Types a console line, runs frames, and returns what the console printed for it.</summary>
         internal static List<string> Type(string line, int frames = 30)
         {

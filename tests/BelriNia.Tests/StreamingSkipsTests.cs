@@ -106,7 +106,8 @@ namespace BelriNia.Tests
         [Fact]
         public void ZSyncSkipsStillPiecesAndSettledRemoteItems()
         {
-            Run.Start(new[] { "Player 0 0 0" }, 0);
+            // The game's own create pass (10 a frame) instead of the pacer, whose budget follows this machine's clock.
+            Run.Start(new[] { "Player 0 0 0" }, 0, Cfg("[20 - Performance - Loading And Streaming]\nObjectStreamPacer = false\n"));
             ZDO beam = HostWorld.Place(new[] { "wood_beam", "2", "0", "2" });
             ZDO cart = HostWorld.Place(new[] { "Cart", "4", "0", "2" });
             ZDO wood = HostWorld.Place(new[] { "Wood", "6", "0", "2" });
