@@ -17,10 +17,8 @@ namespace BelriNia.EasyBake
         internal static void Suppress(GameObject piece)
         {
             if (piece == null) return;
-            // A covered piece comes off the indirect batches first, so its renderers are on to switch off; while the
-            // bake draws it, it is no live covered object (the self-gate counts it among the baked instances).
+            // A covered piece comes off the indirect batches first, so its renderers are on to switch off.
             Indirect.Coverage.CoveredObject.ReleaseFor(piece);
-            Indirect.Coverage.CoveredObject.Live.Remove(piece.GetComponent<Indirect.Coverage.CoveredObject>());
             EasyBakeSuppressedVisuals s = piece.GetComponent<EasyBakeSuppressedVisuals>();
             if (s == null) s = piece.AddComponent<EasyBakeSuppressedVisuals>();
             else if (!s.Restored) return;
@@ -39,9 +37,6 @@ namespace BelriNia.EasyBake
             s.Restored = true;
             Destroy(s);
             Indirect.Coverage.CoveredObject.BakeEnded(piece);
-            // Covered again (CoverAfterBakeEnds): a live covered object again.
-            Indirect.Coverage.CoveredObject co = piece.GetComponent<Indirect.Coverage.CoveredObject>();
-            if (co != null && co.StickyReason == null) Indirect.Coverage.CoveredObject.Live.Add(co);
         }
     }
 }

@@ -796,7 +796,7 @@ namespace BelriNia.EasyBake
             if (!TryPiece(zdo, out Zone zone, out MeshBaker.PieceIdentity id)) return "piece in a zone not tracked yet";
             if (zone.Bake == null) return zone.Pieces.Count < BelriNiaPlugin.BatchingMinPiecesPerZone.Value ? "zone below MinPiecesPerZone" : "zone not baked yet";
             if (zone.Pinned.Contains(id)) return "handed back (changed)";
-            if (!zone.Bake.Drawn.ContainsKey(id)) return MeshBaker.ClassName(id) is MeshBaker.FewCopies ? MeshBaker.FewCopies : "the bake does not draw it: " + MeshBaker.ClassName(id);
+            if (!zone.Bake.Drawn.ContainsKey(id)) { string c = MeshBaker.ClassName(id); return c == MeshBaker.FewCopies ? c : "the bake does not draw it: " + c; }
             if (!info.SkipOk) return "drawn by the bake, kept: " + info.Why;
             if (s_skipped.ContainsKey(zdo)) return "drawn by the bake, skipped (a stand-in takes its place)";
             if (!SkipCreationActive()) return "drawn by the bake, skipping off";

@@ -18,14 +18,6 @@ namespace BelriNia.Tests
 
         private const string Skip = "[02 - Building Bakes]\nSkipOnHost = true\nSkipDamageablePieces = true\n";
 
-        private static string RunDir(string cfg)
-        {
-            string dir = Run.Folder("belrinia-bake-");
-            Directory.CreateDirectory(Path.Combine(dir, "BepInEx", "config"));
-            File.WriteAllText(Path.Combine(dir, "BepInEx", "config", "com.Fire.BelriNia.cfg"), cfg);
-            return dir;
-        }
-
         private static string ZoneFile(string dir, string zone) =>
             Path.Combine(dir, "BepInEx", "cache", "BelriNia", "cache", 4242L.ToString("x16"), "host", zone + ".ebz");
 
@@ -50,7 +42,7 @@ namespace BelriNia.Tests
             {
                 // The GPU-driven path off: the bake's own instanced draws (ZoneTracker.DrawInstances). The zone's bake
                 // (milliseconds) spends the walk's budget: the zones after it wait for the next frame.
-                int from = Run.Start(Run.ExampleWorld(), 300, RunDir("[40 - Shaders]\nIndirectRenderer = false\n[26 - Performance - Bakes And Cache]\nBakePassBudgetMs = 0.05\n"));
+                int from = Run.Start(Run.ExampleWorld(), 300, Run.Folder("[40 - Shaders]\nIndirectRenderer = false\n[26 - Performance - Bakes And Cache]\nBakePassBudgetMs = 0.05\n"));
                 Assert.Contains(Run.Log(from), l => l.Contains("ZONES BAKED: 1 zone(s), 36 piece(s): 36 instanced in 1 group(s)"));
                 Assert.Contains(Run.Log(from), l => l.Contains("[Bake] BakePassBudgetMs on: the bake walk spent its 0.05 ms"));
                 Assert.Equal(new[] { new Vector2i(0, 0) }, baked.Distinct());
@@ -96,7 +88,7 @@ namespace BelriNia.Tests
         [Fact]
         public void ABakeIsSavedThenLoadedAndAChangedPrefabIsRefused()
         {
-            string dir = RunDir("[01 - General]\nVerbose Zone Logging = true\n[09 - Disk Cache]\nMaxMBPerWorld = 1\n");
+            string dir = Run.Folder("[01 - General]\nVerbose Zone Logging = true\n[09 - Disk Cache]\nMaxMBPerWorld = 1\n");
             Directory.CreateDirectory(Path.GetDirectoryName(ZoneFile(dir, "9_9")));
             File.WriteAllBytes(ZoneFile(dir, "9_9"), new byte[1100000]);
             File.SetLastWriteTimeUtc(ZoneFile(dir, "9_9"), DateTime.UtcNow.AddDays(-1));
@@ -128,7 +120,7 @@ namespace BelriNia.Tests
             EbmApi.StandInsChanged += onChanged;
             try
             {
-                Run.Start(Run.ExampleWorld(), 300, RunDir(Skip));
+                Run.Start(Run.ExampleWorld(), 300, Run.Folder(Skip));
                 // The piece leaves the scene and comes back, as when the player walks off and returns: the bake
                 // draws it now, so the game's create is skipped and a stand-in takes its place.
                 ZDO wall = WallAt(0f, -6f);
@@ -158,7 +150,7 @@ namespace BelriNia.Tests
         [Fact]
         public void PrewarmWarmsEachPrefabOnceAndSkipsNamedOnes()
         {
-            string dir = RunDir("[11 - Prewarm]\nVerboseLogging = true\nSkipNameContains = stone\nPrefabsPerFrame = 1\n[90 - Debugging]\nPerfCensus = true\n");
+            string dir = Run.Folder("[11 - Prewarm]\nVerboseLogging = true\nSkipNameContains = stone\nPrefabsPerFrame = 1\n[90 - Debugging]\nPerfCensus = true\n");
             List<string> log = Run.Log(Run.Start(Run.ExampleWorld(), 60, dir));
             Assert.Single(log, l => l.Contains("[Prewarm] wood_wall "));
             Assert.DoesNotContain(log, l => l.Contains("[Prewarm] stone_floor "));
@@ -171,7 +163,7 @@ namespace BelriNia.Tests
         public void TheBakeCommandsAnswerFromTheWorldAndWrongArgumentsGetTheirLine()
         {
             // 16 floors, fewer than MinInstancesPerPrefab: damageable, so they stay real in their own census row.
-            Run.Start(Run.ExampleWorld(), 300, RunDir("[02 - Building Bakes]\nMinInstancesPerPrefab = 17\n"));
+            Run.Start(Run.ExampleWorld(), 300, Run.Folder("[02 - Building Bakes]\nMinInstancesPerPrefab = 17\n"));
             Assert.Contains("[Why] drawn by the bake, kept: damageable (SkipDamageablePieces off)", Run.Type("ebm_why wood_wall"));
             Assert.Contains("[Why] damageable pieces the bake does not draw, fewer copies of its prefab", Run.Type("ebm_why stone_floor"));
             Assert.Equal(new[] { "[Why] no tracked building piece 'nosuch'" }, Run.Type("ebm_why nosuch"));
@@ -193,7 +185,7 @@ namespace BelriNia.Tests
         [Fact]
         public void InvulnerablePiecesAreMergedPerMaterialAndTheBatchesDrawInsteadOfThem()
         {
-            int from = Run.Start(Pillars, 300, RunDir(MergeCfg + "[01 - General]\nVerbose Zone Logging = true\n[40 - Shaders]\nIndirectRenderer = false\n"));
+            int from = Run.Start(Pillars, 300, Run.Folder(MergeCfg + "[01 - General]\nVerbose Zone Logging = true\n[40 - Shaders]\nIndirectRenderer = false\n"));
             Run.UntilLogged(from, "[Bake] zone (0, 0): 24 piece(s), 0 group(s), 2 batch(es)");
             Assert.Contains(Run.Log(from), l => l.Contains("[Bake] zone (0, 0): 24 piece(s), 0 group(s), 2 batch(es)"));
             List<MeshRenderer> near = UnityEngine.Object.FindObjectsOfType<MeshRenderer>().Where(r => r.name.StartsWith("EBM near (0, 0)")).ToList();
@@ -212,7 +204,7 @@ namespace BelriNia.Tests
             // 20 walls and 8 trees in zone (5,0); the game's own create pass (10 a frame), not the clock-paced pacer.
             var world = Run.ExampleWorld().Concat(Enumerable.Range(0, 20).Select(i => $"wood_wall {310 + i % 5 * 2} 0 {i / 5 * 2}"))
                 .Concat(Enumerable.Range(0, 8).Select(i => $"Beech1 {300 + i * 5} 0 20"));
-            int from = Run.Start(world, 300, RunDir("[90 - Debugging]\nPerfCensus = true\nZoneLoadDiagnostics = true\n[20 - Performance - Loading And Streaming]\nObjectStreamPacer = false\n"));
+            int from = Run.Start(world, 300, Run.Folder("[90 - Debugging]\nPerfCensus = true\nZoneLoadDiagnostics = true\n[20 - Performance - Loading And Streaming]\nObjectStreamPacer = false\n"));
             Player.m_localPlayer.transform.position = new Vector3(320f, 0f, 0f);
             HostWorld.RunFrames(200);
             string crossing = Run.Log(from).Single(l => l.Contains("[ZoneLoad] crossing into 5,0"));
@@ -225,20 +217,8 @@ namespace BelriNia.Tests
         public void AfterARestartTheSavedMergedBakeLoadsAndItsPiecesAreNotCreated()
         {
             // The game's own create pass (10 a frame) instead of the pacer, whose budget follows this machine's clock.
-            string dir = RunDir(MergeCfg + "[01 - General]\nVerbose Zone Logging = true\n[20 - Performance - Loading And Streaming]\nObjectStreamPacer = false\n");
-            File.WriteAllLines(Path.Combine(dir, "world.txt"), Pillars);
-            List<string> Child()
-            {
-                var psi = new System.Diagnostics.ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, UseShellExecute = false };
-                foreach (string a in new[] { typeof(HostWorld).Assembly.Location, Path.Combine(dir, "world.txt"), "--run", dir, "--frames", "300" }) psi.ArgumentList.Add(a);
-                using var p = System.Diagnostics.Process.Start(psi);
-                p.StandardInput.WriteLine("ebm_census");
-                p.StandardInput.Close();
-                var output = new List<string>();
-                for (string l; (l = p.StandardOutput.ReadLine()) != null;) output.Add(l);
-                p.WaitForExit();
-                return output;
-            }
+            string dir = Run.Folder(MergeCfg + "[01 - General]\nVerbose Zone Logging = true\n[20 - Performance - Loading And Streaming]\nObjectStreamPacer = false\n");
+            List<string> Child() => Run.Child(dir, Pillars, 300, "ebm_census");
             Assert.Contains(Child(), l => l.Contains("[Bake] zone (0, 0): 24 piece(s), 0 group(s), 2 batch(es)"));
             Assert.Single(Directory.GetFiles(dir, "0_0.ebz", SearchOption.AllDirectories));
             List<string> second = Child();

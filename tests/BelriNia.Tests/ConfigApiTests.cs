@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
@@ -16,15 +15,6 @@ namespace BelriNia.Tests
     {
         public void Dispose() => Run.Cleanup();
 
-        /// <summary>A fresh run folder holding the given cfg text.</summary>
-        private static string RunDir(string cfg)
-        {
-            string dir = Run.Folder();
-            Directory.CreateDirectory(Path.Combine(dir, "BepInEx", "config"));
-            if (cfg != null) File.WriteAllText(Cfg(dir), cfg);
-            return dir;
-        }
-
         private static string Cfg(string dir) => Path.Combine(dir, "BepInEx", "config", "com.Fire.BelriNia.cfg");
 
         /// <summary>The example world and 30 walls in zone (3,0): tracked, but beyond the area the game creates objects in.</summary>
@@ -36,7 +26,7 @@ namespace BelriNia.Tests
         [Fact]
         public void TheMasterSwitchHandsBackSkippedPiecesLiftsEveryPatchAndComesBack()
         {
-            string dir = RunDir("[02 - Building Bakes]\nSkipOnHost = true\nSkipDamageablePieces = true\n");
+            string dir = Run.Folder("[02 - Building Bakes]\nSkipOnHost = true\nSkipDamageablePieces = true\n");
             int from = Run.Start(WorldWithFarWalls(), 300, dir);
             // Walks up to them (a goto after an earlier world in this process never lands: left to the streaming job).
             Player.m_localPlayer.transform.position = new UnityEngine.Vector3(190f, 0f, -10f);
@@ -63,7 +53,7 @@ namespace BelriNia.Tests
         {
             // EbmConfigMove runs once a process, so the example runs as a child process here.
             string old = "[General]\nPerformanceProfile = LowEnd\n\n[Optimize]\nIndirectRenderer = false\nStreamPacer = true\n";
-            string dir = RunDir(old);
+            string dir = Run.Folder(old);
             string first = Child(dir);
             Assert.Contains("settings moved to their new sections", first);
             Assert.Contains("PerformanceProfile=LowEnd", first);
@@ -80,25 +70,12 @@ namespace BelriNia.Tests
             Assert.Equal(old, File.ReadAllText(Cfg(dir) + ".before-reorg"));
         }
 
-        private static string Child(string dir)
-        {
-            string dll = typeof(HostWorld).Assembly.Location;
-            string world = Path.Combine(dir, "world.txt");
-            File.WriteAllText(world, "Player 0 0 0\n");
-            var psi = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardInput = true, UseShellExecute = false };
-            foreach (string a in new[] { dll, world, "--run", dir, "--frames", "30" }) psi.ArgumentList.Add(a);
-            using Process p = Process.Start(psi);
-            p.StandardInput.WriteLine("ebm_set 40 - Shaders IndirectRenderer");
-            p.StandardInput.Close();
-            string output = p.StandardOutput.ReadToEnd();
-            p.WaitForExit();
-            return output;
-        }
+        private static string Child(string dir) => string.Join("\n", Run.Child(dir, new[] { "Player 0 0 0" }, 30, "ebm_set 40 - Shaders IndirectRenderer"));
 
         [Fact]
         public void RetiredKeysLeaveTheCfgAndOtherUnknownLinesStay()
         {
-            string dir = RunDir("[Optimize]\nCreateDestroySkipScoped = true\n\n[Elsewhere]\nSomeoneElses = 1\n");
+            string dir = Run.Folder("[Optimize]\nCreateDestroySkipScoped = true\n\n[Elsewhere]\nSomeoneElses = 1\n");
             Run.Start(Run.ExampleWorld(), 10, dir);
             Run.Type("ebm_set SkipOnHost true", 1);
             string cfg = File.ReadAllText(Cfg(dir));
@@ -110,7 +87,7 @@ namespace BelriNia.Tests
         [Fact]
         public void EbmSetWritesTheCfgAndFiresSettingChangedAndEbmOptFlipsForTheSession()
         {
-            string dir = RunDir(null);
+            string dir = Run.Folder(null);
             Run.Start(Run.ExampleWorld(), 60, dir);
             int changed = 0;
             BelriNiaPlugin.BatchingVerbose.SettingChanged += (_, __) => changed++;
@@ -148,7 +125,7 @@ namespace BelriNia.Tests
             try
             {
                 // The self-gate would stand the GPU path down in a world this small.
-                Run.Start(Run.ExampleWorld(), 300, RunDir("[24 - Performance - GPU Drawing]\nIndirectSelfGate = false\n"));
+                Run.Start(Run.ExampleWorld(), 300, Run.Folder("[24 - Performance - GPU Drawing]\nIndirectSelfGate = false\n"));
                 Assert.True(EbmApi.HandlesShader("Custom/Piece"), "the GPU path draws the pieces with EBM's piece shader");
                 int raised = shader;
                 Run.Type("ebm_opt IndirectRenderer off", 2);
@@ -171,7 +148,7 @@ namespace BelriNia.Tests
         [Fact]
         public void BakeProfileWritesItsZoneLineWithPerfCensusOn()
         {
-            int from = Run.Start(Run.ExampleWorld(), 300, RunDir("[90 - Debugging]\nPerfCensus = true\n"));
+            int from = Run.Start(Run.ExampleWorld(), 300, Run.Folder("[90 - Debugging]\nPerfCensus = true\n"));
             Assert.Contains(Run.Log(from), l => Regex.IsMatch(l, @"\[BakeProfile\] zone \(0,0\): .*pieces 52"));
             HostWorld.Quit();
         }

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -35,27 +34,15 @@ namespace BelriNia.Tests
             yield return "Player " + player;
         }
 
-        private static string NewRun() => Run.Folder("belrinia-far-");
+        private static string NewRun() => Run.Folder();
 
         public void Dispose() => Run.Cleanup();
 
         /// <summary>Runs the example in its own process (frames, then each console line with 60 frames after it); returns its output.</summary>
         private static List<string> Child(string player, int frames, string run, params string[] lines)
         {
-            Directory.CreateDirectory(Path.Combine(run, "BepInEx", "config"));
             File.WriteAllText(Path.Combine(run, "BepInEx", "config", "com.Fire.BelriNia.cfg"), FarOn);
-            File.WriteAllLines(Path.Combine(run, "world.txt"), World(player));
-            var psi = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, UseShellExecute = false };
-            foreach (string a in new[] { typeof(HostWorld).Assembly.Location, Path.Combine(run, "world.txt"), "--run", run, "--frames", frames.ToString() })
-                psi.ArgumentList.Add(a);
-            using Process p = Process.Start(psi);
-            foreach (string line in lines) p.StandardInput.WriteLine(line);
-            p.StandardInput.Close();
-            var output = new List<string>();
-            string l;
-            while ((l = p.StandardOutput.ReadLine()) != null) output.Add(l);
-            p.WaitForExit();
-            return output;
+            return Run.Child(run, World(player), frames, lines);
         }
 
         private static int Draws(string timingLine) => int.Parse(Regex.Match(timingLine, @"draws (\d+)").Groups[1].Value);

@@ -17,11 +17,7 @@ namespace BelriNia.Tests
         // The example world is small, so the self-gate would stand the indirect path down: it is off here.
         private static void Start(string cfg = "", params string[] extraWorld)
         {
-            string run = Run.Folder();
-            Directory.CreateDirectory(Path.Combine(run, "BepInEx", "config"));
-            File.WriteAllText(Path.Combine(run, "BepInEx", "config", "com.Fire.BelriNia.cfg"),
-                "[24 - Performance - GPU Drawing]\nIndirectSelfGate = false\n" + cfg);
-            Run.Start(Run.ExampleWorld().Concat(extraWorld), 400, run);
+            Run.Start(Run.ExampleWorld().Concat(extraWorld), 400, Run.Folder("[24 - Performance - GPU Drawing]\nIndirectSelfGate = false\n" + cfg));
         }
 
         [Fact]
@@ -251,9 +247,7 @@ namespace BelriNia.Tests
         [Fact]
         public void CrashGuardMarksARunningSessionAndTheNextOneRecognisesAGraphicsCrash()
         {
-            string run = Run.Folder("belrinia-crash-");
-            Directory.CreateDirectory(Path.Combine(run, "BepInEx", "config"));
-            File.WriteAllText(Path.Combine(run, "BepInEx", "config", "com.Fire.BelriNia.cfg"), "[24 - Performance - GPU Drawing]\nIndirectSelfGate = false\n");
+            string run = Run.Folder("[24 - Performance - GPU Drawing]\nIndirectSelfGate = false\n");
             File.WriteAllLines(Path.Combine(run, "world.txt"), Run.ExampleWorld());
             string marker = Path.Combine(run, "BepInEx", "cache", "BelriNia", "indirect_running.txt");
             var output = new System.Collections.Concurrent.ConcurrentQueue<string>();

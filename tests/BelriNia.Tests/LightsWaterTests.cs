@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using BelriNia.EasyBake;
 using BelriNia.Example;
@@ -20,10 +19,7 @@ namespace BelriNia.Tests
         // The player stands at z -20; the camera 4 m behind and 2 m up, looking along +z.
         private static int Start(string cfg, int frames, params string[] world)
         {
-            string run = Run.Folder();
-            Directory.CreateDirectory(Path.Combine(run, "BepInEx", "config"));
-            File.WriteAllText(Path.Combine(run, "BepInEx", "config", "com.Fire.BelriNia.cfg"), "[90 - Debugging]\nPerfCensus = true\n" + cfg);
-            return Run.Start(new[] { "Player 0 0 -20" }.Concat(world), frames, run);
+            return Run.Start(new[] { "Player 0 0 -20" }.Concat(world), frames, Run.Folder("[90 - Debugging]\nPerfCensus = true\n" + cfg));
         }
 
         private static T[] All<T>(string root) where T : Component
@@ -84,18 +80,9 @@ namespace BelriNia.Tests
         [Fact]
         public void FarFiresAreDrawnSharedAndNearOnesStayTheGames()
         {
-            string run = Run.Folder(), world = Path.Combine(run, "world.txt");
-            Directory.CreateDirectory(Path.Combine(run, "BepInEx", "config"));
-            File.WriteAllText(Path.Combine(run, "BepInEx", "config", "com.Fire.BelriNia.cfg"), "[90 - Debugging]\nPerfCensus = true\n");
-            File.WriteAllLines(world, new[] { "Player 0 0 -20", "campfire 0 0 -12", "campfire 0 0 10" });
-            var psi = new System.Diagnostics.ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardInput = true };
-            foreach (string a in new[] { typeof(HostWorld).Assembly.Location, world, "--run", run, "--frames", "1900" }) psi.ArgumentList.Add(a);
-            using var p = System.Diagnostics.Process.Start(psi);
             // Then the player walks up to the far fire and stays there past the next 30 s report.
-            for (int i = 0; i < 30; i++) p.StandardInput.WriteLine("goto 0 4");
-            p.StandardInput.Close();
-            string output = p.StandardOutput.ReadToEnd();
-            p.WaitForExit();
+            string output = string.Join("\n", Run.Child(Run.Folder("[90 - Debugging]\nPerfCensus = true\n"), new[] { "Player 0 0 -20", "campfire 0 0 -12", "campfire 0 0 10" },
+                1900, Enumerable.Repeat("goto 0 4", 30).ToArray()));
             // 12 m from the camera the game's own flames; 34 m away drawn from the shared templates, baked and drawn each frame.
             Assert.Contains("[GpuFires] 2 burning fire(s) known: 1 drawn shared beyond 12 m, 1 by the game", output);
             Assert.Contains("per busy frame 2 drawn shared, 2 near (vanilla)", output);

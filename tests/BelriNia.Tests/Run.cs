@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -13,12 +14,32 @@ namespace BelriNia.Tests
     {
         private static readonly List<string> s_folders = new List<string>();
 
-        /// <summary>A fresh run folder under the temp directory; Cleanup removes it when the test ends.</summary>
-        internal static string Folder(string prefix = "belrinia-test-")
+        /// <summary>A fresh run folder under the temp directory, its cfg holding the given text; Cleanup removes it when the
+        /// test ends.</summary>
+        internal static string Folder(string cfg = null)
         {
-            string dir = Path.Combine(Path.GetTempPath(), prefix + Guid.NewGuid().ToString("N"));
+            string dir = Path.Combine(Path.GetTempPath(), "belrinia-test-" + Guid.NewGuid().ToString("N"));
             s_folders.Add(dir);
+            Directory.CreateDirectory(Path.Combine(dir, "BepInEx", "config"));
+            if (cfg != null) File.WriteAllText(Path.Combine(dir, "BepInEx", "config", "com.Fire.BelriNia.cfg"), cfg);
             return dir;
+        }
+
+        /// <summary>Runs the built example in a process of its own on the run folder (the world written to its world.txt),
+        /// types the lines and returns what it printed: for what the plug-in keeps once a process.</summary>
+        internal static List<string> Child(string run, IEnumerable<string> world, int frames, params string[] lines)
+        {
+            string file = Path.Combine(run, "world.txt");
+            File.WriteAllLines(file, world);
+            var psi = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, UseShellExecute = false };
+            foreach (string a in new[] { typeof(HostWorld).Assembly.Location, file, "--run", run, "--frames", frames.ToString() }) psi.ArgumentList.Add(a);
+            using Process p = Process.Start(psi);
+            foreach (string line in lines) p.StandardInput.WriteLine(line);
+            p.StandardInput.Close();
+            var output = new List<string>();
+            for (string l; (l = p.StandardOutput.ReadLine()) != null;) output.Add(l);
+            p.WaitForExit();
+            return output;
         }
 
         /// <summary>Removes the run folders the test made (each test class calls it from Dispose).</summary>
@@ -64,7 +85,7 @@ namespace BelriNia.Tests
         /// a number of frames later (a merged bake once its worker thread is done) need not fit a fixed count of frames.</summary>
         internal static void UntilLogged(int from, string text)
         {
-            var clock = System.Diagnostics.Stopwatch.StartNew();
+            var clock = Stopwatch.StartNew();
             while (!Log(from).Any(l => l.Contains(text)) && clock.Elapsed.TotalSeconds < 20) { System.Threading.Thread.Sleep(5); HostWorld.RunFrames(1); }
         }
 

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Globalization;
-using System.IO;
 using System.Linq;
 using BelriNia.Example;
 using UnityEngine;
@@ -13,15 +12,6 @@ namespace BelriNia.Tests
     public class StreamingSkipsTests : System.IDisposable
     {
         public void Dispose() => Run.Cleanup();
-
-        // A fresh run folder whose cfg holds the given lines.
-        private static string Cfg(string text)
-        {
-            string dir = Run.Folder();
-            Directory.CreateDirectory(Path.Combine(dir, "BepInEx", "config"));
-            File.WriteAllText(Path.Combine(dir, "BepInEx", "config", "com.Fire.BelriNia.cfg"), text);
-            return dir;
-        }
 
         private static List<ZDO> Grid(string prefab, float x0, float z0, int n, int perRow)
             => Enumerable.Range(0, n).Select(i => HostWorld.Place(new[] { prefab,
@@ -45,7 +35,7 @@ namespace BelriNia.Tests
         [Fact]
         public void KeepaliveHoldsALeftZoneForItsSecondsWithinItsRadius()
         {
-            Run.Start(Run.ExampleWorld(), 300, Cfg("[20 - Performance - Loading And Streaming]\nZoneKeepaliveEnabled = true\n"
+            Run.Start(Run.ExampleWorld(), 300, Run.Folder("[20 - Performance - Loading And Streaming]\nZoneKeepaliveEnabled = true\n"
                 + "ZoneKeepaliveRadius = 5\nZoneKeepaliveSeconds = 5\n[02 - Building Bakes]\nSkipOnHost = true\n"));
             List<ZDO> home = Home();
             Assert.True(home.Count > 50 && home.All(z => z.Created));
@@ -66,7 +56,7 @@ namespace BelriNia.Tests
         public void CreateDestroySkipHoldsPassesUntilItsMaxSeconds()
         {
             // Without the pacer's event-driven passes, a ZDO that marked nothing dirty waits for the forced pass.
-            Run.Start(new[] { "Player 0 0 0" }, 120, Cfg("[20 - Performance - Loading And Streaming]\nObjectStreamPacer = false\nCreateDestroySkipMaxSeconds = 2\n"));
+            Run.Start(new[] { "Player 0 0 0" }, 120, Run.Folder("[20 - Performance - Loading And Streaming]\nObjectStreamPacer = false\nCreateDestroySkipMaxSeconds = 2\n"));
             ZNetScene_CreateDestroyObjects_Patch.TakeSkippedSinceStatus();
             HostWorld.RunFrames(240);
             // Standing still for 4 s: two real passes, one each 2 s.
@@ -86,7 +76,7 @@ namespace BelriNia.Tests
         [Fact]
         public void CreateBudgetCapsVanillasCatchUpAndStandsDownAboveItsBacklog()
         {
-            Run.Start(new[] { "Player 0 0 0" }, 0, Cfg("[20 - Performance - Loading And Streaming]\nObjectStreamPacer = false\n"
+            Run.Start(new[] { "Player 0 0 0" }, 0, Run.Folder("[20 - Performance - Loading And Streaming]\nObjectStreamPacer = false\n"
                 + "CreateBudgetPerFrame = 12\nCreateBudgetReleaseAbove = 0\n"));
             List<ZDO> grid = Grid("wood_wall", -50f, -50f, 2500, 50);
             HostWorld.RunFrames(30);
@@ -107,7 +97,7 @@ namespace BelriNia.Tests
         public void ZSyncSkipsStillPiecesAndSettledRemoteItems()
         {
             // The game's own create pass (10 a frame) instead of the pacer, whose budget follows this machine's clock.
-            Run.Start(new[] { "Player 0 0 0" }, 0, Cfg("[20 - Performance - Loading And Streaming]\nObjectStreamPacer = false\n"));
+            Run.Start(new[] { "Player 0 0 0" }, 0, Run.Folder("[20 - Performance - Loading And Streaming]\nObjectStreamPacer = false\n"));
             ZDO beam = HostWorld.Place(new[] { "wood_beam", "2", "0", "2" });
             ZDO cart = HostWorld.Place(new[] { "Cart", "4", "0", "2" });
             ZDO wood = HostWorld.Place(new[] { "Wood", "6", "0", "2" });

@@ -172,10 +172,7 @@ namespace BelriNia.Tests
         [Fact]
         public void UnloadTestAndPhysicsCensusCommands()
         {
-            string dir = Run.Folder();
-            System.IO.Directory.CreateDirectory(System.IO.Path.Combine(dir, "BepInEx", "config"));
-            System.IO.File.WriteAllText(System.IO.Path.Combine(dir, "BepInEx", "config", "com.Fire.BelriNia.cfg"), "[90 - Debugging]\nPerfCensus = true\n");
-            int from = Run.Start(Run.ExampleWorld(), 300, dir);
+            int from = Run.Start(Run.ExampleWorld(), 300, Run.Folder("[90 - Debugging]\nPerfCensus = true\n"));
             Assert.Contains(Run.Type("ebm_physcensus"), l => l.StartsWith("[PhysicsCensus]") && l.Contains("colliders"));
             Vector3 home = Player.m_localPlayer.transform.position;
             Run.Type("ebm_unload_test 1", 200);

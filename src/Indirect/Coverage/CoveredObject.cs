@@ -814,8 +814,10 @@ namespace BelriNia.EasyBake.Indirect.Coverage
                 obj.Release();
                 obj.RestoreBornOff();
                 // Marking the bake as the sticky reason keeps Refresh from covering again until
-                // BakeEnded clears it.
+                // BakeEnded clears it. Until then it is no live covered object (the self-gate counts
+                // it among the baked instances).
                 obj.m_sticky = BakedByEbm;
+                Live.Remove(obj);
             }
         }
 
@@ -832,6 +834,7 @@ namespace BelriNia.EasyBake.Indirect.Coverage
             CoveredObject obj = go.GetComponent<CoveredObject>();
             if (obj == null || obj.m_sticky != BakedByEbm) { return; }
             obj.m_sticky = null;
+            Live.Add(obj);
             Count("the bake gave the piece back (re-covered)");
             if (!s_saidBakeEnded)
             {
