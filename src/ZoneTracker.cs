@@ -45,6 +45,8 @@ namespace BelriNia.EasyBake
         private static readonly AccessTools.FieldRef<ZNetScene, Dictionary<ZDO, ZNetView>> s_instances = InstancesRef();
         private static bool s_excludedLoaded;
         private static float s_nextWalk, s_nextCensus;
+        /// <summary>The zone where the last bake walk stopped at BakePassBudgetMs: the next walk starts there.</summary>
+        private static Vector2s s_walkFrom;
         private static int s_bakedFresh, w_bakedFresh, s_fromCache, w_fromCache, w_skips, w_pacerSkips, w_holdsReleased, w_holdsCapped, w_areaEvents, w_areaGroups;
         private static (InstanceDefinition def, Matrix4x4 m, float until, string name) s_test;
 
@@ -299,14 +301,18 @@ namespace BelriNia.EasyBake
             InstancedDraw.NotePhase(0, t1 - t0);
 
             // At most one new bake starts a frame; finished merges land as they come. Past BakePassBudgetMs (times
-            // the performance profile's budget) the remaining zones wait for the next frame.
+            // the performance profile's budget) the remaining zones wait for the next frame, whose walk goes on from
+            // the zone where this one stopped; each walk takes at least one zone, so every zone gets its turn.
             bool started = false;
             float settle = BelriNiaPlugin.BatchingSettleDelaySeconds.Value;
             int minPieces = BelriNiaPlugin.BatchingMinPiecesPerZone.Value;
             float budgetMs = BelriNiaPlugin.BakePassBudgetMs.Value * PerformanceProfile.Budget;
-            foreach (Zone zone in _zones.Values)
+            List<Zone> walk = _zones.Values.ToList();
+            int first = Math.Max(0, walk.FindIndex(z => z.Coord == s_walkFrom));
+            for (int i = 0; i < walk.Count; i++)
             {
-                if (budgetMs > 0f && Stopwatch.GetTimestamp() - t1 > budgetMs * Stopwatch.Frequency / 1000.0) { BakeFrameSplit.NotePassStop(budgetMs, zone.Coord); break; }
+                Zone zone = walk[(first + i) % walk.Count];
+                if (i > 0 && budgetMs > 0f && Stopwatch.GetTimestamp() - t1 > budgetMs * Stopwatch.Frequency / 1000.0) { s_walkFrom = zone.Coord; BakeFrameSplit.NotePassStop(budgetMs, zone.Coord); break; }
                 if (zone.Pending != null)
                 {
                     if (!zone.Pending.Done) continue;

@@ -39,8 +39,10 @@ public class ZNet : MonoBehaviour
         new ZRoutedRpc(m_isServer);
     }
 
+    // The session ends (the world is left or the game quits): the network scene shuts down with it.
     private void OnDestroy()
     {
+        if (ZNetScene.instance != null) ZNetScene.instance.Shutdown();
         if (s_instance == this) s_instance = null;
     }
 

@@ -287,7 +287,8 @@ public class ZoneSystem : MonoBehaviour
 
     public int m_activeArea = 2;
     public int m_activeDistantArea = 2;
-    public int m_zonesPerFrame = int.MaxValue;
+    // One zone a frame, as the game builds its zones over frames: the area's objects wait until it is all loaded.
+    public int m_zonesPerFrame = 1;
     public float m_waterLevel = 30f;
     public GameObject m_zonePrefab;
     public List<ZoneVegetation> m_vegetation = new List<ZoneVegetation>();

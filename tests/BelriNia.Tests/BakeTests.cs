@@ -31,28 +31,29 @@ namespace BelriNia.Tests
         [Fact]
         public void AZoneWithEnoughPiecesIsBakedAndDrawnAndASmallOneIsLeftAlone()
         {
-            var baked = new List<Vector2i>();
+            var baked = new Dictionary<Vector2i, int>();
             var unloaded = new List<Vector2i>();
-            Action<Vector2i, ZDOID[]> onBaked = (z, ids) => baked.Add(z);
+            Action<Vector2i, ZDOID[]> onBaked = (z, ids) => baked[z] = ids.Length;
             Action<Vector2i> onUnloaded = z => unloaded.Add(z);
             EbmApi.ZoneBaked += onBaked;
             EbmApi.ZoneUnloaded += onUnloaded;
             EbmApi.RegisterBakeExclusion(go => go.name == "stone_floor");
             try
             {
-                // The GPU-driven path off: the bake's own instanced draws (ZoneTracker.DrawInstances). The zone's bake
-                // (milliseconds) spends the walk's budget: the zones after it wait for the next frame.
-                int from = Run.Start(Run.ExampleWorld(), 300, Run.Folder("[40 - Shaders]\nIndirectRenderer = false\n[26 - Performance - Bakes And Cache]\nBakePassBudgetMs = 0.05\n"));
-                Assert.Contains(Run.Log(from), l => l.Contains("ZONES BAKED: 1 zone(s), 36 piece(s): 36 instanced in 1 group(s)"));
-                Assert.Contains(Run.Log(from), l => l.Contains("[Bake] BakePassBudgetMs on: the bake walk spent its 0.05 ms"));
-                Assert.Equal(new[] { new Vector2i(0, 0) }, baked.Distinct());
+                // The GPU-driven path off: the bake's own instanced draws (ZoneTracker.DrawInstances). 20 more walls in
+                // zones (-1,0) and (0,-1); a budget that any zone spends: each frame's walk takes one zone and the next
+                // goes on from there, so every zone gets its turn.
+                var world = Run.ExampleWorld().Concat(Enumerable.Range(0, 20).SelectMany(i => new[] { $"wood_wall {-69 + i % 5 * 2} 0 {i / 5 * 2}", $"wood_wall {i % 5 * 2} 0 {-70 + i / 5 * 2}" }));
+                int from = Run.Start(world, 600, Run.Folder("[40 - Shaders]\nIndirectRenderer = false\n[26 - Performance - Bakes And Cache]\nBakePassBudgetMs = 0.001\n"));
+                Assert.Contains(Run.Log(from), l => l.Contains("[Bake] BakePassBudgetMs on: the bake walk spent its 0 ms"));
+                Assert.Equal(new Dictionary<Vector2i, int> { [new Vector2i(0, 0)] = 36, [new Vector2i(-1, 0)] = 20, [new Vector2i(0, -1)] = 20 }, baked);
                 List<string> census = Run.Type("ebm_census");
                 Assert.Contains("  5 - zone below MinPiecesPerZone", census);
                 Assert.Contains("  16 - not baked: excluded by a mod", census);
                 Assert.Contains("  1 - not baked: has a Sign", census);
                 Graphics.ResetCounters();
                 HostWorld.RunFrames(2);
-                Assert.True(Graphics.InstancesDrawn >= 2 * 36, $"instances drawn {Graphics.InstancesDrawn} calls {Graphics.DrawCalls} indirect {Graphics.IndirectDrawCalls} dispatches {Graphics.Dispatches}");
+                Assert.True(Graphics.InstancesDrawn >= 2 * 76, $"instances drawn {Graphics.InstancesDrawn} calls {Graphics.DrawCalls} indirect {Graphics.IndirectDrawCalls} dispatches {Graphics.Dispatches}");
                 Player.m_localPlayer.transform.position = new Vector3(2000f, 0f, 0f);
                 HostWorld.RunFrames(60);
                 Assert.Contains(new Vector2i(0, 0), unloaded);
@@ -134,7 +135,8 @@ namespace BelriNia.Tests
                 Assert.Equal(wall.m_uid, standIn.PieceId);
                 Assert.Equal("wood_wall".GetStableHashCode(), EbmApi.StandInPrefab(standIn.GetComponentInChildren<Collider>()));
                 standIn.GetComponent<StandInDamage>().Damage(new HitData { m_damage = 30f });
-                HostWorld.RunFrames(30);
+                // The game creates the piece on its next real pass (one at least every second).
+                for (int i = 0; i < 120 && ZNetScene.instance.FindInstance(wall) == null; i++) HostWorld.RunFrames(1);
                 Assert.False(EbmApi.IsSkipped(wall.m_uid));
                 Assert.Equal(0.7f, ZNetScene.instance.FindInstance(wall).GetComponent<WearNTear>().GetHealthPercentage(), 3);
                 Assert.Equal(new[] { (new Vector2i(0, 0), 1), (new Vector2i(0, 0), 0) }, standIns);
@@ -201,13 +203,15 @@ namespace BelriNia.Tests
         [Fact]
         public void TheZoneLoadDiagnosticsTimeTheCreatesOfAZoneCrossing()
         {
-            // 20 walls and 8 trees in zone (5,0); the game's own create pass (10 a frame), not the clock-paced pacer.
-            var world = Run.ExampleWorld().Concat(Enumerable.Range(0, 20).Select(i => $"wood_wall {310 + i % 5 * 2} 0 {i / 5 * 2}"))
-                .Concat(Enumerable.Range(0, 8).Select(i => $"Beech1 {300 + i * 5} 0 20"));
+            // 20 walls and 8 trees in zone (3,0), loaded but beyond the active area until the player steps into zone
+            // (1,0): the first frame after the crossing creates them. The game's own create pass (10 a frame), not the
+            // clock-paced pacer.
+            var world = Run.ExampleWorld().Concat(Enumerable.Range(0, 20).Select(i => $"wood_wall {186 + i % 5 * 2} 0 {i / 5 * 2}"))
+                .Concat(Enumerable.Range(0, 8).Select(i => $"Beech1 {176 + i * 5} 0 20"));
             int from = Run.Start(world, 300, Run.Folder("[90 - Debugging]\nPerfCensus = true\nZoneLoadDiagnostics = true\n[20 - Performance - Loading And Streaming]\nObjectStreamPacer = false\n"));
-            Player.m_localPlayer.transform.position = new Vector3(320f, 0f, 0f);
+            Player.m_localPlayer.transform.position = new Vector3(64f, 0f, 0f);
             HostWorld.RunFrames(200);
-            string crossing = Run.Log(from).Single(l => l.Contains("[ZoneLoad] crossing into 5,0"));
+            string crossing = Run.Log(from).Single(l => l.Contains("[ZoneLoad] crossing into 1,0"));
             Assert.Matches(@"created 28 / destroyed \d+ objects over 2 s, CreateObjects [0-9.]+ ms", crossing);
             Assert.Contains(" made; top: ", crossing);
             HostWorld.Quit();
@@ -223,10 +227,9 @@ namespace BelriNia.Tests
             Assert.Single(Directory.GetFiles(dir, "0_0.ebz", SearchOption.AllDirectories));
             List<string> second = Child();
             Assert.Contains(second, l => l.Contains("[Bake] zone (0, 0): 24 piece(s), 0 group(s), 2 batch(es)") && l.EndsWith("from the disk cache"));
-            // The 10 pillars the game creates in the frame their zone loads, before the tracker's first walk, stay real
-            // (hidden under the bake); the rest are never created: stand-ins take their place.
-            Assert.Contains(second, l => l.StartsWith("[Census] 10 loaded object(s); 14 piece(s) skipped (stand-ins)"));
-            Assert.Contains("  10 - drawn by the bake, created before the bake landed", second);
+            // The zone loads before its objects are created (the game loads the whole area first): the saved bake
+            // lands first, so no pillar is created; stand-ins take their place.
+            Assert.Contains(second, l => l.StartsWith("[Census] 0 loaded object(s); 24 piece(s) skipped (stand-ins)"));
         }
     }
 }

@@ -60,7 +60,7 @@ namespace BelriNia.Tests
             string before = timing.Last(t => int.Parse(t.Split('@').Last()) < moved), after = timing.Last();
             Assert.Contains("targets 1, pieces 18,", before);
             Assert.Equal(0, Draws(before));
-            Assert.Contains(timing.TakeWhile(t => int.Parse(t.Split('@').Last()) < moved), t => t.Contains("hand-offs 1 (0 by the 10 s timeout)"));
+            Assert.True(timing.TakeWhile(t => int.Parse(t.Split('@').Last()) < moved).Any(t => t.Contains("hand-offs 1 (0 by the 10 s timeout)")), string.Join("\n", timing));
             Assert.True(Draws(after) > 0, after);
         }
 

@@ -111,10 +111,15 @@ namespace BelriNia.Tests
             Run.Start(Run.ExampleWorld());
             // The create/destroy skip would take the quiet passes first.
             Run.Type("ebm_set CreateDestroySkipEnabled false");
-            var skipped = AccessTools.StaticFieldRefAccess<long>(typeof(EbmObjectArea), "s_skipped");
-            long before = skipped;
-            HostWorld.RunFrames(300);
-            Assert.True(AccessTools.StaticFieldRefAccess<long>(typeof(EbmObjectArea), "s_skipped") > before);
+            // The count starts again at each 30 s report: a frame that raises it is a skipped pass.
+            bool grew = false;
+            for (int i = 0; i < 300 && !grew; i++)
+            {
+                long before = AccessTools.StaticFieldRefAccess<long>(typeof(EbmObjectArea), "s_skipped");
+                HostWorld.RunFrames(1);
+                grew = AccessTools.StaticFieldRefAccess<long>(typeof(EbmObjectArea), "s_skipped") > before;
+            }
+            Assert.True(grew);
             Assert.Equal(new[] { "ebm_eventarea: use on, off or cfg" }, Run.Type("ebm_eventarea maybe"));
             Assert.Equal(new[] { "ebm_eventarea: OFF (from the cfg)" }, Run.Type("ebm_eventarea"));
             HostWorld.Quit();
