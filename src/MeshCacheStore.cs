@@ -174,7 +174,11 @@ namespace BelriNia.EasyBake
             ThreadPool.QueueUserWorkItem(_ =>
             {
                 int read = 0, deleted = 0;
-                foreach (string file in Directory.GetFiles(dir, "*" + Ext))
+                string[] files;
+                // The folder can go while the worker waits (a cache cleared by hand): nothing to preload then.
+                try { files = Directory.GetFiles(dir, "*" + Ext); }
+                catch (Exception e) { EasyBakeLog.Debug("[Cache] preload: " + e.Message); return; }
+                foreach (string file in files)
                 {
                     Vector2s z;
                     if (!TryZoneOf(file, out z)) continue;
