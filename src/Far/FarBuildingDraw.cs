@@ -46,6 +46,9 @@ namespace BelriNia.EasyBake.Far
 
         private static readonly Dictionary<long, Target> s_targets = new Dictionary<long, Target>();
         private static readonly Dictionary<Vector2s, float> s_realSeen = new Dictionary<Vector2s, float>();
+        // The world the real-piece stamps were made in: they outlive a Clear in that world (the world-up Clear runs last in
+        // its frame, after that frame's creates), and go with the next world.
+        private static ZNet s_seenIn;
         private static readonly Dictionary<Vector2s, float> s_loadedAt = new Dictionary<Vector2s, float>();
         private static readonly List<Target> s_order = new List<Target>();
         private static readonly List<long> s_drop = new List<long>();
@@ -456,7 +459,15 @@ namespace BelriNia.EasyBake.Far
         internal static void NoteRealCreated(GameObject go)
         {
             if (go == null || go.GetComponent<WearNTear>() == null) return;
+            ForgetOtherWorld();
             s_realSeen[ZoneSystem.GetZone(go.transform.position)] = Time.unscaledTime;
+        }
+
+        private static void ForgetOtherWorld()
+        {
+            if (s_seenIn == ZNet.instance) return;
+            s_seenIn = ZNet.instance;
+            s_realSeen.Clear();
         }
 
         /// <summary>A source was served: targets that waited on it can build now.</summary>
@@ -500,7 +511,7 @@ namespace BelriNia.EasyBake.Far
             foreach (Target t in s_targets.Values) Release(t);
             s_targets.Clear();
             s_order.Clear();
-            s_realSeen.Clear();
+            ForgetOtherWorld();
             s_loadedAt.Clear();
             DrawnTargets = ColdTargets = EdgeColdTargets = HeldForGround = 0;
             s_planDirty = true;

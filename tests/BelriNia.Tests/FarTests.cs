@@ -64,6 +64,22 @@ namespace BelriNia.Tests
             Assert.True(Draws(after) > 0, after);
         }
 
+        // The far tier's world-up Clear runs last in its frame, after that frame's creates: the real pieces' stamps of the
+        // world it is in stay (else the far copy hands off only by the timeout); another world's go.
+        [Fact]
+        public void RealPiecesSeenBeforeTheWorldUpClearStillHandOff()
+        {
+            var seen = (Dictionary<Vector2s, float>)typeof(FarBuildingDraw).GetField("s_realSeen", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            Run.Start(World("2 0 -10"), 60, NewRun());
+            FarBuildingDraw.Clear();
+            Assert.Contains(new Vector2s(0, 0), seen.Keys);
+            HostWorld.Quit();
+            Run.Start(new[] { "Player 0 0 -20" }, 1, NewRun());
+            FarBuildingDraw.Clear();
+            Assert.Empty(seen);
+            HostWorld.Quit();
+        }
+
         // Trees handed to the impostor engine (fires_impostors test) and far rocks past their mesh band are baked into
         // atlases (through the placeholder lanriliaimpostor bundle) and drawn.
         [Fact]
