@@ -73,7 +73,7 @@ namespace BelriNia.Tests
         {
             Run.Start(Run.ExampleWorld());
             List<ZDO> cluster = Grid("wood_wall", 1000f, 1000f, 20);
-            // Zones arrive a few a frame, as in the game.
+            // Zones arrive four a frame (the stand-in loads one by default), so the area fills within a few frames.
             ZoneSystem.instance.m_zonesPerFrame = 4;
             Run.Type("goto 1000 1000", 0);
             bool early = false;
