@@ -132,7 +132,7 @@ namespace BelriNia.EasyBake.Far
 				// and queues it again. Ready sources are left as they are.
 				FarBakeSources.BakeReady += id =>
 				{
-					if (s_sources.TryGetValue(id, out FarSource b) && !b.Ready)
+					if (s_sources.TryGetValue(id, out FarSource b) && !b.Ready && !s_pending.Contains(id))
 					{
 						b.Parts.Clear();
 						b.Failed = false;
