@@ -20,7 +20,7 @@ namespace BelriNia.EasyBake.Far
         {
             // Only the first call loads. Later calls repeat the outcome without retrying. Mid is
             // optional.
-            if (s_tried) return Impostor != null && Pack != null && Cull != null;
+            if (s_tried) return Impostor != null && Pack != null && Cull != null && Impostor.isSupported && Pack.isSupported;
             s_tried = true;
             var asm = typeof(ImpostorAssets).Assembly;
             string res = null;
