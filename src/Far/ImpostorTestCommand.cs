@@ -128,9 +128,9 @@ namespace BelriNia.EasyBake.Far
             Vector3 p = player.transform.position;
             // Falls back to 30 when there is no ZoneSystem.
             float water = ZoneSystem.instance != null ? ZoneSystem.instance.m_waterLevel : 30f;
-            // Enough cells to span the diameter, e.g. radius 2000 gives ceil(4000 / 512) = 8 a
-            // side, 64 cells.
-            int cellsSide = Mathf.CeilToInt(radius * 2f / 512f);
+            // Enough cells to span the diameter plus one for an unaligned start, e.g. radius 2000
+            // gives ceil(4000 / 512) + 1 = 9 a side, 81 cells.
+            int cellsSide = Mathf.CeilToInt(radius * 2f / 512f) + 1;
             int cx0 = Mathf.FloorToInt((p.x - radius) / 512f);
             int cz0 = Mathf.FloorToInt((p.z - radius) / 512f);
             // Grid spacing for the requested trees per hectare.
