@@ -186,6 +186,19 @@ namespace BelriNia.Tests
             MaterialMan.instance.ResetValue(rock.gameObject, tex);
             Assert.True(co.IsCovering);
 
+            // A look set on one part while a tree shakes holds the whole tree once the shake ends: no later part stays covered.
+            TreeBase tree = Object.FindObjectOfType<TreeBase>();
+            co = tree.GetComponent<CoveredObject>();
+            tree.Damage(new HitData { m_damage = 10f });
+            HostWorld.RunFrames(1);
+            GameObject part = tree.transform.Find("lod0").gameObject;
+            MaterialMan.instance.SetValue(part, tex, 1f);
+            HostWorld.RunFrames(120);
+            Assert.True(co.LookHeld);
+            Assert.False(co.IsCovering);
+            MaterialMan.instance.ResetValue(part, tex);
+            Assert.True(co.IsCovering);
+
             // Broken while covered: its fragments are made from the batches' own draw, not Unity's visibility.
             rock.m_autoCreateFragments = true;
             rock.Damage(new HitData { m_damage = 100f });

@@ -1002,10 +1002,19 @@ namespace BelriNia.EasyBake.Indirect.Coverage
                 string refusal = TryCover(r);
                 if (refusal == null) { s_covered.Add(r); }
                 else if (refusal.Length > 0) { Refused(refusal); RefusedByPrefab(Verdict?.Name, r, refusal); }
+                if (m_lookHeld) { break; }
             }
             // A born-off renderer that TryCover never reached, such as one under an inactive
             // GameObject, is switched back on here.
             RestoreBornOff();
+            if (m_lookHeld)
+            {
+                // Counted here so the single decrement in ReleaseEntries stays balanced.
+                if (m_entries.Count > 0) { CoveredObjects++; }
+                Release();
+                m_lastExit = ExitLookHeld;
+                return;
+            }
             if (s_covered.Count > 0)
             {
                 // A LOD group is only turned off when every renderer it lists
@@ -1125,9 +1134,10 @@ namespace BelriNia.EasyBake.Indirect.Coverage
             }
             if (CoveragePatches.LookSetOn(transform.gameObject, s_materials) || CoveragePatches.LookSetOn(r.gameObject, s_materials))
             {
-                // HoldForLook sets m_lookHeld, so later refreshes exit early until
-                // ReleaseLookHold.
-                HoldForLook();
+                // Setting m_lookHeld makes Refresh stop and hand the object back, and later
+                // refreshes exit early until ReleaseLookHold.
+                m_lookHeld = true;
+                Count("look hold: MaterialMan value set (handed back)");
                 return "per-object MaterialMan look (held until cleared)";
             }
             for (int i = 0; i < s_materials.Count; i++)
