@@ -158,7 +158,7 @@ namespace BelriNia.EasyBake.Indirect
             {
                 s_otherScratch = new GraphicsBuffer(GraphicsBuffer.Target.Structured | GraphicsBuffer.Target.CopySource,
                     s_visibleStride * 7, 4);
-                s_otherVisible = new GraphicsBuffer((GraphicsBuffer.Target)MaxSlots, s_visibleStride * 7, 4);
+                s_otherVisible = new GraphicsBuffer(GraphicsBuffer.Target.Structured | GraphicsBuffer.Target.CopyDestination, s_visibleStride * 7, 4);
                 s_bindEpoch++;
                 s_cascadesDirty = true;
                 s_bindingsDirtyOther = true;
