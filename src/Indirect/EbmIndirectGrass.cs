@@ -532,6 +532,8 @@ namespace BelriNia.EasyBake.Indirect
             if (r == null || !s_taken.TryGetValue(r, out p)) return;
             s_taken.Remove(r);
             if (p.Pending) s_pending.Remove(p);
+            // A recycled renderer holds the shared sink, so it gets its own array before it leaves.
+            if (p.Recycled) { F_Instances.Invoke(r) = new Matrix4x4[1024]; p.Recycled = false; }
             if (!p.Retired) { List<Patch> at; if (s_byPlace.TryGetValue(p.MapKey, out at)) { at.Remove(p); if (at.Count == 0) s_byPlace.Remove(p.MapKey); } }
             FreeRow(p); FreeSlots(p);
             if (p.Kind != null) { p.Kind.Members--; p.Kind.BoundsDirty = true; }
