@@ -36,13 +36,15 @@ namespace BelriNia.EasyBake.Indirect
         {
             if (slots <= s_looks.Length) return;
             // Capacity doubles from at least 1024: length 0 asking for 1500 slots gets 2048. New
-            // slots hold Plain but are not marked dirty; when the buffer is smaller, Upload
-            // reallocates it and uploads the whole mirror.
+            // slots hold Plain and are marked dirty, so a larger buffer kept after a trim gets
+            // them too; when the buffer is smaller, Upload reallocates it and uploads the whole mirror.
             int next = Mathf.Max(1024, s_looks.Length);
             while (next < slots) next *= 2;
             int old = s_looks.Length;
             System.Array.Resize(ref s_looks, next);
             for (int i = old; i < next; i++) s_looks[i] = Plain;
+            if (old < s_dirtyMin) s_dirtyMin = old;
+            if (next - 1 > s_dirtyMax) s_dirtyMax = next - 1;
         }
         internal static void TrimCapacity(int slots)
         {
