@@ -119,7 +119,7 @@ namespace BelriNia.EasyBake
             s_thread = new Thread(Loop);
             s_thread.IsBackground = true;
             s_thread.Name = "EBM instance cull";
-            s_thread.Priority = ThreadPriority.BelowNormal;
+            s_thread.Priority = System.Threading.ThreadPriority.BelowNormal;
             s_thread.Start();
         }
 

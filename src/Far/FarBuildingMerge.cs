@@ -49,7 +49,7 @@ namespace BelriNia.EasyBake.Far
             s_thread = new Thread(() => Run(token))
             {
                 IsBackground = true,
-                Priority = ThreadPriority.BelowNormal,
+                Priority = System.Threading.ThreadPriority.BelowNormal,
                 Name = "EBM FarBuildings merge"
             };
             s_thread.Start();
