@@ -1192,8 +1192,9 @@ namespace BelriNia.EasyBake
             p_mcFloor += floorMade;
             p_mcCapped += s_passReal - floorMade;
             if (s_mcFloorCut) {
-                // The unmade part of a cut floor carries into the next pass, at most MaxCap.
-                int carry = Math.Min(MaxCap, s_mcFloor - floorMade);
+                // The unmade part of a cut floor that the tokens no longer hold carries into the
+                // next pass, at most MaxCap.
+                int carry = Math.Min(MaxCap, Math.Max(0, s_mcFloor - floorMade - (int)s_floorTokens));
                 s_mcFloorCarry = carry;
                 p_mcFloorCuts++;
                 p_mcFloorCarried += carry;
