@@ -6,7 +6,7 @@
             
             namespace BelriNia.EasyBake;
             
-            // v5.3.2 DIAGNOSTIC PROBES. The rain complaint is "walls draw dry in the
+            // DIAGNOSTIC PROBES. The rain complaint is "walls draw dry in the
             // basement". Nothing gets WET in a bunker, so the probe puts ground truth
             // in the log: cover rays and what they hit, what is overhead, the shelter
             // and wet status, and the wet state of the floor underfoot.
@@ -129,7 +129,7 @@
                     EasyBakeLog.Debug($"[EBM] shelter probe: cover {hits}/{count} rays ({cover:0.00}; {liveHits} live piece, {standInHits} EBM stand-in), "
                         + $"roof {(roofed ? "yes" : "no")}, InShelter {(player.InShelter() ? "yes" : "no")}, wet SE {(wetSe ? "yes" : "no")}; up: {up}; ray hits: {(hitSummary.Length > 0 ? hitSummary.ToString() : "none")}");
 
-                    // v5.3.2 ShelterRain: its condition snapshot.
+                    // ShelterRain: its condition snapshot.
                     EasyBakeLog.Debug("[EBM] shelter probe " + ShelterRain.Summary());
 
                     // what is actually under the feet and how it is drawn.
@@ -216,10 +216,10 @@
                 // live pieces within this distance of the player are checked.
                 private const float LiveRange = 80f;
 
-                // v5.4.1 CO3 hot-path killers. The rain branch walks every live piece at
+                // Hot-path killers. The rain branch walks every live piece at
                 // 1 Hz: RoofEvent is a postfix on every HaveRoof call (only raises a flag),
                 // and Tick's per-piece walk is skipped when nothing relevant changed.
-                private const float WalkMove = 16f;     // the v5.3.2 ShelterRain walk rule, distance
+                private const float WalkMove = 16f;     // the ShelterRain walk rule, distance
                 private const float WalkFallbackSeconds = 5f; // a full pass at most this often anyway
                 internal static int InsideGeneration { get; private set; } // bumps when Inside flips or the player walks the shift
                 internal static bool Inside { get; private set; }
@@ -298,7 +298,7 @@
                     return dx * dx + dz * dz <= OverheadReach * OverheadReach && lowestPoint.y >= s_insideAt.y + OverheadAbove;
                 }
             
-                // v5.4.1 CO2: read on change only. The season mod pushes the owner flag;
+                // Read on change only. The season mod pushes the owner flag;
                 // without it the owner stays false.
                 private static void ReadVedr()
                 {
@@ -364,7 +364,7 @@
 
                 internal static void Tick()
                 {
-                    // Always-on execution banner; see AboveGroundLights.Tick for why (v5.3.1 telemetry).
+                    // Always-on execution banner; see AboveGroundLights.Tick for why.
                     if (!s_ran)
                     {
                         s_ran = true;
@@ -376,7 +376,7 @@
                     if (Time.time < s_next)
                         return;
                     s_next = Time.time + 1f;
-                    ReadVedr(); // v5.4.2 CO2: read on change (was per second while raining)
+                    ReadVedr(); // read on change (was per second while raining)
 
                     var player = Player.m_localPlayer;
                     bool raining = Raining;
@@ -391,7 +391,7 @@
                     bool ev = EbmSelfCost.EventDriven;
                     if (!raining)
                     {
-                        // v5.4.1 CO3: after the rain, follow the global only when some
+                        // After the rain, follow the global only when some
                         // renderer is held dry and the global moved since the last follow.
                         if (ev && !s_wasRaining)
                         {
@@ -427,7 +427,7 @@
                     var origin = player.transform.position;
                     // Event-driven mode walks out to 96 m (9216 when squared) instead of
                     // LiveRange. The log line still prints LiveRange.
-                    float range = ev ? 96f : LiveRange;  // v5.4.1 CO5 alignment: settle margin rides the new range
+                    float range = ev ? 96f : LiveRange;  // settle margin rides the new range
 
                     if (ev)
                     {
@@ -476,7 +476,7 @@
                             // overhead test for unroofed pieces and then the roof flag.
                             if (VedrIndoorWet && OnVedrPiece(r))
                             {
-                                // v5.4.2 CO2 precedence: Vedr owns the indoor-wet look.
+                                // Precedence: Vedr owns the indoor-wet look.
                                 // A renderer held dry is released to the global this tick.
                                 if (s_dried.Remove(r))
                                     Write(r, wet);
@@ -533,7 +533,7 @@
             
                 private static void Write(Renderer r, float wet)
                 {
-                    // v5.4.1 CO5: skip the write when the renderer's block already holds this value.
+                    // Skip the write when the renderer's block already holds this value.
                     r.GetPropertyBlock(s_block);
                     if (s_block.HasFloat(WetId) && Mathf.Approximately(s_block.GetFloat(WetId), wet))
                         return;
@@ -574,7 +574,7 @@
                     [HarmonyPostfix]
                     private static void Postfix(bool __result, bool ___m_haveRoof)
                     {
-                        // v5.4.1 CO3: flag-and-continue only.
+                        // Flag-and-continue only.
                         if (__result != ___m_haveRoof)
                         {
                             s_roofChanged = true;
@@ -584,7 +584,7 @@
                 }
             }
 
-            // v5.3.2 performance profile. One mode switch: Default keeps every setting
+            // Performance profile. One mode switch: Default keeps every setting
             // as configured; LowEnd halves the budgets and scales the far tier and the
             // light/SFX LOD distances by 0.75. A named mode, not magic numbers: a
             // change here is one place.

@@ -76,7 +76,7 @@ static internal class FarBuildingDigest
 				: "FarDigestBaseBudgetAfterLap is off: the digest keeps the frame's far budget"));
 	}
 
-	// ------------------------------------ changed-zones-only scan (1.2.477)
+	// ------------------------------------ changed-zones-only scan
 
 	// A zone whose sector object count has not changed since its last scan is skipped.
 	// Every SafetyRescanSeconds it is re-read once anyway, and the following stamp counts
@@ -428,7 +428,7 @@ static internal class FarBuildingDigest
 		} else {
 			Zones[zone] = new FarZone { Zone = zone, Pieces = pieces, Print = print, FromServer = fromServer };
 			// fromCache: these bytes were just read back from this save's own file,
-			// so writing them back is writing down what is on disk (1.2.494).
+			// so writing them back is writing down what is on disk.
 			if (fromCache && FarCache.SkipUnchangedSaves) FarCache.NoteUnchangedSaveSkipped();
 			else if (prev == null && FarCache.SkipUnchangedSaves && FarCache.Enabled) WriteUnlessSame(zone, pieces, print);
 			else {
@@ -583,7 +583,7 @@ static internal class FarBuildingDigest
 		s_cacheLoaded = false;
 		s_indexDirty = false;
 		s_stamps.Clear();
-		// A late read from the earlier world's generation is ignored (1.2.494).
+		// A late read from the earlier world's generation is ignored.
 		s_indexGen++;
 		s_indexReadsPending = 0;
 		s_indexListed.Clear();
@@ -714,7 +714,7 @@ static internal class FarBuildingDigest
 					+ $"changed-zones-only {(ChangedOnly ? "on" : "off")}: {s_skippedUnchanged} unchanged zone(s) skipped, {s_safetyRescans} safety rescan(s), {s_safetyFoundChange} of them found a change");
 				s_heldScans = s_loadedScans = s_heldZonesGrown = s_heldPiecesAdded = 0;
 				s_skippedUnchanged = s_safetyRescans = s_safetyFoundChange = 0;
-				// 1.2.509: the bake coverage / bake-name / waiting counts are a full scan of every far zone
+				// The bake coverage / bake-name / waiting counts are a full scan of every far zone
 				// and prefab, only ever read at debug, for a diagnostic line. Gated.
 				if (FarBakeSources.Available && EasyBakeLog.DebugOn()) {
 					var bakeHits = 0;

@@ -8,7 +8,7 @@ using UnityEngine.Rendering;
 namespace BelriNia.EasyBake.Far
 {
     /// <summary>
-    /// Level 3 (1.3.06): the crowd of tens of thousands, drawn as <b>one
+    /// Level 3: the crowd of tens of thousands, drawn as <b>one
     /// indirect instanced call a frame</b> for the impostors, plus one per
     /// drawn mid-LOD part.
     ///
@@ -33,7 +33,7 @@ namespace BelriNia.EasyBake.Far
         private static bool s_registered;
 
         // Kinds re-upload only when the registry changed; the impostor
-        // survivors buffer is rebuilt only when the pool was resized. 1.3.05
+        // survivors buffer is rebuilt only when the pool was resized.
         private static bool s_kindsDirty = true;
         private static bool s_poolDirty = true;
 
@@ -59,7 +59,7 @@ namespace BelriNia.EasyBake.Far
         private static uint[] s_midCountRead = new uint[0];
         private static string s_readWhy;
         // Each drawn mid-LOD part has its own args buffer, so RenderMeshIndirect
-        // always reads offset 0. 1.3.14.
+        // always reads offset 0.
         private static readonly List<GraphicsBuffer> s_partArgs = new List<GraphicsBuffer>();
         private static readonly List<ComputeBuffer> s_partOne = new List<ComputeBuffer>();
 
@@ -208,7 +208,7 @@ namespace BelriNia.EasyBake.Far
         private static bool CanRun(Camera cam)
         {
             // The verdict is remembered for 5 s, so the checks below do not
-            // run every frame. 1.3.25
+            // run every frame.
             if (s_downWhy == null && Time.unscaledTime < s_nextDownCheck)
             {
                 return true;
@@ -339,7 +339,7 @@ namespace BelriNia.EasyBake.Far
             {
                 // A kind baked with the live snow on already holds the season
                 // in its card; applying it again at draw time would double it.
-                // Bakes without it keep the altitude term. 1.3.06
+                // Bakes without it keep the altitude term.
                 bool bakeSnow = BakeHoldsSeason(k);
                 if (bakeSnow)
                 {
@@ -355,7 +355,7 @@ namespace BelriNia.EasyBake.Far
                 // Cutoffs must hold at least eight values.
                 float[] c = k.Cutoffs;
                 // Look.x is the season term's gate (1 → on → legacy bake), so it
-                // must be 0 for a bake that holds the season itself. 1.2.529
+                // must be 0 for a bake that holds the season itself.
                 arr[k.Id] = new KindGpu
                 {
                     CentreRadius = new Vector4(k.Bounds.center.x, k.Bounds.center.y, k.Bounds.center.z, k.Radius),
@@ -388,7 +388,7 @@ namespace BelriNia.EasyBake.Far
         /// <summary>
         /// Does this kind's bake hold the world's season look? True when one of
         /// its materials has <c>_AddSnow</c> switched on or any keyword with
-        /// SNOW in its name enabled. 1.2.529. 1.3.06
+        /// SNOW in its name enabled.
         /// </summary>
         private static bool BakeHoldsSeason(ImpostorKinds.Kind k)
         {
@@ -526,7 +526,7 @@ namespace BelriNia.EasyBake.Far
             }
             s_midParts.SetData(part);
             // One 5-uint block per drawn part, each its own so the indirect
-            // draw reads offset 0. 1.3.14
+            // draw reads offset 0.
             ReallocArgs(ref s_midArgs, parts * 5, "GalreLio_FarMidArgs");
 
             // These lists only grow; entries past s_midList.Count are kept for reuse and released
@@ -589,7 +589,7 @@ namespace BelriNia.EasyBake.Far
             s_vedrSnow = VedrSnow(out s_snow);
         }
 
-        /// <summary>Vedr's snow amount for the cards. 1.2.530</summary>
+        /// <summary>Vedr's snow amount for the cards.</summary>
         private static bool VedrSnow(out float amount)
         {
             // Delegates to the shared helper FarSnow.WorldAmount.
@@ -677,7 +677,7 @@ namespace BelriNia.EasyBake.Far
             }
 
             // Once per report, a second before it is due, so the 30-second
-            // log line has a recent result. 1.3.05
+            // log line has a recent result.
             if (Time.unscaledTime >= s_nextLog - 1f && s_readFor != s_nextLog)
             {
                 s_readFor = s_nextLog;
@@ -762,12 +762,12 @@ namespace BelriNia.EasyBake.Far
             // A cube 2 × Distance + 1000 m across, centred on the camera. At 1500 m of reach it is
             // 4000 m, so Unity does not cull the indirect draw.
             Bounds bounds = new Bounds(cam.transform.position, Vector3.one * (ImpostorEngine.Distance * 2f + 1000f));
-            // 1.3.05: the atlas pair for this frame.
+            // The atlas pair for this frame.
             ImpostorAtlas.Pair pair = ImpostorAtlas.Current;
             // 0 when Vedr supplies the snow amount, 1 to keep the altitude term.
             float altSnow = s_vedrSnow ? 0f : 1f;
 
-            // 1.3.15. Without FIRES_IMP_SMOOTH the cross-fade between views
+            // Without FIRES_IMP_SMOOTH the cross-fade between views
             // is not compiled in.
             if (ImpostorEngine.SmoothViews)
             {
@@ -924,7 +924,7 @@ namespace BelriNia.EasyBake.Far
                 }
             }
             // Until the first read-back lands there is nothing measured to
-            // post, only the reason. 1.3.05
+            // post, only the reason.
             string measured;
             if (s_seenImp < 0)
             {
