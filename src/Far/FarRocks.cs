@@ -374,7 +374,7 @@ int cap = MaxInstances;
 s_zonesBeyondCap = 0;
 s_zonesThinned = 0;
 s_zonesOverCapSync = 0;
-int triCap = MaxTris, usedTris = 0;
+int triCap = MaxTris;
 s_meshTris = 0;
 s_zonesOverTris = 0;
 s_extraLeftOut = 0;

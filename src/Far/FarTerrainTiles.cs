@@ -132,7 +132,6 @@ namespace BelriNia.EasyBake.Far
             if (cam == null || ZNet.instance == null) return;
             if (s_mat == null) s_mat = new Material(Shader.Find("Standard")) { name = "EBM far terrain", hideFlags = HideFlags.HideAndDontSave };
             GeometryUtility.CalculateFrustumPlanes(cam, s_planes);
-            Vector3 p = ZNet.instance.GetReferencePosition();
             // The loaded area draws its own ground: a tile whose every corner lies in a loaded zone is left out.
             int shown = 0;
             foreach (Tile t in s_tiles.Values)

@@ -64,7 +64,6 @@ namespace BelriNia
             long deadline = Stopwatch.GetTimestamp() + (long)(BudgetMs * Stopwatch.Frequency / 1000.0);
             Vector2s pz = ZoneSystem.GetZone(ZNet.instance.GetReferencePosition());
             int r = Mathf.CeilToInt(ImpostorEngine.Distance / 64f);
-            ZoneSystem zs = ZoneSystem.instance;
             // Zones out of the ring leave the engine.
             s_drop.Clear();
             foreach (long k in s_sent)
