@@ -146,7 +146,7 @@ namespace BelriNia.EasyBake
             // With no local player the line is pushed back on every tick and the counters are not
             // reset. The first line after the player appears therefore also covers the time spent
             // without one.
-            if ((UnityEngine.Object)Player.m_localPlayer == (UnityEngine.Object)null) { s_nextLine = now + 30f; return; }
+            if (Player.m_localPlayer == null) { s_nextLine = now + 30f; return; }
             // s_nextLine starts at 0, so the first tick only arms the timer. No line is logged
             // with a partial window at start-up.
             if (s_nextLine <= 0f) { s_nextLine = now + 30f; return; }

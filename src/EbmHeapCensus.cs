@@ -128,7 +128,7 @@ internal static class EbmHeapCensus
                 long vb = 0;
                 for (int st = 0; st < m.vertexBufferCount; st++) vb += (long)m.GetVertexBufferStride(st) * m.vertexCount;
                 long ib = 0;
-                for (int s = 0; s < m.subMeshCount; s++) ib += (long)m.GetIndexCount(s) * (m.indexFormat == IndexFormat.UInt32 ? 4 : 2);
+                for (int s = 0; s < m.subMeshCount; s++) ib += m.GetIndexCount(s) * (m.indexFormat == IndexFormat.UInt32 ? 4 : 2);
                 // A readable mesh also keeps a CPU copy, so its size is doubled. For example,
                 // 1,000 vertices at stride 32 plus 3,000 16-bit indices is 38,000 B, or 76,000 B
                 // if readable.

@@ -108,7 +108,7 @@ namespace BelriNia.EasyBake
         {
             if (s_hooked) { return; }
             s_hooked = true;
-            Camera.onPreCull += (Camera.CameraCallback)OnPreCull;
+            Camera.onPreCull += OnPreCull;
         }
 
         private static void OnPreCull(Camera cam)
@@ -359,7 +359,7 @@ namespace BelriNia.EasyBake
         {
             if (s_hooked) { return; }
             s_hooked = true;
-            Camera.onPreCull += (Camera.CameraCallback)OnPreCull;
+            Camera.onPreCull += OnPreCull;
         }
 
         private static void OnPreCull(Camera cam)
@@ -622,7 +622,7 @@ namespace BelriNia.EasyBake
             if (!s_hooked)
             {
                 s_hooked = true;
-                Camera.onPreCull += (Camera.CameraCallback)OnPreCull;
+                Camera.onPreCull += OnPreCull;
             }
         }
         internal static void NoteHide() { if (On) { s_hidesSinceRender++; w_hides++; } }

@@ -178,7 +178,7 @@ namespace BelriNia.EasyBake
                 // Same parent-local origin as the rock's mesh, so LOD1 overlays it exactly.
                 holder.transform.SetParent(mf.transform, false);
                 holder.AddComponent<MeshFilter>().sharedMesh = shared.Lod1;
-                Renderer r = (Renderer)holder.AddComponent<MeshRenderer>();
+                Renderer r = holder.AddComponent<MeshRenderer>();
                 r.sharedMaterials = mr.sharedMaterials;
                 r.shadowCastingMode = mr.shadowCastingMode;
                 r.receiveShadows = mr.receiveShadows;

@@ -17,10 +17,10 @@ namespace BelriNia.EasyBake
         {
             // Null and names without the suffix come back unchanged; only an instanced copy is
             // resolved.
-            if ((UnityEngine.Object)material == (UnityEngine.Object)null || !((UnityEngine.Object)material).name.EndsWith(InstanceSuffix, System.StringComparison.Ordinal))
+            if (material == null || !material.name.EndsWith(InstanceSuffix, System.StringComparison.Ordinal))
                 return material;
             // Stacked suffixes are all removed: "Wood (Instance) (Instance)" gives "Wood".
-            string baseName = StripInstance(((UnityEngine.Object)material).name);
+            string baseName = StripInstance(material.name);
 
             // World variations on the renderer or any ancestor, inactive ones included, are tried
             // before piece variations; the first match wins.
@@ -33,7 +33,7 @@ namespace BelriNia.EasyBake
                 for (int v = 0; v < variations.Count; v++)
                 {
                     UnityEngine.Material m = Match(variations[v].m_materials, baseName, material);
-                    if ((UnityEngine.Object)m != (UnityEngine.Object)null)
+                    if (m != null)
                         return m;
                 }
             }
@@ -60,7 +60,7 @@ namespace BelriNia.EasyBake
 
             // Fall back to a material the mesh cache already holds for this copy.
             UnityEngine.Material cached = MeshCacheStore.FindMaterial(MeshCacheStore.MaterialKey(material, baseName));
-            if ((UnityEngine.Object)cached == (UnityEngine.Object)null || !SameLook(cached, baseName, material))
+            if (cached == null || !SameLook(cached, baseName, material))
                 return material;
             return cached;
         }
@@ -84,7 +84,7 @@ namespace BelriNia.EasyBake
                     for (int j = 0; j < setting.m_materials.Length; j++)
                     {
                         UnityEngine.Material m = setting.m_materials[j];
-                        if ((UnityEngine.Object)m != (UnityEngine.Object)null)
+                        if (m != null)
                             yield return m;
                     }
                 }
@@ -98,7 +98,7 @@ namespace BelriNia.EasyBake
                 for (int j = 0; j < entries.Count; j++)
                 {
                     UnityEngine.Material m = entries[j]?.m_material;
-                    if ((UnityEngine.Object)m != (UnityEngine.Object)null)
+                    if (m != null)
                         yield return m;
                 }
             }
@@ -108,7 +108,7 @@ namespace BelriNia.EasyBake
         // world variation, or a piece variation that is not set yet and still has checks left.
         internal static bool SwapPending(Component piece)
         {
-            if ((UnityEngine.Object)piece == (UnityEngine.Object)null)
+            if (piece == null)
                 return false;
             // Only active objects count here, and a world variation only while its component is
             // enabled.
@@ -162,10 +162,10 @@ namespace BelriNia.EasyBake
         {
             // Names compare exactly, case included; shaders compare by object identity, not by
             // name.
-            if ((UnityEngine.Object)src == (UnityEngine.Object)null || src.name != baseName)
+            if (src == null || src.name != baseName)
                 return false;
             // copy is never null here, since SharedSource returns early for a null material.
-            if ((UnityEngine.Object)src.shader != (UnityEngine.Object)copy.shader)
+            if (src.shader != copy.shader)
                 return false;
             return true;
         }

@@ -1089,7 +1089,7 @@ namespace BelriNia.EasyBake
             // each 100 queued (integer division), and never below MinPerPass per second. Example:
             // a queue of 2000 gives 20 × 30 = 600 per second. Elapsed time is capped at 0.1 s and
             // the bank at 0.1 s of rate, here 60 tokens. The first call after a reset adds none.
-            float rate = Mathf.Max(Math.Max(s_queued.Count / 100, VanillaFloorPerTick) * VanillaTickHz, (float)MinPerPass);
+            float rate = Mathf.Max(Math.Max(s_queued.Count / 100, VanillaFloorPerTick) * VanillaTickHz, MinPerPass);
             s_floorTokens = Mathf.Min(s_floorTokens + rate * elapsed, rate * FloorBankSeconds);
             float cost = s_costAvg > 0f ? s_costAvg : 0.2f;
             float target = TargetFrameMs();

@@ -30,7 +30,7 @@ namespace BelriNia.EasyBake
                         rounds = Mathf.Clamp(r, 1, 100);
                     Player me = Player.m_localPlayer;
                     // s_running stops a second run from starting while one is in progress.
-                    if ((UnityEngine.Object)me == (UnityEngine.Object)null || s_running)
+                    if (me == null || s_running)
                     {
                         args.Context?.AddString(Tag + " SKIP: no local player, or already running");
                         return;
@@ -78,7 +78,7 @@ namespace BelriNia.EasyBake
             float until = Time.time + LegTimeout;
             // Gives the teleport time to begin before IsTeleporting is polled.
             yield return new WaitForSeconds(0.5f);
-            while (Time.time < until && (UnityEngine.Object)me != (UnityEngine.Object)null && me.IsTeleporting())
+            while (Time.time < until && me != null && me.IsTeleporting())
                 yield return null;
             yield return new WaitForSeconds(Settle);
         }

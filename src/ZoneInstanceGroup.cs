@@ -320,7 +320,7 @@ namespace BelriNia.EasyBake
                         {
                             Graphics.RenderMeshInstanced(rp, mesh, part.SubMesh, cM, instanceCount: n, startInstance: start);
                             snowCalls++;
-                            if (split) InstancedDraw.NoteTris((long)(mesh.GetIndexCount(part.SubMesh) / 3u) * n, farTier, rp.shadowCastingMode != ShadowCastingMode.Off);
+                            if (split) InstancedDraw.NoteTris(mesh.GetIndexCount(part.SubMesh) / 3u * n, farTier, rp.shadowCastingMode != ShadowCastingMode.Off);
                         }
                     }
                     if (split) drawTicks += Stopwatch.GetTimestamp() - cullStart;
@@ -330,7 +330,7 @@ namespace BelriNia.EasyBake
                 // Runs that go through DrawRun note their own triangles.
                 bool flatSplit = !(grid || (snowLooksActive && SnowRangesUsable(total) && spatialS) || (!snowLooksActive && spatialP));
                 if (split && camera == null && flatSplit)
-                    InstancedDraw.NoteTris((long)(mesh.GetIndexCount(part.SubMesh) / 3u) * total, farTier, rp.shadowCastingMode != ShadowCastingMode.Off);
+                    InstancedDraw.NoteTris(mesh.GetIndexCount(part.SubMesh) / 3u * total, farTier, rp.shadowCastingMode != ShadowCastingMode.Off);
                 if (snowLooksActive && SnowRangesUsable(total))
                 {
                     long snowStart = split ? Stopwatch.GetTimestamp() : 0L;
@@ -556,7 +556,7 @@ namespace BelriNia.EasyBake
                 if (note) InstancedDraw.NoteLod(lod, n);
             }
             bool casts = rp.shadowCastingMode != ShadowCastingMode.Off;
-            long triS = note ? (long)(mesh.GetIndexCount(part.SubMesh) / 3u) * n : 0L;
+            long triS = note ? mesh.GetIndexCount(part.SubMesh) / 3u * n : 0L;
             Mesh proxy = null;
             // Only plain On casting gets a proxy. Other shadow modes draw the mesh as is.
             if (view.Proxies && casts && rp.shadowCastingMode == ShadowCastingMode.On && lods != null && lods.Length > 1)
@@ -582,7 +582,7 @@ namespace BelriNia.EasyBake
                     // The main mesh's triangles count as non-casting, and the proxy's triangles
                     // are noted separately.
                     InstancedDraw.NoteTris(triS, view.Lod ? lod > 0 : farTier, false);
-                    InstancedDraw.NoteShadowProxyTris((long)(proxy.GetIndexCount(part.SubMesh) / 3u) * n);
+                    InstancedDraw.NoteShadowProxyTris(proxy.GetIndexCount(part.SubMesh) / 3u * n);
                 }
                 return;
             }
@@ -965,9 +965,9 @@ namespace BelriNia.EasyBake
                 {
                     Material m = shp.RenderParams.material;
                     Shader s = m != null ? m.shader : null;
-                    shd.Append($" '{(m != null ? m.name : "null")}'={(s != null ? s.name : "null")}#{((UnityEngine.Object)s != null ? ((UnityEngine.Object)s).GetInstanceID() : 0)}");
+                    shd.Append($" '{(m != null ? m.name : "null")}'={(s != null ? s.name : "null")}#{(s != null ? s.GetInstanceID() : 0)}");
                 }
-                EasyBakeLog.Debug($"[SnowBake] '{(central != null ? ((UnityEngine.Object)central).name : PrefabHash.ToString())}' {count} instance(s), mean _FiresSnowBiome {(count > 0 ? meanVal / count : 0f):0.00}, {covered} roofed; shaders:{shd}");
+                EasyBakeLog.Debug($"[SnowBake] '{(central != null ? central.name : PrefabHash.ToString())}' {count} instance(s), mean _FiresSnowBiome {(count > 0 ? meanVal / count : 0f):0.00}, {covered} roofed; shaders:{shd}");
             }
             if (Time.time >= s_nextSnowLog && BelriNiaPlugin.BatchingVerbose != null)
             {

@@ -202,7 +202,7 @@ namespace BelriNia.EasyBake.Far
                         // times, a degenerate triangle that draws nothing.
                         ib.SetData(s_zeros, 0, start / 2, n);
                         SegWrites++;
-                        BytesWritten += (long)count * 2L;
+                        BytesWritten += count * 2L;
                         // Only the first write of the session is read back.
                         if (!s_checkSent)
                         {

@@ -310,8 +310,8 @@ namespace BelriNia.EasyBake.Far
             if (!float.IsNaN(g.H[vi])) return vi;
             // num6 weights along z and num7 along x, both SmoothStep of the fraction across the
             // zone.
-            float wz = g.Oz + i1 * (float)s_scale; float num6 = DUtils.SmoothStep(0.0f, 1f, i1 / (float)s_w);
-            float wx = g.Ox + i2 * (float)s_scale; float num7 = DUtils.SmoothStep(0.0f, 1f, i2 / (float)s_w);
+            float wz = g.Oz + i1 * s_scale; float num6 = DUtils.SmoothStep(0.0f, 1f, i1 / (float)s_w);
+            float wx = g.Ox + i2 * s_scale; float num7 = DUtils.SmoothStep(0.0f, 1f, i2 / (float)s_w);
             VanBiomeHeightFn h = SrcBiomeHeight;
             Color mc;
             float ht;
@@ -436,8 +436,8 @@ namespace BelriNia.EasyBake.Far
             int ix = Mathf.FloorToInt((float)((double)(p.x - g.Cx) / s_scale + 0.5)) + half;
             int iz = Mathf.FloorToInt((float)((double)(p.z - g.Cz) / s_scale + 0.5)) + half;
             // tx and tz are fractions across the zone for the bilinear blend of the corner depths.
-            float tx = (float)ix / (float)s_w;
-            float tz = (float)iz / (float)s_w;
+            float tx = (float)ix / s_w;
+            float tz = (float)iz / s_w;
             EnsureOD(g);
             return DUtils.Lerp(DUtils.Lerp(g.OD[3], g.OD[2], tx), DUtils.Lerp(g.OD[0], g.OD[1], tx), tz);
         }
@@ -653,10 +653,10 @@ namespace BelriNia.EasyBake.Far
                         float sum = 0f;
                         for (int layer = 0; layer < e.SurroundCheckLayers; layer++)
                         {
-                            float dist = (float)(layer + 1) / (float)e.SurroundCheckLayers * e.SurroundCheckDistance;
+                            float dist = (layer + 1) / (float)e.SurroundCheckLayers * e.SurroundCheckDistance;
                             for (int k = 0; k < 6; k++)
                             {
-                                float ang = (float)(k / 6.0 * (double)Mathf.PI * 2.0);
+                                float ang = (float)(k / 6.0 * Mathf.PI * 2.0);
                                 float veg = VegMaskOn(g, p + new Vector3(Mathf.Sin(ang) * dist, 0f, Mathf.Cos(ang) * dist));
                                 float weight = (float)((1.0 - dist) / (e.SurroundCheckDistance * 2.0));
                                 sum += veg * weight;

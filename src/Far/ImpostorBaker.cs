@@ -61,7 +61,7 @@ namespace BelriNia.EasyBake.Far
         {
             ImpostorAtlas.Pair pair = ImpostorAtlas.Target;
             ImpostorKinds.Kind k = pair != null ? ImpostorKinds.NextToBake() : null;
-            if (k == null || (UnityEngine.Object)ImpostorAssets.Pack == null) return false;
+            if (k == null || ImpostorAssets.Pack == null) return false;
             bool pending = false;
             string sig = ImpostorEngine.CacheOnDisk ? ImpostorKinds.DiskSignatureOf(k, out pending) : null;
             // A texture hash still on its way: the kind waits for it.

@@ -522,7 +522,7 @@ namespace BelriNia.EasyBake.Far
                 part[i * 4 + 0] = (uint)k.Id;
                 part[i * 4 + 1] = p.Mesh.GetIndexCount(p.SubMesh);
                 part[i * 4 + 2] = p.Mesh.GetIndexStart(p.SubMesh);
-                part[i * 4 + 3] = (uint)p.Mesh.GetBaseVertex(p.SubMesh);
+                part[i * 4 + 3] = p.Mesh.GetBaseVertex(p.SubMesh);
             }
             s_midParts.SetData(part);
             // One 5-uint block per drawn part, each its own so the indirect

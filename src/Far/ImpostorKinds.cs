@@ -261,7 +261,7 @@ namespace BelriNia.EasyBake.Far
             // Mid parts need the option set, a separate last LOD and a loaded mid material. The
             // Object cast makes a destroyed asset count as null.
             if (k.Options.MidLodSource != MidLodSource.None && last != null
-                && (UnityEngine.Object)ImpostorAssets.Mid != null)
+                && ImpostorAssets.Mid != null)
             {
                 foreach (Renderer r in last)
                 {
@@ -352,7 +352,7 @@ namespace BelriNia.EasyBake.Far
         }
 
         private static UnityEngine.Texture MossTexOf(UnityEngine.Material m)
-            => (UnityEngine.Object)m != null && m.HasProperty(MossTexId)
+            => m != null && m.HasProperty(MossTexId)
                 ? m.GetTexture(MossTexId)
                 : null;
 
@@ -405,7 +405,7 @@ namespace BelriNia.EasyBake.Far
 
         private static bool IsFloatProperty(Shader shader, string name)
         {
-            if ((UnityEngine.Object)shader == null) return false;
+            if (shader == null) return false;
             int i = shader.FindPropertyIndex(name);
             if (i < 0) return false;
             ShaderPropertyType t = shader.GetPropertyType(i);

@@ -193,7 +193,7 @@ namespace BelriNia.EasyBake.Indirect
             // Reads that tested under 16 sampled instances are ignored. Under Verify nothing is
             // hidden, so the yield means nothing and no pause is taken.
             if (tested < 16u || (DepthCullVerifyOn != null && DepthCullVerifyOn.Value)) return;
-            if (hidden < (float)tested * PauseShare) s_dcLowReads++; else s_dcLowReads = 0;
+            if (hidden < tested * PauseShare) s_dcLowReads++; else s_dcLowReads = 0;
             if (s_dcLowReads >= 3)
             {
                 s_dcLowReads = 0;

@@ -141,7 +141,7 @@ namespace BelriNia.EasyBake.Indirect
 			// The clear kernel zeroes the args buffer every frame, even when its binding is
 			// reused. It is dispatched before the cull kernel, which writes the same buffer.
 			// Example: s_batchCap 100 gives 1500 entries, so 24 groups of 64.
-			cs.Dispatch(EbmIndirectAssets.KernelClear, Mathf.CeilToInt((float)(s_batchCap * 15) / 64f), 1, 1);
+			cs.Dispatch(EbmIndirectAssets.KernelClear, Mathf.CeilToInt(s_batchCap * 15 / 64f), 1, 1);
 			int cullKernel = EbmIndirectAssets.CullKernel;
 			if (!boundAlready)
 			{
@@ -313,12 +313,12 @@ namespace BelriNia.EasyBake.Indirect
 				}
 				PhAcc(6, t);
 			}
-			int groups = Mathf.CeilToInt((float)s_high / 64f);
+			int groups = Mathf.CeilToInt(s_high / 64f);
 			DepthCullBind(cs, cullKernel, cam);
 			bool onePass = PrepareOnePass(cs);
 			// One thread group covers 64 instances. X is capped at 65535 and the rest spills into
 			// Y. Example: 5,000,000 instances make 78125 groups, dispatched as 65535 x 2.
-			cs.Dispatch(cullKernel, Mathf.Min(groups, 65535), Mathf.Max(1, Mathf.CeilToInt((float)groups / 65535f)), 1);
+			cs.Dispatch(cullKernel, Mathf.Min(groups, 65535), Mathf.Max(1, Mathf.CeilToInt(groups / 65535f)), 1);
 			DepthCullAfterDispatch();
 			if (!onePass)
 			{
@@ -331,7 +331,7 @@ namespace BelriNia.EasyBake.Indirect
 			EnvMan instance = EnvMan.instance;
 			Light light = ((instance != null) ? instance.m_dirLight : null);
 			float shadowDistance = (float)QualitySettings.shadowDistance;
-			if (light == null || !((Behaviour)light).isActiveAndEnabled || light.shadows == LightShadows.None || shadowDistance <= 0f)
+			if (light == null || !light.isActiveAndEnabled || light.shadows == LightShadows.None || shadowDistance <= 0f)
 			{
 				return 0;
 			}

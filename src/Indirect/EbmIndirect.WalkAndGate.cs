@@ -95,7 +95,7 @@ internal static partial class EbmIndirect
                 uint h = s_instBatch[k];
                 // Batch handles are one-based; 0 means no batch, and a handle past the batch list
                 // is skipped.
-                if (h == 0 || (long)h > s_batches.Count)
+                if (h == 0 || h > s_batches.Count)
                     continue;
                 Batch b = s_batches[(int)h - 1];
                 if ((cam.cullingMask & (1 << b.Layer)) == 0)

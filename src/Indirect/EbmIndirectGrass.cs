@@ -674,8 +674,8 @@ namespace BelriNia.EasyBake.Indirect
             s_patch.SetData(new PatchGpu[MaxPatches]);
             s_state = new GraphicsBuffer(GraphicsBuffer.Target.Structured, MaxPatches, 8);
             s_draw = new GraphicsBuffer(GraphicsBuffer.Target.Structured, MaxPatches, 8);
-            s_args = new GraphicsBuffer(GraphicsBuffer.Target.IndirectArguments | GraphicsBuffer.Target.Structured, MaxKinds * (int)ArgWords, 4);
-            s_args.SetData(new uint[MaxKinds * (int)ArgWords]);
+            s_args = new GraphicsBuffer(GraphicsBuffer.Target.IndirectArguments | GraphicsBuffer.Target.Structured, MaxKinds * ArgWords, 4);
+            s_args.SetData(new uint[MaxKinds * ArgWords]);
             s_kindBase = new GraphicsBuffer(GraphicsBuffer.Target.Structured, MaxKinds, 4);
             s_stats = new GraphicsBuffer(GraphicsBuffer.Target.Structured, 2, 4);
             s_stats.SetData(s_statsZero);
@@ -853,7 +853,7 @@ namespace BelriNia.EasyBake.Indirect
                     // with the args handed to the clear and cull kernels), start index, base
                     // vertex and start instance.
                     s_argScratch[0] = mesh.GetIndexCount(0); s_argScratch[1] = 0; s_argScratch[2] = mesh.GetIndexStart(0); s_argScratch[3] = mesh.GetBaseVertex(0); s_argScratch[4] = 0;
-                    s_args.SetData(s_argScratch, 0, k.Index * (int)ArgWords, (int)ArgWords);
+                    s_args.SetData(s_argScratch, 0, k.Index * ArgWords, ArgWords);
                 }
                 // Grow replaces both buffers, so they are bound again on every layout.
                 k.Props.SetBuffer(IdO2W, s_o2w);
