@@ -423,7 +423,7 @@ namespace BelriNia.EasyBake.Indirect
                         // Each indirect draw reads five 4-byte arguments, and cascade k uses lane
                         // 2 + k of s_batchCap entries. With s_batchCap 256, k = 1 and i = 10, the
                         // offset is (3 * 256 + 10) * 20 = 15560 bytes.
-                        s_cascadeCbs[k].DrawMeshInstancedIndirect(b.Mesh, b.SubMesh, mat, pass, s_argsBuf, ((2 + k) * s_batchCap + i) * 5 * 4, blocks[k]);
+                        s_cascadeCbs[k].DrawMeshInstancedIndirect(b.Mesh, b.SubMesh, mat, pass, s_argsBuf, ((2 + k) * s_batchCap + i) * ArgWords * 4, blocks[k]);
                         s_recCascade[k * s_recCap + i] =true;
                         s_recCount[k]++;
                         castCount++;
@@ -611,7 +611,7 @@ namespace BelriNia.EasyBake.Indirect
                         }
 
                         s_cascadeCbs[k].DrawMeshInstancedIndirect(b.Mesh, b.SubMesh, mat, pass, s_argsBuf,
-                            ((2 + k) * s_batchCap + i) * 5 * 4, blocks[k]);
+                            ((2 + k) * s_batchCap + i) * ArgWords * 4, blocks[k]);
                         s_recCascade[k * s_recCap + i] = true;
                         s_recCount[k]++;
                         s_appendCount[k]++;
@@ -686,7 +686,7 @@ namespace BelriNia.EasyBake.Indirect
                 s_rbAfterPrep = false;
                 // The size covers all 15 lanes: s_batchCap entries times five 4-byte arguments
                 // each.
-                AsyncGPUReadback.Request(s_argsBuf, s_batchCap * 15 * 5 * 4, 0, s_onArgsReadback);
+                AsyncGPUReadback.Request(s_argsBuf, s_batchCap * Views * ArgWords * 4, 0, s_onArgsReadback);
                 return;
             }
 
@@ -743,7 +743,7 @@ namespace BelriNia.EasyBake.Indirect
             }
 
             s_rbAfterPrep = false;
-            AsyncGPUReadback.Request(s_argsBuf, s_batchCap * 15 * 5 * 4, 0, s_onArgsReadback);
+            AsyncGPUReadback.Request(s_argsBuf, s_batchCap * Views * ArgWords * 4, 0, s_onArgsReadback);
         }
 
         /// <summary>
@@ -759,7 +759,7 @@ namespace BelriNia.EasyBake.Indirect
 
             s_readbackArmed = false;
             s_readbackArmedAt = Time.unscaledTime;
-            cb.RequestAsyncReadback(s_argsBuf, s_batchCap * 15 * 5 * 4, 0, s_onArgsReadback);
+            cb.RequestAsyncReadback(s_argsBuf, s_batchCap * Views * ArgWords * 4, 0, s_onArgsReadback);
         }
 
         private static void OnArgsReadback(AsyncGPUReadbackRequest req)

@@ -211,7 +211,7 @@ namespace BelriNia.EasyBake.Indirect
             if (b.Mesh == null) return "mesh destroyed";
             if (b.SubMesh >= b.Mesh.subMeshCount) return $"submesh gone (the mesh has {b.Mesh.subMeshCount})";
             SubMeshDescriptor d = b.Mesh.GetSubMesh(b.SubMesh);
-            int a = i * 5;
+            int a = i * ArgWords;
             if (a + 3 >= s_args.Length) return "no args row";
             if (s_args[a] == d.indexCount && s_args[a + 2] == d.indexStart && (int)s_args[a + 3] == d.baseVertex && b.Mesh.vertexCount == b.VertCount) return null;
             return $"args count {s_args[a]} start {s_args[a + 2]} base {(int)s_args[a + 3]} for {b.VertCount} vertices, the mesh now {d.indexCount} {d.indexStart} {d.baseVertex}, {b.Mesh.vertexCount} vertices";

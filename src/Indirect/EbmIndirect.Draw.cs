@@ -124,7 +124,7 @@ namespace BelriNia.EasyBake.Indirect
 			float sizeScale = 1f / (2f * halfTan);
 			// The setting is a percentage: 1 becomes 0.01.
 			float minScreen = ((BelriNiaPlugin.IndirectMinScreenPercent != null) ? (BelriNiaPlugin.IndirectMinScreenPercent.Value * 0.01f) : 0f);
-			cs.SetInt(EbmIndirectAssets.IdDrawCount, s_batchCap * 15);
+			cs.SetInt(EbmIndirectAssets.IdDrawCount, s_batchCap * Views);
 			cs.SetInt(EbmIndirectAssets.IdDrawStart, 0);
 			cs.SetInt(EbmIndirectAssets.IdViewMode, 0);
 			int kernel = EbmIndirectAssets.CullKernel;
@@ -141,7 +141,7 @@ namespace BelriNia.EasyBake.Indirect
 			// The clear kernel zeroes the args buffer every frame, even when its binding is
 			// reused. It is dispatched before the cull kernel, which writes the same buffer.
 			// Example: s_batchCap 100 gives 1500 entries, so 24 groups of 64.
-			cs.Dispatch(EbmIndirectAssets.KernelClear, Mathf.CeilToInt(s_batchCap * 15 / 64f), 1, 1);
+			cs.Dispatch(EbmIndirectAssets.KernelClear, Mathf.CeilToInt(s_batchCap * Views / 64f), 1, 1);
 			int cullKernel = EbmIndirectAssets.CullKernel;
 			if (!boundAlready)
 			{
@@ -198,11 +198,11 @@ namespace BelriNia.EasyBake.Indirect
 				s_cellPlanes[6 + j] = new Plane(new Vector3(s_shadowV[j].x, s_shadowV[j].y, s_shadowV[j].z), s_shadowV[j].w);
 			}
 			int batchRows = Mathf.Max(count, s_cells.BatchCount);
-			if (s_vis.Length < 15 * batchRows)
+			if (s_vis.Length < Views * batchRows)
 			{
 				// Rounded up to a power of two so small batch-count growth does not reallocate
 				// every frame. The size covers both the list count and the cell count.
-				s_vis = new bool[Mathf.NextPowerOfTwo(15 * batchRows)];
+				s_vis = new bool[Mathf.NextPowerOfTwo(Views * batchRows)];
 			}
 			s_cellsFused = FusedCellsOn;
 			if (s_cellsFused)

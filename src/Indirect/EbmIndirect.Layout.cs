@@ -124,11 +124,11 @@ namespace BelriNia.EasyBake.Indirect
             s_visibleWaste = 0;
             if (s_gpuBatches.Length < nbp)
                 s_gpuBatches = new GpuBatch[Mathf.NextPowerOfTwo(Mathf.Max(1, nbp))];
-            if (s_args.Length < nbp * 15 * 5)
-                s_args = new uint[Mathf.NextPowerOfTwo(Mathf.Max(1, nbp)) * 15 * 5];
+            if (s_args.Length < nbp * Views * ArgWords)
+                s_args = new uint[Mathf.NextPowerOfTwo(Mathf.Max(1, nbp)) * Views * ArgWords];
             // Rows past nb stay zero, so spare batch rows draw nothing until a batch is placed
             // there.
-            Array.Clear(s_args, 0, nbp * 15 * 5);
+            Array.Clear(s_args, 0, nbp * Views * ArgWords);
             for (int b = 0; b < nb; b++) WriteBatchRows(b);
             if (s_batchBuf == null || s_batchBuf.count < s_gpuBatches.Length)
             {
@@ -148,7 +148,7 @@ namespace BelriNia.EasyBake.Indirect
             {
                 Release(ref s_visibleBuf);
                 s_visibleStride = strideP;
-                s_visibleBuf = new GraphicsBuffer(GraphicsBuffer.Target.Structured, strideP * 15, 4);
+                s_visibleBuf = new GraphicsBuffer(GraphicsBuffer.Target.Structured, strideP * Views, 4);
                 Release(ref s_cascScratch);
                 Release(ref s_cascVisible);
                 Release(ref s_otherScratch);
@@ -165,7 +165,7 @@ namespace BelriNia.EasyBake.Indirect
             }
             // At least one row is sent even when there are no batches.
             s_batchBuf.SetData(s_gpuBatches, 0, 0, Mathf.Max(1, nb));
-            s_argsBuf.SetData(s_args, 0, 0, Mathf.Max(1, nbp) * 15 * 5);
+            s_argsBuf.SetData(s_args, 0, 0, Mathf.Max(1, nbp) * Views * ArgWords);
             s_lastLayoutFrame = Time.frameCount;
             s_layoutDirty = false;
             s_bindingsDirty = true;
@@ -511,13 +511,13 @@ namespace BelriNia.EasyBake.Indirect
                 b.PlaceQueued = false;
                 WriteBatchRows(b.Index);
                 s_batchBuf.SetData(s_gpuBatches, b.Index, b.Index, 1);
-                for (int lod = 0; lod < 15; lod++)
+                for (int lod = 0; lod < Views; lod++)
                 {
                     // The argument rows are laid out LOD-major, (lod * s_batchCap + batch) * 5.
                     // One batch's 15 rows are therefore s_batchCap * 5 uints apart and are
                     // uploaded one by one.
-                    int o = (lod * s_batchCap + b.Index) * 5;
-                    s_argsBuf.SetData(s_args, o, o, 5);
+                    int o = (lod * s_batchCap + b.Index) * ArgWords;
+                    s_argsBuf.SetData(s_args, o, o, ArgWords);
                 }
                 Bind(b.CameraProps, b.VisibleOffset);
                 // The shadow window sits one stride in, and the other window sits at 6 strides in
@@ -556,16 +556,16 @@ namespace BelriNia.EasyBake.Indirect
             {
                 b.Tris = 0;
                 // Zero the LOD row: a batch whose mesh is gone must be absent in every LOD, not only LOD0.
-                for (int l = 0; l < 15; l++) { int o = (l * s_batchCap + i) * 5; s_args[o] = s_args[o + 1] = s_args[o + 2] = s_args[o + 3] = s_args[o + 4] = 0; }
+                for (int l = 0; l < Views; l++) { int o = (l * s_batchCap + i) * ArgWords; s_args[o] = s_args[o + 1] = s_args[o + 2] = s_args[o + 3] = s_args[o + 4] = 0; }
                 return;
             }
             SubMeshDescriptor sm = b.Mesh.GetSubMesh(Mathf.Clamp(b.SubMesh, 0, b.Mesh.subMeshCount - 1));
             // One argument row (5 uints) per LOD slot, the same draw in each.
             b.Tris = sm.indexCount / 3;
             b.VertCount = b.Mesh.vertexCount;
-            for (int l = 0; l < 15; l++)
+            for (int l = 0; l < Views; l++)
             {
-                int o = (l * s_batchCap + i) * 5;
+                int o = (l * s_batchCap + i) * ArgWords;
                 // The five uints are index count, instance count, start index, base vertex and
                 // start instance. The instance count is left at 0 here.
                 s_args[o] = (uint)sm.indexCount; s_args[o + 1] = 0; s_args[o + 2] = (uint)sm.indexStart;

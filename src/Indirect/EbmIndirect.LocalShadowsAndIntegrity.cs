@@ -243,7 +243,7 @@ internal static partial class EbmIndirect
             if (x.Mesh == null || x.Count <= 0) continue;
             // Row b of view 0 starts at b * 5; words 0, 2 and 3 hold index count, start index and
             // base vertex.
-            int a = b * 5;
+            int a = b * ArgWords;
             if (a + 3 >= s_args.Length) continue;
             try
             {
@@ -269,10 +269,10 @@ internal static partial class EbmIndirect
                 WriteBatchRows(b);
                 // Batch b has one args row in each of the 15 views, at (v * s_batchCap + b) * 5,
                 // and each row is uploaded.
-                for (int v = 0; v < 15; v++)
+                for (int v = 0; v < Views; v++)
                 {
-                    int off = (v * s_batchCap + b) * 5;
-                    s_argsBuf.SetData(s_args, off, off, 5);
+                    int off = (v * s_batchCap + b) * ArgWords;
+                    s_argsBuf.SetData(s_args, off, off, ArgWords);
                 }
                 if (s_batchBuf != null && b < s_gpuBatches.Length) s_batchBuf.SetData(s_gpuBatches, b, b, 1);
             }
@@ -305,8 +305,8 @@ internal static partial class EbmIndirect
             s_icNextArgs = now + 1f;
             // 15 views of s_batchCap rows, 5 words each. Example: a cap of 512 gives 7,680 rows
             // and 38,400 words.
-            int rows = s_batchCap * 15;
-            int n = rows * 5;
+            int rows = s_batchCap * Views;
+            int n = rows * ArgWords;
             if (n <= s_args.Length && n <= s_argsBuf.count)
             {
                 if (s_icArgsExpect.Length < n) s_icArgsExpect = new uint[n];
@@ -364,7 +364,7 @@ internal static partial class EbmIndirect
         var got = r.GetData<uint>();
         int bad = 0, firstRow = -1, firstWord = -1;
         uint exp = 0, g = 0;
-        int n = Mathf.Min(got.Length, s_icArgsRows * 5);
+        int n = Mathf.Min(got.Length, s_icArgsRows * ArgWords);
         for (int i = 0; i < n; i++)
         {
             if (i % 5 == 1) continue; // instance count: not compared.

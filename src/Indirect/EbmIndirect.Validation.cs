@@ -180,7 +180,7 @@ namespace BelriNia.EasyBake.Indirect
       if (s_argsBuf == null || want <= 0) return;
       // Each batch row holds five uints (20 bytes): index count, instance count, start index, base
       // vertex and start instance. Twelve batches read 240 bytes.
-      int bytes = want * 5 * 4;
+      int bytes = want * ArgWords * 4;
       if (bytes > s_argsBuf.count * s_argsBuf.stride) return;
       AsyncGPUReadback.Request(s_argsBuf, bytes, 0, (AsyncGPUReadbackRequest r) =>
       {
@@ -194,7 +194,7 @@ namespace BelriNia.EasyBake.Indirect
           // mesh.
           if (ids[i] == 0 || prev[i] != ids[i] || b.Count <= 0 || b.Mesh == null || b.Mesh.GetInstanceID() != ids[i]) continue;
           SubMeshDescriptor sm = b.Mesh.GetSubMesh(Mathf.Clamp(b.SubMesh, 0, Mathf.Max(0, b.Mesh.subMeshCount - 1)));
-          int o = i * 5;
+          int o = i * ArgWords;
           bool ok = args[o + 0] == (uint)sm.indexCount && args[o + 2] == (uint)sm.indexStart
                     && args[o + 3] == (uint)sm.baseVertex && b.VertCount == b.Mesh.vertexCount;
           if (ok) s_gvArgsChecked++;
@@ -336,7 +336,7 @@ namespace BelriNia.EasyBake.Indirect
       float now = Time.unscaledTime;
       if (now < s_camEmptyNext) return;
       s_camEmptyNext = now + 0.5f;
-      int cap = s_batchCap, row = cap * 5 * 4;
+      int cap = s_batchCap, row = cap * ArgWords * 4;
       if (row > s_argsBuf.count * s_argsBuf.stride) return;
       s_camEmptyPending = true; DepthCullOcclRead(cap); int epoch = Epoch, gen = s_camVerdictGen, batches = s_batches.Count;
       AsyncGPUReadback.Request(s_argsBuf, row, 0, (AsyncGPUReadbackRequest r) =>
@@ -354,14 +354,14 @@ namespace BelriNia.EasyBake.Indirect
       if (s_camEmptyCap != cap || s_camEmpty.Length < cap) { s_camEmpty = new byte[cap]; s_camEmptyCap = cap; s_camEmptyAny = false; }
       bool any = false;
       // As with cascades, an all-empty sample leaves the streaks untouched.
-      for (int i = 0; i < batches && !any; i++) any = args[i * 5 + 1] != 0;
+      for (int i = 0; i < batches && !any; i++) any = args[i * ArgWords + 1] != 0;
       if (!any) return;
       bool out_ = false;
       for (int i = 0; i < batches; i++)
       {
         // A row with instances, or one DepthCullHid reports hidden, restarts its streak. Counts
         // stop at 255 so they never wrap to zero.
-        if (args[i * 5 + 1] > 0 || DepthCullHid(i)) s_camEmpty[i] = 0;
+        if (args[i * ArgWords + 1] > 0 || DepthCullHid(i)) s_camEmpty[i] = 0;
         else if (s_camEmpty[i] < 255) s_camEmpty[i]++;
         if (s_camEmpty[i] >= 4) out_ = true;
       }
@@ -402,12 +402,12 @@ namespace BelriNia.EasyBake.Indirect
       // A sample in which no row drew any instance is dropped. Such a readback leaves every streak
       // unchanged instead of pushing all rows toward skipping.
       for (int k = 0; k < cascades && !any; k++) for (int i = 0; i < batches && !any; i++)
-        any = args[(k * cap + i) * 5 + 1] != 0;
+        any = args[(k * cap + i) * ArgWords + 1] != 0;
       if (!any) return;
       bool out_ = false; int skipped = 0;
       for (int k = 0; k < cascades; k++) for (int i = 0; i < batches; i++)
       {
-        uint ic = args[(k * cap + i) * 5 + 1];
+        uint ic = args[(k * cap + i) * ArgWords + 1];
         int slot = k * cap + i;
         // Only rows recorded for this cascade add to the per-cascade totals. A row past four empty
         // samples that was not recorded counts as left out.

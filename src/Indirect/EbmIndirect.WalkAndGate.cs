@@ -60,7 +60,7 @@ internal static partial class EbmIndirect
             // region starting at record 6 * s_batchCap. With s_batchCap 100 and i 3 that is (600 +
             // 3) * 20 = 12060.
             cb.DrawMeshInstancedIndirect(b.Mesh, b.SubMesh, caster, clip, s_argsBuf,
-                (6 * s_batchCap + i) * 5 * 4, b.OtherProps);
+                (6 * s_batchCap + i) * ArgWords * 4, b.OtherProps);
             drawn++;
         }
 
