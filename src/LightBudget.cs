@@ -299,10 +299,10 @@ namespace BelriNia.EasyBake
 				s_rankFallback = time + 2f;
 				EbmSelfCost.Sub(4, ran: true);
 			}
-			bool flag2 = false;
+			bool flipWaiting = false;
 			s_ranked.Clear();
-			bool flag3 = BelriNiaPlugin.LightBudgetScreenRank != null && BelriNiaPlugin.LightBudgetScreenRank.Value;
-			if (flag3)
+			bool screenRank = BelriNiaPlugin.LightBudgetScreenRank != null && BelriNiaPlugin.LightBudgetScreenRank.Value;
+			if (screenRank)
 			{
 				GeometryUtility.CalculateFrustumPlanes(main, s_planes);
 			}
@@ -313,23 +313,23 @@ namespace BelriNia.EasyBake
 				{
 					float sqrMagnitude = (pieceLight.transform.position - position).sqrMagnitude;
 					s_ranked.Add((pieceLight, sqrMagnitude));
-					if (flag3)
+					if (screenRank)
 					{
 						// test the light's own range box: in view while the camera sits inside the range or the box clears the planes
-						float num2 = pieceLight.range;
+						float range = pieceLight.range;
 						// The box is centred on the light with side 2 × range.
-						bool num3 = sqrMagnitude <= num2 * num2 || GeometryUtility.TestPlanesAABB(s_planes, new Bounds(pieceLight.transform.position, Vector3.one * (2f * num2)));
+						bool inView = sqrMagnitude <= range * range || GeometryUtility.TestPlanesAABB(s_planes, new Bounds(pieceLight.transform.position, Vector3.one * (2f * range)));
 						// Score is range² × intensity / distance². Floors keep it finite when
 						// intensity is 0 or the light is within 1 m. For example, range 10,
 						// intensity 2 at 5 m gives 100 × 2 / 25 = 8.
-						float num4 = num2 * num2 * Mathf.Max(0.01f, pieceLight.intensity) / Mathf.Max(1f, sqrMagnitude);
+						float score = range * range * Mathf.Max(0.01f, pieceLight.intensity) / Mathf.Max(1f, sqrMagnitude);
 						// Off-view lights keep their relative order but drop far below visible
 						// ones.
-						s_score[pieceLight] = num3 ? num4 : num4 * 1E-06f;
+						s_score[pieceLight] = inView ? score : score * 1E-06f;
 					}
 				}
 			}
-			if (flag3)
+			if (screenRank)
 			{
 				s_ranked.Sort(s_byScore);
 			}
@@ -337,84 +337,84 @@ namespace BelriNia.EasyBake
 			{
 				s_ranked.Sort(s_byDistance);
 			}
-			int num5 = 0;
-			int num6 = 0;
-			int num7 = 0;
-			float num8 = 18f * 18f;
-			float num9 = 22f * 22f;
+			int pixelCount = 0;
+			int vertexCount = 0;
+			int shadowedCount = 0;
+			float enterSqr = 18f * 18f;
+			float leaveSqr = 22f * 22f;
 			for (int i = 0; i < s_ranked.Count; i++)
 			{
 				(Light, float) tuple = s_ranked[i];
-				Light item = tuple.Item1;
-				float item2 = tuple.Item2;
-				if (!s_states.TryGetValue(item, out var value))
+				Light light = tuple.Item1;
+				float distanceSqr = tuple.Item2;
+				if (!s_states.TryGetValue(light, out var state))
 				{
-					LightLod componentInParent = item.GetComponentInParent<LightLod>();
-					value = new State
+					LightLod lightLod = light.GetComponentInParent<LightLod>();
+					state = new State
 					{
-						Mode = item.renderMode,
-						Shadows = item.shadows,
-						LodOwnsShadows = (componentInParent != null)
+						Mode = light.renderMode,
+						Shadows = light.shadows,
+						LodOwnsShadows = (lightLod != null)
 					};
 					// A light first seen as ForceVertex is stored as Auto, so neither pixel state
 					// nor restore leaves it vertex-only.
-					if (value.Mode == LightRenderMode.ForceVertex)
+					if (state.Mode == LightRenderMode.ForceVertex)
 					{
-						value.Mode = LightRenderMode.Auto;
+						state.Mode = LightRenderMode.Auto;
 					}
-					s_states[item] = value;
+					s_states[light] = state;
 				}
 				// The budget fills in rank order. A pixel light stays until 22 m, while a vertex
 				// light must come within 18 m, which keeps lights near the edge from flickering.
-				bool flag4 = num5 < MaxPixel && ((value.Pixel ? (item2 <= num9) : (item2 <= num8)));
+				bool pixel = pixelCount < MaxPixel && ((state.Pixel ? (distanceSqr <= leaveSqr) : (distanceSqr <= enterSqr)));
 				// A light flips at most once per 3 s.
-				if (flag4 != value.Pixel && time - value.Since >= 3f)
+				if (pixel != state.Pixel && time - state.Since >= 3f)
 				{
-					EasyBakeLog.Debug($"[EBM] light budget flip: '{item.name}' on '{PieceName(item)}' {(value.Pixel ? "pixel" : "vertex")} -> {(flag4 ? "pixel" : "vertex")} at {Mathf.Sqrt(item2):0.0} m, rank {i + 1}/{s_ranked.Count}, shadows {(value.LodOwnsShadows ? "left to LightLod" : flag4 ? value.Shadows.ToString() : "None")}");
-					value.Pixel = flag4;
-					value.Since = time;
+					EasyBakeLog.Debug($"[EBM] light budget flip: '{light.name}' on '{PieceName(light)}' {(state.Pixel ? "pixel" : "vertex")} -> {(pixel ? "pixel" : "vertex")} at {Mathf.Sqrt(distanceSqr):0.0} m, rank {i + 1}/{s_ranked.Count}, shadows {(state.LodOwnsShadows ? "left to LightLod" : pixel ? state.Shadows.ToString() : "None")}");
+					state.Pixel = pixel;
+					state.Since = time;
 					w_flips++;
 				}
-				else if (flag4 != value.Pixel)
+				else if (pixel != state.Pixel)
 				{
 					// Remembered so the next tick ranks again even if the camera stays still.
-					flag2 = true;
+					flipWaiting = true;
 				}
-				if (value.Pixel)
+				if (state.Pixel)
 				{
-					if (item.renderMode != value.Mode)
+					if (light.renderMode != state.Mode)
 					{
-						item.renderMode = value.Mode;
+						light.renderMode = state.Mode;
 					}
 					// Shadows under a LightLod are never written here.
-					if (!value.LodOwnsShadows && item.shadows != value.Shadows)
+					if (!state.LodOwnsShadows && light.shadows != state.Shadows)
 					{
-						item.shadows = value.Shadows;
+						light.shadows = state.Shadows;
 					}
-					num5++;
-					if (item.shadows != LightShadows.None)
+					pixelCount++;
+					if (light.shadows != LightShadows.None)
 					{
-						num7++;
+						shadowedCount++;
 					}
 				}
 				else
 				{
-					if (item.renderMode != LightRenderMode.ForceVertex)
+					if (light.renderMode != LightRenderMode.ForceVertex)
 					{
-						item.renderMode = LightRenderMode.ForceVertex;
+						light.renderMode = LightRenderMode.ForceVertex;
 					}
-					if (!value.LodOwnsShadows && item.shadows != LightShadows.None)
+					if (!state.LodOwnsShadows && light.shadows != LightShadows.None)
 					{
-						item.shadows = LightShadows.None;
+						light.shadows = LightShadows.None;
 					}
-					num6++;
+					vertexCount++;
 				}
 			}
-			s_flipWaiting = flag2;
+			s_flipWaiting = flipWaiting;
 			if (time >= s_nextLog)
 			{
 				s_nextLog = time + 10f;
-				string text = $"[EBM] light budget: {num5} pixel ({num7} shadowed) / {num6} vertex-lit of {s_ranked.Count} piece light(s); {w_flips} flip(s) in the last {10f:0} s; budget {MaxPixel}, enter {18f:0} m / leave {22f:0} m, ranked by {(flag3 ? "screen contribution (LightBudgetScreenRank)" : "distance")}; fire state events {s_fireEvents}";
+				string text = $"[EBM] light budget: {pixelCount} pixel ({shadowedCount} shadowed) / {vertexCount} vertex-lit of {s_ranked.Count} piece light(s); {w_flips} flip(s) in the last {10f:0} s; budget {MaxPixel}, enter {18f:0} m / leave {22f:0} m, ranked by {(screenRank ? "screen contribution (LightBudgetScreenRank)" : "distance")}; fire state events {s_fireEvents}";
 				if (text != s_lastLine)
 				{
 					s_lastLine = text;

@@ -308,10 +308,10 @@ namespace BelriNia.EasyBake.Far
             // i2 is the x index, i1 the z index.
             int vi = i1 * buf + i2;
             if (!float.IsNaN(g.H[vi])) return vi;
-            // num6 weights along z and num7 along x, both SmoothStep of the fraction across the
+            // tz weights along z and tx along x, both SmoothStep of the fraction across the
             // zone.
-            float wz = g.Oz + i1 * s_scale; float num6 = DUtils.SmoothStep(0.0f, 1f, i1 / (float)s_w);
-            float wx = g.Ox + i2 * s_scale; float num7 = DUtils.SmoothStep(0.0f, 1f, i2 / (float)s_w);
+            float wz = g.Oz + i1 * s_scale; float tz = DUtils.SmoothStep(0.0f, 1f, i1 / (float)s_w);
+            float wx = g.Ox + i2 * s_scale; float tx = DUtils.SmoothStep(0.0f, 1f, i2 / (float)s_w);
             VanBiomeHeightFn h = SrcBiomeHeight;
             Color mc;
             float ht;
@@ -322,8 +322,8 @@ namespace BelriNia.EasyBake.Far
                 float b3 = h(g.B3, wx, wz, out Color b3c), b4 = h(g.B4, wx, wz, out Color b4c);
                 // B1 and B2 blend along x at low z, B3 and B4 at high z, then the two rows blend
                 // along z.
-                ht = DUtils.Lerp(DUtils.Lerp(b1, b2, num7), DUtils.Lerp(b3, b4, num7), num6);
-                mc = Color.Lerp(Color.Lerp(b1c, b2c, num7), Color.Lerp(b3c, b4c, num7), num6);
+                ht = DUtils.Lerp(DUtils.Lerp(b1, b2, tx), DUtils.Lerp(b3, b4, tx), tz);
+                mc = Color.Lerp(Color.Lerp(b1c, b2c, tx), Color.Lerp(b3c, b4c, tx), tz);
             }
             // The mask is stored quantized to 8 bits.
             g.M[vi] = Mathf.Round(Mathf.Clamp01(mc.a) * 255f) / 255f;
@@ -913,7 +913,7 @@ namespace BelriNia.EasyBake.Far
         }
 
         private static string Values(Ctx ctx, Rng rng, FarVegKinds.Entry e, Grid g, Vector3 p, Vector3 normal,
-            Heightmap.Biome biome, Heightmap.BiomeArea area, float num3, float num4)
+            Heightmap.Biome biome, Heightmap.BiomeArea area, float minNormalY, float maxNormalY)
         {
             string P(bool ok) { return ok ? "+" : "-"; }
             System.Text.StringBuilder sb = new System.Text.StringBuilder();
@@ -933,8 +933,8 @@ namespace BelriNia.EasyBake.Far
                 sb.Append(string.Format(" od {0:0.00} [{1:0.#}..{2:0.#}]{3}", od, e.MinOceanDepth, e.MaxOceanDepth,
                     P(od >= e.MinOceanDepth && od <= e.MaxOceanDepth)));
             }
-            sb.Append(string.Format(" ny {0:0.0000} [{1:0.0000}..{2:0.0000}]{3}", normal.y, num3, num4,
-                P(normal.y >= num3 && normal.y <= num4)));
+            sb.Append(string.Format(" ny {0:0.0000} [{1:0.0000}..{2:0.0000}]{3}", normal.y, minNormalY, maxNormalY,
+                P(normal.y >= minNormalY && normal.y <= maxNormalY)));
             if (e.TerrainDeltaRadius > 0f)
             {
                 if (rng.Unity)
