@@ -239,10 +239,10 @@ internal static class CoverageCensus
             }
 
             sb.Append($"[Coverage] baked groups within the radius: {groups}\n");
-            List<KeyValuePair<string, int[]>> list2 = new List<KeyValuePair<string, int[]>>(rows);
+            List<KeyValuePair<string, int[]>> sortedRows = new List<KeyValuePair<string, int[]>>(rows);
             // Most instances first.
-            list2.Sort((a, b) => b.Value[1].CompareTo(a.Value[1]));
-            foreach (KeyValuePair<string, int[]> kv in list2)
+            sortedRows.Sort((a, b) => b.Value[1].CompareTo(a.Value[1]));
+            foreach (KeyValuePair<string, int[]> kv in sortedRows)
                 sb.Append($"[Coverage] baked group shader {kv.Key}: {kv.Value[0]} group(s), {kv.Value[1]} instance(s), {kv.Value[2]} part(s)\n");
         }
         catch (Exception e)
