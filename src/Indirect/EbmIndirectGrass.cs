@@ -551,9 +551,8 @@ namespace BelriNia.EasyBake.Indirect
             if (r == null) return;
             if (recycled)
             {
-                // The renderer held the shared sink, so it needs its own array; ResetGrass then
-                // makes the game fill it again.
-                F_Instances.Invoke(r) = new Matrix4x4[1024];
+                // The renderer held the shared sink and Forget gave it its own, empty array;
+                // ResetGrass makes the game fill it again.
                 if (ClutterSystem.instance != null) ClutterSystem.instance.ResetGrass(r.transform.position, 0.5f);
             }
             if (r.isActiveAndEnabled && !InstanceRenderer.Instances.Contains(r)) InstanceRenderer.Instances.Add(r);
